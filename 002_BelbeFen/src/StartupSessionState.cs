@@ -1,0 +1,12 @@
+namespace BelbeFen;
+
+/// <summary>
+/// Outcome of checking the sign-in session at startup.
+/// </summary>
+internal enum StartupSessionState
+{
+    Verified = 0,
+    SignInRequired = 1,
+    RetryRequired = 2,
+    Superseded = 3,
+}
