@@ -1301,7 +1301,3 @@ internal sealed class LauncherAccountService
     }
 }
 
-/// <summary>
-/// DevCode carries the server's dev_code when present, and null otherwise.
-/// </summary>
-internal sealed record LauncherCommandResult(bool Ok, string? Message, string? DevCode);

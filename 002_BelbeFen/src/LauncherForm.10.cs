@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Runtime.InteropServices;
-using TK.Middleware.Network;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Runtime;

@@ -13,7 +13,7 @@ using System.Windows.Forms;
 using System.Net.WebSockets;
 using Google.Protobuf;
 using Google.Protobuf.Collections;
-using static BelbeFen.TikTokLive;
+using TikTokLive;
 using System.Security.Cryptography;
 
 using Microsoft.Win32;

@@ -14,7 +14,6 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using BelbeFen.Beet;
 using WV2 = Microsoft.Web.WebView2.WinForms;
 
 namespace BelbeFen

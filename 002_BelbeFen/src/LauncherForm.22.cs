@@ -1,7 +1,6 @@
 using System.Drawing.Drawing2D;
 using System.Threading.Tasks;
 using FenneRen.Middleware;
-using BelbeFen.Services;
 
 namespace BelbeFen;
 

@@ -6,8 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Web.WebView2.WinForms;
 using System.Windows.Forms;
-using BelbeFen.Integrations;
-using BelbeFen.Middleware;
 
 namespace BelbeFen;
 

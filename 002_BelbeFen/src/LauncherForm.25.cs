@@ -6,7 +6,6 @@ using Microsoft.Web.WebView2.WinForms;
 using System.Web;
 using System.Windows.Forms;
 using NAudio.Wave;
-using TikTokGameLauncher.Simulator;
 using Control = System.Windows.Forms.Control;
 using Timer = System.Windows.Forms.Timer;
 using System.Runtime.InteropServices;

@@ -13,7 +13,6 @@ using System.Text.Json;
 using System.Linq;
 using Microsoft.Win32;
 using System.Threading.Channels;
-using BelbeFen.Il2Cpp;
 
 namespace BelbeFen;
 

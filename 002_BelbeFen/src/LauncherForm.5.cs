@@ -5,8 +5,6 @@ using System.Drawing.Text;
 using System.Net.Http;
 using System.Text.Json;
 using System.Windows.Forms;
-using FenneRen.Middleware.Diagnostics;
-using FenneRen.Middleware.Modules.MultiPlayerModule;
 using FenneRen.Middleware;
 
 namespace BelbeFen

@@ -12,48 +12,6 @@ namespace BelbeFen;
 
 public partial class LauncherForm : Form
 {
-    private Panel _mainContainer;
-    private readonly LauncherAccountService _accountService = new();
-    private Panel _pnlLibrary;
-    private Panel _giftFeedPanel;
-    private Panel _libraryHeroCard;
-    private Panel _libraryHomeView;
-    private Panel _libraryAccountView;
-    private Panel _librarySubscriptionView;
-    private Panel _libraryTutorialView;
-    private FlowLayoutPanel _libraryGrid;
-    private int _libraryRefreshInFlight;
-    private DateTimeOffset? _lastLibraryRefreshAt;
-    private string _lastLibraryRefreshSession;
-    private int? _purchaseGameId;
-    private MembershipView _membershipView;
-    private const int RelaySilenceTimeoutSeconds = 180;
-    private LauncherGameItem _selectedGame;
-    private const int CompactMonitorMinHeight = 520;
-    private bool? _librarySetupAllowed;
-    private CancellationTokenSource _libraryRefreshCancellation;
-    private BouncingTextLabel _lblLibraryStatus;
-    private Label _lblLibraryCount;
-    private Label _lblHeroTitle;
-    private Label _lblHeroStatus;
-    private Label _lblHeroWebBadge;
-    private Label _lblHeroExpires;
-    private Label _lblHeroDescription;
-    private PictureBox _picHeroIcon;
-    private Label _lblHeroInitial;
-    private Label _lblAccountSummary;
-    private Button _navLibrary;
-    private Button _navAccount;
-    private Button _navSubscription;
-    private Button _navTutorial;
-    private Button _navReportIssue;
-    private Button _btnLibraryRefresh;
-    private Button _btnLibrarySetup;
-    private Button _btnLibraryStart;
-    private const int LibraryCardGap = 18;
-    private Label _lblSidebarPlanBadge;
-    private readonly LauncherRuntimeService _runtimeService = new();
-    private static string LauncherVersionText { get; } = "v1.6.80";
 
     private void InitLibraryPanel()
     {

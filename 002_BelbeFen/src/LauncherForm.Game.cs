@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using FenneRen.Middleware;
-using FenneRen.Middleware.Bridges.DotNetBridge;
 
 namespace BelbeFen
 {

@@ -9,7 +9,6 @@ using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
-using static FenneRen.Middleware.Shared.Audio.AudioProcessingMessage.Types;
 
 namespace BelbeFen;
 
