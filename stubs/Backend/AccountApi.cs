@@ -115,7 +115,7 @@ static class AccountApi
             if (!reused)
                 account.LatestOrder = new Order
                 {
-                    No = "SO" + Store.Now.ToString("yyyyMMddHHmmss") + store.NextId(), Tier = tier,
+                    No = "SO" + Store.Now.ToUnixTimeSeconds() + store.NextId(), Tier = tier,
                     RequestId = Guid.NewGuid().ToString("N"), ExpiresAt = Store.Now.AddMinutes(30),
                 };
             return Checkout(account, call.Origin + "/checkout/" + account.LatestOrder!.No, alreadyActive: false, reused);

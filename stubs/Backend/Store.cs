@@ -2,6 +2,7 @@
 // kept in memory for the life of the process; uploads go to a state folder. The game catalogue,
 // gift catalogue, version file, tutorial and live settings are read from the data folder.
 using System.Buffers.Text;
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -94,7 +95,7 @@ sealed class Store
     }
 
     public static DateTimeOffset Now => DateTimeOffset.UtcNow;
-    public static string Time(DateTimeOffset? time) => time?.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") ?? "";
+    public static string Time(DateTimeOffset? time) => time?.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture) ?? "";
     public int NextId() => ++_nextId;
     public string DataPath(params string[] parts) => Path.Combine([DataDir, .. parts]);
 
