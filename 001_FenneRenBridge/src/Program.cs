@@ -159,12 +159,12 @@ internal sealed class BridgeService : IDisposable
         if (content.StartsWith("{"))
         {
             using var doc = JsonDocument.Parse(content);
-            var pipe   = TryGetString(doc.RootElement, "pipe")
+            var pipe   = TryGetString(doc.RootElement, "pipe_name")
                          ?? $"fenneren_{_gameId}";
             var secret = TryGetString(doc.RootElement, "secret") ?? string.Empty;
             if (string.IsNullOrEmpty(secret))
                 throw new InvalidOperationException("Session file missing 'secret'.");
-            var scope = TryGetString(doc.RootElement, "delivery_scope") ?? secret;
+            var scope = TryGetString(doc.RootElement, "account_hash") ?? secret;
             return (pipe, secret, scope);
         }
 

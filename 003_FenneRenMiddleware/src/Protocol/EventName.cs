@@ -32,4 +32,7 @@ public static class MsgType
     public const string Status = "status";
     public const string Ping = "ping";
     public const string Pong = "pong";
+    public const string EventReceived = "event_received";
+    public const string GameExecution = "game_execution";
+    public const string GameExecutionAck = "game_execution_ack";
 }

@@ -51,10 +51,10 @@ public sealed class InboundMessage
                 EventId = TryGetString(root, "event_id") ?? string.Empty,
                 GameId = TryGetInt(root, "game_id"),
                 Secret = TryGetString(root, "secret") ?? string.Empty,
-                SdkVersion = TryGetString(root, "sdk_version") ?? string.Empty,
-                Engine = TryGetString(root, "engine") ?? string.Empty,
-                State = TryGetString(root, "state") ?? string.Empty,
-                Info = TryGetString(root, "info") ?? string.Empty,
+                SdkVersion = TryGetString(root, "sdk_version") ?? TryGetString(root, "version") ?? string.Empty,
+                Engine = TryGetString(root, "engine") ?? TryGetString(root, "connection_kind") ?? string.Empty,
+                State = TryGetString(root, "state") ?? TryGetString(root, "status") ?? string.Empty,
+                Info = TryGetString(root, "info") ?? TryGetString(root, "detail") ?? string.Empty,
             };
         }
         catch

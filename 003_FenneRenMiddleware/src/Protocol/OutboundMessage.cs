@@ -68,6 +68,9 @@ public static class OutboundMessage
 
     public static string Pong() => "{\"type\":\"pong\"}";
 
+    public static string GameExecutionAck(string eventId) =>
+        new JsonObject { ["type"] = Protocol.MsgType.GameExecutionAck, ["event_id"] = eventId }.ToJsonString();
+
     private static bool IsNumericDataField(string key) =>
         key is "count"
             or "total"
