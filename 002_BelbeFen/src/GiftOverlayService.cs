@@ -161,11 +161,13 @@ public sealed class GiftOverlayService : IDisposable
                 // Binding port 0 lets the OS pick a free port, and the probe is closed before
                 // HttpListener takes it, so another process can grab it in between; that is why
                 // this loop retries up to ten times.
-                using (var probe = new TcpListener(IPAddress.Loopback, 0))
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                try
                 {
                     probe.Start();
                     port = ((IPEndPoint)probe.LocalEndpoint).Port;
                 }
+                finally { probe.Stop(); }
                 if (TryStart(port, log)) return RememberPort();
             }
             throw new InvalidOperationException("Gift overlay could not open a local listening port.");

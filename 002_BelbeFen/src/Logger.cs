@@ -150,14 +150,15 @@ internal static class Logger
             details = data
         });
 
-    public static void Problem(string code, string message, Exception? exception = null, object? context = null, bool warning = false)
-        => Write(warning ? LogLevel.Warn : LogLevel.Error, message, new { error_code = code, exception = DiagnosticContext.ExceptionDetails(exception), context });
+    public static void Problem(string code, string message, Exception? exception = null, object? context = null, bool warning = false,
+        object? data = null, bool notifyOperator = true, bool retryable = false)
+        => Write(warning ? LogLevel.Warn : LogLevel.Error, message, new { error_code = code, exception = DiagnosticContext.ExceptionDetails(exception), context = context ?? data, retryable, notify_operator = notifyOperator });
 
     public static void Log(string msg) => Info(msg);
 
     private static object? WithOp(string opId, object? data) => data == null ? new { operation_id = opId } : new { operation_id = opId, details = data };
 
-    internal static void Network(LogLevel level, string msg, object data, string accountKey) => Write(level, msg, data, accountKey);
+    internal static void Network(LogLevel level, string msg, object data, string accountKey = "") => Write(level, msg, data, accountKey);
 
     private static void Write(LogLevel level, string msg, object? data, string? capturedAccount = null)
     {

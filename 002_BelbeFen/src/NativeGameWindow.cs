@@ -71,7 +71,7 @@ namespace BelbeFen
 			nint snapshot = CreateToolhelp32Snapshot(TH32CS_SNAPPROCESS, 0);
 			// The call returns INVALID_HANDLE_VALUE (-1) on failure, not zero. With no snapshot
 			// the window is reported as not visible.
-			if (snapshot == new nint(-1))
+			if (snapshot == (nint)(-1))
 			{
 				return false;
 			}

@@ -112,7 +112,7 @@ internal sealed class NetworkDiagnosticsHandler : DelegatingHandler
                             : new Failure(Guid.NewGuid().ToString("N"), account, uri.Authority, method, path, now, now, 1);
                         Failures[key] = recovery; Save();
                     }
-                Logger.Network(category == "cancelled" ? LogLevel.Verbose : LogLevel.Warning, "[Launcher] Network request diagnostic",
+                Logger.Network(category == "cancelled" ? LogLevel.Debug : LogLevel.Warn, "[Launcher] Network request diagnostic",
                     new { requestId, recoveryId = recovery?.Id, category, method, path, host = uri.Host, port = uri.Port, status, elapsedMs = clock.ElapsedMilliseconds, networkAvailable = NetworkInterface.GetIsNetworkAvailable(), firstSeenUtc = recovery?.First, lastSeenUtc = recovery?.Last, attempts = recovery?.Attempts, exception = DiagnosticContext.ExceptionDetails(ex) }, account);
                 if (category == "dns") Probe(uri.Host, requestId, account);
             }

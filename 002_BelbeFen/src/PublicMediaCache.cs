@@ -85,7 +85,7 @@ internal sealed class PublicMediaCache
                         throw new InvalidDataException("Media exceeds cache size limit");
                     Stream stream = await response.Content
                         .ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
-                    await using (stream)
+                    using (stream)
                     using (var buffer = new MemoryStream())
                     {
                         var chunk = new byte[64 * 1024];

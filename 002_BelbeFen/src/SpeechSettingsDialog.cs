@@ -69,7 +69,7 @@ internal sealed class SpeechEventPolicy
  /// Lists accept newline- or comma-separated entries; a leading @ and surrounding spaces are
  /// ignored, and comparison is case-insensitive.
  /// </summary>
- private static HashSet<string> Entries(string value)=>value.Split(new[]{'\r','\n',','},StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries).Select(x=>x.TrimStart('@')).ToHashSet(StringComparer.OrdinalIgnoreCase);
+ private static HashSet<string> Entries(string value)=>value.Split(new[]{'\r','\n',','},StringSplitOptions.RemoveEmptyEntries).Select(x=>x.Trim()).Where(x=>x.Length>0).Select(x=>x.TrimStart('@')).ToHashSet(StringComparer.OrdinalIgnoreCase);
 }
 internal sealed class SpeechSettingsDialog : Form
 {

@@ -119,7 +119,7 @@ internal sealed class TutorialContentClient
         // read, since the header may be absent or wrong.
         if (response.Content.Headers.ContentLength > MaxBytes)
             throw new InvalidDataException("Tutorial response too large.");
-        await using var input = await response.Content.ReadAsStreamAsync(cancellationToken);
+        using var input = await response.Content.ReadAsStreamAsync(cancellationToken);
         using var buffer = new MemoryStream();
         var chunk = new byte[8 * 1024];
         int read;

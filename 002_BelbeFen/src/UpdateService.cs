@@ -505,7 +505,7 @@ internal static class UpdateService
         // Download and install failures can come from an async continuation.
         // Marshal the Try Again modal back to the owning thread.
         if (owner.InvokeRequired)
-            return owner.Invoke(() => ShowUpdateFailureDialog(owner, message, forceUpdate, downloadPage));
+            return (bool)owner.Invoke(() => ShowUpdateFailureDialog(owner, message, forceUpdate, downloadPage));
 
         if (owner is LauncherForm launcher)
             launcher.HideLauncherUpdateProgress();
