@@ -275,7 +275,7 @@ internal sealed class LauncherAccountService
     }
 
 
-    public async Task<(bool Ok, string? Error)> HeartbeatAsync(string hwid)
+    public async Task<(bool Ok, string? ErrorMessage)> HeartbeatAsync(string hwid)
     {
         // One in-flight heartbeat at a time.
         await _heartbeatGate.WaitAsync();

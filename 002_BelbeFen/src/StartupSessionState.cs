@@ -5,7 +5,7 @@ namespace BelbeFen;
 /// </summary>
 internal enum StartupSessionState
 {
-    Verified = 0,
+    Authenticated = 0,
     SignInRequired = 1,
     RetryRequired = 2,
     Superseded = 3,

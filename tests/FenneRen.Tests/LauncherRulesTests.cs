@@ -58,4 +58,22 @@ public class LauncherRulesTests
     [InlineData("shot.png", 0L, false)]
     public void Feedback_attachment_limits_allow_larger_videos(string file, long bytes, bool valid) =>
         Assert.Equal(valid, FeedbackAttachmentLimits.IsValidSize(file, bytes));
+    [Fact]
+    public async Task Startup_session_check_retries_then_asks_to_retry_or_to_sign_in()
+    {
+        var retries = 0;
+        var failing = await StartupSessionVerifier.CheckAsync(() => Task.FromResult(false), () => true, () => true,
+            () => Task.CompletedTask, () => retries++);
+        Assert.Equal((StartupSessionState.RetryRequired, StartupSessionVerifier.MaxAttempts - 1), (failing, retries));
+
+        var saved = true;
+        var refused = await StartupSessionVerifier.CheckAsync(() => { saved = false; return Task.FromResult(false); }, () => saved, () => true,
+            () => Task.CompletedTask, () => { });
+        Assert.Equal(StartupSessionState.SignInRequired, refused);
+
+        var calls = 0;
+        var recovered = await StartupSessionVerifier.CheckAsync(() => Task.FromResult(++calls == 2), () => true, () => calls < 3,
+            () => Task.CompletedTask, () => { });
+        Assert.Equal(StartupSessionState.Authenticated, recovered);
+    }
 }
