@@ -16,6 +16,9 @@ internal sealed class EffectGifPreview : PictureBox
     private readonly CancellationTokenSource _closed = new();
     private MemoryStream? _stream;
 
+    /// <summary>Raised when the shown artwork changes, so the card can lay itself out again.</summary>
+    public event EventHandler? ArtworkStateChanged;
+
     private EffectGifPreview(Control badge, EventHandler? click)
     {
         Bounds = badge.Bounds;
@@ -102,6 +105,7 @@ internal sealed class EffectGifPreview : PictureBox
         _stream = stream;
         old?.Dispose();
         oldStream?.Dispose();
+        ArtworkStateChanged?.Invoke(this, EventArgs.Empty);
     }
 
     protected override void Dispose(bool disposing)
