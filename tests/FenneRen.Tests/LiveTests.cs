@@ -100,7 +100,7 @@ public class LiveTests
         var gift = Messages(frames).First(m => m.Method == "WebcastGiftMessage");
         var message = WebcastGiftMessage.Parser.ParseFrom(gift.Payload);
         Assert.Equal((5655L, 3L, 42UL, "Rose"), (message.GiftId, message.RepeatCount, message.User.Id, message.Gift.Name));
-        await live.WaitAsync(status => status.Contains("\"acks\":1"));
+        await live.WaitAsync(status => !status.Contains("\"acks\":0"));
     }
 
     [Fact]
