@@ -31,7 +31,7 @@ internal record LauncherSubscriptionData(
 internal record LauncherAccountSettingsData(
     [property: JsonPropertyName("notify_game_updates")] int? NotifyGameUpdates,
     [property: JsonPropertyName("notify_new_games")] int? NotifyNewGames,
-    [property: JsonPropertyName("notify_weekly_free")] int? NotifyWeeklyFree,
+    [property: JsonPropertyName("notify_weekly_free_games")] int? NotifyWeeklyFree,
     [property: JsonPropertyName("notify_product_updates")] int? NotifyProductUpdates);
 
 internal record LauncherLastPaymentData(

@@ -219,11 +219,10 @@ static class AccountApi
         return new
         {
             user_id = account.Id,
-            // The launcher writes notify_weekly_free_games and reads notify_weekly_free: one setting.
             account = new
             {
                 notify_game_updates = account.NotifyGameUpdates, notify_new_games = account.NotifyNewGames,
-                notify_weekly_free = account.NotifyWeeklyFreeGames, notify_product_updates = account.NotifyProductUpdates,
+                notify_weekly_free_games = account.NotifyWeeklyFreeGames, notify_product_updates = account.NotifyProductUpdates,
             },
             membership = new
             {
