@@ -96,6 +96,7 @@ internal static class LauncherUpdaterHost
 		private bool _finished;
 		private readonly Button _close;
 		private readonly string _logPath = Path.Combine(LauncherDataPaths.TemporaryRoot, "dramevik_launcher_update.log");
+		private new int DeviceDpi => UiTypography.ScreenDpi;
 
 		public UpdaterForm(UpdateOptions options, bool preview = false, string[]? args = null)
 		{

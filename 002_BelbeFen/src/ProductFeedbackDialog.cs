@@ -2,6 +2,8 @@ namespace BelbeFen;
 
 internal sealed class ProductFeedbackDialog : Form
 {
+    private new int DeviceDpi => UiTypography.ScreenDpi;
+
     private static bool IsVisualAttachment(string path)
     {
         var extension = Path.GetExtension(path).ToLowerInvariant();

@@ -11,6 +11,26 @@ internal static class UiTypography
 {
     public static string FamilyName { get; private set; } = "Segoe UI";
 
+    /// <summary>
+    /// The screen's DPI, for the windows that read Control.DeviceDpi: that property came with .NET
+    /// Framework 4.7 and Mono's Windows Forms lacks it.
+    /// </summary>
+    public static int ScreenDpi
+    {
+        get
+        {
+            try
+            {
+                using var graphics = Graphics.FromHwnd(IntPtr.Zero);
+                return (int)Math.Round(graphics.DpiX);
+            }
+            catch (Exception)
+            {
+                return 96;
+            }
+        }
+    }
+
     private static string[] Candidates(string language) => language switch
     {
         "zh-CN" => ["Microsoft YaHei UI", "Microsoft YaHei", "Noto Sans CJK SC"],

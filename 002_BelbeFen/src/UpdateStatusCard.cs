@@ -24,6 +24,8 @@ internal sealed class UpdateStatusCard : Control
 
     public void RefreshStatus() => Invalidate();
 
+    private new int DeviceDpi => UiTypography.ScreenDpi;
+
     private string Text(string english) => Language is null ? L.T(english) : L.ForLanguage(Language, english);
 
     protected override void OnPaint(PaintEventArgs e)

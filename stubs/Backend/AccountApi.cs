@@ -111,11 +111,12 @@ static class AccountApi
                 throw new Refusal(400, "Unknown membership tier.");
             if (Store.IsPro(account))
                 return Checkout(account, "", alreadyActive: true, reused: false);
-            var reused = account.LatestOrder is { } open && open.Tier == tier && open.ExpiresAt > Store.Now;
+            var offer = call.Str("offer");
+            var reused = account.LatestOrder is { } open && open.Tier == tier && open.Offer == offer && open.ExpiresAt > Store.Now;
             if (!reused)
                 account.LatestOrder = new Order
                 {
-                    No = "SO" + Store.Now.ToUnixTimeSeconds() + store.NextId(), Tier = tier,
+                    No = "SO" + Store.Now.ToUnixTimeSeconds() + store.NextId(), Tier = tier, Offer = offer,
                     RequestId = Guid.NewGuid().ToString("N"), ExpiresAt = Store.Now.AddMinutes(30),
                 };
             return Checkout(account, call.Origin + "/checkout/" + account.LatestOrder!.No, alreadyActive: false, reused);
@@ -135,13 +136,14 @@ static class AccountApi
         });
         app.MapGet("/checkout/{no}", (string no) =>
         {
+            Order? order;
             lock (store.Gate)
-                if (!store.Accounts.Any(a => a.LatestOrder?.No == no))
+                if ((order = store.Accounts.Select(a => a.LatestOrder).FirstOrDefault(o => o?.No == no)) is null)
                     return Results.NotFound();
             return Results.Content($"""
                 <!doctype html><meta charset="utf-8"><title>No payment here</title>
                 <h1>No payment is possible here</h1>
-                <p>Checkout {System.Net.WebUtility.HtmlEncode(no)} was opened on the launcher's backend stand-in on this
+                <p>Checkout {System.Net.WebUtility.HtmlEncode(no)} ({order.Tier}{(order.Offer.Length > 0 ? ", " + System.Net.WebUtility.HtmlEncode(order.Offer) : "")}) was opened on the launcher's backend stand-in on this
                 machine. Nothing is charged here, and the account stays unpaid.</p>
                 """, "text/html; charset=utf-8");
         });

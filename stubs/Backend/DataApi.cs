@@ -60,6 +60,11 @@ static class DataApi
         void Keep(string kind, JsonElement item) => (reports.TryGetValue(kind, out var list) ? list : reports[kind] = []).Add(item);
 
         Route(app, store, "GET", "/api/launcher/version", _ => ReadData(store, "version.json"));
+        // The launcher packages version.json's download_url names, from the data folder's downloads/.
+        app.MapGet("/downloads/{name}", (string name) =>
+            Regex.IsMatch(name, @"\A[\w.-]+\z") && File.Exists(store.DataPath("downloads", name))
+                ? Results.File(store.DataPath("downloads", name), "application/octet-stream")
+                : Fail(404, "No such download."));
         Route(app, store, "GET", "/api/launcher/tutorial", call =>
         {
             var language = call.Query("language");

@@ -47,6 +47,7 @@ sealed class Order
 {
     public string No { get; init; } = "";
     public string Tier { get; init; } = "";
+    public string Offer { get; init; } = "";
     public string RequestId { get; init; } = "";
     public DateTimeOffset ExpiresAt { get; init; }
 }
