@@ -2,7 +2,10 @@ namespace BelbeFen;
 
 internal sealed class ProductFeedbackDialog : Form
 {
+    // Control.DeviceDpi and Form.DpiChanged came with .NET Framework 4.7 and Mono's Windows Forms
+    // lacks both: the DPI is read from the screen, and nothing raises a change of it.
     private new int DeviceDpi => UiTypography.ScreenDpi;
+    private new event EventHandler DpiChanged { add { } remove { } }
 
     private static bool IsVisualAttachment(string path)
     {
