@@ -753,6 +753,14 @@ internal static class UpdateService
         Directory.CreateDirectory(dir);
         var updaterHostExe = Path.Combine(dir, "DrameVikUpdater.exe");
         File.Copy(currentExe, updaterHostExe, overwrite: true);
+        // The launcher is not one file here: the copy also needs the assemblies, native libraries and
+        // binding redirects (its .exe.config, renamed with it) that stand beside it.
+        foreach (var file in Directory.EnumerateFiles(Path.GetDirectoryName(currentExe)!))
+        {
+            var name = Path.GetFileName(file);
+            if (!name.Equals(Path.GetFileName(currentExe), StringComparison.OrdinalIgnoreCase))
+                File.Copy(file, Path.Combine(dir, name.Equals(Path.GetFileName(currentExe) + ".config", StringComparison.OrdinalIgnoreCase) ? "DrameVikUpdater.exe.config" : name), overwrite: true);
+        }
         return updaterHostExe;
     }
 
