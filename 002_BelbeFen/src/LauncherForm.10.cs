@@ -13,9 +13,7 @@ using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Web.WebView2.Core;
 using NAudio.Wave;
-using NAudio.Vorbis;
 using Concentus.Structs;
-using Concentus.Oggfile;
 
 namespace BelbeFen
 {
@@ -114,7 +112,7 @@ namespace BelbeFen
                     TrackLauncherFunnel("launcher_start_api_failed", new { reason = startError ?? "Game access denied" }, selectedGameId, selectedSlug);
                     ShowFailureFeedback(startError ?? L.T("Game access denied."), L.T("Start Failed"));
                     restoreStartButton = false;
-                    await RefreshAccountLibraryAsync(forceRefresh: false);
+                    await RefreshAccountLibraryAsync();
                     return;
                 }
 
@@ -141,7 +139,7 @@ namespace BelbeFen
                         TrackLauncherFunnel("launcher_start_api_failed", new { reason = robloxError ?? "Roblox session could not be created" }, selectedGameId, launch.Game.Slug);
                         ShowFailureFeedback(robloxError ?? L.T("Roblox session could not be created."), L.T("Start Failed"));
                         restoreStartButton = false;
-                        await RefreshAccountLibraryAsync(forceRefresh: false);
+                        await RefreshAccountLibraryAsync();
                         return;
                     }
 
@@ -293,7 +291,7 @@ namespace BelbeFen
             {
                 _librarySetupAllowed = setupAccess.Allowed;
                 _renderedLibraryGames = null;
-                _ = RefreshAccountLibraryAsync(forceRefresh: true);
+                _ = RefreshAccountLibraryAsync();
             }
 
             if (!setupAccess.Allowed)
@@ -313,7 +311,7 @@ namespace BelbeFen
             if (HasGameWorkspace)
             {
                 ShowLibrarySection("Games");
-                _gameWorkspace.SelectLive(forceRefresh: false);
+                _gameWorkspace.SelectLive(true);
                 return;
             }
 
@@ -377,7 +375,7 @@ namespace BelbeFen
             {
                 var gameId = GetSelectedGameId();
                 var hwid = _runtimeService.GetHwid();
-                var (prepared, prepareError) = await _accountService.PrepareGameToolsAsync(gameId, hwid, persistWorkspaceState: true);
+                var (prepared, prepareError) = await _accountService.PrepareGameToolsAsync(gameId, hwid, preview: false);
                 if (IsDisposed)
                 {
                     return false;
@@ -386,7 +384,7 @@ namespace BelbeFen
                 if (prepared == null)
                 {
                     LauncherDialog.Show(this, prepareError ?? L.T("Game access denied."), L.T("Gift Tools"));
-                    await RefreshAccountLibraryAsync(forceRefresh: false);
+                    await RefreshAccountLibraryAsync();
                     return false;
                 }
 

@@ -535,7 +535,7 @@ namespace BelbeFen
             // A gift already seen live reuses its real id and price. Otherwise the id is 0 and the
             // caller's coin value is the price.
             bool known = _observedGiftMetadata.TryGetValue(name, out var metadata);
-            var sender = new TikTokGiftSimulator.Sender("simulator:quick", "Simulator", "simulator");
+            var sender = new TikTokGiftSimulator.Sender("simulator:quick", "Simulator", "simulator", "");
             var gift = new TikTokGiftSimulator.Gift(
                 known ? metadata.GiftId : 0,
                 name,

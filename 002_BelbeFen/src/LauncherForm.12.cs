@@ -19,10 +19,8 @@ using System.Text;
 using System.Text.Json;
 using System.Windows.Forms;
 using Concentus;
-using Concentus.Oggfile;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using NAudio.Vorbis;
 using NAudio.Wave;
 
 namespace BelbeFen

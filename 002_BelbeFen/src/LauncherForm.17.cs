@@ -1,5 +1,4 @@
 using Concentus;
-using Concentus.Oggfile;
 using Concentus.Structs;
 using Google.Protobuf;
 using Microsoft.Web.WebView2.Core;
@@ -7,7 +6,6 @@ using Microsoft.Web.WebView2.WinForms;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
-using PyroCoins;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp.Processing;

@@ -7,10 +7,8 @@ using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
-using TikTokGamingV2.Input;
 using System.Runtime.InteropServices;
 using NAudio.Wave;
-using NAudio.Vorbis;
 
 namespace BelbeFen
 {

@@ -103,7 +103,7 @@ namespace BelbeFen
 
             // The timer starts even when widget setup failed. Polls then return early because
             // _giftFeedViewReady stays false.
-            _giftFeedTimer = new Timer { Interval = 2000 };
+            _giftFeedTimer = new System.Windows.Forms.Timer { Interval = 2000 };
             _giftFeedTimer.Tick += async (_, _) => await PollGiftFeedAsync();
             _giftFeedTimer.Start();
         }

@@ -9,7 +9,6 @@ using NAudio.Wave;
 using Control = System.Windows.Forms.Control;
 using Timer = System.Windows.Forms.Timer;
 using System.Runtime.InteropServices;
-using Concentus.Oggfile;
 
 namespace BelbeFen
 {

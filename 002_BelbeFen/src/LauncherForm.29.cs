@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using InteractLib;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Png;
 using SixLabors.ImageSharp.PixelFormats;

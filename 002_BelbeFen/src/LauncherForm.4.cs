@@ -42,7 +42,7 @@ namespace BelbeFen
         private readonly LaunchConfig _fallbackLaunchCfg = LaunchConfig.Load();
         private string _activeDefaultGiftMappingJson = string.Empty;
         private readonly Dictionary<int, LibraryGameCardMedia> _libraryCardMediaByGameId = new();
-        private readonly Dictionary<string, (long Cost, int ImageId, int SoundId)> _observedGiftMetadata =
+        private readonly Dictionary<string, (long GiftId, int GiftType, int DiamondCount)> _observedGiftMetadata =
             new(StringComparer.OrdinalIgnoreCase);
         private readonly object _launcherGate = new();
         /// <summary>
@@ -247,7 +247,7 @@ namespace BelbeFen
                 {
                     var result = await _accountService.HeartbeatAsync(hwid);
                     if (!result.Ok)
-                        Logger.Warn("[Launcher] Account session check failed: " + result.ErrorMessage);
+                        Logger.Warn("[Launcher] Account session check failed: " + result.Error);
                     return result.Ok;
                 },
                 () => _accountService.LoadSession(hwid) != null,

@@ -266,7 +266,7 @@ namespace BelbeFen
                         ? DateTime.UtcNow.AddSeconds(3)
                         : retryAfter;
                     // Runs after early returns too, so every state change above is redrawn.
-                    RefreshRoomCard(forceRedraw: true);
+                    RefreshRoomCard(showDot: true);
                 }
             }
         }
@@ -502,7 +502,7 @@ namespace BelbeFen
             ShowLibrarySection("Games");
             if (!_preserveWorkspaceOnStop)
             {
-                await RefreshAccountLibraryAsync(showFailures: false);
+                await RefreshAccountLibraryAsync(quiet: true);
             }
         }
 

@@ -16,7 +16,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using InteractCaptchaWidget = FenneRen.Middleware.InteractCaptchaWidget;
 using SysTimer = System.Windows.Forms.Timer;
 
 namespace BelbeFen

@@ -555,7 +555,7 @@ namespace BelbeFen
         private async Task PrepareRobloxGiftToolsContextAsync(LauncherStartGameInfo game, CancellationToken cancellationToken)
         {
             string hwid = _runtimeService.GetHwid();
-            var (prepared, error) = await _accountService.PrepareGameToolsAsync(game.Id, hwid, forModify: false);
+            var (prepared, error) = await _accountService.PrepareGameToolsAsync(game.Id, hwid, preview: false);
             cancellationToken.ThrowIfCancellationRequested();
             // Missing metadata leaves the active package state untouched, and the launch continues
             // without gift tools.

@@ -8,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using FenneRen.Middleware;
-using NAudio.Vorbis;
 using NAudio.Wave;
 using System.Windows.Forms;
 

@@ -13,8 +13,6 @@ using System.Collections.Concurrent;
 using System.Threading.Channels;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
-using NAudio.Vorbis;
-using Concentus.Oggfile;
 using Concentus.Enums;
 using Concentus.Structs;
 using System.Windows.Forms;

@@ -59,11 +59,11 @@ public partial class LauncherForm : Form
         var logHeader = new Label { Text = L.T("  Live Chat && Gift Feed"), Dock = DockStyle.Top, Height = 48, ForeColor = Color.White, BackColor = Color.FromArgb(19, 22, 32), Font = new Font(UiTypography.FamilyName, 12.5f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft };
 
         var filterBar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 42, BackColor = Color.FromArgb(19, 22, 32), Padding = new Padding(12, 5, 12, 5), WrapContents = true, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
-        filterBar.Controls.Add(CreateFilterButton("Chat", ColorChat, () => _filterChat, v => _filterChat = v));
-        filterBar.Controls.Add(CreateFilterButton("Like", ColorLike, () => _filterLike, v => _filterLike = v));
-        filterBar.Controls.Add(CreateFilterButton("Gift", ColorGift, () => _filterGift, v => _filterGift = v));
-        filterBar.Controls.Add(CreateFilterButton("Follow", ColorSocial, () => _filterSocial, v => _filterSocial = v));
-        filterBar.Controls.Add(CreateFilterButton("Join", ColorMember, () => _filterMember, v => _filterMember = v));
+        filterBar.Controls.Add(CreateFilterButton("Chat", ColorChat, () => _showChat, v => _showChat = v));
+        filterBar.Controls.Add(CreateFilterButton("Like", ColorLike, () => _showLike, v => _showLike = v));
+        filterBar.Controls.Add(CreateFilterButton("Gift", ColorGift, () => _showGift, v => _showGift = v));
+        filterBar.Controls.Add(CreateFilterButton("Follow", ColorSocial, () => _showSocial, v => _showSocial = v));
+        filterBar.Controls.Add(CreateFilterButton("Join", ColorMember, () => _showMember, v => _showMember = v));
 
         // TTS panel
         var ttsPanel = _speechPanel = new Panel { Dock = DockStyle.Top, Height = 350, BackColor = Color.FromArgb(20, 23, 34), Padding = new Padding(16, 10, 16, 10) };
@@ -461,7 +461,7 @@ public partial class LauncherForm : Form
             if (await TryStartSocketMonitorAsync(handle, runVersion, cancellationToken)) return true;
             if (!IsCurrentRoom(runVersion, cancellationToken)) return true;
             TrackLauncherFunnel("launcher_tiktok_phase", new { path = "direct", action = "fallback", success = false, reason = "direct_start_failed" });
-            var relayResult = await TryStartRelayMonitorAsync(handle, runVersion, cancellationToken);
+            var relayResult = await StartRelayMonitorAsync(handle, runVersion, cancellationToken);
             if (!IsCurrentRoom(runVersion, cancellationToken)) return true;
             // Any result other than Failed counts as a start; the layout is reapplied for the
             // relay path.

@@ -1,0 +1,312 @@
+using FenneRen.Middleware;
+
+namespace BelbeFen;
+
+/// <summary>
+/// Members the other LauncherForm parts call and no part holds: the run lifetime (start, check,
+/// stop), the library sections, the account session and membership checks, and the live-check
+/// poller.
+/// </summary>
+public partial class LauncherForm : Form
+{
+    // ------------------------------------------------------------------ RUN LIFETIME
+
+    /// <summary>
+    /// A new run gets its own token and the next version; loops of an older run then fail
+    /// IsCurrentRun and exit.
+    /// </summary>
+    private CancellationTokenSource StartNewRun(out int runVersion)
+    {
+        var cancellation = new CancellationTokenSource();
+        _runCts = cancellation;
+        runVersion = Interlocked.Increment(ref _runVersion);
+        return cancellation;
+    }
+
+    private bool IsCurrentRun(int runVersion, CancellationToken cancellationToken) =>
+        !IsDisposed && !cancellationToken.IsCancellationRequested && runVersion == _runVersion && _runCts != null;
+
+    /// <summary>
+    /// Ends the current run: its token is cancelled, the version moves on, and the game process,
+    /// pipe server and dispatcher of the run are released. skipServerNotify leaves the running game
+    /// without a stop command (the window is closing or the session belongs to another user).
+    /// </summary>
+    private void StopCurrentRun(bool skipServerNotify = false, bool reconcileRoom = false, bool suppressAccountWorkspaceNavigation = false)
+    {
+        var cancellation = _runCts;
+        _runCts = null;
+        Interlocked.Increment(ref _runVersion);
+        try { cancellation?.Cancel(); } catch (ObjectDisposedException) { }
+        cancellation?.Dispose();
+        _workspaceGameReady = false;
+        _workspaceStartedGame = null;
+        _activeGameIsRoblox = false;
+        _activeRobloxSession = null;
+        if (!skipServerNotify) _ = SendGameCommand("stop");
+        var launcher = _gameLauncher;
+        _gameLauncher = null;
+        try { launcher?.Dispose(); } catch (Exception ex) { Logger.Warn("[Launcher] Game stop failed: " + ex.Message); }
+        try { _pipeServer?.Dispose(); } catch { }
+        _pipeServer = null;
+        try { _dispatcher?.Dispose(); } catch { }
+        _dispatcher = null;
+        if (!IsDisposed && _btnLibraryStart != null)
+        {
+            _btnLibraryStart.Enabled = true;
+            _btnLibrarySetup.Enabled = true;
+        }
+        if (reconcileRoom) ReconcileSidebarRoom();
+        if (!suppressAccountWorkspaceNavigation && HasGameWorkspace && !IsDisposed) ShowLibrarySection("Games");
+    }
+
+    // ------------------------------------------------------------------ LIBRARY SECTIONS
+
+    /// <summary>
+    /// Shows one of the library's four views (Games, Account, Subscription, Tutorial) and marks
+    /// its sidebar button.
+    /// </summary>
+    private void ShowLibrarySection(string section)
+    {
+        var views = new (string Name, Control? View, Button? Nav)[]
+        {
+            ("Games", _libraryHomeView, _navLibrary),
+            ("Account", _libraryAccountView, _navAccount),
+            ("Subscription", _librarySubscriptionView, _navSubscription),
+            ("Tutorial", _libraryTutorialView, _navTutorial),
+        };
+        foreach (var (name, view, nav) in views)
+        {
+            var selected = name == section;
+            if (view != null && !view.IsDisposed)
+            {
+                view.Visible = selected;
+                if (selected) view.BringToFront();
+            }
+            if (nav != null) SetLibraryNavSelected(nav, selected);
+        }
+    }
+
+    private bool IsLibraryHomeVisible() =>
+        _pnlLibrary != null && _pnlLibrary.Visible && _libraryHomeView != null && _libraryHomeView.Visible;
+
+    private static readonly Color LibraryNavBack = Color.FromArgb(11, 13, 18);
+    private static readonly Color LibraryNavSelectedBack = Color.FromArgb(35, 38, 50);
+
+    /// <summary>
+    /// A sidebar button; accent marks the Subscription entry with the gold text colour.
+    /// </summary>
+    private Button CreateLibraryNavButton(string text, bool selected, bool accent = false)
+    {
+        var button = new Button
+        {
+            Text = text,
+            Dock = DockStyle.Top,
+            Height = 42,
+            FlatStyle = FlatStyle.Flat,
+            TextAlign = ContentAlignment.MiddleLeft,
+            Padding = new Padding(LibraryCardGap, 0, 0, 0),
+            Font = new Font(UiTypography.FamilyName, 10f, FontStyle.Bold),
+            ForeColor = accent ? Color.FromArgb(248, 201, 84) : Color.FromArgb(200, 205, 220),
+            Cursor = Cursors.Hand,
+            UseVisualStyleBackColor = false,
+        };
+        button.FlatAppearance.BorderSize = 0;
+        button.FlatAppearance.MouseOverBackColor = Color.FromArgb(28, 31, 42);
+        SetLibraryNavSelected(button, selected);
+        return button;
+    }
+
+    private static void SetLibraryNavSelected(Button button, bool selected) =>
+        button.BackColor = selected ? LibraryNavSelectedBack : LibraryNavBack;
+
+    /// <summary>
+    /// A flat action button in the given colours; primary buttons are larger and bold, small ones
+    /// use the card font size.
+    /// </summary>
+    private Button CreateLibraryActionButton(string text, Color back, Color fore, bool compact = false, bool small = false)
+    {
+        var button = new Button
+        {
+            Text = text,
+            BackColor = back,
+            ForeColor = fore,
+            FlatStyle = FlatStyle.Flat,
+            Size = compact ? new Size(160, 44) : new Size(140, 36),
+            Font = new Font(UiTypography.FamilyName, small ? 8.5f : compact ? 11f : 9f, FontStyle.Bold),
+            Cursor = Cursors.Hand,
+            TextAlign = ContentAlignment.MiddleCenter,
+            UseVisualStyleBackColor = false,
+        };
+        button.FlatAppearance.BorderSize = 1;
+        button.FlatAppearance.BorderColor = ControlPaint.Light(back, 0.2f);
+        return button;
+    }
+
+    // ------------------------------------------------------------------ ACCOUNT SESSION
+
+    /// <summary>
+    /// The periodic heartbeat. A rejected session raises the account service's
+    /// SessionInvalidated event, which lands in HandleExpiredAccountSession.
+    /// </summary>
+    private async Task CheckAccountSessionAsync()
+    {
+        if (_accountHeartbeatBusy || IsDisposed) return;
+        var hwid = _runtimeService.GetHwid();
+        if (_accountService.LoadSession(hwid) == null) return;
+        _accountHeartbeatBusy = true;
+        try
+        {
+            var result = await _accountService.HeartbeatAsync(hwid);
+            if (!result.Ok)
+                Logger.Warn("[Launcher] Account heartbeat failed: " + result.Error);
+        }
+        catch (Exception ex)
+        {
+            Logger.Warn("[Launcher] Account heartbeat failed: " + ex.Message);
+        }
+        finally
+        {
+            _accountHeartbeatBusy = false;
+        }
+    }
+
+    /// <summary>
+    /// The server ended this user's session: the user is remembered so that a sign-in by another
+    /// user stops the run, and the sign-in panel is shown.
+    /// </summary>
+    private void HandleExpiredAccountSession(int userId)
+    {
+        if (IsDisposed) return;
+        _expiredSessionUserId = userId;
+        _authFlowVersion++;
+        Logger.Info("[Launcher] Account session expired", new { userId });
+        ShowPanel("Verify");
+    }
+
+    /// <summary>
+    /// Sign Out: the run stops, the saved session is removed and the sign-in panel is shown.
+    /// </summary>
+    private void SwitchAccountToLogin()
+    {
+        _authFlowVersion++;
+        StopCurrentRun(reconcileRoom: false);
+        EndSidebarRoom();
+        StopMembershipWatch();
+        _accountService.ClearSession();
+        _expiredSessionUserId = null;
+        _lastLibraryRefreshSession = null;
+        _lastLibraryRefreshAt = null;
+        UpdateAccountSummary(null!);
+        TrackLauncherFunnel("launcher_logout");
+        ShowPanel("Verify");
+    }
+
+    /// <summary>
+    /// Reloads the library, which carries the membership, and ends a running payment watch once
+    /// the membership it waits for is there, or once the login it started under is gone.
+    /// </summary>
+    private async Task CheckMembershipStatusAsync()
+    {
+        if (_membershipCheckBusy || IsDisposed) return;
+        _membershipCheckBusy = true;
+        try
+        {
+            var session = _accountService.LoadSession(_runtimeService.GetHwid());
+            if (_membershipWatchStarted.HasValue && session?.SessionToken != _membershipWatchSession)
+            {
+                StopMembershipWatch();
+                return;
+            }
+            await RefreshAccountLibraryAsync(quiet: true);
+            if (!_membershipWatchStarted.HasValue) return;
+            var confirmed = _membershipWatchLifetime
+                ? AccountHasLifetimeMembership()
+                : AccountHasProMembership();
+            if (confirmed)
+            {
+                StopMembershipWatch();
+                _membershipView?.SetRefreshStatus(L.T("Membership confirmed."), true);
+            }
+        }
+        finally
+        {
+            _membershipCheckBusy = false;
+        }
+    }
+
+    /// <summary>
+    /// Loads the library for the saved session and shows it: account, membership and billing
+    /// state, then one card per game. quiet keeps failures out of the status line.
+    /// </summary>
+    private async Task RefreshAccountLibraryCoreAsync(bool quiet, CancellationToken cancellationToken)
+    {
+        var hwid = _runtimeService.GetHwid();
+        var session = _accountService.LoadSession(hwid);
+        if (session == null || string.IsNullOrWhiteSpace(session.SessionToken))
+        {
+            ShowPanel("Verify");
+            return;
+        }
+        if (!quiet) _lblLibraryStatus.Text = L.T("Loading library...");
+        var (library, error) = await _accountService.GetLibraryAsync(hwid, cancellationToken);
+        if (cancellationToken.IsCancellationRequested || IsDisposed) return;
+        if (library == null)
+        {
+            Logger.Warn("[Launcher] Library load failed: " + error);
+            if (!quiet) _lblLibraryStatus.Text = error ?? L.T("Failed to load library.");
+            return;
+        }
+
+        _currentMembership = library.Membership;
+        _currentSubscription = library.Subscription;
+        _currentSubscriptionOffer = library.SubscriptionOffer;
+        _currentBilling = library.Billing;
+        _currentAccountSettings = library.Account;
+        _currentFreeGame = library.FreeGame;
+        _lastLibraryRefreshAt = DateTimeOffset.UtcNow;
+        _lastLibraryRefreshSession = session.SessionToken;
+        UpdateAccountSummary(session);
+        UpdateSubscriptionStatusCard();
+
+        var games = library.Games ?? new List<LauncherGameItem>();
+        var selected = games.FirstOrDefault(g => GetLibraryGameId(g) == _selectedGameId) ?? games.FirstOrDefault();
+        _libraryGrid.SuspendLayout();
+        foreach (var old in _libraryGrid.Controls.Cast<Control>().ToArray()) old.Dispose();
+        _libraryGrid.Controls.Clear();
+        foreach (var game in games)
+            _libraryGrid.Controls.Add(CreateGameCard(game, ReferenceEquals(game, selected), game.Owned != 0));
+        _libraryGrid.ResumeLayout(true);
+        if (selected != null) UpdateCurrentGameHero(selected, selected.Owned != 0);
+        LayoutLibraryGridCards();
+        _lblLibraryCount.Text = L.F("{0} games", games.Count);
+        _lblLibraryStatus.Text = string.Empty;
+    }
+
+    // ------------------------------------------------------------------ LIVE CHECK
+
+    /// <summary>
+    /// Starts the one-second poller of the connected room: each tick whose next-check time has
+    /// come runs LiveCheckTickAsync, until the room it was started for ends.
+    /// </summary>
+    private void StartLiveCheckPoller(int runVersion, CancellationToken cancellationToken)
+    {
+        _liveCheckTimer?.Stop();
+        _liveCheckTimer?.Dispose();
+        var timer = new System.Windows.Forms.Timer { Interval = 1000 };
+        _liveCheckTimer = timer;
+        _nextRoomCheck = DateTime.UtcNow;
+        timer.Tick += async (_, _) =>
+        {
+            if (!IsCurrentRoom(runVersion, cancellationToken))
+            {
+                timer.Stop();
+                timer.Dispose();
+                if (ReferenceEquals(_liveCheckTimer, timer)) _liveCheckTimer = null!;
+                return;
+            }
+            if (DateTime.UtcNow >= _nextRoomCheck) await LiveCheckTickAsync();
+            else RefreshRoomCard();
+        };
+        timer.Start();
+    }
+}
