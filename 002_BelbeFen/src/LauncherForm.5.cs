@@ -204,7 +204,7 @@ namespace BelbeFen
         {
             _pnlVerify = new Panel { Dock = DockStyle.Fill, Visible = false, AutoScroll = true, BackColor = Color.FromArgb(12, 13, 18) };
             Theme.EnableDoubleBuffer(_pnlVerify);
-            _pnlVerify.Paint += (_, e) => PaintAuthBackdrop(e.Graphics, _pnlVerify.ClientRectangle);
+            _pnlVerify.Paint += (_, e) => PaintLauncherBackdrop(e.Graphics, _pnlVerify.ClientRectangle);
 
             var card = new Panel { BackColor = Color.FromArgb(24, 27, 36) };
             Theme.EnableDoubleBuffer(card);
@@ -453,7 +453,7 @@ namespace BelbeFen
             });
             cmbSource.SelectedIndex = 0;
 
-            var lblStatus = new Label
+            var lblStatus = _lblAuthStatus = new Label
             {
                 Text = "",
                 ForeColor = Color.FromArgb(248, 113, 113),
@@ -531,6 +531,50 @@ namespace BelbeFen
                 sendCodeTimer.Start();
             };
 
+            // Stacks the controls the current mode shows, top to bottom, and sizes the card to
+            // them.
+            void RepositionAuthPanel()
+            {
+                var isLogin = currentMode == AuthMode.Login;
+                var y = lblHint.Bottom + 14;
+                void Row(Control control, int height, int gapAfter)
+                {
+                    control.SetBounds(70, y, 360, height);
+                    y += height + gapAfter;
+                }
+                Row(lblEmail, 21, 3);
+                txtEmail.SetBounds(70, y, btnSendCode.Visible ? 244 : 360, 36);
+                btnSendCode.Location = new Point(322, y);
+                y += 36 + 10;
+                if (txtCode.Visible) { Row(lblCode, 21, 3); Row(txtCode, 36, 10); }
+                Row(lblPassword, 21, 3);
+                Row(passwordField, 36, 10);
+                btnTogglePassword.Location = new Point(passwordField.ClientSize.Width - btnTogglePassword.Width - 4, (passwordField.ClientSize.Height - btnTogglePassword.Height) / 2);
+                txtPassword.SetBounds(8, (passwordField.ClientSize.Height - txtPassword.Height) / 2, btnTogglePassword.Left - 12, txtPassword.Height);
+                if (txtConfirm.Visible) { Row(lblConfirm, 21, 3); Row(txtConfirm, 36, 10); }
+                if (isLogin) Row(chkRemember, 24, 6);
+                else
+                {
+                    chkTerms.Location = new Point(70, y);
+                    linkAgreement.SetBounds(94, y, 336, 24);
+                    y += 30;
+                    Row(chkNotify, 24, 6);
+                    Row(cmbSource, 36, 6);
+                }
+                Row(lblStatus, 24, 4);
+                Row(btnSubmit, 44, 12);
+                if (isLogin)
+                {
+                    linkLeft.SetBounds(70, y, 220, 24);
+                    linkRight.SetBounds(290, y, 140, 24);
+                }
+                else linkBack.SetBounds(70, y, 360, 24);
+                y += 34;
+                lblVersion.SetBounds(0, y, 500, 24);
+                card.Size = new Size(500, y + 24 + 20);
+                _pnlVerify.PerformLayout();
+            }
+
             void ApplyMode(AuthMode mode)
             {
                 currentMode = mode;
@@ -547,12 +591,12 @@ namespace BelbeFen
                 btnSendCode.Visible = showCode;
                 lblPassword.Visible = true;
                 passwordField.Visible = true;
-                lblConfirm.Visible = true;
+                lblConfirm.Visible = !isLogin;
                 // In Login the password field sits right under its label, 6 px below. In the other
                 // modes it is placed 28 px below the confirm box.
                 var passwordFieldTop = isLogin ? lblPassword.Top + lblPassword.Height + 6 : txtConfirm.Bottom + 28;
                 passwordField.Location = new Point(txtPassword.Left, passwordFieldTop);
-                txtConfirm.Visible = isLogin;
+                txtConfirm.Visible = !isLogin;
                 chkRemember.Visible = isLogin;
                 // Remember me is reset on every mode switch: checked in Login, unchecked
                 // otherwise.
@@ -610,7 +654,7 @@ namespace BelbeFen
                 // The email is saved to config before validation, so even an invalid entry is
                 // remembered for the next start.
                 cfg2["account_email"] = email;
-                SaveConfig(cfg2);
+                WriteConfig(cfg2);
 
                 if (string.IsNullOrWhiteSpace(email) || !email.Contains('@') || email.Length < 5)
                 {
@@ -648,7 +692,7 @@ namespace BelbeFen
                                 // here, so the finally block does not switch panels.
                                 if (!await ReconnectLauncherMiddlewareAsync(result.Token, flowVersion))
                                 {
-                                    await ValidateRememberedTokenOnStartupAsync();
+                                    await VerifyStartupSessionAsync(++_authFlowVersion);
                                     return;
                                 }
                             }

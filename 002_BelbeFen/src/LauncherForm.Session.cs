@@ -282,6 +282,152 @@ public partial class LauncherForm : Form
         _lblLibraryStatus.Text = string.Empty;
     }
 
+    // ------------------------------------------------------------------ SIGN-IN PANEL
+
+    /// <summary>What a sign-in gives the sign-in panel: a token, or the message to show.</summary>
+    private sealed record AuthLoginResult(string? Token, string? Status, string? Email, string? Message);
+
+    /// <summary>What a registration gives the sign-in panel; a null Message means it succeeded.</summary>
+    private sealed record AuthRegisterResult(bool RequiresPasswordChange, string? Message);
+
+    private Label? _lblAuthStatus;
+
+    /// <summary>The sign-in panel's status line, red for errors and green otherwise.</summary>
+    private void SetAuthStatus(string text, bool error)
+    {
+        if (_lblAuthStatus == null || _lblAuthStatus.IsDisposed) return;
+        _lblAuthStatus.ForeColor = error ? Color.FromArgb(248, 113, 113) : Color.FromArgb(74, 222, 128);
+        _lblAuthStatus.Text = text;
+    }
+
+    /// <summary>
+    /// Sends a verification code for "register" or for a password reset. Where inline codes are
+    /// allowed the code the server returns is shown.
+    /// </summary>
+    private async Task SendAuthVerifyCodeAsync(string email, string purpose)
+    {
+        var authFlow = _authFlowVersion;
+        try
+        {
+            var result = purpose == "register"
+                ? await _accountService.SendRegisterCodeAsync(email)
+                : await _accountService.SendResetCodeAsync(email);
+            if (authFlow != _authFlowVersion) return;
+            if (!result.Ok)
+                SetAuthStatus(result.Error ?? L.T("Failed to send code."), true);
+            else if (ShowsInlineVerificationCodes() && !string.IsNullOrWhiteSpace(result.DevCode))
+                SetAuthStatus(L.F("Dev verification code: {0}", result.DevCode), false);
+            else
+                SetAuthStatus(purpose == "register" ? L.T("Code sent. Check your email.") : L.T("If registered, a reset code will arrive by email."), false);
+        }
+        catch (Exception ex)
+        {
+            if (authFlow == _authFlowVersion)
+                SetAuthStatus(L.F("Code send failed: {0}", ex.Message), true);
+        }
+    }
+
+    /// <summary>
+    /// Signs in and saves the session. A session that expired earlier for another user stops
+    /// that user's run first. A result for a flow that is no longer current carries nothing.
+    /// </summary>
+    private async Task<AuthLoginResult> LoginAsync(string email, string password, bool remember, int flowVersion)
+    {
+        TrackLauncherFunnel("launcher_login_started", new { email_domain = EmailDomain(email) });
+        try
+        {
+            var (session, error) = await _accountService.LoginAsync(email, password, _runtimeService.GetHwid());
+            if (flowVersion != _authFlowVersion) return new AuthLoginResult(null, null, null, null);
+            if (session == null)
+            {
+                TrackLauncherFunnel("launcher_login_failed", new { error = error ?? "Login failed" });
+                return new AuthLoginResult(null, error, email, error ?? L.T("Login failed."));
+            }
+            if (remember) SaveConfig("account_email", email);
+            if (_expiredSessionUserId.HasValue && _expiredSessionUserId.Value != session.User?.Id)
+                StopCurrentRun(skipServerNotify: true);
+            _expiredSessionUserId = null;
+            Logger.Info("[Launcher] Account login OK", new { email = session.User?.Email ?? email });
+            TrackLauncherFunnel("launcher_login_success", new { user_id = session.User?.Id ?? 0 });
+            return new AuthLoginResult(session.SessionToken, null, session.User?.Email ?? email, null);
+        }
+        catch (Exception ex)
+        {
+            TrackLauncherFunnel("launcher_login_failed", new { error = ex.Message });
+            return new AuthLoginResult(null, null, email, L.F("Login failed: {0}", ex.Message));
+        }
+    }
+
+    /// <summary>The loading panel's status text with its progress bar at the given fraction.</summary>
+    private void SetLoadingProgress(double fraction, string text)
+    {
+        SetLoadingStatus(text);
+        _pnlLoadingProgressTrack.Visible = true;
+        _pnlLoadingProgressFill.Width = (int)Math.Round(_pnlLoadingProgressTrack.ClientSize.Width * Math.Clamp(fraction, 0, 1));
+    }
+
+    /// <summary>
+    /// After a sign-in the launcher's server-side uploads (remote log, event audit) use the new
+    /// token; false when a newer auth flow took over meanwhile.
+    /// </summary>
+    private Task<bool> ReconnectLauncherMiddlewareAsync(string token, int? flowVersion)
+    {
+        if (flowVersion.HasValue && flowVersion.Value != _authFlowVersion) return Task.FromResult(false);
+        _auditAccountToken = token;
+        return Task.FromResult(!string.IsNullOrWhiteSpace(token));
+    }
+
+    /// <summary>The signed-in start: the library with its Games section, then a refresh.</summary>
+    private async Task EnterLauncherWorkspaceAsync(string email)
+    {
+        Logger.Info("[Launcher] Entering launcher workspace", new { email_domain = EmailDomain(email) });
+        ShowPanel("Library");
+        ShowLibrarySection("Games");
+        await RefreshAccountLibraryAsync();
+    }
+
+    private async Task<bool> ResetPasswordAsync(string email, string code, string password)
+    {
+        try
+        {
+            var result = await _accountService.ResetPasswordAsync(email, code, password);
+            if (!result.Ok)
+            {
+                SetAuthStatus(result.Error ?? L.T("Password reset failed."), true);
+                return false;
+            }
+            SaveConfig("account_email", email);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            SetAuthStatus(L.F("Password reset failed: {0}", ex.Message), true);
+            return false;
+        }
+    }
+
+    private async Task<AuthRegisterResult> CompleteRegisterAsync(string email, string code, string password, string? acquisitionSource, bool notify)
+    {
+        TrackLauncherFunnel("launcher_register_started", new { email_domain = EmailDomain(email) });
+        try
+        {
+            var result = await _accountService.RegisterAsync(email, password, code, notify, acquisitionSource);
+            if (!result.Ok)
+            {
+                TrackLauncherFunnel("launcher_register_failed", new { error = result.Error ?? "Registration failed" });
+                return new AuthRegisterResult(false, result.Error ?? L.T("Registration failed."));
+            }
+            TrackLauncherFunnel("launcher_register_success", new { email_domain = EmailDomain(email) });
+            SaveConfig("account_email", email);
+            return new AuthRegisterResult(false, null);
+        }
+        catch (Exception ex)
+        {
+            TrackLauncherFunnel("launcher_register_failed", new { error = ex.Message });
+            return new AuthRegisterResult(false, L.F("Registration failed: {0}", ex.Message));
+        }
+    }
+
     // ------------------------------------------------------------------ LIVE CHECK
 
     /// <summary>
