@@ -31,7 +31,7 @@ namespace BelbeFen
 
             try
             {
-                if (!await EnsureLauncherUpdateGateAsync("start_game"))
+                if (!await UpdateService.CheckAndUpdateBeforeLibraryActionAsync(_runtimeService.Config, this, "start_game"))
                 {
                     return;
                 }
@@ -520,9 +520,9 @@ namespace BelbeFen
             using var dialog = new PackageProgressDialog(
                 game.Title,
                 () => linkedCts.Cancel(),
-                stageText: "Preparing game package...",
-                detailText: "Preparing game package...",
-                cancellationText: "Stopping package preparation...");
+                titleText: "Preparing game package...",
+                preparingMessage: "Preparing game package...",
+                cancelingMessage: "Stopping package preparation...");
             PreparedGamePackage result = null;
             Exception error = null;
 

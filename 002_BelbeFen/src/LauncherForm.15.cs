@@ -21,13 +21,13 @@ public partial class LauncherForm : Form
         filter = NormalizeGiftOverlayFilter(filter);
         var presentation = StoredGiftOverlayPresentation(cfg, filter);
         return new GiftOverlayOptions(
-            GiftOverlayNumber(cfg, "rows", GiftOverlayOptions.Default.Rows, 1, 12),
-            GiftOverlayNumber(cfg, "columns", GiftOverlayOptions.Default.Columns, 1, 12),
-            GiftOverlayNumber(cfg, "font_size", GiftOverlayOptions.Default.FontSize, 12, 42),
-            GiftOverlayNumber(cfg, "icon_size", GiftOverlayOptions.Default.IconSize, 18, 80),
-            GiftOverlayNumber(cfg, "gap", GiftOverlayOptions.Default.Gap, 0, 28),
-            GiftOverlayNumber(cfg, "opacity", GiftOverlayOptions.Default.BackgroundOpacity, 0, 95),
-            GiftOverlayBool(cfg, "show_boxes", GiftOverlayOptions.Default.ShowBoxes),
+            ReadGiftOverlayInt("rows", GiftOverlayOptions.Default.Rows, 1, 12, cfg, filter),
+            ReadGiftOverlayInt("columns", GiftOverlayOptions.Default.Columns, 1, 12, cfg, filter),
+            ReadGiftOverlayInt("font_size", GiftOverlayOptions.Default.FontSize, 12, 42, cfg, filter),
+            ReadGiftOverlayInt("icon_size", GiftOverlayOptions.Default.IconSize, 18, 80, cfg, filter),
+            ReadGiftOverlayInt("gap", GiftOverlayOptions.Default.Gap, 0, 28, cfg, filter),
+            ReadGiftOverlayInt("opacity", GiftOverlayOptions.Default.BackgroundOpacity, 0, 95, cfg, filter),
+            ReadGiftOverlayBool("show_boxes", GiftOverlayOptions.Default.ShowBoxes, cfg, filter),
             presentation?.Layout,
             presentation?.Title,
             presentation?.Color)
@@ -318,8 +318,8 @@ public partial class LauncherForm : Form
             gameTitle,
             items,
             options,
-            OverlayGroups: overlayGroups,
-            OverlayPresets: mapping.Overlays.ToDictionary(
+            Groups: overlayGroups,
+            Profiles: mapping.Overlays.ToDictionary(
                 overlay => overlay.Key,
                 overlay => FromGiftMappingOverlay(overlay.Value),
                 StringComparer.OrdinalIgnoreCase));

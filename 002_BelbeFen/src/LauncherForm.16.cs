@@ -167,7 +167,7 @@ public partial class LauncherForm : Form
                 {
                     // The game type is read at click time, not when the dialog opened.
                     if (_activeGameIsRoblox)
-                        await RobloxGiftPresetInvoker.EnqueueAsync(_activeRobloxSession!, cap.Name, coins, 1, _cts.Token);
+                        await RobloxGiftPresetInvoker.EnqueueAsync(_activeRobloxSession!, cap.Name, coins, 1, (_runCts?.Token ?? CancellationToken.None));
                     else
                     {
                         var effectDataObj = ConvertEffectDefToObject(cap.Def);
@@ -232,7 +232,7 @@ public partial class LauncherForm : Form
                 try
                 {
                     if (_activeGameIsRoblox)
-                        await RobloxGiftPresetInvoker.EnqueueAsync(_activeRobloxSession!, cap.Name, coins, 1, _cts.Token);
+                        await RobloxGiftPresetInvoker.EnqueueAsync(_activeRobloxSession!, cap.Name, coins, 1, (_runCts?.Token ?? CancellationToken.None));
                     else
                     {
                         var effectDataObj = ConvertEffectDefToObject(cap.Def);

@@ -644,7 +644,7 @@ namespace BelbeFen
             {
                 var url = e.Link.LinkData?.ToString();
                 if (!string.IsNullOrEmpty(url))
-                    _ = Middleware.OpenExternalAsync(Config.LauncherBaseUrl + url);
+                    OpenExternalUrl(GetWebsiteBaseUrl() + url);
             };
 
             btnSubmit.Click += async (_, _) =>

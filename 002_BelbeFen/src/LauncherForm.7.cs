@@ -518,7 +518,7 @@ namespace BelbeFen
 
             dialog.Paint += (_, e) =>
             {
-                e.Graphics.DrawLine(Theme.Divider, 0, 52, dialog.ClientSize.Width, 52);
+                using (var divider = new Pen(Theme.Divider)) e.Graphics.DrawLine(divider, 0, 52, dialog.ClientSize.Width, 52);
                 using (var border = new Pen(Color.FromArgb(52, 56, 75), 1))
                 {
                     e.Graphics.DrawRectangle(border, 1, 1, dialog.ClientSize.Width - 2, dialog.ClientSize.Height - 2);
@@ -567,11 +567,11 @@ namespace BelbeFen
                 return button;
             }
 
-            Add(L.T("Change Password"), ShowAccountPasswordDialog, false, true);
-            Add(L.T("Feedback / Report a Problem"), ShowFeedbackDialog, false, true);
+            Add(L.T("Change Password"), () => _ = ChangePasswordFromLauncherAsync(), false, true);
+            Add(L.T("Feedback / Report a Problem"), () => ShowProductFeedback(null, ""), false, true);
             var mineButton = Add(L.T("My Feedback"), ShowMyFeedback, false, true);
             // Started when the dialog is shown and not awaited.
-            dialog.Shown += (_, _) => _ = RefreshMyFeedbackStatusAsync(mineButton);
+            dialog.Shown += new AccountMenuState { form = this, myFeedback = mineButton }.LoadFeedbackBadge;
             y += 10;
             Add(L.T("Reset Launcher"), ClearAllLocalData, true, true);
 
@@ -891,7 +891,7 @@ namespace BelbeFen
             _purchaseGameId = _selectedGame != null ? GetLibraryGameId(_selectedGame) : null;
             _membershipView?.SetGameContext(_selectedGame == null ? null : DisplayGameTitle(_selectedGame));
             Logger.Info("[Purchase] launcher_purchase_viewed",
-                new("game"));
+                new { source = "game" });
             ShowLibrarySection("Subscription");
         }
 

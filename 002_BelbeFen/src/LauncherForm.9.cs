@@ -161,14 +161,15 @@ namespace BelbeFen
                 genre,
                 versionLabel
             });
-            media.Select = () => StartForm(game);
-            card.Click += (_, _) => StartForm(game);
+            var state = new LibraryCardState { card = card, form = this, game = game, owned = owned, iconBox = iconBox, initial = initial, badgeLabels = badgeLabels, title = title, genre = genre, versionLabel = versionLabel, unlockAction = unlockAction, howToPlayAction = howToPlayAction };
+            media.Select = state.SelectCard;
+            card.Click += state.Select;
             // This attaches the open-game click to every control added so far: cover, initial,
             // badges and labels. The action buttons are added after this loop so a click on them
             // does not also start the game.
             foreach (Control cardControl in card.Controls)
             {
-                cardControl.Click += (_, _) => StartForm(game);
+                cardControl.Click += state.Select;
             }
             if (howToPlayAction is not null)
             {
@@ -177,11 +178,11 @@ namespace BelbeFen
             }
             if (unlockAction is not null)
             {
-                unlockAction.Click += (_, _) => BeginUnlockSubscriptionPurchase(game);
+                unlockAction.Click += (_, _) => { state.SelectCard(); ShowGamePurchase(); };
                 card.Controls.Add(unlockAction);
             }
-            card.Layout += LibraryCardsPanel_Layout;
-            RenderLibraryGameCardMedia();
+            card.Layout += state.OnCardLayout;
+            state.LayoutChildren();
 
             return card;
         }

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using FenneRen.Middleware;
 
 namespace BelbeFen;
@@ -267,6 +268,13 @@ public partial class LauncherForm : Form
         _lastLibraryRefreshSession = session.SessionToken;
         UpdateAccountSummary(session);
         UpdateSubscriptionStatusCard();
+        // A live-capture denial holds for the sign-in it was given under, until Pro is active.
+        if (_roomMembershipDenied && (_deniedRoomSession != session.SessionToken || AccountHasProMembership()))
+        {
+            _roomMembershipDenied = false;
+            _deniedRoomSession = null;
+            ReconcileSidebarRoom();
+        }
 
         var games = library.Games ?? new List<LauncherGameItem>();
         var selected = games.FirstOrDefault(g => GetLibraryGameId(g) == _selectedGameId) ?? games.FirstOrDefault();
@@ -280,6 +288,45 @@ public partial class LauncherForm : Form
         LayoutLibraryGridCards();
         _lblLibraryCount.Text = L.F("{0} games", games.Count);
         _lblLibraryStatus.Text = string.Empty;
+    }
+
+    /// <summary>The browser socket transport is dropped; its receiver is detached first.</summary>
+    private void StopSocketMonitor()
+    {
+        var socket = _socketMonitor;
+        _socketMonitor = null;
+        DetachWebSocketReceiver();
+        if (socket != null) _ = socket.DisposeAsync();
+    }
+
+    /// <summary>
+    /// Ends the room's capture: both transports, the socket receiver and the monitor page.
+    /// </summary>
+    private void StopMonitorWebView()
+    {
+        StopSocketMonitor();
+        var relay = _relayMonitor;
+        _relayMonitor = null;
+        if (relay != null) _ = relay.DisposeAsync();
+        _monitorSessionVersion++;
+        _monitorConnected = false;
+        _liveCheckTimer?.Stop();
+        try { _webViewMonitor?.CoreWebView2?.Navigate("about:blank"); } catch { }
+        SetLiveConnectionStatus(LiveConnectionState.Idle);
+    }
+
+    /// <summary>
+    /// The server refused live capture for this account: the room stops and stays stopped for this
+    /// sign-in until the membership allows it (the library refresh clears the denial).
+    /// </summary>
+    private void StopRoomForMembershipDenial(int runVersion, CancellationToken cancellationToken)
+    {
+        if (!IsCurrentRoom(runVersion, cancellationToken)) return;
+        _roomMembershipDenied = true;
+        _deniedRoomSession = _accountService.LoadSession(_runtimeService.GetHwid())?.SessionToken;
+        Logger.Warn("[Live] Live capture denied: membership required");
+        TrackLauncherFunnel("launcher_monitor_membership_denied");
+        EndSidebarRoom();
     }
 
     // ------------------------------------------------------------------ SIGN-IN PANEL
@@ -425,6 +472,146 @@ public partial class LauncherForm : Form
         {
             TrackLauncherFunnel("launcher_register_failed", new { error = ex.Message });
             return new AuthRegisterResult(false, L.F("Registration failed: {0}", ex.Message));
+        }
+    }
+
+    // ------------------------------------------------------------------ GIFT OVERLAY
+
+    /// <summary>
+    /// The full overlay options SaveGiftOverlayOptions stored as JSON for the filter; null when
+    /// there are none or they no longer parse.
+    /// </summary>
+    private GiftOverlayOptions? StoredGiftOverlayPresentation(IReadOnlyDictionary<string, string> cfg, string filter)
+    {
+        if (!cfg.TryGetValue(GiftOverlayScopedConfigKey(filter, "presentation"), out var raw) || string.IsNullOrWhiteSpace(raw))
+            return null;
+        try { return JsonSerializer.Deserialize<GiftOverlayOptions>(raw, _giftJson); }
+        catch (JsonException) { return null; }
+    }
+
+    // ------------------------------------------------------------------ SMALL HELPERS
+
+    /// <summary>
+    /// Simulator failures go to the local log only (debug level), so a burst of clicks does not
+    /// fill the uploaded log.
+    /// </summary>
+    private static void LogExceptionRecentOnly(string tag, Exception ex) =>
+        Logger.Debug("[" + tag + "] " + ex.GetType().Name + ": " + ex.Message);
+
+    /// <summary>An effect as the JSON object the game's giftPreset event carries.</summary>
+    private static object ConvertEffectDefToObject(GiftEffectDef effect) =>
+        JsonSerializer.SerializeToElement(effect, _giftJsonWrite);
+
+    /// <summary>Selected tabs take the accent colour; Tag keeps the state for painting.</summary>
+    private static void ApplyTabButtonState(Button button, bool selected)
+    {
+        button.Tag = selected;
+        button.BackColor = selected ? Color.FromArgb(46, 65, 100) : Color.FromArgb(35, 38, 50);
+        button.ForeColor = selected ? Color.White : Color.FromArgb(185, 192, 214);
+        button.FlatAppearance.BorderColor = selected ? Color.FromArgb(114, 137, 218) : Color.FromArgb(55, 61, 82);
+    }
+
+    /// <summary>
+    /// The game process of the run ended: the workspace's Stop button has nothing left to stop.
+    /// </summary>
+    private void SetCurrentRunCancelButtonEnabled(bool enabled)
+    {
+        if (_workspaceStart != null && !_workspaceStart.IsDisposed) _workspaceStart.Enabled = enabled;
+    }
+
+    // ------------------------------------------------------------------ TUTORIAL VIEW
+
+    /// <summary>
+    /// The library's Tutorial section: the steps of the cached or bundled tutorial, replaced by
+    /// the server's copy once that arrives the first time the section is shown.
+    /// </summary>
+    private Panel CreateTutorialView()
+    {
+        var view = new Panel { Dock = DockStyle.Fill, Visible = false, AutoScroll = true, BackColor = Color.FromArgb(16, 17, 23), Padding = new Padding(32, 24, 32, 24) };
+        var steps = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = view.BackColor };
+        var title = new Label { Text = L.T("Tutorial"), Dock = DockStyle.Top, Height = 48, ForeColor = Color.White, Font = new Font(UiTypography.FamilyName, 18f, FontStyle.Bold) };
+        view.Controls.Add(steps);
+        view.Controls.Add(title);
+        void Render(IEnumerable<TutorialStep> items)
+        {
+            steps.SuspendLayout();
+            foreach (var old in steps.Controls.Cast<Control>().ToArray()) old.Dispose();
+            var width = Math.Max(320, view.ClientSize.Width - view.Padding.Horizontal - 24);
+            foreach (var step in items)
+            {
+                steps.Controls.Add(new Label { Text = step.Title, AutoSize = false, Width = width, Height = 30, ForeColor = Color.White, Font = new Font(UiTypography.FamilyName, 11.5f, FontStyle.Bold), Margin = new Padding(0, 12, 0, 2) });
+                steps.Controls.Add(new Label { Text = step.Body, MaximumSize = new Size(width, 0), AutoSize = true, ForeColor = Color.FromArgb(185, 192, 214), Font = new Font(UiTypography.FamilyName, 10f), Margin = new Padding(0, 0, 0, 8) });
+            }
+            steps.ResumeLayout(true);
+        }
+        var client = new TutorialContentClient(_runtimeService.Config.ApiBaseUrl, L.Language);
+        try { Render(client.ReadCache()?.Steps ?? BundledTutorial.GetSteps(L.Language)); }
+        catch (Exception ex) { Logger.Warn("[Tutorial] No local tutorial: " + ex.Message); }
+        var fetched = false;
+        view.VisibleChanged += async (_, _) =>
+        {
+            if (!view.Visible || fetched) return;
+            fetched = true;
+            try { Render((await client.FetchAsync(CancellationToken.None)).Steps); }
+            catch (Exception ex) { Logger.Warn("[Tutorial] Tutorial download failed: " + ex.Message); }
+        };
+        return view;
+    }
+
+    // ------------------------------------------------------------------ NESTED STATE
+
+    /// <summary>The stopwatch and last mark LibraryPerfMark reads and moves.</summary>
+    private struct LibraryPerfRun
+    {
+        public System.Diagnostics.Stopwatch perf;
+        public long lastMarkMs;
+    }
+
+    /// <summary>The event and simulation flag AppendSimulationUserData writes from.</summary>
+    private struct SimulationUserDataContext
+    {
+        public bool simulation;
+        public TikTokRelayMonitor.RelayEvent ev;
+    }
+
+    /// <summary>The display name AppendSimulationUserData writes as "user".</summary>
+    private struct SimulationUserIdentity
+    {
+        public string user;
+    }
+
+    /// <summary>
+    /// The controls and state AuthFormState.SendCodeAsync works on: those of one sign-in form.
+    /// </summary>
+    private sealed partial class AuthFormState
+    {
+        public LauncherForm form = null!;
+        public TextBox txtEmail = null!;
+        public TextBox txtCode = null!;
+        public Button btnSendCode = null!;
+        public Label lblStatus = null!;
+        public System.Windows.Forms.Timer sendCodeTimer = null!;
+        public AuthMode currentMode;
+        public int codeCountdown;
+
+        private bool TryGetEmail(out string email)
+        {
+            email = txtEmail.Text.Trim();
+            if (email.Contains('@') && email.Length >= 5) return true;
+            ShowError(L.T("Please enter a valid email address."));
+            return false;
+        }
+
+        private void ShowInfo(string message)
+        {
+            lblStatus.ForeColor = Color.FromArgb(74, 222, 128);
+            lblStatus.Text = message;
+        }
+
+        private void ShowError(string message)
+        {
+            lblStatus.ForeColor = Color.FromArgb(248, 113, 113);
+            lblStatus.Text = message;
         }
     }
 

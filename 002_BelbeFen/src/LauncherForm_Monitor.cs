@@ -21,10 +21,10 @@ public partial class LauncherForm : Form
         _txtMonitorTarget = new TextBox { Name = "txtMonitorTarget", PlaceholderText = L.T("@username or full TikTok Live URL"), Location = new Point(116, 11), Size = new Size(CompactMonitorMinHeight, 28), BackColor = Color.FromArgb(35, 38, 50), ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle, Font = new Font(UiTypography.FamilyName, 9f), Anchor = AnchorStyles.Top | AnchorStyles.Left };
         // SuppressKeyPress stops the Enter from also reaching the text box as a keypress once the
         // target has been applied.
-        _txtMonitorTarget.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { ApplyMonitorTarget(); e.SuppressKeyPress = true; } };
+        _txtMonitorTarget.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { PromptForTikTokLiveTargetBeforeStart("", out string _); e.SuppressKeyPress = true; } };
         var btnApplyTarget = CreateLibraryActionButton(L.T("Save"), Color.FromArgb(46, 65, 100), Color.White, false, false);
         btnApplyTarget.Size = new Size(78, ConnectedRoomCheckSeconds);
-        btnApplyTarget.Click += (_, _) => ApplyMonitorTarget();
+        btnApplyTarget.Click += (_, _) => PromptForTikTokLiveTargetBeforeStart("", out _);
         var btnEditTriggers = CreateLibraryActionButton(L.T("Gift Setup"), Color.FromArgb(ConnectedRoomCheckSeconds, 150, 205), Color.White, false, false);
         btnEditTriggers.Size = new Size(132, 32);
         btnEditTriggers.Click += (_, _) => _ = ReconnectRoomAsync();
@@ -32,7 +32,7 @@ public partial class LauncherForm : Form
         btnRightOnly.Size = new Size(112, 32);
         var btnBackToLibrary = CreateLibraryActionButton(L.T("Back to Games"), Color.FromArgb(35, 38, 50), Color.White, false, false);
         btnBackToLibrary.Size = new Size(132, 32);
-        btnBackToLibrary.Click += (_, _) => BackToLibrary();
+        btnBackToLibrary.Click += (_, _) => StopRunAndReturnToLibrary();
         _lblLiveConnectionStatus = new BouncingTextLabel { Font = new Font(UiTypography.FamilyName, 9.5f, FontStyle.Bold), Location = new Point(20, 13), Height = 24, Text = L.T("● Live monitor idle"), ForeColor = Color.FromArgb(145, 150, 165), AlignRight = false };
         // The address label, text box and Save button are built and kept in fields but start
         // hidden.
@@ -48,8 +48,9 @@ public partial class LauncherForm : Form
         topBar.Controls.AddRange(new Control[] { _lblLiveConnectionStatus, _lblTargetAddress, _txtMonitorTarget, btnApplyTarget, btnEditTriggers, btnRightOnly, btnBackToLibrary });
         // The status label's width follows its text, so the header is laid out again each time the
         // text changes.
-        _lblLiveConnectionStatus.TextChanged += (_, _) => LayoutMonitorConnectionHeader();
-        topBar.Layout += (_, _) => LayoutMonitorConnectionHeader();
+        var monitorState = new MonitorWorkspaceState { form = this, topBar = topBar, btnApplyTarget = btnApplyTarget, btnRightOnly = btnRightOnly, btnBackToLibrary = btnBackToLibrary, btnEditTriggers = btnEditTriggers };
+        _lblLiveConnectionStatus.TextChanged += monitorState.RelayoutTopBar;
+        topBar.Layout += monitorState.LayoutTopBar;
 
         var logPanel = new Panel { Dock = DockStyle.Right, Width = 380, BackColor = Color.FromArgb(15, 17, 24) };
         // A 2px pen at x=1 draws the divider along the panel's left edge, between the browser and
@@ -167,8 +168,8 @@ public partial class LauncherForm : Form
             button.Click += (_, _) => onClick();
             return button;
         }
-        ttsActionBar.Controls.Add(MakePanelButton("Test Voice", 110, TestSpeechVoice, Color.FromArgb(32, 48, 70), Color.FromArgb(125, 205, 255), Color.FromArgb(80, 135, 190)));
-        ttsActionBar.Controls.Add(MakePanelButton("Clear Queue", 118, ClearSpeechQueue, Color.FromArgb(32, 48, 70), Color.FromArgb(125, 205, 255), Color.FromArgb(80, 135, 190)));
+        ttsActionBar.Controls.Add(MakePanelButton("Test Voice", 110, TestTtsVoice, Color.FromArgb(32, 48, 70), Color.FromArgb(125, 205, 255), Color.FromArgb(80, 135, 190)));
+        ttsActionBar.Controls.Add(MakePanelButton("Clear Queue", 118, ClearTtsQueue, Color.FromArgb(32, 48, 70), Color.FromArgb(125, 205, 255), Color.FromArgb(80, 135, 190)));
         var ttsExtraBar = new FlowLayoutPanel
         {
             WrapContents = false,
@@ -177,7 +178,7 @@ public partial class LauncherForm : Form
         ttsExtraBar.Controls.Add(MakePanelButton(
             "Skip current",
             110,
-            DiscardSpeechNow,
+            _ttsService.SkipCurrent,
             Color.FromArgb(32, 48, 70),
             Color.White,
             Color.FromArgb(80, 135, 190)));
@@ -194,13 +195,13 @@ public partial class LauncherForm : Form
         var voicePicker = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, ForeColor = Color.White, BackColor = Color.FromArgb(32, 36, 49), DropDownWidth = 440 };
         voicePicker.Items.Add(new SpeechVoiceOption(string.Empty, L.T("System default")));
         voicePicker.SelectedIndex = 0;
-        _voiceLoading = false;
+        monitorState.voicePicker = voicePicker;
         // BeginInvoke runs ApplyVoiceSelection after the selection-change event has finished
         // rather than inside it.
-        voicePicker.SelectedIndexChanged += (_, _) => BeginInvoke(ApplyVoiceSelection);
+        voicePicker.SelectedIndexChanged += (_, _) => BeginInvoke(() => monitorState.OnVoiceSelected(null, EventArgs.Empty));
         // Voices load once the panel has a window handle, and again if that handle is ever
         // recreated.
-        ttsPanel.HandleCreated += (_, _) => _ = LoadSpeechVoicesAsync();
+        ttsPanel.HandleCreated += (_, _) => _ = monitorState.LoadVoicesAsync();
         var readLabel = new Label { Text = L.T("Read aloud"), ForeColor = Color.White };
         var readEvents = new FlowLayoutPanel { Name = "TtsEventFilters", WrapContents = true, AutoSize = false, Margin = Padding.Empty };
         foreach (var kind in new[] { SpeechEvents.Chat, SpeechEvents.Like, SpeechEvents.Gift, SpeechEvents.Follow, SpeechEvents.Join })
@@ -210,7 +211,7 @@ public partial class LauncherForm : Form
             var check = new CheckBox { Name = key, Text = L.T(kind.ToString()), AutoSize = true, ForeColor = Color.White, Margin = new Padding(0, 4, 14, 4), Checked = ReadConfigFlag(key, kind == SpeechEvents.Chat) };
             // Each toggle updates the read-aloud event set and persists the choice as 1 or 0 under
             // the same key.
-            check.CheckedChanged += (_, _) => { _readEvents = ServerConfig.ApplyReadAloudEvents(_readEvents, kind, check.Checked); SaveInt(key, check.Checked ? 1 : 0); };
+            check.CheckedChanged += (_, _) => { SaveConfigFlag(key, check.Checked); ApplyTtsEventSelection(); };
             readEvents.Controls.Add(check);
         }
         ttsPanel.Controls.Add(readLabel);
@@ -258,7 +259,10 @@ public partial class LauncherForm : Form
         filterBar.AutoSize = false;
         filterRow.Controls.Add(filterBar);
         filterRow.Controls.Add(btnClearLog);
-        filterRow.Layout += (_, _) => PositionFilterRow();
+        monitorState.filterRow = filterRow;
+        monitorState.filterBar = filterBar;
+        monitorState.btnClearLog = btnClearLog;
+        filterRow.Layout += monitorState.LayoutFilterRow;
 
         _rtbMonitorLog = new RichTextBox
         {
@@ -312,7 +316,7 @@ public partial class LauncherForm : Form
         btnRightOnly.Click += (_, _) =>
         {
             _monitorRightOnly = !_monitorRightOnly;
-            SaveInt("monitor_right_only", _monitorRightOnly ? 1 : 0);
+            SaveConfigFlag("monitor_right_only", _monitorRightOnly);
             ApplyMonitorRightOnlyLayout();
         };
         // Applies the restored mode once during construction instead of waiting for a resize.
