@@ -197,56 +197,6 @@ namespace BelbeFen
         }
         #endregion
         #region Dynamic room assignment
-        /// <summary>
-        /// Orders preset rules by event priority, then gift cost ascending, then effect polarity,
-        /// then original position.
-        /// </summary>
-        private sealed class GiftPresetOrderingComparer
-        {
-            public Dictionary<string, int> giftCoinsByName = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            public Dictionary<string, GiftEffectDef> effectById = new Dictionary<string, GiftEffectDef>(StringComparer.OrdinalIgnoreCase);
-            /// <summary>
-            /// Non-gift rules, and gifts without a known positive coin value, sort after every
-            /// priced gift. Example: gifts "A" at 5 coins and "B" at 1 coin put B before A, and a
-            /// gift missing from the map goes after both.
-            /// </summary>
-            private int CoinsForGiftRule(GiftPresetRule rule)
-            {
-                if (!string.Equals(rule.EventType, "gift", StringComparison.OrdinalIgnoreCase))
-                    return int.MaxValue;
-                string name = GetPresetConfigValue(rule.EventConfig, "gift_name");
-                int coins;
-                if (!giftCoinsByName.TryGetValue(name, out coins) || coins <= 0)
-                    return int.MaxValue;
-                return coins;
-            }
-            /// <summary>
-            /// Positive effects come before negative ones. Unknown effect ids and any other
-            /// polarity come last.
-            /// </summary>
-            private int EffectPriority(GiftPresetRule rule)
-            {
-                GiftEffectDef effect;
-                if (!effectById.TryGetValue(rule.EffectId, out effect))
-                    return 2;
-                string polarity = EffectivePresetEffectPolarity(rule, effect);
-                if (string.Equals(polarity, "positive", StringComparison.OrdinalIgnoreCase)) return 0;
-                if (string.Equals(polarity, "negative", StringComparison.OrdinalIgnoreCase)) return 1;
-                return 2;
-            }
-            public List<GiftPresetRule> Sort(IEnumerable<GiftPresetRule> rules)
-            {
-                // The original index is the final key, so rules that tie on every other key keep
-                // their preset order.
-                return rules.Select((rule, index) => new { Rule = NormalizePresetRule(rule), Index = index })
-                    .OrderBy(x => EventPriority(x.Rule))
-                    .ThenBy(x => CoinsForGiftRule(x.Rule))
-                    .ThenBy(x => EffectPriority(x.Rule))
-                    .ThenBy(x => x.Index)
-                    .Select(x => x.Rule)
-                    .ToList();
-            }
-        }
         #endregion
         #region TikTok Live connection dialog
         /// <summary>

@@ -258,7 +258,7 @@ public partial class LauncherForm
             try
             {
                 retry.Enabled = false;
-                var fresh = await _runtimeService.CreateRobloxAsync(localStudioMode);
+                var fresh = (await _accountService.CreateRobloxSessionAsync(gameId, _runtimeService.GetHwid())).Data;
                 // A missing or blank code leaves the current session, code and generation
                 // unchanged. The button is re-enabled in finally.
                 if (string.IsNullOrWhiteSpace(fresh?.Code)) { return; }
@@ -318,8 +318,8 @@ public partial class LauncherForm
         try
         {
             var hwid = _runtimeService.GetHwid();
-            var result = await _accountService.CreateMembershipCheckoutAsync(hwid);
-            if (!result.Ok || string.IsNullOrWhiteSpace(result.CheckoutUrl))
+            var result = await _accountService.CreateMembershipCheckoutAsync(hwid, isExitOffer, isLifetime);
+            if (result.Data == null || string.IsNullOrWhiteSpace(result.Data.RedirectUrl))
             {
                 LauncherDialog.Show(this, result.Error ?? L.T("Unable to open membership checkout."), L.T("Membership"));
                 return;
@@ -328,13 +328,14 @@ public partial class LauncherForm
             try
             {
                 // Opening a URL needs UseShellExecute = true on .NET, where it defaults to false.
-                Process.Start(new ProcessStartInfo(result.CheckoutUrl) { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(result.Data.RedirectUrl) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
                 LauncherDialog.Show(this, L.F("Unable to open Stripe Checkout: {0}", ex.Message), L.T("Membership"));
                 return;
             }
+            StartMembershipWatch(isLifetime);
 
             LauncherDialog.Show(
                 this,
