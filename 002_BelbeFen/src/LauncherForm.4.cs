@@ -247,7 +247,7 @@ namespace BelbeFen
                 {
                     var result = await _accountService.HeartbeatAsync(hwid);
                     if (!result.Ok)
-                        Logger.Warn("[Launcher] Account session check failed: " + result.Error);
+                        Logger.Warn("[Launcher] Account session check failed: " + result.ErrorMessage);
                     return result.Ok;
                 },
                 () => _accountService.LoadSession(hwid) != null,

@@ -126,18 +126,17 @@ public partial class LauncherForm : Form
     /// </summary>
     private Button CreateLibraryActionButton(string text, Color back, Color fore, bool compact = false, bool small = false)
     {
-        var button = new Button
-        {
-            Text = text,
-            BackColor = back,
-            ForeColor = fore,
-            FlatStyle = FlatStyle.Flat,
-            Size = compact ? new Size(160, 44) : new Size(140, 36),
-            Font = new Font(UiTypography.FamilyName, small ? 8.5f : compact ? 11f : 9f, FontStyle.Bold),
-            Cursor = Cursors.Hand,
-            TextAlign = ContentAlignment.MiddleCenter,
-            UseVisualStyleBackColor = false,
-        };
+        // The compact (primary) action is the one that shimmers to draw the eye.
+        var button = compact ? new UnlockShimmerButton() : new Button();
+        button.Text = text;
+        button.BackColor = back;
+        button.ForeColor = fore;
+        button.FlatStyle = FlatStyle.Flat;
+        button.Size = compact ? new Size(160, 44) : new Size(140, 36);
+        button.Font = new Font(UiTypography.FamilyName, small ? 8.5f : compact ? 11f : 9f, FontStyle.Bold);
+        button.Cursor = Cursors.Hand;
+        button.TextAlign = ContentAlignment.MiddleCenter;
+        button.UseVisualStyleBackColor = false;
         button.FlatAppearance.BorderSize = 1;
         button.FlatAppearance.BorderColor = ControlPaint.Light(back, 0.2f);
         return button;
@@ -159,7 +158,7 @@ public partial class LauncherForm : Form
         {
             var result = await _accountService.HeartbeatAsync(hwid);
             if (!result.Ok)
-                Logger.Warn("[Launcher] Account heartbeat failed: " + result.Error);
+                Logger.Warn("[Launcher] Account heartbeat failed: " + result.ErrorMessage);
         }
         catch (Exception ex)
         {
