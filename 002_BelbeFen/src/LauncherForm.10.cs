@@ -328,7 +328,7 @@ namespace BelbeFen
                 return;
             }
 
-            ShowGiftMappingDialog(activateIfExisting: true);
+            ShowGiftMappingDialog();
         }
 
         private async Task CopySelectedGameOverlayLinkAsync()

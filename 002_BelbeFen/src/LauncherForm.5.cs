@@ -549,6 +549,7 @@ namespace BelbeFen
                 if (txtCode.Visible) { Row(lblCode, 21, 3); Row(txtCode, 36, 10); }
                 Row(lblPassword, 21, 3);
                 Row(passwordField, 36, 10);
+                btnTogglePassword.Width = 56;
                 btnTogglePassword.Location = new Point(passwordField.ClientSize.Width - btnTogglePassword.Width - 4, (passwordField.ClientSize.Height - btnTogglePassword.Height) / 2);
                 txtPassword.SetBounds(8, (passwordField.ClientSize.Height - txtPassword.Height) / 2, btnTogglePassword.Left - 12, txtPassword.Height);
                 if (txtConfirm.Visible) { Row(lblConfirm, 21, 3); Row(txtConfirm, 36, 10); }
@@ -565,8 +566,10 @@ namespace BelbeFen
                 Row(btnSubmit, 44, 12);
                 if (isLogin)
                 {
-                    linkLeft.SetBounds(70, y, 220, 24);
-                    linkRight.SetBounds(290, y, 140, 24);
+                    linkLeft.SetBounds(70, y, 200, 24);
+                    linkLeft.TextAlign = ContentAlignment.MiddleLeft;
+                    linkRight.SetBounds(300, y, 130, 24);
+                    linkRight.TextAlign = ContentAlignment.MiddleLeft;
                 }
                 else linkBack.SetBounds(70, y, 360, 24);
                 y += 34;

@@ -417,7 +417,7 @@ namespace BelbeFen
                 : 0;
             _roomHint.Height = hintHeight; _roomHint.Visible = hasHint;
             // The card's 86 logical pixels are scaled to the current DPI, plus the hint height.
-            host.Height = host.LogicalToDeviceUnits(86) + hintHeight;
+            host.Height = LogicalToDeviceUnits(86) + hintHeight;
         }
 
         private void RefreshRoomCard(bool showDot = true)

@@ -328,6 +328,81 @@ public partial class LauncherForm : Form
         EndSidebarRoom();
     }
 
+    // ------------------------------------------------------------------ LIVE TRANSPORTS
+
+    /// <summary>
+    /// Relay credentials for a streamer's unique id; null when the server has no relay session for
+    /// it, which tells the relay monitor to give up.
+    /// </summary>
+    private async Task<TikTokRelayMonitor.RelayCredentials?> GetRelayCredentialsAsync(string uniqueId, int runVersion, CancellationToken cancellationToken)
+    {
+        var (data, error) = await _accountService.GetTikTokRelayTokenAsync(uniqueId, _runtimeService.GetHwid(), cancellationToken);
+        if (!IsCurrentRoom(runVersion, cancellationToken)) return null;
+        if (data == null || string.IsNullOrEmpty(data.Token))
+        {
+            Logger.Debug("[Live] No live session (" + (error ?? "unavailable") + "); trying another connection.");
+            return null;
+        }
+        return new TikTokRelayMonitor.RelayCredentials(data.Token, data.WsBase, data.UniqueId);
+    }
+
+    /// <summary>The direct socket's signed connect for a room, from the form's signer.</summary>
+    private Task<TikTokSocketMonitor.SignedConnect> GetSignedSocketConnectAsync(string handle, string roomId, CancellationToken cancellationToken) =>
+        _signRoom(handle, roomId, cancellationToken);
+
+    /// <summary>
+    /// A relay event from a monitor thread. It is handled on the UI thread, and only while the
+    /// monitor that sent it is still the current relay of the current attempt.
+    /// </summary>
+    private void OnRelayEvent(TikTokRelayMonitor.RelayEvent ev, TikTokRelayMonitor? monitor, int attemptVersion) =>
+        PostLiveWork(attemptVersion, () =>
+        {
+            if (monitor == null || !ReferenceEquals(_relayMonitor, monitor)) return;
+            ProcessRelayEvent(ev);
+        });
+
+    /// <summary>A webcast frame from the direct socket; handled like the relay's events.</summary>
+    private void OnSocketFrame(byte[] frame, TikTokSocketMonitor? monitor, int attemptVersion) =>
+        PostLiveWork(attemptVersion, () =>
+        {
+            if (monitor == null || !ReferenceEquals(_socketMonitor, monitor)) return;
+            ProcessWebcastFrame(frame);
+        });
+
+    private void PostLiveWork(int attemptVersion, Action work)
+    {
+        if (IsDisposed || !IsHandleCreated) return;
+        try
+        {
+            BeginInvoke(new Action(() =>
+            {
+                if (_roomCts == null || attemptVersion != _transportAttemptVersion) return;
+                work();
+            }));
+        }
+        catch (InvalidOperationException) when (IsDisposed || Disposing || !IsHandleCreated)
+        {
+        }
+    }
+
+    /// <summary>A transport's progress event (connecting, connected, fallback) as a funnel event of the current room.</summary>
+    private void OnLiveTransportEvent(string eventType, object? detail, int runVersion, CancellationToken cancellationToken)
+    {
+        if (!IsCurrentRoom(runVersion, cancellationToken)) return;
+        TrackLauncherFunnel(eventType, detail);
+    }
+
+    /// <summary>
+    /// The user fields of a relay event, written as the simulated events write them (user,
+    /// user_id, unique_id, avatar_url).
+    /// </summary>
+    private static void AddTikTokUserFields(Dictionary<string, string> payload, TikTokRelayMonitor.RelayEvent ev)
+    {
+        var context = new SimulationUserDataContext { ev = ev };
+        var identity = new SimulationUserIdentity { user = string.IsNullOrWhiteSpace(ev.Nickname) ? "unknown" : ev.Nickname };
+        AppendSimulationUserData(payload, ref context, ref identity);
+    }
+
     // ------------------------------------------------------------------ SIGN-IN PANEL
 
     /// <summary>What a sign-in gives the sign-in panel: a token, or the message to show.</summary>
@@ -487,6 +562,39 @@ public partial class LauncherForm : Form
         try { return JsonSerializer.Deserialize<GiftOverlayOptions>(raw, _giftJson); }
         catch (JsonException) { return null; }
     }
+
+    /// <summary>The library's status line, which game-start progress is shown in.</summary>
+    private void SetStatus(string text)
+    {
+        if (InvokeRequired)
+        {
+            BeginInvoke(new Action(() => SetStatus(text)));
+            return;
+        }
+        if (_lblLibraryStatus != null && !_lblLibraryStatus.IsDisposed) _lblLibraryStatus.Text = text;
+    }
+
+    /// <summary>
+    /// The screen's DPI. Control.DeviceDpi and LogicalToDeviceUnits came with .NET Framework 4.7
+    /// and Mono's Windows Forms lacks both, so the form reads the DPI itself.
+    /// </summary>
+    private new int DeviceDpi
+    {
+        get
+        {
+            try
+            {
+                using var graphics = Graphics.FromHwnd(IntPtr.Zero);
+                return (int)Math.Round(graphics.DpiX);
+            }
+            catch (Exception)
+            {
+                return 96;
+            }
+        }
+    }
+
+    private new int LogicalToDeviceUnits(int value) => (int)Math.Round(value * DeviceDpi / 96.0);
 
     // ------------------------------------------------------------------ SMALL HELPERS
 
