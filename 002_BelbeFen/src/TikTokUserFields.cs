@@ -1,15 +1,19 @@
 namespace BelbeFen;
 
-/// <summary>The avatar of a live event's user, as the event payloads carry it.</summary>
+/// <summary>The avatar fields of a live viewer, shared by the webcast and relay paths.</summary>
 internal static class TikTokUserFields
 {
-    /// <summary>The user's first avatar URL, or "" when there is none.</summary>
-    internal static string Avatar(TikTokLive.User? user) =>
-        user?.AvatarThumb?.UrlList.FirstOrDefault(url => !string.IsNullOrWhiteSpace(url)) ?? "";
+    /// <summary>The first avatar URL of the thumb, medium or large image; "" when none.</summary>
+    internal static string Avatar(TikTokLive.User? user)
+        => new[] { user?.AvatarThumb, user?.AvatarMedium, user?.AvatarLarge }
+            .SelectMany(image => image?.UrlList ?? Enumerable.Empty<string>())
+            .FirstOrDefault(url => !string.IsNullOrWhiteSpace(url)) ?? "";
 
-    /// <summary>Writes avatar_url, the key the payloads use for the picture, when there is one.</summary>
+    /// <summary>Sets the keys the game event context reads the avatar from, unless it is blank.</summary>
     internal static void AddAvatar(Dictionary<string, string> payload, string? avatarUrl)
     {
-        if (!string.IsNullOrWhiteSpace(avatarUrl)) payload["avatar_url"] = avatarUrl!;
+        if (string.IsNullOrWhiteSpace(avatarUrl)) return;
+        payload["avatar_url"] = avatarUrl!;
+        payload["profile_picture_url"] = avatarUrl!;
     }
 }
