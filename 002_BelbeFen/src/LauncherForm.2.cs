@@ -99,6 +99,9 @@ namespace BelbeFen
             catch (Exception ex)
             {
                 Logger.Debug("[GiftFeed] widget init failed: " + ex.Message);
+                // Like a library preview that fails, a feed browser that could not start is
+                // removed, so no empty browser is left to paint.
+                if (_giftFeedView != null) { host.Controls.Remove(_giftFeedView); _giftFeedView.Dispose(); _giftFeedView = null; }
             }
 
             // The timer starts even when widget setup failed. Polls then return early because

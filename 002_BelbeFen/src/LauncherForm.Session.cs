@@ -275,14 +275,28 @@ public partial class LauncherForm : Form
             ReconcileSidebarRoom();
         }
 
+        // Setup access (checked without enrolling) decides the start action's text; until it is
+        // known the cards show their pending state.
+        var (setupAccess, _) = await _accountService.AuthorizeSetupAsync(hwid, false);
+        if (cancellationToken.IsCancellationRequested || IsDisposed) return;
+        _librarySetupAllowed = setupAccess?.Allowed;
+
         var games = library.Games ?? new List<LauncherGameItem>();
         var selected = games.FirstOrDefault(g => GetLibraryGameId(g) == _selectedGameId) ?? games.FirstOrDefault();
-        _libraryGrid.SuspendLayout();
-        foreach (var old in _libraryGrid.Controls.Cast<Control>().ToArray()) old.Dispose();
-        _libraryGrid.Controls.Clear();
-        foreach (var game in games)
-            _libraryGrid.Controls.Add(CreateGameCard(game, ReferenceEquals(game, selected), game.Owned != 0));
-        _libraryGrid.ResumeLayout(true);
+        // An unchanged list keeps its cards (and their running previews).
+        if (_renderedLibraryGames == null || !_renderedLibraryGames.SequenceEqual(games))
+        {
+            DisposeCardPreviewViews();
+            _libraryCardMediaByGameId.Clear();
+            _libraryGrid.SuspendLayout();
+            foreach (var old in _libraryGrid.Controls.Cast<Control>().ToArray()) old.Dispose();
+            _libraryGrid.Controls.Clear();
+            foreach (var game in games)
+                _libraryGrid.Controls.Add(CreateGameCard(game, ReferenceEquals(game, selected), game.Owned != 0, _librarySetupAllowed == null));
+            _libraryGrid.ResumeLayout(true);
+            _renderedLibraryGames = games;
+            StartLibraryPreviews();
+        }
         if (selected != null) UpdateCurrentGameHero(selected, selected.Owned != 0);
         LayoutLibraryGridCards();
         _lblLibraryCount.Text = L.F("{0} games", games.Count);
