@@ -29,8 +29,8 @@ public partial class LauncherForm : Form
 
     /// <summary>
     /// Ends the current run: its token is cancelled, the version moves on, and the game process,
-    /// pipe server and dispatcher of the run are released. skipServerNotify leaves the running game
-    /// without a stop command (the window is closing or the session belongs to another user).
+    /// pipe server and dispatcher of the run are released. skipServerNotify stops it locally only,
+    /// without reporting the stop to the server (the session may belong to another user).
     /// </summary>
     private void StopCurrentRun(bool skipServerNotify = false, bool reconcileRoom = false, bool suppressAccountWorkspaceNavigation = false)
     {
@@ -43,7 +43,7 @@ public partial class LauncherForm : Form
         _workspaceStartedGame = null;
         _activeGameIsRoblox = false;
         _activeRobloxSession = null;
-        if (!skipServerNotify) _ = SendGameCommand("stop");
+        if (!skipServerNotify && cancellation != null) TrackLauncherFunnel("launcher_game_stopped", null, _activeGameId, _activeGameSlug);
         var launcher = _gameLauncher;
         _gameLauncher = null;
         try { launcher?.Dispose(); } catch (Exception ex) { Logger.Warn("[Launcher] Game stop failed: " + ex.Message); }
