@@ -180,6 +180,7 @@ public partial class LauncherForm : Form
         _expiredSessionUserId = userId;
         _authFlowVersion++;
         Logger.Info("[Launcher] Account session expired", new { userId });
+        _resetAuthPanelToLogin?.Invoke();
         ShowPanel("Verify");
     }
 
@@ -198,6 +199,7 @@ public partial class LauncherForm : Form
         _lastLibraryRefreshAt = null;
         UpdateAccountSummary(null!);
         TrackLauncherFunnel("launcher_logout");
+        _resetAuthPanelToLogin?.Invoke();
         ShowPanel("Verify");
     }
 
