@@ -59,7 +59,7 @@ internal static class UiTypography
     /// </summary>
     public static void Apply(Control root, int initialDpi)
     {
-        var scale = initialDpi > 0 ? root.DeviceDpi / (float)initialDpi : 1f;
+        var scale = initialDpi > 0 ? ScreenDpi / (float)initialDpi : 1f;
         void Visit(Control control)
         {
             // Children first: each still reads the font it was built with, inherited or its own.
