@@ -7,14 +7,13 @@ window.BeetOverlay = (() => {
   const profile = (state, filter) => (state.profiles && state.profiles[filter]) || state.options || {};
   function select(state, filter) {
     const options = profile(state, filter);
-    let items = (state.items || []).filter(item =>
-      (filter === 'all' || String(item.group || '').toLowerCase() === filter) &&
-      (item.polarity === 'negative' ? options.showNegative !== false : options.showPositive !== false));
+    const items = (state.items || []).filter(item =>
+      item.polarity === 'negative' ? options.showNegative !== false : options.showPositive !== false);
     if (Array.isArray(options.itemIds)) {
       const order = options.itemIds.map(String);
-      items = items.filter(item => order.includes(item.id)).sort((a, b) => order.indexOf(a.id) - order.indexOf(b.id));
+      return items.filter(item => order.includes(item.id)).sort((a, b) => order.indexOf(a.id) - order.indexOf(b.id));
     }
-    return items;
+    return filter === 'all' ? items : items.filter(item => String(item.group || '').toLowerCase() === filter);
   }
   function grid(options, count) {
     const n = Math.max(1, count);

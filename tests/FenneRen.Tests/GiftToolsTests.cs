@@ -57,4 +57,21 @@ public class GiftToolsTests
         }
         finally { Directory.Delete(dir, true); }
     }
+
+    [Fact]
+    public async Task Preset_saves_run_one_at_a_time_and_a_superseded_pending_save_is_skipped()
+    {
+        using var saveLock = new SemaphoreSlim(1, 1);
+        using var queue = new LatestPresetSaveQueue(saveLock);
+        var running = new TaskCompletionSource<bool>();
+        var ran = new List<string>();
+
+        var first = queue.SaveAsync(async () => { ran.Add("first"); return await running.Task; }, false);
+        var stale = queue.SaveAsync(() => { ran.Add("stale"); return Task.FromResult(true); }, false);
+        var latest = queue.SaveAsync(() => { ran.Add("latest"); return Task.FromResult(true); }, true);
+        running.SetResult(true);
+
+        Assert.Equal((true, false, true), (await first, await stale, await latest));
+        Assert.Equal(["first", "latest"], ran);
+    }
 }
