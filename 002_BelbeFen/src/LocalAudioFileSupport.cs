@@ -1,4 +1,5 @@
 using NAudio.Wave;
+using NLayer;
 using NVorbis;
 using System.IO;
 
@@ -63,7 +64,7 @@ internal static class LocalAudioFileSupport
         WaveStream reader = DetectContainer(path) switch
         {
             "wav" => new WaveFileReader(path),
-            "mp3" => new Mp3FileReader(path),
+            "mp3" => new MpegWaveStream(path),
             "ogg" => new VorbisWaveStream(path),
             _ => throw new InvalidDataException("Unsupported audio container."),
         };
@@ -85,6 +86,32 @@ internal static class LocalAudioFileSupport
     }
 
     private static float Volume(int percent) => Math.Max(0, Math.Min(100, percent)) / 100f;
+
+    /// <summary>
+    /// MP3 decoded by NLayer as 32-bit float samples (NAudio's Mp3FileReader needs the Windows ACM
+    /// codec, msacm32.dll).
+    /// </summary>
+    private sealed class MpegWaveStream : WaveStream
+    {
+        private readonly MpegFile _file;
+
+        public MpegWaveStream(string path)
+        {
+            _file = new MpegFile(path);
+            WaveFormat = WaveFormat.CreateIeeeFloatWaveFormat(_file.SampleRate, _file.Channels);
+        }
+
+        public override WaveFormat WaveFormat { get; }
+        public override long Length => _file.Length;
+        public override long Position { get => _file.Position; set => _file.Position = value; }
+        public override int Read(byte[] buffer, int offset, int count) => _file.ReadSamples(buffer, offset, count);
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) _file.Dispose();
+            base.Dispose(disposing);
+        }
+    }
 
     /// <summary>Ogg Vorbis decoded by NVorbis as 32-bit float samples.</summary>
     private sealed class VorbisWaveStream : WaveStream
