@@ -71,7 +71,6 @@ internal sealed class OverlayGroupsEditor : Panel
             // "All gifts" with every gift checked keeps no list, so gifts added later show too.
             Change(o => o with { ItemIds = ActiveId == AllId && ids.Length == _items.Count ? null : ids });
         };
-        RefreshGroups();
         SetCatalog(items);
     }
 
@@ -98,9 +97,17 @@ internal sealed class OverlayGroupsEditor : Panel
     public void ShowCopied(string id) =>
         _status.Text = L.F("Overlay link copied: {0}", Groups().FirstOrDefault(g => g.Id == id)?.ToString() ?? id);
 
+    /// <summary>
+    /// New catalogue items; the game's default groups are seeded once there are items to put in
+    /// them (OverlayGroupDefaults.Seed does nothing once a game was seeded).
+    /// </summary>
     public void SetCatalog(IReadOnlyList<GiftOverlayItem> items)
     {
         _items = items;
+        var seeded = OverlayGroupDefaults.Seed(GameSlug, _profiles, items);
+        _profiles.Clear();
+        foreach (var pair in seeded) _profiles[pair.Key] = pair.Value;
+        RefreshGroups();
         _gifts.SetArtwork(items);
         LoadActive();
     }
