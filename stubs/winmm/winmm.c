@@ -5,7 +5,9 @@
  * written, without sound. A played buffer is marked the way winmm marks it: WHDR_INQUEUE cleared and
  * WHDR_DONE set. WaveOutEvent waits on its callback event with its latency as timeout and then reads
  * those flags; under Mono that event's handle is not an OS event this library could set, so the flags
- * alone carry the completion. waveOutReset returns every queued buffer at once.
+ * alone carry the completion. waveOutReset returns every queued buffer at once. A closed or unknown
+ * handle is refused with MMSYSERR_INVALHANDLE, as WaveOutEvent's playback thread can still write after
+ * Dispose closed the device.
  * Built by BelbeFen.csproj (target BuildWinmmStandIn) with gcc into libwinmm.so, the name Mono probes
  * for DllImport("winmm.dll"), beside the launcher and the test assembly.
  */
@@ -32,7 +34,7 @@ typedef struct wave_header {
 
 typedef struct queued { wave_header *header; struct queued *next; } queued;
 
-typedef struct {
+typedef struct device {
     pthread_mutex_t lock;
     pthread_cond_t wake;
     pthread_t thread;
@@ -40,7 +42,18 @@ typedef struct {
     int32_t avg_bytes;
     int closing;
     uint64_t generation; /* bumped by reset, so the buffer being played is abandoned */
+    struct device *next_open;
 } device;
+
+/* The open devices; every call looks its handle up here and holds this lock while it uses it. */
+static pthread_mutex_t registry = PTHREAD_MUTEX_INITIALIZER;
+static device *open_devices;
+
+static device *find(device *d) {
+    device *o = open_devices;
+    while (o && o != d) o = o->next_open;
+    return o;
+}
 
 static void mark_done(wave_header *h) { h->flags = (h->flags & ~WHDR_INQUEUE) | WHDR_DONE; }
 
@@ -86,21 +99,34 @@ EXPORT int32_t waveOutOpen(device **handle, intptr_t device_id, const wave_forma
     pthread_cond_init(&d->wake, NULL);
     d->avg_bytes = format->avg_bytes;
     if (pthread_create(&d->thread, NULL, play, d) != 0) { free(d); return MMSYSERR_NOMEM; }
+    pthread_mutex_lock(&registry);
+    d->next_open = open_devices;
+    open_devices = d;
+    pthread_mutex_unlock(&registry);
     *handle = d;
     return MMSYSERR_NOERROR;
 }
 
-EXPORT int32_t waveOutPrepareHeader(device *d, wave_header *h, int32_t size) {
-    (void)size;
-    if (!d) return MMSYSERR_INVALHANDLE;
+/* Runs op on an open device under the registry lock; an unknown handle gives MMSYSERR_INVALHANDLE. */
+#define WITH_DEVICE(d, op) do { \
+    int32_t result_; \
+    pthread_mutex_lock(&registry); \
+    result_ = find(d) ? (op) : MMSYSERR_INVALHANDLE; \
+    pthread_mutex_unlock(&registry); \
+    return result_; } while (0)
+
+static int32_t prepare(wave_header *h) {
     if (!h) return MMSYSERR_INVALPARAM;
     h->flags = (h->flags | WHDR_PREPARED) & ~WHDR_DONE;
     return MMSYSERR_NOERROR;
 }
 
-EXPORT int32_t waveOutWrite(device *d, wave_header *h, int32_t size) {
+EXPORT int32_t waveOutPrepareHeader(device *d, wave_header *h, int32_t size) {
     (void)size;
-    if (!d) return MMSYSERR_INVALHANDLE;
+    WITH_DEVICE(d, prepare(h));
+}
+
+static int32_t write_header(device *d, wave_header *h) {
     if (!h || !(h->flags & WHDR_PREPARED)) return MMSYSERR_INVALPARAM;
     queued *q = calloc(1, sizeof *q);
     if (!q) return MMSYSERR_NOMEM;
@@ -112,6 +138,11 @@ EXPORT int32_t waveOutWrite(device *d, wave_header *h, int32_t size) {
     pthread_cond_broadcast(&d->wake);
     pthread_mutex_unlock(&d->lock);
     return MMSYSERR_NOERROR;
+}
+
+EXPORT int32_t waveOutWrite(device *d, wave_header *h, int32_t size) {
+    (void)size;
+    WITH_DEVICE(d, write_header(d, h));
 }
 
 /* Returns every queued buffer as done; with only set, it drops just that one (it is being released). */
@@ -128,9 +159,7 @@ static void release(device *d, wave_header *only) {
     pthread_cond_broadcast(&d->wake);
 }
 
-EXPORT int32_t waveOutUnprepareHeader(device *d, wave_header *h, int32_t size) {
-    (void)size;
-    if (!d) return MMSYSERR_INVALHANDLE;
+static int32_t unprepare(device *d, wave_header *h) {
     if (!h) return MMSYSERR_INVALPARAM;
     pthread_mutex_lock(&d->lock);
     if (h->flags & WHDR_INQUEUE) release(d, h);
@@ -139,21 +168,34 @@ EXPORT int32_t waveOutUnprepareHeader(device *d, wave_header *h, int32_t size) {
     return MMSYSERR_NOERROR;
 }
 
-EXPORT int32_t waveOutReset(device *d) {
-    if (!d) return MMSYSERR_INVALHANDLE;
+EXPORT int32_t waveOutUnprepareHeader(device *d, wave_header *h, int32_t size) {
+    (void)size;
+    WITH_DEVICE(d, unprepare(d, h));
+}
+
+static int32_t reset(device *d) {
     pthread_mutex_lock(&d->lock);
     release(d, NULL);
     pthread_mutex_unlock(&d->lock);
     return MMSYSERR_NOERROR;
 }
 
+EXPORT int32_t waveOutReset(device *d) {
+    WITH_DEVICE(d, reset(d));
+}
+
 EXPORT int32_t waveOutClose(device *d) {
-    if (!d) return MMSYSERR_INVALHANDLE;
+    pthread_mutex_lock(&registry);
+    device **link = &open_devices;
+    while (*link && *link != d) link = &(*link)->next_open;
+    if (!*link) { pthread_mutex_unlock(&registry); return MMSYSERR_INVALHANDLE; }
+    *link = d->next_open;
     pthread_mutex_lock(&d->lock);
     release(d, NULL);
     d->closing = 1;
     pthread_cond_broadcast(&d->wake);
     pthread_mutex_unlock(&d->lock);
+    pthread_mutex_unlock(&registry);
     pthread_join(d->thread, NULL);
     pthread_mutex_destroy(&d->lock);
     pthread_cond_destroy(&d->wake);
