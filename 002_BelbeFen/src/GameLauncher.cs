@@ -68,6 +68,37 @@ namespace BelbeFen
             return false;
         }
 
+        /// <summary>
+        /// The start of a game on a shared runtime, run off the UI thread; the caller waits for its
+        /// window and connect port afterwards.
+        /// </summary>
+        public Task<bool> LaunchAndWaitForConnectAsync() => LaunchAsync();
+
+        /// <summary>Stops the launch (window, server, bridge and game) off the calling thread.</summary>
+        public Task StopAsync() => Task.Run(Dispose);
+
+        /// <summary>
+        /// Posts a simulated gift preset (JSON) to the web game's page as a web message; a launch
+        /// without a game window has no page to take it, which is logged.
+        /// </summary>
+        public void SendGiftPresetEvent(string json)
+        {
+            Form? window;
+            lock (_gameWindowGate)
+                window = _gameWindow;
+            var view = window?.Controls.OfType<WebView2>().FirstOrDefault();
+            if (window is null || view is null || window.IsDisposed)
+            {
+                _log("[Game] No game window to take the gift preset.");
+                return;
+            }
+            window.BeginInvoke(() =>
+            {
+                try { view.CoreWebView2?.PostWebMessageAsJson(json); }
+                catch (Exception ex) { _log($"[ERROR] [Game] Gift preset not sent: {ex.Message}"); }
+            });
+        }
+
         internal object GetProcessDiagnostics() => new
         {
             bridge = ProcessSnapshot(_bridgeProcess),

@@ -44,6 +44,11 @@ namespace BelbeFen
             return new GameConfig(0, "Unknown Game", "http://localhost:8002", "http://127.0.0.1:4322", "dev");
         }
 
+        /// <summary>Installs and opens the game's package (see GamePackageService).</summary>
+        public Task<PreparedGamePackage> PrepareGamePackageAsync(
+            LauncherStartGameInfo game, IProgress<PackageProgressUpdate> progress, CancellationToken cancellationToken)
+            => GamePackageService.EnsureReadyAsync(game, _config.ApiBaseUrl, message => Logger.Info(message), cancellationToken, progress, false);
+
         public string GetHwid()
         {
             try

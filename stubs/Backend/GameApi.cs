@@ -92,6 +92,17 @@ static class GameApi
             return new { accepted = 1 };
         });
 
+        // Stand-in for the Roblox place (the Roblox client and its place are not here): the place enters
+        // the connection code, which turns its session "connected", and reads the effects sent to it.
+        Route(app, store, "POST", "/api/roblox/place/connect", call =>
+        {
+            if (!roblox.TryGetValue(call.Str("code"), out var session) || session.Status == "closed"
+                || session.Status == "pending" && session.ExpiresAt <= Store.Now)
+                throw new Refusal(404, "Unknown or expired connection code.");
+            session.Status = "connected";
+            return new { game_id = session.GameId, effects = session.Events.Values.Select(e => JsonNode.Parse(e)).ToList() };
+        });
+
         // LIVE: data/live.json says which handles are live (handle -> room id) and where the LIVE
         // service and relay listen; it is read on each call. Empty addresses mean no LIVE here.
         Route(app, store, "POST", "/api/launcher/tiktok/live_status", call =>
