@@ -76,10 +76,20 @@ internal static class GamePackageService
                 if (File.Exists(tempPath))
                     File.Delete(tempPath);
             }
-            // The newly installed version replaces the others of this game.
+            // The newly installed version replaces the others of this game; one still in use stays
+            // until a later install.
             foreach (var other in Directory.GetDirectories(gameFolder))
-                if (!string.Equals(Path.GetFullPath(other), versionFolder, StringComparison.OrdinalIgnoreCase))
-                    Directory.Delete(other, true);
+            {
+                try
+                {
+                    if (!string.Equals(Path.GetFullPath(other), versionFolder, StringComparison.OrdinalIgnoreCase))
+                        Directory.Delete(other, true);
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    Logger.Warn("[Package] Old version not removed: " + ex.Message);
+                }
+            }
         }
 
         cancellationToken.ThrowIfCancellationRequested();
