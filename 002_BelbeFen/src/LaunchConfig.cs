@@ -27,6 +27,8 @@ public sealed class LaunchConfig
     /// <summary>Set when the shared runtime has been prepared; null otherwise.</summary>
     [JsonIgnore] public string? PreparedRuntimeRoot { get; set; }
     [JsonPropertyName("event_protocol")] public string EventProtocol { get; set; } = "";
+    /// <summary>Gifts go to the game as the preset effects they trigger, not as gifts the game maps itself.</summary>
+    [JsonPropertyName("preset_effects_for_gifts")] public bool PresetEffectsForGifts { get; set; }
     [JsonPropertyName("tiktok_unique_id")] public string TikTokUniqueId { get; set; } = "";
     [JsonPropertyName("room_id")] public string RoomId { get; set; } = "";
     [JsonPropertyName("connect_title")] public string ConnectTitle { get; set; } = "";
