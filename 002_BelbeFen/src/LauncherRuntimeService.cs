@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace BelbeFen
 {
-    internal class LauncherRuntimeService
+    internal partial class LauncherRuntimeService
     {
         private static readonly JsonSerializerOptions Json = new()
         {

@@ -29,7 +29,8 @@ public class LauncherQueueTests
     {
         var calls = 0;
         FunnelQueue.Enqueue(() => Task.FromResult(Interlocked.Increment(ref calls) > 1));
-        for (var i = 0; i < 100 && Volatile.Read(ref calls) < 2; i++) await Task.Delay(100);
+        // The queue is the process's one queue: a launcher window another test opened may have left failing sends ahead.
+        for (var i = 0; i < 900 && Volatile.Read(ref calls) < 2; i++) await Task.Delay(100);
         await Task.Delay(300);
         Assert.Equal(2, Volatile.Read(ref calls));
     }

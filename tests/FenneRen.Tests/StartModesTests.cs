@@ -1,0 +1,121 @@
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using BelbeFen;
+using Xunit;
+
+namespace FenneRen.Tests;
+
+/// <summary>The launcher's start modes, each through Program.Main (the window ones under Xvfb).</summary>
+[Collection("Windows")]
+public class StartModesTests
+{
+    private static readonly string Exe = typeof(LauncherForm).Assembly.Location;
+
+    // Every window runs on this one STA thread: under Mono a second UI thread's awaits do not come back to it.
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> UiJobs = StartUiThread();
+
+    private static System.Collections.Concurrent.BlockingCollection<Action> StartUiThread()
+    {
+        var jobs = new System.Collections.Concurrent.BlockingCollection<Action>();
+        var thread = new Thread(() => { foreach (var job in jobs.GetConsumingEnumerable()) job(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return jobs;
+    }
+
+    /// <summary>Runs Program.Main on the UI thread, waits for a form of type T and reads it on its thread, then closes it.</summary>
+    private static TResult RunWindow<T, TResult>(string[] args, Func<T, bool> ready, Func<T, TResult> read) where T : Form
+    {
+        Exception? failed = null;
+        var done = new ManualResetEventSlim();
+        UiJobs.Add(() => { try { typeof(LauncherForm).Assembly.EntryPoint!.Invoke(null, [args]); } catch (Exception ex) { failed = ex; } finally { done.Set(); } });
+        try
+        {
+            for (var i = 0; i < 300; i++)
+            {
+                Thread.Sleep(100);
+                var form = Application.OpenForms.OfType<T>().FirstOrDefault();
+                if (form != null && form.IsHandleCreated && (bool)form.Invoke(new Func<bool>(() => ready(form))))
+                    return (TResult)form.Invoke(new Func<TResult>(() => read(form)));
+            }
+            throw new TimeoutException(typeof(T).Name + " did not show " + failed);
+        }
+        finally
+        {
+            foreach (var form in Application.OpenForms.OfType<T>().ToList())
+                form.BeginInvoke(new Action(form.Close));
+            Assert.True(done.Wait(20000), "the window did not close");
+        }
+    }
+
+    private static bool PanelVisible(LauncherForm form, string field) =>
+        ((Control)typeof(LauncherForm).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!).Visible;
+
+    [Fact]
+    public void No_arguments_opens_the_window_on_the_sign_in_panel_when_the_session_check_fails()
+    {
+        // No backend answers at the configured address, so the session check fails.
+        var title = RunWindow<LauncherForm, string>([], form => PanelVisible(form, "_pnlVerify"), form => form.Text);
+        Assert.Contains(" v", title);
+    }
+
+    [Fact]
+    public void Preview_update_shows_the_updater_window_alone()
+    {
+        var text = RunWindow<Form, string>(["--preview-update", "--preview-error"], form => form.Visible, form => form.GetType().Name);
+        Assert.Equal("UpdaterForm", text);
+        Assert.Empty(Application.OpenForms.OfType<LauncherForm>());
+    }
+
+    private static Process Start(string args, string dataHome)
+    {
+        var info = new ProcessStartInfo("mono", $"\"{Exe}\" {args}") { UseShellExecute = false };
+        info.EnvironmentVariables["XDG_DATA_HOME"] = dataHome;
+        return Process.Start(info)!;
+    }
+
+    [Fact]
+    public void Verify_middleware_exits_0_without_a_window()
+    {
+        using var process = Start("--verify-middleware", Path.GetTempPath());
+        Assert.True(process.WaitForExit(60000));
+        Assert.Equal(0, process.ExitCode);
+    }
+
+    [Fact]
+    public void Reset_local_data_deletes_this_environments_data_and_starts_the_launcher_again()
+    {
+        // Mono reads LocalApplicationData from XDG_DATA_HOME; the environment is "dev" (no game_config.json embedded).
+        var dataHome = Path.Combine(Path.GetTempPath(), "reset-" + Guid.NewGuid().ToString("N"));
+        var root = Path.Combine(dataHome, "DrameVik", "Environments", "dev");
+        var other = Path.Combine(dataHome, "DrameVik", "Environments", "production");
+        Directory.CreateDirectory(Path.Combine(root, "ApplicationData", "FenneRen"));
+        Directory.CreateDirectory(other);
+        File.WriteAllText(root + ".reset-pending", "reset");
+        var before = Process.GetProcesses().Select(p => p.Id).ToHashSet();
+        try
+        {
+            using var process = Start("--reset-local-data 0", dataHome);
+            Assert.True(process.WaitForExit(60000));
+            Assert.False(Directory.Exists(root));
+            Assert.False(File.Exists(root + ".reset-pending"));
+            Assert.True(Directory.Exists(other));
+            // The launcher started again: a new process whose environment names this data folder.
+            Process? again = null;
+            for (var i = 0; i < 100 && again == null; i++, Thread.Sleep(100))
+                again = Process.GetProcesses().FirstOrDefault(p => !before.Contains(p.Id) && EnvironOf(p).Contains(dataHome));
+            Assert.NotNull(again);
+            again!.Kill();
+            again.WaitForExit();
+        }
+        finally { try { Directory.Delete(dataHome, true); } catch (IOException) { } }
+    }
+
+    private static string EnvironOf(Process process)
+    {
+        try { return File.ReadAllText($"/proc/{process.Id}/environ"); }
+        catch (Exception) { return ""; }
+    }
+}
