@@ -9,7 +9,7 @@ namespace BelbeFen
 {
     public partial class LauncherForm : Form
     {
-        private sealed partial class PresetSettingsDialogState
+        private sealed partial class GiftToolsDialogState
         {
             internal bool ChoosePresetFunction(GiftPresetRule sourceRule)
             {

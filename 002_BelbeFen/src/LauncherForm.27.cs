@@ -18,7 +18,7 @@ namespace BelbeFen;
 
 public partial class LauncherForm : Form
 {
-    private sealed partial class PresetCardBuilder
+    private sealed partial class GiftToolsDialogState
     {
         internal Panel BuildPresetCard(GiftPresetRule sourceRule)
         {

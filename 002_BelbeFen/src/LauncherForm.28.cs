@@ -6,7 +6,7 @@ namespace BelbeFen;
 
 public partial class LauncherForm : Form
 {
-    private sealed partial class PresetEditorContext
+    private sealed partial class GiftToolsDialogState
     {
         internal void OnPresetDetailsDismissed(object? sender, EventArgs e)
         {
@@ -108,7 +108,7 @@ public partial class LauncherForm : Form
         {
             // Test content can only be enabled on a staging launcher config, whatever the toggle
             // shows.
-            owner._stagingTestContentEnabled = owner.IsStagingLauncherConfig() && testContentToggle.Checked;
+            launcher._stagingTestContentEnabled = launcher.IsStagingLauncherConfig() && testContentToggle.Checked;
             giftDelivery.Clear();
             receivedGiftFrames.Clear();
             giftSimulator = new TikTokGiftSimulator();
@@ -117,7 +117,7 @@ public partial class LauncherForm : Form
             // original images.
             foreach (var effect in effs.Effects)
                 effect.OverlayImage = officialArtwork.GetValueOrDefault(effect.Id, "");
-            if (owner.ShowStagingTestContent)
+            if (launcher.ShowStagingTestContent)
             {
                 // Demo artwork is applied by serializing the catalog, transforming it and
                 // deserializing it. Only OverlayImage is copied back, matched by effect Id. effs
@@ -126,7 +126,7 @@ public partial class LauncherForm : Form
                 var testCatalog = JsonSerializer.Deserialize<GiftEffectsFile>(
                     EffectArtworkDemo.Apply(
                         JsonSerializer.Serialize(effs, _giftJson),
-                        owner.GetActiveGameCloudSlug(),
+                        launcher.GetActiveGameCloudSlug(),
                         true),
                     _giftJson);
                 if (testCatalog != null)
@@ -205,12 +205,12 @@ public partial class LauncherForm : Form
                     L.T("Presets"));
                 return false;
             }
-            saveDoc = owner.CreateGiftMappingDocument(rules, CurrentOverlayOptions(), CurrentAlertOptions(),
+            saveDoc = launcher.CreateGiftMappingDocument(rules, CurrentOverlayOptions(), CurrentAlertOptions(),
                 presetsCustomized, effectLabelOverrides);
             // ApplyEditorSettings runs before the snapshot because the snapshot is built from
             // saveDoc.Overlay.
             ApplyEditorSettings(saveDoc);
-            saveDoc.OverlaySnapshot = owner.BuildGiftOverlaySnapshot(effs, saveDoc, giftCatalog,
+            saveDoc.OverlaySnapshot = launcher.BuildGiftOverlaySnapshot(effs, saveDoc, giftCatalog,
                 FromGiftMappingOverlay(saveDoc.Overlay));
             return true;
         }
@@ -218,12 +218,12 @@ public partial class LauncherForm : Form
         internal void ApplySavedDocument(GiftMappingFile saveDoc)
         {
             mapping = NormalizeGiftMappingDocument(saveDoc);
-            owner.ApplyGiftMappingOverlaysToConfig(mapping);
-            owner._presetRuntimeEffects = effs;
-            owner._presetRuntimeMapping = mapping;
-            owner._presetRuntimeGameKey = owner.GetActiveGameKey();
-            owner._presetRuntimeLoadedAtUtc = DateTime.UtcNow;
-            ApplyOverlayOptions(owner.EffectiveGiftOverlayOptions(CurrentOverlayOptions()));
+            launcher.ApplyGiftMappingOverlaysToConfig(mapping);
+            launcher._presetRuntimeEffects = effs;
+            launcher._presetRuntimeMapping = mapping;
+            launcher._presetRuntimeGameKey = launcher.GetActiveGameKey();
+            launcher._presetRuntimeLoadedAtUtc = DateTime.UtcNow;
+            ApplyOverlayOptions(launcher.EffectiveGiftOverlayOptions(CurrentOverlayOptions()));
         }
 
         internal async Task<bool> FlushPresetSaveAsync(GiftMappingFile saveDoc, string reason,
@@ -293,7 +293,7 @@ public partial class LauncherForm : Form
                 Font = new Font(UiTypography.FamilyName, 8.6f),
                 TextAlign = ContentAlignment.MiddleLeft,
             };
-            audio.slots = owner.GameAudioSlotDefinitionsForCurrentGame();
+            audio.slots = launcher.GameAudioSlotDefinitionsForCurrentGame();
             // Controls added last dock first, so title ends up above subtitle, and the Fill list
             // added first takes the remaining space.
             if (audio.slots.Count == 0)
@@ -354,8 +354,8 @@ public partial class LauncherForm : Form
         {
             try
             {
-                owner.LoadGameAudioSlotOverrides().TryGetValue(slot.Id, out var slotOverride);
-                var previewPath = owner.GameAudioSlotPreviewPath(slot, slotOverride);
+                launcher.LoadGameAudioSlotOverrides().TryGetValue(slot.Id, out var slotOverride);
+                var previewPath = launcher.GameAudioSlotPreviewPath(slot, slotOverride);
                 // A path that no longer exists on disk is reported as unavailable rather than as
                 // an error.
                 if (!string.IsNullOrWhiteSpace(previewPath) && File.Exists(previewPath))
@@ -552,27 +552,27 @@ public partial class LauncherForm : Form
             overlayPreviewTimer.Stop(); overlayPreviewTimer.Dispose();
             // The owner's reference is cleared only if it still points to this dialog, so a newer
             // editor stays registered.
-            if (owner._giftMapDlg == dlg) owner._giftMapDlg = null;
+            if (launcher._giftMapDlg == dlg) launcher._giftMapDlg = null;
         }
 
         internal void FitToWorkingArea(object? sender, EventArgs e)
         {
             // Only a top-level dialog is resized. An embedded editor keeps its host's layout.
             if (!dlg.TopLevel) return;
-            var workingArea = Screen.FromControl(owner).WorkingArea;
+            var workingArea = Screen.FromControl(launcher).WorkingArea;
             // MinimumSize is reduced first, because a Size below MinimumSize would be pushed back
             // up.
             dlg.MinimumSize = new Size(Math.Min(dlg.MinimumSize.Width, workingArea.Width),
                 Math.Min(dlg.MinimumSize.Height, workingArea.Height));
             dlg.Size = new Size(Math.Min(dlg.Width, workingArea.Width), Math.Min(dlg.Height, workingArea.Height));
-            owner.CenterDetachedToolWindow(dlg);
+            launcher.CenterDetachedToolWindow(dlg);
             if (overlayTabPage.Visible)
                 UpdatePresetMetrics();
         }
 
         internal void OnRoomAudioRequested(object? sender, EventArgs e)
         {
-            owner.ShowRoomAudioPanel();
+            launcher.ShowRoomAudioPanel();
         }
 
         internal void ShowGuideStepTab(int step)
@@ -617,7 +617,7 @@ public partial class LauncherForm : Form
         internal bool CanRunPresetTests()
         {
             // Tests need a ready game, an active run token and no workspace operation in progress.
-            return owner._workspaceGameReady && owner._runCts != null && !owner._workspaceBusy;
+            return launcher._workspaceGameReady && launcher._runCts != null && !launcher._workspaceBusy;
         }
     }
 }

@@ -21,7 +21,7 @@ namespace BelbeFen;
 
 public partial class LauncherForm : Form
 {
-    private sealed partial class GiftSetupContext
+    private sealed partial class GiftToolsDialogState
     {
         /// <summary>
         /// Runs only while staging test content is shown. As async void, an exception thrown after
@@ -29,7 +29,7 @@ public partial class LauncherForm : Form
         /// </summary>
         private async void FlushGiftSimulator()
         {
-            if (!form.ShowStagingTestContent)
+            if (!launcher.ShowStagingTestContent)
             {
                 return;
             }
@@ -56,12 +56,12 @@ public partial class LauncherForm : Form
             save.owner = this;
             // The password check comes before the target lookup, so a refused password shows no
             // target message.
-            if (!form.PromptForStagingSaveDefaultPassword(dlg))
+            if (!launcher.PromptForStagingSaveDefaultPassword(dlg))
             {
                 return;
             }
 
-            if (!form.TryGetDefaultMappingSaveTarget(out save.defaultMapPath, out string message, out bool savesToSource))
+            if (!launcher.TryGetDefaultMappingSaveTarget(out save.defaultMapPath, out string message, out bool savesToSource))
             {
                 LauncherDialog.Show(dlg, message, L.T("Save As Default"));
                 return;
@@ -77,7 +77,7 @@ public partial class LauncherForm : Form
                 save.json = JsonSerializer.Serialize(mappingFile, LauncherForm._giftJsonWrite);
                 // This result only picks the log wording. The source and cache writes below still
                 // run when it is false.
-                bool wroteRuntime = form.TryWriteGameTextFile("gift_effect_mapping.json", save.json);
+                bool wroteRuntime = launcher.TryWriteGameTextFile("gift_effect_mapping.json", save.json);
                 string? mapDirectory = Path.GetDirectoryName(mapPath);
                 if (!string.IsNullOrWhiteSpace(mapDirectory))
                 {
@@ -96,20 +96,20 @@ public partial class LauncherForm : Form
                 await Task.Run(save.WriteDefaultMapping);
                 // The stored override is deleted only after both writes succeed, so a failed save
                 // keeps the user's override.
-                form.DeletePersistedGiftMappingOverrideIfExists();
-                form.CaptureActiveDefaultGiftMapping();
+                launcher.DeletePersistedGiftMappingOverrideIfExists();
+                launcher.CaptureActiveDefaultGiftMapping();
                 ApplySavedMapping(mappingFile);
                 // The game is told to reload only after the mapping is applied locally, so it
                 // reads the files just written.
-                await form.SendGameCommand("reload_gift_mapping");
+                await launcher.SendGameCommand("reload_gift_mapping");
                 dlg.Close();
                 if (savesToSource)
                 {
-                    form.LogMessage(wroteRuntime ? ("[Presets] Default mapping saved to runtime and source: " + save.defaultMapPath) : ("[Presets] Default mapping saved to source: " + save.defaultMapPath), ColorGift, forPreviewLog: true);
+                    launcher.LogMessage(wroteRuntime ? ("[Presets] Default mapping saved to runtime and source: " + save.defaultMapPath) : ("[Presets] Default mapping saved to source: " + save.defaultMapPath), ColorGift, forPreviewLog: true);
                 }
                 else
                 {
-                    form.LogMessage(wroteRuntime ? ("[Presets] Saved default mapping to current package cache and runtime: " + save.defaultMapPath) : ("[Presets] Saved default mapping to current package cache: " + save.defaultMapPath), ColorGift, forPreviewLog: true);
+                    launcher.LogMessage(wroteRuntime ? ("[Presets] Saved default mapping to current package cache and runtime: " + save.defaultMapPath) : ("[Presets] Saved default mapping to current package cache: " + save.defaultMapPath), ColorGift, forPreviewLog: true);
                 }
             }
             catch (Exception ex)
@@ -120,24 +120,24 @@ public partial class LauncherForm : Form
 
         private async void SaveWorkspaceClicked()
         {
-            await form.SaveWorkspaceInPlaceAsync();
+            await launcher.SaveWorkspaceInPlaceAsync();
         }
 
         private async void StepBackClicked()
         {
-            await form.MoveWorkspaceStepAsync(-1);
+            await launcher.MoveWorkspaceStepAsync(-1);
         }
 
         private async void PrimaryActionClicked()
         {
-            await form.WorkspacePrimaryActionAsync();
+            await launcher.WorkspacePrimaryActionAsync();
         }
 
         private async Task<int> SimulatePresetAsync(string id, int viewer)
         {
             // Returns 0 broadcasts when the game is not ready, not running, or busy. No event is
             // built in that case.
-            if (!form._workspaceGameReady || form._runCts == null || form._workspaceBusy)
+            if (!launcher._workspaceGameReady || launcher._runCts == null || launcher._workspaceBusy)
             {
                 return 0;
             }
@@ -170,40 +170,40 @@ public partial class LauncherForm : Form
                 data["diamond_count"] = coins.ToString(CultureInfo.InvariantCulture);
             }
 
-            int result = await form.BroadcastEvent(group, data);
-            form.LogMessage($"[Sim] {profile.DisplayName}: {PresetEventLabel(rule)} → {EffectDisplayName(rule.EffectId)}", ColorGift, forPreviewLog: true);
+            int result = await launcher.BroadcastEvent(group, data);
+            launcher.LogMessage($"[Sim] {profile.DisplayName}: {PresetEventLabel(rule)} → {EffectDisplayName(rule.EffectId)}", ColorGift, forPreviewLog: true);
             return result;
         }
 
         private async Task ApplyGameAudioAsync()
         {
-            bool applied = form.ApplyGameAudioOverridesToActiveGame();
-            await form.SendGameAudioSettingsCommand();
-            await form.SendGameCommand("reload_audio_overrides");
-            form.RefreshLauncherGameAudioRuntimeSlots();
-            form.LogMessage(applied ? "[Audio] Game audio overrides updated." : "[Audio] Game audio saved locally. It will apply when this game starts.", ColorGift, forPreviewLog: true);
+            bool applied = launcher.ApplyGameAudioOverridesToActiveGame();
+            await launcher.SendGameAudioSettingsCommand();
+            await launcher.SendGameCommand("reload_audio_overrides");
+            launcher.RefreshLauncherGameAudioRuntimeSlots();
+            launcher.LogMessage(applied ? "[Audio] Game audio overrides updated." : "[Audio] Game audio saved locally. It will apply when this game starts.", ColorGift, forPreviewLog: true);
         }
 
         private async Task PushGameAudioVolumesAsync()
         {
             // Unlike ApplyGameAudioAsync, this sends no reload command and logs nothing.
-            form.ApplyGameAudioOverridesToActiveGame();
-            await form.SendGameAudioSettingsCommand();
-            form.ApplyLauncherGameAudioRuntimeVolumes();
+            launcher.ApplyGameAudioOverridesToActiveGame();
+            await launcher.SendGameAudioSettingsCommand();
+            launcher.ApplyLauncherGameAudioRuntimeVolumes();
         }
 
         private async Task CopyOverlayLinkAsync(string? groupId)
         {
             // `&&` binds tighter, so this returns during a copy, or when launching after setup
             // while the workspace is busy.
-            if (copyingOverlay || launchAfterSetup && form._workspaceBusy)
+            if (copyingOverlay || launchAfterSetup && launcher._workspaceBusy)
             {
                 return;
             }
 
             if (launchAfterSetup & draftDirty)
             {
-                await form.SaveWorkspaceInPlaceAsync();
+                await launcher.SaveWorkspaceInPlaceAsync();
                 // A draft still dirty after saving, or a dialog closed during the save, stops the
                 // copy.
                 if (draftDirty || dlg.IsDisposed)
@@ -221,10 +221,10 @@ public partial class LauncherForm : Form
             groupEditor.Enabled = false;
             if (launchAfterSetup)
             {
-                form._workspaceBusy = true;
-                form._workspaceBusyText = L.T("Copy Link");
-                form.SetWorkspaceNavigationEnabled(false);
-                form.UpdateWorkspaceStatus(null, EventArgs.Empty);
+                launcher._workspaceBusy = true;
+                launcher._workspaceBusyText = L.T("Copy Link");
+                launcher.SetWorkspaceNavigationEnabled(false);
+                launcher.UpdateWorkspaceStatus(null, EventArgs.Empty);
             }
 
             // Serialises with preset saves so the mapping is not built while a save writes it.
@@ -238,7 +238,7 @@ public partial class LauncherForm : Form
                         return;
                     }
 
-                    if (await form.CopyGiftOverlayLink(SelectedOverlayGroup(), SelectedOverlayOptions(), false, effs, mappingFile))
+                    if (await launcher.CopyGiftOverlayLink(SelectedOverlayGroup(), SelectedOverlayOptions(), false, effs, mappingFile))
                     {
                         groupEditor.ShowCopied(groupEditor.ActiveId);
                     }
@@ -246,7 +246,7 @@ public partial class LauncherForm : Form
                 catch (Exception ex)
                 {
                     Logger.Warn("[Overlay] Copy failed: " + ex.Message, null);
-                    LauncherDialog.Show(form, L.F("Save failed: {0}", ex.Message), L.T("Overlay"));
+                    LauncherDialog.Show(launcher, L.F("Save failed: {0}", ex.Message), L.T("Overlay"));
                 }
             }
             finally
@@ -262,9 +262,9 @@ public partial class LauncherForm : Form
 
                 if (launchAfterSetup)
                 {
-                    form._workspaceBusy = false;
-                    form.SetWorkspaceNavigationEnabled(true);
-                    form.UpdateWorkspaceStatus(null, EventArgs.Empty);
+                    launcher._workspaceBusy = false;
+                    launcher.SetWorkspaceNavigationEnabled(true);
+                    launcher.UpdateWorkspaceStatus(null, EventArgs.Empty);
                 }
             }
         }
@@ -273,7 +273,7 @@ public partial class LauncherForm : Form
         {
             // Closing the dialog or hiding staging content discards both queues instead of
             // delivering them later.
-            if (dlg.IsDisposed || !form.ShowStagingTestContent)
+            if (dlg.IsDisposed || !launcher.ShowStagingTestContent)
             {
                 giftDelivery.Clear();
                 receivedGiftFrames.Clear();
@@ -299,7 +299,7 @@ public partial class LauncherForm : Form
             try
             {
                 // Checked on every frame, so closing mid-drain stops delivery of the rest.
-                while (!dlg.IsDisposed && form.ShowStagingTestContent && receivedGiftFrames.TryDequeue(out var frame))
+                while (!dlg.IsDisposed && launcher.ShowStagingTestContent && receivedGiftFrames.TryDequeue(out var frame))
                 {
                     TikTokRelayMonitor.RelayEvent? relayEvent = TikTokRelayMonitor.Parse(frame);
                     if (relayEvent == null)
@@ -308,7 +308,7 @@ public partial class LauncherForm : Form
                         continue;
                     }
 
-                    await form.ProcessSimulatedGiftAsync(relayEvent);
+                    await launcher.ProcessSimulatedGiftAsync(relayEvent);
                 }
             }
             finally

@@ -9,7 +9,7 @@ public partial class LauncherForm : Form
     private sealed class PresetScrollRestore
     {
         public int scrollY;
-        public PresetsEditor editor;
+        public GiftToolsDialogState editor;
 
         internal void Restore()
         {
@@ -24,7 +24,7 @@ public partial class LauncherForm : Form
     private sealed class PresetRuleReveal
     {
         public string ruleId;
-        public PresetsEditor editor;
+        public GiftToolsDialogState editor;
 
         internal void Reveal()
         {
@@ -40,7 +40,7 @@ public partial class LauncherForm : Form
     private sealed class SimulatorUserPicker
     {
         public Button picker;
-        public PresetsEditor editor;
+        public GiftToolsDialogState editor;
 
         internal void RefreshPicker()
         {
@@ -91,13 +91,13 @@ public partial class LauncherForm : Form
 
         internal void OnAddUser(object sender, EventArgs e)
         {
-            if (editor.EditSimulatorUser(editor.dialog, null, false))
+            if (editor.EditSimulatorUser(editor.dlg, null, false))
                 RefreshPicker();
         }
 
         internal void OnEditUser(object sender, EventArgs e)
         {
-            if (editor.EditSimulatorUser(editor.dialog, editor.SelectedSimulatorUser(), false))
+            if (editor.EditSimulatorUser(editor.dlg, editor.SelectedSimulatorUser(), false))
                 RefreshPicker();
         }
 
@@ -221,7 +221,7 @@ public partial class LauncherForm : Form
         public Label audioFolder;
         public Label audioSelect;
         public Button delete;
-        public PresetsEditor editor;
+        public GiftToolsDialogState editor;
 
         internal bool MatchesGiftName(GiftCatalogItem g)
         {
@@ -303,7 +303,7 @@ public partial class LauncherForm : Form
             // scope.Apply is handed to the dialog as well as called below, so the rule can change
             // while the dialog is still open.
             using var dialog = new OverlayLayoutDialog(original, false, editor.effs.OverlayGroups, editor.launcher.BuildGiftOverlayUrl(editor.OverlayBaseUrl(), editor.OverlayProfileKey(), false), scope.Apply);
-            if (dialog.ShowDialog(editor.dialog) == DialogResult.OK)
+            if (dialog.ShowDialog(editor.dlg) == DialogResult.OK)
             {
                 scope.Apply(dialog.Value);
                 editor.SavePresetRules();
@@ -400,7 +400,7 @@ public partial class LauncherForm : Form
             // saved on the rule and when it is only pending in presetAudioPaths.
             if (target != null && string.IsNullOrWhiteSpace(target.LocalAudioPath) && !editor.presetAudioPaths.ContainsKey(rule.Id))
             {
-                LauncherDialog.Show(editor.dialog, L.T("A trigger needs either a game effect or local audio. Add audio first, or delete the trigger."), L.T("Presets"));
+                LauncherDialog.Show(editor.dlg, L.T("A trigger needs either a game effect or local audio. Add audio first, or delete the trigger."), L.T("Presets"));
                 return;
             }
             if (target != null)
@@ -457,7 +457,7 @@ public partial class LauncherForm : Form
                 return;
             }
             if (!string.IsNullOrWhiteSpace(playback.warning))
-                LauncherDialog.Show(editor.dialog, playback.warning, L.T("Local Audio"));
+                LauncherDialog.Show(editor.dlg, playback.warning, L.T("Local Audio"));
         }
 
         /// <summary>
@@ -496,7 +496,7 @@ public partial class LauncherForm : Form
             // has no effect.
             if (target != null && string.IsNullOrWhiteSpace(target.EffectId))
             {
-                LauncherDialog.Show(editor.dialog, L.T("A trigger needs either a game effect or local audio. Choose an effect first, or delete the trigger."), L.T("Presets"));
+                LauncherDialog.Show(editor.dlg, L.T("A trigger needs either a game effect or local audio. Choose an effect first, or delete the trigger."), L.T("Presets"));
                 return;
             }
             // Stop must run before ResetAudioPreview, because the reset clears the alias that Stop
@@ -515,12 +515,12 @@ public partial class LauncherForm : Form
         {
             if (!quantityEditable)
             {
-                LauncherDialog.Show(editor.dialog, L.T("This game action does not support quantity editing."), L.T("Quantity"));
+                LauncherDialog.Show(editor.dlg, L.T("This game action does not support quantity editing."), L.T("Quantity"));
                 return;
             }
-            using var dialog = new EffectQuantityDialog(editor.EffectDisplayName(rule.EffectId), quantityCapability, rule.EffectQuantity, editor.dialog.BackColor);
+            using var dialog = new EffectQuantityDialog(editor.EffectDisplayName(rule.EffectId), quantityCapability, rule.EffectQuantity, editor.dlg.BackColor);
             // Cancelling leaves the stored quantity as it was.
-            if (dialog.ShowDialog(editor.dialog) != DialogResult.OK) return;
+            if (dialog.ShowDialog(editor.dlg) != DialogResult.OK) return;
             rule.EffectQuantity = dialog.Quantity;
             editor.RefreshPresetRuleCard(rule.Id);
             editor.SavePresetRules();
@@ -551,7 +551,7 @@ public partial class LauncherForm : Form
                 CheckFileExists = true,
                 Title = L.T("Choose PNG / JPG / GIF")
             };
-            if (file.ShowDialog(editor.dialog) != DialogResult.OK) return;
+            if (file.ShowDialog(editor.dlg) != DialogResult.OK) return;
             // The button stays disabled while the image is prepared, which blocks a second pick
             // from starting in parallel.
             artworkButton.Enabled = false;
@@ -561,7 +561,7 @@ public partial class LauncherForm : Form
                 // Preparation runs off the UI thread. After the await, the dialog may be closed or
                 // the rule deleted, so both are checked before the draft is stored.
                 var image = await Task.Run(() => CustomEffectArtwork.Prepare(file.FileName));
-                if (editor.dialog.IsDisposed || !editor.presetRules.Any(IsSameRule)) return;
+                if (editor.dlg.IsDisposed || !editor.presetRules.Any(IsSameRule)) return;
                 editor.artworkDrafts.Set(rule.Id, image);
                 editor.RefreshPresetRuleCard(rule.Id);
                 editor.SavePresetRules();
@@ -569,8 +569,8 @@ public partial class LauncherForm : Form
             }
             catch (Exception ex)
             {
-                if (!editor.dialog.IsDisposed)
-                    LauncherDialog.Show(editor.dialog, L.T(ex.Message), L.T("Custom effect image..."));
+                if (!editor.dlg.IsDisposed)
+                    LauncherDialog.Show(editor.dlg, L.T(ex.Message), L.T("Custom effect image..."));
             }
             finally
             {
@@ -634,7 +634,7 @@ public partial class LauncherForm : Form
         internal void OnDelete(object sender, EventArgs e)
         {
             if (editor.presetActionsLocked) return;
-            if (!LauncherDialog.Confirm(editor.dialog, L.T("Delete this trigger? This cannot be undone."), L.T("Delete Trigger"), "Delete", "Cancel")) return;
+            if (!LauncherDialog.Confirm(editor.dlg, L.T("Delete this trigger? This cannot be undone."), L.T("Delete Trigger"), "Delete", "Cancel")) return;
             editor.presetRules.RemoveAll(IsSameRuleIgnoreCase);
             editor.presetAudioPaths.Remove(rule.Id);
             editor.presetAudioVolumes.Remove(rule.Id);

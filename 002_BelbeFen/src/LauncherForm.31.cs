@@ -13,7 +13,7 @@ namespace BelbeFen;
 
 public partial class LauncherForm : System.Windows.Forms.Form
 {
-	private sealed partial class PresetCard
+	private sealed partial class PresetRuleCard
 	{
 		internal void LayoutCard()
 		{
@@ -38,7 +38,7 @@ public partial class LauncherForm : System.Windows.Forms.Form
 			BelbeFen.PresetActionLayout actionLayout = BelbeFen.PresetActionLayout.Calculate(stacked, giftTrigger, simulateWidth, repeatWidth);
 			// When stacked, the action row sits under the 196 px zone row. With test content
 			// hidden it is a fixed 88 px, which matches the height set further down.
-			int baseHeight = stacked ? (196 + (dts.dmi.ShowStagingTestContent ? actionLayout.Height : 88) + 10) : System.Math.Max(196, actionLayout.Height + 20);
+			int baseHeight = stacked ? (196 + (editor.dmi.ShowStagingTestContent ? actionLayout.Height : 88) + 10) : System.Math.Max(196, actionLayout.Height + 20);
 			int audioLeft = triggerLeft;
 			int audioWidth = card.Width - audioLeft - margin;
 			// The audio zone starts at baseHeight and is 132 px tall, so 142 leaves 10 px of
@@ -109,13 +109,13 @@ public partial class LauncherForm : System.Windows.Forms.Form
 			simulate.Bounds = actionLayout.Simulate;
 			simulateRepeatFrame.Bounds = actionLayout.Repeat;
 			delete.Bounds = actionLayout.Delete;
-			simulate.Visible = dts.dmi.ShowStagingTestContent;
-			simulateRepeatFrame.Visible = dts.dmi.ShowStagingTestContent && giftTrigger;
-			comboIndicator.Visible = dts.dmi.ShowStagingTestContent && giftTrigger;
-			audioPlay.Visible = dts.dmi.ShowStagingTestContent && hasAudio;
+			simulate.Visible = editor.dmi.ShowStagingTestContent;
+			simulateRepeatFrame.Visible = editor.dmi.ShowStagingTestContent && giftTrigger;
+			comboIndicator.Visible = editor.dmi.ShowStagingTestContent && giftTrigger;
+			audioPlay.Visible = editor.dmi.ShowStagingTestContent && hasAudio;
 			// Without test content, the computed action layout is overridden. Two buttons (36 + 12
 			// gap + 32 = 80 px) are centred vertically, with at least 4 px at the top.
-			if (!dts.dmi.ShowStagingTestContent)
+			if (!editor.dmi.ShowStagingTestContent)
 			{
 				actionZone.Height = (stacked ? 88 : effectZone.Height);
 				int buttonTop = System.Math.Max(4, (actionZone.Height - 80) / 2);
@@ -150,7 +150,7 @@ public partial class LauncherForm : System.Windows.Forms.Form
 	{
 		public BelbeFen.LauncherForm.GiftPresetRule target;
 
-		public BelbeFen.LauncherForm.PresetCard cardView;
+		public BelbeFen.LauncherForm.PresetRuleCard cardView;
 
 		internal void ApplyOverlayValue(BelbeFen.OverlayEditorValue value)
 		{
@@ -158,7 +158,7 @@ public partial class LauncherForm : System.Windows.Forms.Form
 			target.OverlayVisible = value.Visible;
 			target.OverlayLabel = value.Label;
 			target.OverlayGroup = value.Group;
-			cardView.dts.dnn(cardView.dts.dni());
+			cardView.editor.dnn(cardView.editor.dni());
 		}
 	}
 
@@ -212,7 +212,7 @@ public partial class LauncherForm : System.Windows.Forms.Form
 
 		public string reason;
 
-		public BelbeFen.LauncherForm.qb editor;
+		public BelbeFen.LauncherForm.GiftToolsDialogState editor;
 
 		internal async Task<bool> SaveWithProgressAsync()
 		{
@@ -228,7 +228,7 @@ public partial class LauncherForm : System.Windows.Forms.Form
 				// messages.
 				if (editor.launchAfterSetup || 0 < editor.artworkDrafts.Count)
 				{
-					EffectArtworkProgressDialog.Run(editor.dmi, L.T("Saving..."), SaveAsync);
+					EffectArtworkProgressDialog.Run(editor.launcher, L.T("Saving..."), SaveAsync);
 				}
 				else
 				{
@@ -240,7 +240,7 @@ public partial class LauncherForm : System.Windows.Forms.Form
 			}
 			catch (Exception exception)
 			{
-				LauncherDialog.Show(editor.dmi, L.F("Save failed: {0}", exception.Message), L.T("Error"));
+				LauncherDialog.Show(editor.launcher, L.F("Save failed: {0}", exception.Message), L.T("Error"));
 				return false;
 			}
 		}
@@ -264,7 +264,7 @@ public partial class LauncherForm : System.Windows.Forms.Form
 					preset.EffectImageUrl = url;
 				}
 			}
-			doc.OverlaySnapshot = editor.dmi.BuildGiftOverlaySnapshot(editor.effs, doc, editor.giftCatalog, BelbeFen.LauncherForm.FromGiftMappingOverlay(doc.Overlay));
+			doc.OverlaySnapshot = editor.launcher.BuildGiftOverlaySnapshot(editor.effs, doc, editor.giftCatalog, BelbeFen.LauncherForm.FromGiftMappingOverlay(doc.Overlay));
 			string json = JsonSerializer.Serialize(doc, BelbeFen.LauncherForm._giftJsonWrite);
 			// The mapping is checked after the overlay snapshot is built and before anything is
 			// saved, so an invalid mapping writes nothing.
@@ -276,7 +276,7 @@ public partial class LauncherForm : System.Windows.Forms.Form
 			upload.report(L.T("Saving..."));
 			// The cloud save comes before any local write. If it fails, nothing is written to
 			// disk, the drafts are kept, and the user can retry.
-			if (editor.dmi.AccountHasCloudGiftMapping() && !await editor.dmi.SaveCloudGiftMappingIfAllowedAsync(json, true))
+			if (editor.launcher.AccountHasCloudGiftMapping() && !await editor.launcher.SaveCloudGiftMappingIfAllowedAsync(json, true))
 			{
 				throw new InvalidOperationException(L.T("Could not save settings. Your edits are kept. Please try Next again."));
 			}
@@ -284,8 +284,8 @@ public partial class LauncherForm : System.Windows.Forms.Form
 			// document, which may differ from doc when runtimeDoc is set.
 			BelbeFen.LauncherForm.GiftMappingFile runtime = runtimeDoc ?? doc;
 			upload.runtimeJson = JsonSerializer.Serialize(runtime, BelbeFen.LauncherForm._giftJsonWrite);
-			editor.dmi.SavePersistedGiftMapping(json);
-			editor.dmi.TryWriteGameTextFile("gift_effect_mapping.json", upload.runtimeJson);
+			editor.launcher.SavePersistedGiftMapping(json);
+			editor.launcher.TryWriteGameTextFile("gift_effect_mapping.json", upload.runtimeJson);
 			string directory = Path.GetDirectoryName(editor.mapPath);
 			if (!string.IsNullOrWhiteSpace(directory))
 			{
@@ -306,8 +306,8 @@ public partial class LauncherForm : System.Windows.Forms.Form
 			}
 			editor.artworkDrafts.Clear();
 			editor.draftDirty = false;
-			await editor.dmi.SendGameCommand("reload_gift_mapping");
-			editor.dmi.LogMessage("[Presets] Presets " + reason + " saved and reloaded.", BelbeFen.LauncherForm.ColorGift, true);
+			await editor.launcher.SendGameCommand("reload_gift_mapping");
+			editor.launcher.LogMessage("[Presets] Presets " + reason + " saved and reloaded.", BelbeFen.LauncherForm.ColorGift, true);
 			return "saved";
 		}
 	}
@@ -329,7 +329,7 @@ public partial class LauncherForm : System.Windows.Forms.Form
 			// The counter is reset before uploading starts and pre-incremented, so the first image
 			// reports 1/N, where N is the draft count.
 			action(text + $" {++uploadedCount}/{save.editor.artworkDrafts.Count}");
-			(string, string) result = await save.editor.dmi._accountService.UploadEffectArtworkAsync(save.editor.dmi._runtimeService.GetHwid(), bytes);
+			(string, string) result = await save.editor.launcher._accountService.UploadEffectArtworkAsync(save.editor.launcher._runtimeService.GetHwid(), bytes);
 			// A null URL means the upload failed. Throwing aborts the whole save, with Item2 as
 			// the message when it is present.
 			if (result.Item1 == null)
@@ -351,7 +351,7 @@ public partial class LauncherForm : System.Windows.Forms.Form
 
 		public string json;
 
-		public BelbeFen.LauncherForm.qb editor;
+		public BelbeFen.LauncherForm.GiftToolsDialogState editor;
 
 		internal void SaveToMapPath()
 		{
@@ -376,13 +376,13 @@ public partial class LauncherForm : System.Windows.Forms.Form
 
 		public Panel panel;
 
-		public BelbeFen.LauncherForm.qb editor;
+		public BelbeFen.LauncherForm.GiftToolsDialogState editor;
 
 		internal void StopActivePreview()
 		{
 			if (!string.IsNullOrWhiteSpace(activeGameAudioPreviewAlias))
 			{
-				editor.dmi._localTriggerAudioService.Stop(activeGameAudioPreviewAlias);
+				editor.launcher._localTriggerAudioService.Stop(activeGameAudioPreviewAlias);
 				editor.dmp(activeGameAudioPreviewAlias);
 			}
 			// Both fields are cleared even when no alias was active. The reset callback runs at

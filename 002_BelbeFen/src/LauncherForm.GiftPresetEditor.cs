@@ -15,7 +15,7 @@ namespace BelbeFen
 {
     public partial class LauncherForm : Form
     {
-        private sealed partial class GiftPresetEditor
+        private sealed partial class GiftToolsDialogState
         {
             internal void OpenPresetAudioFolder(string presetId)
             {
