@@ -86,9 +86,9 @@ namespace BelbeFen
             {
                 // With no rule, selection is cleared and the editor resets to a gift trigger with
                 // no config and the first effect, if there is one.
-                if (rule == null) { SelectPresetRule(null); LoadPresetEventSelection("gift", null); if (effectCombo.Items.Count > 0) effectCombo.SelectedIndex = 0; return; }
+                if (rule == null) { SelectPresetRow(null); LoadPresetEventSelection("gift", null); if (effectCombo.Items.Count > 0) effectCombo.SelectedIndex = 0; return; }
                 rule = NormalizePresetRule(rule);
-                SelectPresetRule(rule.Id);
+                SelectPresetRow(rule.Id);
                 LoadPresetEventSelection(rule.EventType, rule.EventConfig);
                 SelectPresetEffect(rule.EffectId);
             }
@@ -275,7 +275,7 @@ namespace BelbeFen
                 // and no event.
                 if (index < 0 || target < 0 || target >= presetRules.Count) return;
                 (presetRules[index], presetRules[target]) = (presetRules[target], presetRules[index]);
-                SelectPresetRule(ruleId);
+                SelectPresetRow(ruleId);
                 // The rebuild queues its scroll restore before ScrollPresetRuleIntoView queues its
                 // own call. Both run in posting order, so bringing the moved card into view runs
                 // last and wins.
@@ -338,17 +338,17 @@ namespace BelbeFen
 
             internal Button CreateSimulatorUserPicker()
             {
-                var state = new SimulatorUserPickerState { owner = this };
+                var state = new SimulatorUserPicker { editor = this };
                 state.picker = new Button { TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(8, 0, 24, 0), BackColor = Color.FromArgb(35, 44, 66), ForeColor = Color.FromArgb(226, 236, 255), FlatStyle = FlatStyle.Flat, Font = new Font(UiTypography.FamilyName, 7.8f, FontStyle.Bold), Cursor = Cursors.Hand, AutoEllipsis = true };
                 state.picker.FlatAppearance.BorderColor = Color.FromArgb(78, 156, 222);
                 state.picker.FlatAppearance.BorderSize = 1;
                 state.picker.FlatAppearance.MouseOverBackColor = Color.FromArgb(24, 54, 82);
                 state.picker.FlatAppearance.MouseDownBackColor = Color.FromArgb(LibraryCardGap, 44, 70);
                 state.picker.Paint += PaintPickerDropDownArrow;
-                state.picker.Click += state.Picker_Click;
-                state.RefreshText();
+                state.picker.Click += state.OnPickerClick;
+                state.RefreshPicker();
                 // Only the most recently created picker's refresh is kept.
-                refreshPresetSimulatorUserPicker = state.RefreshText;
+                refreshPresetSimulatorUserPicker = state.RefreshPicker;
                 return state.picker;
             }
 

@@ -36,7 +36,7 @@ public partial class LauncherForm : Form
                 EffectId = effectId,
                 EventConfig = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase),
             });
-            SelectPresetRule(added.Id);
+            SelectPresetRow(added.Id);
             OpenPresetDraft(added);
         }
 
@@ -78,7 +78,7 @@ public partial class LauncherForm : Form
                 // action is only the local sound.
                 var effectName = string.IsNullOrWhiteSpace(conflict.EffectId)
                     ? "Local Audio"
-                    : EffectDisplayName(conflict.EffectId);
+                    : GetEffectDisplayLabel(conflict.EffectId);
                 LauncherDialog.Show(dlg,
                     L.F("One event condition can trigger only one effect.\n\n{0} is already assigned to \"{1}\".",
                         PresetEventLabel(draft), effectName),
@@ -94,7 +94,7 @@ public partial class LauncherForm : Form
                 presetRules[index] = draft;
             else
                 presetRules.Add(draft);
-            SelectPresetRule(draft.Id);
+            SelectPresetRow(draft.Id);
             // Passes true only when an existing row is replaced. Only newly added rows are
             // scrolled into view.
             RenderPresetRuleRows(existing);
@@ -229,9 +229,9 @@ public partial class LauncherForm : Form
         internal async Task<bool> FlushPresetSaveAsync(GiftMappingFile saveDoc, string reason,
             GiftMappingFile? runtimeDoc = null, bool replacePending = false)
         {
-            var save = new PresetSaveScope
+            var save = new PresetSave
             {
-                context = this,
+                editor = this,
                 saveDoc = saveDoc,
                 runtimeDoc = runtimeDoc,
                 reason = reason,
@@ -239,7 +239,7 @@ public partial class LauncherForm : Form
             // Stopping the autosave timer keeps a pending tick from queueing a second save of the
             // same edits.
             presetAutoSaveTimer.Stop();
-            return await presetSaveQueue.SaveAsync(save.RunAsync, replacePending);
+            return await presetSaveQueue.SaveAsync(save.SaveWithProgressAsync, replacePending);
         }
 
         internal async Task<bool> SavePresetRulesAsync(string reason = "updated",
@@ -268,7 +268,7 @@ public partial class LauncherForm : Form
 
         internal Panel BuildAudioTab()
         {
-            var audio = new AudioTabScope { context = this };
+            var audio = new GameAudioPreview { editor = this };
             audio.panel = new Panel
             {
                 Dock = DockStyle.Fill,
@@ -608,7 +608,7 @@ public partial class LauncherForm : Form
                 PresetEventLabel(rule),
                 effectById.TryGetValue(rule.EffectId, out var effect)
                     ? QuantityEffectLabel(effectLabelOverrides, effect, rule)
-                    : EffectDisplayName(rule.EffectId),
+                    : GetEffectDisplayLabel(rule.EffectId),
                 rule.EffectImageUrl ?? (effectById.TryGetValue(rule.EffectId, out var imageEffect)
                     ? imageEffect.OverlayImage
                     : null));

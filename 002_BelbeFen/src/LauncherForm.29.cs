@@ -52,8 +52,8 @@ public partial class LauncherForm : Form
 
         private async void SaveAsDefault()
         {
-            var save = new DefaultMappingWriter();
-            save.owner = this;
+            var save = new MappingFileSave();
+            save.editor = this;
             // The password check comes before the target lookup, so a refused password shows no
             // target message.
             if (!launcher.PromptForStagingSaveDefaultPassword(dlg))
@@ -86,14 +86,14 @@ public partial class LauncherForm : Form
 
                 // The mapPath file is written before the default file. If either write throws, the
                 // steps after it are skipped and the dialog stays open with the error.
-                await Task.Run(save.WriteMapping);
+                await Task.Run(save.SaveToMapPath);
                 string? defaultDirectory = Path.GetDirectoryName(save.defaultMapPath);
                 if (!string.IsNullOrWhiteSpace(defaultDirectory))
                 {
                     Directory.CreateDirectory(defaultDirectory);
                 }
 
-                await Task.Run(save.WriteDefaultMapping);
+                await Task.Run(save.SaveToDefaultPath);
                 // The stored override is deleted only after both writes succeed, so a failed save
                 // keeps the user's override.
                 launcher.DeletePersistedGiftMappingOverrideIfExists();
@@ -171,7 +171,7 @@ public partial class LauncherForm : Form
             }
 
             int result = await launcher.BroadcastEvent(group, data);
-            launcher.LogMessage($"[Sim] {profile.DisplayName}: {PresetEventLabel(rule)} → {EffectDisplayName(rule.EffectId)}", ColorGift, forPreviewLog: true);
+            launcher.LogMessage($"[Sim] {profile.DisplayName}: {PresetEventLabel(rule)} → {GetEffectDisplayLabel(rule.EffectId)}", ColorGift, forPreviewLog: true);
             return result;
         }
 

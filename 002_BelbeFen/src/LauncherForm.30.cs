@@ -13,7 +13,7 @@ public partial class LauncherForm : Form
 
         internal void Restore()
         {
-            editor.RestorePresetScroll(scrollY);
+            editor.RestorePresetRuleListScroll(scrollY);
         }
     }
 
@@ -44,9 +44,9 @@ public partial class LauncherForm : Form
 
         internal void RefreshPicker()
         {
-            picker.Text = editor.SimulatorUserPickerText();
+            picker.Text = editor.GetSimulatorUserPickerText();
             // The darker background marks the state where no simulated user is selected.
-            picker.BackColor = editor.SelectedSimulatorUser() == null ? Color.FromArgb(43, 50, 68) : Color.FromArgb(35, 44, 66);
+            picker.BackColor = editor.GetSelectedSimulatorUser() == null ? Color.FromArgb(43, 50, 68) : Color.FromArgb(35, 44, 66);
             picker.Invalidate();
         }
 
@@ -68,7 +68,7 @@ public partial class LauncherForm : Form
                 Renderer = new ToolStripProfessionalRenderer(new PresetSimulatorUserMenuColorTable())
             };
             scope.menu.Closed += scope.OnMenuClosed;
-            var selected = editor.SelectedSimulatorUser();
+            var selected = editor.GetSelectedSimulatorUser();
             foreach (var profile in editor.simulatorUserProfiles.Take(5))
             {
                 var item = new SimulatorUserMenuItem { menu = scope, profileForClick = profile };
@@ -97,7 +97,7 @@ public partial class LauncherForm : Form
 
         internal void OnEditUser(object sender, EventArgs e)
         {
-            if (editor.EditSimulatorUser(editor.dlg, editor.SelectedSimulatorUser(), false))
+            if (editor.EditSimulatorUser(editor.dlg, editor.GetSelectedSimulatorUser(), false))
                 RefreshPicker();
         }
 
@@ -270,9 +270,9 @@ public partial class LauncherForm : Form
         /// </summary>
         internal void OnTriggerChange(object sender, EventArgs e)
         {
-            editor.SelectPresetRule(rule.Id);
+            editor.SelectPresetRow(rule.Id);
             editor.RebuildPresetRuleList(false);
-            editor.ChooseTrigger(rule);
+            editor.PickPresetTrigger(rule);
         }
 
         internal void PaintArrow(object sender, PaintEventArgs e)
@@ -290,7 +290,7 @@ public partial class LauncherForm : Form
 
         internal void OnOverlayEdit(object sender, EventArgs e)
         {
-            var scope = new OverlayEditScope { ruleCard = this };
+            var scope = new OverlayEditTarget { cardView = this };
             scope.target = editor.presetRules.FirstOrDefault(IsSameRule);
             // Overlay defaults come from the effect, so without one there is nothing to edit.
             if (scope.target == null || effect == null) return;
@@ -302,10 +302,10 @@ public partial class LauncherForm : Form
             var original = new OverlayEditorValue(scope.target.OverlayLayout, scope.target.OverlayVisible ?? effect.OverlayVisible, scope.target.OverlayLabel ?? "", scope.target.OverlayGroup ?? effect.OverlayGroup, "", "#65cfff");
             // scope.Apply is handed to the dialog as well as called below, so the rule can change
             // while the dialog is still open.
-            using var dialog = new OverlayLayoutDialog(original, false, editor.effs.OverlayGroups, editor.launcher.BuildGiftOverlayUrl(editor.OverlayBaseUrl(), editor.OverlayProfileKey(), false), scope.Apply);
+            using var dialog = new OverlayLayoutDialog(original, false, editor.effs.OverlayGroups, editor.launcher.BuildGiftOverlayUrl(editor.OverlayBaseUrl(), editor.OverlayProfileKey(), false), scope.ApplyOverlayValue);
             if (dialog.ShowDialog(editor.dlg) == DialogResult.OK)
             {
-                scope.Apply(dialog.Value);
+                scope.ApplyOverlayValue(dialog.Value);
                 editor.SavePresetRules();
                 editor.ShowPresetStatus("overlay updated");
                 return;
@@ -313,7 +313,7 @@ public partial class LauncherForm : Form
             // On cancel, applying the resolved original values is not enough by itself. The raw
             // previous values, which can be null, are then put back so unset fields stay unset
             // instead of keeping the filled-in defaults.
-            scope.Apply(original);
+            scope.ApplyOverlayValue(original);
             scope.target.OverlayVisible = previousVisible;
             scope.target.OverlayLabel = previousLabel;
             scope.target.OverlayGroup = previousGroup;
@@ -353,15 +353,15 @@ public partial class LauncherForm : Form
 
         internal void OnEffectChange(object sender, EventArgs e)
         {
-            editor.SelectPresetRule(rule.Id);
-            editor.RefreshPresetRuleCard(rule.Id);
-            editor.ChooseEffect(rule);
+            editor.SelectPresetRow(rule.Id);
+            editor.UpdatePresetEventCard(rule.Id);
+            editor.ChoosePresetFunction(rule);
         }
 
         internal void OnAudioSelect(object sender, EventArgs e)
         {
-            editor.SelectPresetRule(rule.Id);
-            editor.ChooseLocalAudio(rule.Id);
+            editor.SelectPresetRow(rule.Id);
+            editor.ChoosePresetAudio(rule.Id);
         }
 
         internal void ClearEffectDisplay()
@@ -375,7 +375,7 @@ public partial class LauncherForm : Form
             effectBadge.BackColor = Color.FromArgb(42, 48, 64);
             effectBadge.ForeColor = Color.FromArgb(255, 120, 140);
             effectBadge.Font = new Font(UiTypography.FamilyName, 24f, FontStyle.Bold);
-            effectName.Text = editor.EffectDisplayName("");
+            effectName.Text = editor.GetEffectDisplayLabel("");
             effectDescription.Text = "";
             effectDetails.Text = L.T("None");
             effectChange.Text = L.T("Change Game Action");
@@ -389,8 +389,8 @@ public partial class LauncherForm : Form
         internal void OnEffectEditText(object sender, EventArgs e)
         {
             if (!hasEffect || string.IsNullOrWhiteSpace(rule.EffectId)) return;
-            editor.SelectPresetRule(rule.Id);
-            editor.EditEffectText(rule.EffectId);
+            editor.SelectPresetRow(rule.Id);
+            editor.EditEffectDisplayText(rule.EffectId);
         }
 
         internal void OnEffectClear(object sender, EventArgs e)
@@ -410,7 +410,7 @@ public partial class LauncherForm : Form
                 target.EffectId = "";
                 target.EffectPolarity = "";
             }
-            editor.SelectPresetRule(rule.Id);
+            editor.SelectPresetRow(rule.Id);
             ClearEffectDisplay();
             editor.SavePresetRules();
             editor.ShowPresetStatus("updated");
@@ -423,12 +423,12 @@ public partial class LauncherForm : Form
 
         internal void OnAudioFolder(object sender, EventArgs e)
         {
-            editor.OpenAudioFolder(rule.Id);
+            editor.OpenPresetAudioFolder(rule.Id);
         }
 
         internal void ResetAudioPreview()
         {
-            editor.ForgetPreviewAudio(previewAudioAlias);
+            editor.UntrackPreviewAudioAlias(previewAudioAlias);
             previewAudioAlias = null;
             if (!audioPlay.IsDisposed)
                 audioPlay.Text = "▶";
@@ -445,14 +445,14 @@ public partial class LauncherForm : Form
             }
             // Only audio pending in presetAudioPaths for this rule can be previewed.
             if (!editor.presetAudioPaths.TryGetValue(rule.Id, out var path)) return;
-            var playback = new AudioPlayScope();
-            var alias = editor.launcher._localTriggerAudioService.Play(path, audioVolume.Value, playback.OnWarning, OnAudioCompleted, playback.OnLog, false);
+            var playback = new AudioPreviewWarning();
+            var alias = editor.launcher._localTriggerAudioService.Play(path, audioVolume.Value, playback.SetWarning, OnAudioCompleted, playback.SetWarningWithDiagnostics, false);
             // An empty alias means playback did not start. In that case, any warning captured
             // during the call is shown instead.
             if (!string.IsNullOrWhiteSpace(alias))
             {
                 previewAudioAlias = alias;
-                editor.TrackPreviewAudio(alias);
+                editor.TrackPreviewAudioAlias(alias);
                 audioPlay.Text = "■";
                 return;
             }
@@ -506,8 +506,8 @@ public partial class LauncherForm : Form
             ResetAudioPreview();
             editor.presetAudioPaths.Remove(rule.Id);
             editor.presetAudioVolumes.Remove(rule.Id);
-            editor.SelectPresetRule(rule.Id);
-            editor.RefreshPresetRuleCard(rule.Id);
+            editor.SelectPresetRow(rule.Id);
+            editor.UpdatePresetEventCard(rule.Id);
             editor.ShowPresetStatus("updated");
         }
 
@@ -518,11 +518,11 @@ public partial class LauncherForm : Form
                 LauncherDialog.Show(editor.dlg, L.T("This game action does not support quantity editing."), L.T("Quantity"));
                 return;
             }
-            using var dialog = new EffectQuantityDialog(editor.EffectDisplayName(rule.EffectId), quantityCapability, rule.EffectQuantity, editor.dlg.BackColor);
+            using var dialog = new EffectQuantityDialog(editor.GetEffectDisplayLabel(rule.EffectId), quantityCapability, rule.EffectQuantity, editor.dlg.BackColor);
             // Cancelling leaves the stored quantity as it was.
             if (dialog.ShowDialog(editor.dlg) != DialogResult.OK) return;
             rule.EffectQuantity = dialog.Quantity;
-            editor.RefreshPresetRuleCard(rule.Id);
+            editor.UpdatePresetEventCard(rule.Id);
             editor.SavePresetRules();
             editor.ShowPresetStatus("updated");
         }
@@ -563,7 +563,7 @@ public partial class LauncherForm : Form
                 var image = await Task.Run(() => CustomEffectArtwork.Prepare(file.FileName));
                 if (editor.dlg.IsDisposed || !editor.presetRules.Any(IsSameRule)) return;
                 editor.artworkDrafts.Set(rule.Id, image);
-                editor.RefreshPresetRuleCard(rule.Id);
+                editor.UpdatePresetEventCard(rule.Id);
                 editor.SavePresetRules();
                 editor.ShowPresetStatus("updated");
             }
@@ -593,7 +593,7 @@ public partial class LauncherForm : Form
             if (target == null) return;
             editor.artworkDrafts.Remove(rule.Id);
             target.EffectImageUrl = null;
-            editor.RefreshPresetRuleCard(rule.Id);
+            editor.UpdatePresetEventCard(rule.Id);
             editor.SavePresetRules();
             editor.ShowPresetStatus("updated");
         }
@@ -608,7 +608,7 @@ public partial class LauncherForm : Form
 
         internal void UpdateComboIndicator()
         {
-            var user = editor.SelectedSimulatorUser();
+            var user = editor.GetSelectedSimulatorUser();
             // With no simulated user selected, progress is looked up under an empty user id.
             string userId = user == null ? "" : BuildPresetSimulatorUserId(user.RawUserId);
             var (count, remaining) = editor.giftSimulator.Progress(userId, giftName, Environment.TickCount64);
@@ -641,7 +641,7 @@ public partial class LauncherForm : Form
             // The selection is cleared before the list is rebuilt, so it never points at the
             // removed rule.
             if (string.Equals(editor.selectedPresetId, rule.Id, StringComparison.OrdinalIgnoreCase))
-                editor.SelectPresetRule(null);
+                editor.SelectPresetRow(null);
             editor.RebuildPresetRuleList(true);
             editor.SavePresetRules();
             editor.ShowPresetStatus("deleted");

@@ -38,7 +38,7 @@ public partial class LauncherForm : System.Windows.Forms.Form
 			BelbeFen.PresetActionLayout actionLayout = BelbeFen.PresetActionLayout.Calculate(stacked, giftTrigger, simulateWidth, repeatWidth);
 			// When stacked, the action row sits under the 196 px zone row. With test content
 			// hidden it is a fixed 88 px, which matches the height set further down.
-			int baseHeight = stacked ? (196 + (editor.dmi.ShowStagingTestContent ? actionLayout.Height : 88) + 10) : System.Math.Max(196, actionLayout.Height + 20);
+			int baseHeight = stacked ? (196 + (editor.launcher.ShowStagingTestContent ? actionLayout.Height : 88) + 10) : System.Math.Max(196, actionLayout.Height + 20);
 			int audioLeft = triggerLeft;
 			int audioWidth = card.Width - audioLeft - margin;
 			// The audio zone starts at baseHeight and is 132 px tall, so 142 leaves 10 px of
@@ -109,13 +109,13 @@ public partial class LauncherForm : System.Windows.Forms.Form
 			simulate.Bounds = actionLayout.Simulate;
 			simulateRepeatFrame.Bounds = actionLayout.Repeat;
 			delete.Bounds = actionLayout.Delete;
-			simulate.Visible = editor.dmi.ShowStagingTestContent;
-			simulateRepeatFrame.Visible = editor.dmi.ShowStagingTestContent && giftTrigger;
-			comboIndicator.Visible = editor.dmi.ShowStagingTestContent && giftTrigger;
-			audioPlay.Visible = editor.dmi.ShowStagingTestContent && hasAudio;
+			simulate.Visible = editor.launcher.ShowStagingTestContent;
+			simulateRepeatFrame.Visible = editor.launcher.ShowStagingTestContent && giftTrigger;
+			comboIndicator.Visible = editor.launcher.ShowStagingTestContent && giftTrigger;
+			audioPlay.Visible = editor.launcher.ShowStagingTestContent && hasAudio;
 			// Without test content, the computed action layout is overridden. Two buttons (36 + 12
 			// gap + 32 = 80 px) are centred vertically, with at least 4 px at the top.
-			if (!editor.dmi.ShowStagingTestContent)
+			if (!editor.launcher.ShowStagingTestContent)
 			{
 				actionZone.Height = (stacked ? 88 : effectZone.Height);
 				int buttonTop = System.Math.Max(4, (actionZone.Height - 80) / 2);
@@ -158,7 +158,7 @@ public partial class LauncherForm : System.Windows.Forms.Form
 			target.OverlayVisible = value.Visible;
 			target.OverlayLabel = value.Label;
 			target.OverlayGroup = value.Group;
-			cardView.editor.dnn(cardView.editor.dni());
+			cardView.editor.ConfigureOverlayService(cardView.editor.GetOverlayOptions());
 		}
 	}
 
@@ -174,7 +174,7 @@ public partial class LauncherForm : System.Windows.Forms.Form
 		internal void SetWarningWithDiagnostics(string message, object diagnostics)
 		{
 			warning = message;
-			Logger.Warn("[PresetAudio] " + message, new en<string, object>("preset_preview", diagnostics));
+			Logger.Warn("[PresetAudio] " + message, new KeyValuePair<string, object>("preset_preview", diagnostics));
 		}
 	}
 
@@ -293,7 +293,7 @@ public partial class LauncherForm : System.Windows.Forms.Form
 				Directory.CreateDirectory(directory);
 			}
 			await Task.Run(upload.WriteRuntimeMapping);
-			editor.dqn(runtime);
+			editor.ApplySavedDocument(runtime);
 			// Uploaded URLs are copied to the editor's live rules only after every save step has
 			// succeeded. Clearing the drafts afterwards means a failed save uploads them again on
 			// the next try.
@@ -383,7 +383,7 @@ public partial class LauncherForm : System.Windows.Forms.Form
 			if (!string.IsNullOrWhiteSpace(activeGameAudioPreviewAlias))
 			{
 				editor.launcher._localTriggerAudioService.Stop(activeGameAudioPreviewAlias);
-				editor.dmp(activeGameAudioPreviewAlias);
+				editor.UntrackPreviewAudioAlias(activeGameAudioPreviewAlias);
 			}
 			// Both fields are cleared even when no alias was active. The reset callback runs at
 			// most once and is then dropped.

@@ -336,7 +336,7 @@ namespace BelbeFen
 
             internal void EditEffectDisplayText(string effectId)
             {
-                EffectLabelEditorState state = new EffectLabelEditorState { owner = this, effectId = effectId };
+                EffectLabelEditor state = new EffectLabelEditor { effectLabelOverrides = effectLabelOverrides, effectId = effectId };
                 // Only effects known to this editor can be relabeled.
                 if (string.IsNullOrWhiteSpace(state.effectId) || !effectById.ContainsKey(state.effectId))
                     return;
@@ -481,14 +481,14 @@ namespace BelbeFen
 
             internal bool PickPresetTrigger(GiftPresetRule sourceRule)
             {
-                PresetTriggerPickerState pickerModel = new PresetTriggerPickerState
+                GiftPresetPicker pickerModel = new GiftPresetPicker
                 {
                     owner = this,
                     sourceRule = sourceRule
                 };
                 // Checked before the dialog opens. The result decides afterwards whether one card
                 // is refreshed or the effect list is rebuilt and the new preset selected.
-                bool pickerWasEditingPreset = presetRules.Any(pickerModel.MatchesSourceRule);
+                bool pickerWasEditingPreset = presetRules.Any(pickerModel.IsSourceRule);
                 pickerModel.draft = NormalizePresetRule(new GiftPresetRule
                 {
                     Id = sourceRule.Id,
@@ -522,7 +522,7 @@ namespace BelbeFen
                 pickerModel.selectedType = NormalizePresetEventType(pickerModel.draft.EventType);
                 // A type the picker does not offer falls back to "gift" so one tile is always
                 // selected.
-                if (!AllowedPresetEventChoices.Any(pickerModel.MatchesSelectedType))
+                if (!AllowedPresetEventChoices.Any(pickerModel.IsSelectedChoice))
                     pickerModel.selectedType = "gift";
                 // The picker edits its own copy of the config; the draft's dictionary stays as it
                 // was until save.
@@ -583,7 +583,7 @@ namespace BelbeFen
                 };
                 pickerModel.body.Controls.Add(pickerModel.tileGrid);
                 pickerModel.body.Controls.Add(pickerModel.configHost);
-                pickerModel.body.SizeChanged += pickerModel.OnBodySizeChanged;
+                pickerModel.body.SizeChanged += pickerModel.OnBodyResized;
                 pickerModel.picker.Shown += pickerModel.OnPickerShown;
 
                 // The picker's input controls start unset; code reading them must handle null
