@@ -191,7 +191,7 @@ namespace BelbeFen
             internal bool EditSimulatorUser(Form owner, PresetSimulatorUserProfile current, bool refreshRows) {
                 if (!launcher.ShowPresetSimulatorUserDialog(owner, current, out var edited)) return false;
                 if (!StoreSimulatorUser(owner, edited, current)) return false;
-                if (refreshRows) RefreshPresetRows(true);
+                if (refreshRows) RebuildPresetRuleList(true);
                 return true;
             }
 
@@ -243,7 +243,7 @@ namespace BelbeFen
                 // at tick time, so the latest reason set before the tick is the one saved.
                 presetAutoSaveTimer.Stop();
             // Nothing is saved once the dialog has been disposed.
-            if (!dlg.IsDisposed) await SavePresetsAsync(pendingAutoSaveReason, true);
+            if (!dlg.IsDisposed) await SavePresetRulesAsync(pendingAutoSaveReason, true);
             }
 
             internal Task OnOverlayGroupChangedAsync(string groupId = null) {
@@ -436,7 +436,7 @@ namespace BelbeFen
             ConfigureOverlayService(options);
             if (refreshPreview) ScheduleOverlayPreviewRefresh();
             // Publishing is not awaited, so a failure there does not block the settings change.
-            _ = PublishPresetsAsync("overlay updated");
+            _ = SavePresetRulesAsync("overlay updated");
             }
 
             internal void AttachOverlayPreviewShell() {

@@ -70,7 +70,7 @@ namespace BelbeFen
                         // what listeners are told.
                         UpdatePresetEventCard(state.sourceRule.Id);
                         SavePresetRules();
-                        PublishPresetRulesChanged("updated");
+                        MarkPresetsDirty("updated");
                     }
                     return saved;
                 }
@@ -282,7 +282,7 @@ namespace BelbeFen
                 RebuildPresetRuleList(preserveScroll: true);
                 ScrollPresetRuleIntoView(ruleId);
                 SavePresetRules();
-                PublishPresetRulesChanged("reordered");
+                MarkPresetsDirty("reordered");
             }
 
             internal void UpdatePresetEventCard(string? ruleId)

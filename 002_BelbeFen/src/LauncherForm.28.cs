@@ -16,7 +16,7 @@ public partial class LauncherForm : Form
         internal void OnPresetEditCancelled(object? sender, EventArgs e)
         {
             BeginPresetEdit(null);
-            RenderPresetRuleRows(false);
+            RebuildPresetRuleList(false);
         }
 
         internal void OnNewTriggerClicked(object? sender, EventArgs e)
@@ -97,7 +97,7 @@ public partial class LauncherForm : Form
             SelectPresetRow(draft.Id);
             // Passes true only when an existing row is replaced. Only newly added rows are
             // scrolled into view.
-            RenderPresetRuleRows(existing);
+            RebuildPresetRuleList(existing);
             if (!existing)
                 ScrollToPresetRule(draft.Id);
             UpdatePresetMetrics();
@@ -136,7 +136,7 @@ public partial class LauncherForm : Form
                             ?.OverlayImage ?? effect.OverlayImage;
                 }
             }
-            RenderPresetRuleRows(true);
+            RebuildPresetRuleList(true);
             UpdatePresetMetrics();
             RefreshPresetActionsRows();
         }

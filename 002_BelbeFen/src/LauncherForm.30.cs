@@ -307,7 +307,7 @@ public partial class LauncherForm : Form
             {
                 scope.ApplyOverlayValue(dialog.Value);
                 editor.SavePresetRules();
-                editor.ShowPresetStatus("overlay updated");
+                editor.MarkPresetsDirty("overlay updated");
                 return;
             }
             // On cancel, applying the resolved original values is not enough by itself. The raw
@@ -413,7 +413,7 @@ public partial class LauncherForm : Form
             editor.SelectPresetRow(rule.Id);
             ClearEffectDisplay();
             editor.SavePresetRules();
-            editor.ShowPresetStatus("updated");
+            editor.MarkPresetsDirty("updated");
         }
 
         internal bool IsSameRuleIgnoreCase(GiftPresetRule r)
@@ -486,7 +486,7 @@ public partial class LauncherForm : Form
             audioVolumeText.Text = $"{audioVolume.Value}%";
             if (!string.IsNullOrWhiteSpace(previewAudioAlias))
                 editor.launcher._localTriggerAudioService.SetVolume(previewAudioAlias, audioVolume.Value);
-            editor.ShowPresetStatus("updated");
+            editor.MarkPresetsDirty("updated");
         }
 
         internal void OnAudioClear(object sender, EventArgs e)
@@ -508,7 +508,7 @@ public partial class LauncherForm : Form
             editor.presetAudioVolumes.Remove(rule.Id);
             editor.SelectPresetRow(rule.Id);
             editor.UpdatePresetEventCard(rule.Id);
-            editor.ShowPresetStatus("updated");
+            editor.MarkPresetsDirty("updated");
         }
 
         internal void OnQuantityClick(object sender, EventArgs e)
@@ -524,7 +524,7 @@ public partial class LauncherForm : Form
             rule.EffectQuantity = dialog.Quantity;
             editor.UpdatePresetEventCard(rule.Id);
             editor.SavePresetRules();
-            editor.ShowPresetStatus("updated");
+            editor.MarkPresetsDirty("updated");
         }
 
         internal void OnArtworkClick(object sender, EventArgs e)
@@ -565,7 +565,7 @@ public partial class LauncherForm : Form
                 editor.artworkDrafts.Set(rule.Id, image);
                 editor.UpdatePresetEventCard(rule.Id);
                 editor.SavePresetRules();
-                editor.ShowPresetStatus("updated");
+                editor.MarkPresetsDirty("updated");
             }
             catch (Exception ex)
             {
@@ -595,7 +595,7 @@ public partial class LauncherForm : Form
             target.EffectImageUrl = null;
             editor.UpdatePresetEventCard(rule.Id);
             editor.SavePresetRules();
-            editor.ShowPresetStatus("updated");
+            editor.MarkPresetsDirty("updated");
         }
 
         internal void PaintActionZone(object sender, PaintEventArgs e)
@@ -644,7 +644,7 @@ public partial class LauncherForm : Form
                 editor.SelectPresetRow(null);
             editor.RebuildPresetRuleList(true);
             editor.SavePresetRules();
-            editor.ShowPresetStatus("deleted");
+            editor.MarkPresetsDirty("deleted");
         }
 
         internal void OnSoundToggle(object sender, EventArgs e)

@@ -92,8 +92,8 @@ namespace BelbeFen
                     presetAudioVolumes[presetId] = 100;
 
                 UpdatePresetAudioSummary(presetId);
-                RefreshPresetCard(presetId);
-                ReportPresetStatus("updated");
+                UpdatePresetEventCard(presetId);
+                MarkPresetsDirty("updated");
             }
 
             internal void RebuildConfigFields(Dictionary<string, string>? config = null)
@@ -153,12 +153,12 @@ namespace BelbeFen
                         };
                         // Any edit to the gift text refreshes the cards. A change of resolved gift
                         // also updates the preview image.
-                        presetGiftInput.TextChanged += (_, _) => RefreshPresetCards();
+                        presetGiftInput.TextChanged += (_, _) => RebuildPresetRuleList();
                         presetGiftInput.GiftVisualChanged += (_, _) =>
                         {
                             if (presetGiftPreview is not null && presetGiftInput is not null)
                                 SetGiftPresetPreview(presetGiftPreview, presetGiftInput);
-                            RefreshPresetCards();
+                            RebuildPresetRuleList();
                         };
                         giftPickerRow.Controls.Add(presetGiftInput);
                         giftPickerRow.Controls.Add(presetGiftPreview);
@@ -425,8 +425,8 @@ namespace BelbeFen
                     if (state.editor.ShowDialog(dlg) == System.Windows.Forms.DialogResult.OK && state.changed)
                     {
                         RefreshEffectOptions(true);
-                        RefreshPresetCards();
-                        ReportPresetStatus("updated");
+                        RebuildPresetRuleList();
+                        MarkPresetsDirty("updated");
                     }
                 }
                 finally
@@ -622,15 +622,15 @@ namespace BelbeFen
                     // An existing preset needs only its card redrawn. A new one needs the effect
                     // options rebuilt before it can be selected.
                     if (pickerWasEditingPreset)
-                        RefreshPresetCard(pickerModel.sourceRule.Id);
+                        UpdatePresetEventCard(pickerModel.sourceRule.Id);
                     else
                     {
                         RefreshEffectOptions(false);
-                        SelectPreset(pickerModel.sourceRule.Id);
+                        SelectPresetRow(pickerModel.sourceRule.Id);
                     }
 
-                    RefreshPresetCards();
-                    ReportPresetStatus("updated");
+                    RebuildPresetRuleList();
+                    MarkPresetsDirty("updated");
                 }
                 return ok;
             }
