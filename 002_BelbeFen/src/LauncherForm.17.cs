@@ -141,43 +141,44 @@ namespace BelbeFen
                 BackColor = Color.FromArgb(34, 24, 48), StartPosition = FormStartPosition.CenterParent
             };
             Theme.EnableDoubleBuffer(dlg);
+            var state = new GiftToolsDialogState { launcher = this, dlg = dlg, launchAfterSetup = launchAfterSetup, mapPath = mapPath, mapping = mapping, defaultMapping = defaultMapping, effs = effs, giftCatalog = giftCatalog };
             dlg.Paint += DrawLauncherBackdrop;
-            _presetTips = new ToolTip { ShowAlways = true, AutoPopDelay = 15000, InitialDelay = 350, ReshowDelay = 100 };
+            state.presetTips = new ToolTip { ShowAlways = true, AutoPopDelay = 15000, InitialDelay = 350, ReshowDelay = 100 };
             dlg.Disposed += OnPresetSetupDialogDisposed;
             var panelBg = Color.FromArgb(47, 35, 66);
             var panel2Bg = Color.FromArgb(28, 21, 40);
-            var mapShellBack = Color.FromArgb(34, 24, 48);
-            var mapInputBack = Color.FromArgb(31, 35, 46);
-            var mapPreviewBack = Color.FromArgb(53, 44, 66);
-            var colPos = Color.FromArgb(80, 200, 120);
-            var colNeg = Color.FromArgb(255, 100, 100);
-            _giftToolsPreviewAudioAliases = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            _simulatorUserProfiles = LoadPresetSimulatorUserProfiles();
-            _selectedPresetSimulatorUser = FindPresetSimulatorUser(_simulatorUserProfiles, LoadPresetSimulatorSelectedUserId());
-            _refreshPresetSimulatorUserPicker = null;
-            var lblHelp = new Label { Text = L.T("Ready-to-use presets are included. Customize them or start playing now."), ForeColor = Color.FromArgb(158, 166, 186), Font = new Font(UiTypography.FamilyName, 8.8f), Dock = DockStyle.Top, Height = 35, TextAlign = ContentAlignment.MiddleCenter };
+            var mapShellBack = state.mapShellBack = Color.FromArgb(34, 24, 48);
+            var mapInputBack = state.mapInputBack = Color.FromArgb(31, 35, 46);
+            var mapPreviewBack = state.mapPreviewBack = Color.FromArgb(53, 44, 66);
+            var colPos = state.colPos = Color.FromArgb(80, 200, 120);
+            var colNeg = state.colNeg = Color.FromArgb(255, 100, 100);
+            state.giftToolsPreviewAudioAliases = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            state.simulatorUserProfiles = LoadPresetSimulatorUserProfiles();
+            state.selectedPresetSimulatorUser = FindPresetSimulatorUser(state.simulatorUserProfiles, LoadPresetSimulatorSelectedUserId());
+            state.refreshPresetSimulatorUserPicker = null;
+            var lblHelp = state.lblHelp = new Label { Text = L.T("Ready-to-use presets are included. Customize them or start playing now."), ForeColor = Color.FromArgb(158, 166, 186), Font = new Font(UiTypography.FamilyName, 8.8f), Dock = DockStyle.Top, Height = 35, TextAlign = ContentAlignment.MiddleCenter };
 
             // The tick advances a step that wraps at 480. At 55 ms per tick, one full cycle is 480
             // × 55 = 26,400 ms, about 26 s. Only the top 130 pixels of the dialog are repainted.
-            _hintPulseTimer = new System.Windows.Forms.Timer { Interval = 55 };
-            _hintPulseStep = 0;
-            _hintPulseTimer.Tick += (_, _) =>
+            state.hintPulseTimer = new System.Windows.Forms.Timer { Interval = 55 };
+            state.hintPulseStep = 0;
+            state.hintPulseTimer.Tick += (_, _) =>
             {
-                _hintPulseStep = (_hintPulseStep + 1) % 480;
+                state.hintPulseStep = (state.hintPulseStep + 1) % 480;
                 dlg.Invalidate(new Rectangle(0, 0, dlg.ClientSize.Width, 130));
             };
-            _hintPulseTimer.Start();
+            state.hintPulseTimer.Start();
 
             // === Overlay tab ===
-            _overlayBasicAllowed = CurrentGameHasBasicOverlay();
-            _overlayCustomAllowed = CurrentGameHasCustomOverlay();
-            _overlayFilter = LoadGiftOverlayFilter();
-            _overlayPanel = new Panel { Dock = DockStyle.Fill, Height = 600, BackColor = mapShellBack, Padding = new Padding(20, 12, 20, 12) };
-                _overlayPanel.Paint += (s, e) => DrawSurfaceRoundedBorder((Control)s!, e.Graphics);
-            var overlayIntro = new Label { Text = L.T("Overlay for TikTok LIVE Studio"), Location = new Point(20, 13), Size = new Size(_overlayPanel.Width - 40, 28), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, ForeColor = Color.FromArgb(116, 224, 255), Font = new Font(UiTypography.FamilyName, 10f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft };
+            state.overlayBasicAllowed = CurrentGameHasBasicOverlay();
+            state.overlayCustomAllowed = CurrentGameHasCustomOverlay();
+            state.overlayFilter = LoadGiftOverlayFilter();
+            state.overlayPanel = new Panel { Dock = DockStyle.Fill, Height = 600, BackColor = mapShellBack, Padding = new Padding(20, 12, 20, 12) };
+                state.overlayPanel.Paint += (s, e) => DrawSurfaceRoundedBorder((Control)s!, e.Graphics);
+            var overlayIntro = new Label { Text = L.T("Overlay for TikTok LIVE Studio"), Location = new Point(20, 13), Size = new Size(state.overlayPanel.Width - 40, 28), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, ForeColor = Color.FromArgb(116, 224, 255), Font = new Font(UiTypography.FamilyName, 10f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft };
             // The editor is seeded from the mapping's overlays, keyed as in the mapping, and
             // listed with the first element of the built overlay items.
-            _groupEditor = new OverlayGroupsEditor(
+            state.groupEditor = new OverlayGroupsEditor(
                 OverlayGroupDefaults.Seed(GetActiveGameCloudSlug(),
                     mapping.Overlays.ToDictionary(kv => kv.Key, kv => FromGiftMappingOverlay(kv.Value))),
                 BuildGiftOverlayItems(effs, mapping, giftCatalog).Item1)
@@ -202,70 +203,70 @@ namespace BelbeFen
                     return Image.FromStream(bitmapStream);
                 }
             };
-            var overlayBody = new Panel { Location = new Point(20, 80), Size = new Size(_overlayPanel.Width - 40, 190), BackColor = mapShellBack };
-            _overlayPreviewTimer = new System.Windows.Forms.Timer { Interval = 700 };
-            bool suppressOverlaySettingsChange = false;
-            _presetRules = FilterValidPresetRules(mapping.Presets, effs);
+            var overlayBody = new Panel { Location = new Point(20, 80), Size = new Size(state.overlayPanel.Width - 40, 190), BackColor = mapShellBack };
+            state.overlayPreviewTimer = new System.Windows.Forms.Timer { Interval = 700 };
+            state.suppressOverlaySettingsChange = false;
+            state.presetRules = FilterValidPresetRules(mapping.Presets, effs);
             // Only rules with both an id and a path get an audio entry. Volumes are kept for every
             // rule with an id and clamped. Keys ignore case, so two rules whose ids differ only in
             // case map to the same key, and ToDictionary throws on such a pair.
-            _presetAudioPaths = _presetRules.Select(r => NormalizePresetRule(r)).Where(x => !string.IsNullOrWhiteSpace(x.Id) && !string.IsNullOrWhiteSpace(x.Path)).ToDictionary(x => x.Id, x => x.Path, StringComparer.OrdinalIgnoreCase);
-            _presetAudioVolumes = _presetRules.Select(r => NormalizePresetRule(r)).Where(r => !string.IsNullOrWhiteSpace(r.Id)).ToDictionary(r => r.Id, r => ClampPresetAudioVolume(r.LocalAudioVolume), StringComparer.OrdinalIgnoreCase);
-            _effectLabelOverrides = NormalizeEffectLabelOverrides(mapping.EffectLabelOverrides);
-            _artworkDrafts = new EffectArtworkDrafts();
-            _draftDirty = false;
+            state.presetAudioPaths = state.presetRules.Select(r => NormalizePresetRule(r)).Where(x => !string.IsNullOrWhiteSpace(x.Id) && !string.IsNullOrWhiteSpace(x.Path)).ToDictionary(x => x.Id, x => x.Path, StringComparer.OrdinalIgnoreCase);
+            state.presetAudioVolumes = state.presetRules.Select(r => NormalizePresetRule(r)).Where(r => !string.IsNullOrWhiteSpace(r.Id)).ToDictionary(r => r.Id, r => ClampPresetAudioVolume(r.LocalAudioVolume), StringComparer.OrdinalIgnoreCase);
+            state.effectLabelOverrides = NormalizeEffectLabelOverrides(mapping.EffectLabelOverrides);
+            state.artworkDrafts = new EffectArtworkDrafts();
+            state.draftDirty = false;
             dlg.Disposed += (_, _) => SavePendingEffectArtwork(false);
             // A one-slot semaphore lets only one preset save run at a time.
-            _presetSaveLock = new SemaphoreSlim(1, 1);
-            _presetSaveQueue = new LatestPresetSaveQueue(_presetSaveLock);
-            _presetAutoSaveTimer = new System.Windows.Forms.Timer { Interval = 350 };
-            _pendingAutoSaveReason = "updated";
+            state.presetSaveLock = new SemaphoreSlim(1, 1);
+            state.presetSaveQueue = new LatestPresetSaveQueue(state.presetSaveLock);
+            state.presetAutoSaveTimer = new System.Windows.Forms.Timer { Interval = 350 };
+            state.pendingAutoSaveReason = "updated";
             // The timer is stopped and disposed before the queue and semaphore. This keeps a later
             // tick from reaching a disposed save queue or lock.
-            dlg.Disposed += (_, _) => { _presetAutoSaveTimer?.Stop(); _presetAutoSaveTimer?.Dispose(); _presetSaveQueue?.Dispose(); _presetSaveLock?.Dispose(); };
+            dlg.Disposed += (_, _) => { state.presetAutoSaveTimer?.Stop(); state.presetAutoSaveTimer?.Dispose(); state.presetSaveQueue?.Dispose(); state.presetSaveLock?.Dispose(); };
             // The tick stops the timer before saving, so one Start yields at most one save, 350 ms
             // later. _pendingAutoSaveReason is read at tick time, so the last reason set before
             // the tick is the one saved.
-            _presetAutoSaveTimer.Tick += async (_, _) =>
+            state.presetAutoSaveTimer.Tick += async (_, _) =>
             {
-                _presetAutoSaveTimer.Stop();
-                await PersistGiftPresetRulesAsync(_pendingAutoSaveReason, saveDraft: false).ConfigureAwait(false);
+                state.presetAutoSaveTimer.Stop();
+                await PersistGiftPresetRulesAsync(state.pendingAutoSaveReason, saveDraft: false).ConfigureAwait(false);
             };
-            bool copyingOverlay = false;
-            var overlayPreviewStatus = new Label
+            state.copyingOverlay = false;
+            var overlayPreviewStatus = state.overlayPreviewStatus = new Label
             {
                 Dock = DockStyle.Top, Height = 28,
-                Text = _overlayBasicAllowed ? L.T("Live overlay preview") : L.T("Overlay preview requires game access."),
-                ForeColor = _overlayBasicAllowed ? Color.FromArgb(178, 205, 224) : Color.FromArgb(255, 190, 120),
+                Text = state.overlayBasicAllowed ? L.T("Live overlay preview") : L.T("Overlay preview requires game access."),
+                ForeColor = state.overlayBasicAllowed ? Color.FromArgb(178, 205, 224) : Color.FromArgb(255, 190, 120),
                 Font = new Font(UiTypography.FamilyName, 8.8f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft,
                 Padding = new Padding(10, 0, 0, 0), BackColor = Color.FromArgb(16, 22, 28)
             };
-            _overlayPreviewWebView = new WebView2
+            state.overlayPreviewWebView = new WebView2
             {
-                Name = "overlayPreviewWebView", Dock = DockStyle.Fill, Visible = _overlayBasicAllowed,
+                Name = "overlayPreviewWebView", Dock = DockStyle.Fill, Visible = state.overlayBasicAllowed,
                 DefaultBackgroundColor = Color.Transparent
             };
-            _overlayPreviewShell = new Panel { Dock = DockStyle.Fill, Padding = new Padding(12) };
-                _overlayPreviewShell.Paint += (s, e) => DrawSurfaceRoundedBorder((Control)s!, e.Graphics);
+            state.overlayPreviewShell = new Panel { Dock = DockStyle.Fill, Padding = new Padding(12) };
+                state.overlayPreviewShell.Paint += (s, e) => DrawSurfaceRoundedBorder((Control)s!, e.Graphics);
             // The status label is added after the Fill WebView so that it docks first and takes
             // the top 28 pixels. The WebView then fills what remains. If the two Add calls are
             // swapped, the label ends up under the WebView.
-            _overlayPreviewShell.Controls.Add(_overlayPreviewWebView);
-            _overlayPreviewShell.Controls.Add(overlayPreviewStatus);
-            _overlaySourcePage = new Panel { Dock = DockStyle.Fill };
-            _overlaySourcePage.Controls.Add(_groupEditor);
-            _groupEditor.CopyRequested += target => CopyOverlayTargetLinks(target);
+            state.overlayPreviewShell.Controls.Add(state.overlayPreviewWebView);
+            state.overlayPreviewShell.Controls.Add(overlayPreviewStatus);
+            state.overlaySourcePage = new Panel { Dock = DockStyle.Fill };
+            state.overlaySourcePage.Controls.Add(state.groupEditor);
+            state.groupEditor.CopyRequested += target => CopyOverlayTargetLinks(target);
             // An edit refreshes the settings page and reloads the preview. A selection change only
             // refreshes the page.
-            _groupEditor.Edited += () => { suppressOverlaySettingsChange = true; UpdateOverlaySettingsPage(); suppressOverlaySettingsChange = false; _overlayPreviewWebView?.Reload(); };
-            _groupEditor.SelectionChanged += () => { suppressOverlaySettingsChange = true; UpdateOverlaySettingsPage(); suppressOverlaySettingsChange = false; };
-            overlayBody.Controls.Add(_overlaySourcePage);
+            state.groupEditor.Edited += () => { state.suppressOverlaySettingsChange = true; UpdateOverlaySettingsPage(); state.suppressOverlaySettingsChange = false; state.overlayPreviewWebView?.Reload(); };
+            state.groupEditor.SelectionChanged += () => { state.suppressOverlaySettingsChange = true; UpdateOverlaySettingsPage(); state.suppressOverlaySettingsChange = false; };
+            overlayBody.Controls.Add(state.overlaySourcePage);
             // The preview timer is one-shot: it stops itself on each tick. It does nothing until
             // CoreWebView2 is initialised and the overlay server has a URL.
-            _overlayPreviewTimer.Tick += async (_, _) =>
+            state.overlayPreviewTimer.Tick += async (_, _) =>
             {
-                _overlayPreviewTimer?.Stop();
-                if (_overlayPreviewWebView?.CoreWebView2 == null) return;
+                state.overlayPreviewTimer?.Stop();
+                if (state.overlayPreviewWebView?.CoreWebView2 == null) return;
                 string url = GiftOverlayServer.Url;
                 if (string.IsNullOrWhiteSpace(url)) return;
                 try
@@ -273,7 +274,7 @@ namespace BelbeFen
                     // Show items exactly as LIVE Studio sees them; the saved
                     // filter is the single source of truth.
                     UpdateGiftOverlay(sampleMode: true);
-                    _overlayPreviewWebView.CoreWebView2.Navigate(url);
+                    state.overlayPreviewWebView.CoreWebView2.Navigate(url);
                     // Navigate is asynchronous; do not open DevTools until
                     // the new page is document-ready.
                     if (IsDiagnosticBuild)
@@ -281,22 +282,22 @@ namespace BelbeFen
                         await Task.Delay(1500).ConfigureAwait(true);
                         // This check runs again after the 1.5 s delay because the dialog and its
                         // WebView may have been disposed while waiting.
-                        if (_overlayPreviewWebView?.CoreWebView2 != null)
-                            _overlayPreviewWebView.CoreWebView2.OpenDevToolsWindow();
+                        if (state.overlayPreviewWebView?.CoreWebView2 != null)
+                            state.overlayPreviewWebView.CoreWebView2.OpenDevToolsWindow();
                     }
                 }
                 catch (Exception ex) { Logger.Warn("[Gift] Overlay preview navigate failed: " + ex.Message); }
             };
             UpdateOverlaySettingsPage();
-            _overlayPanel.SizeChanged += (_, _) => UpdateOverlaySettingsPage();
-            _overlayPanel.Controls.AddRange(new Control[] { overlayIntro, overlayBody });
+            state.overlayPanel.SizeChanged += (_, _) => UpdateOverlaySettingsPage();
+            state.overlayPanel.Controls.AddRange(new Control[] { overlayIntro, overlayBody });
             ShowOverlaySettingsPage(BuildOverlaySettingsPage());
 
             // Effects with blank ids are left out of every lookup. Ids differing only in case are
             // one key, and the first occurrence wins.
-            var effectChoices = effs.Effects.Where(e => !string.IsNullOrWhiteSpace(e.Id)).Select(e => new GiftEffectChoice(e)).ToList();
-            var effectLabelById = effectChoices.GroupBy(e => e.Effect.Id, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First().ToString(), StringComparer.OrdinalIgnoreCase);
-            var effectById = effectChoices.GroupBy(e => e.Effect.Id, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First().Effect, StringComparer.OrdinalIgnoreCase);
+            var effectChoices = state.effectChoices = effs.Effects.Where(e => !string.IsNullOrWhiteSpace(e.Id)).Select(e => new GiftEffectChoice(e)).ToList();
+            var effectLabelById = state.effectLabelById = effectChoices.GroupBy(e => e.Effect.Id, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First().ToString(), StringComparer.OrdinalIgnoreCase);
+            var effectById = state.effectById = effectChoices.GroupBy(e => e.Effect.Id, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First().Effect, StringComparer.OrdinalIgnoreCase);
             // This maps each effect id, ignoring case, to the index of its first occurrence in
             // effectChoices. Because effectChoices already excludes blank ids and fills
             // effectCombo in the same order, the index matches the combo item index. For example,
@@ -314,40 +315,40 @@ namespace BelbeFen
             presetColumns.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 0f));
             presetPage.Controls.Add(presetColumns);
             var presetListShell = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(25, 26, 38), Padding = new Padding(12), Margin = new Padding(0) };
-            _presetListShell = presetListShell;
+            state.presetListShell = presetListShell;
                 presetListShell.Paint += (s, e) => DrawSurfaceRoundedBorderMuted((Control)s!, e.Graphics);
             var presetToolbarTitle = new Label { Text = L.T("LIVE event → Game action"), Dock = DockStyle.Top, Height = 46, TextAlign = ContentAlignment.MiddleCenter, ForeColor = Color.White, Font = new Font(UiTypography.FamilyName, 15f, FontStyle.Bold) };
             var presetHint = new Label { Text = L.T("Click the left side of a row to choose the stream trigger.\nClick the right side to choose the game effect."), Dock = DockStyle.Top, Height = 0, Visible = false, ForeColor = Color.FromArgb(166, 176, 206), Font = new Font(UiTypography.FamilyName, 8.6f) };
             var presetToolbar = new Panel { Dock = DockStyle.Bottom, Height = 44, BackColor = Color.Transparent, Padding = new Padding(0, 4, 0, 8) };
-            _presetToolbar = presetToolbar;
-            _btnNewTrigger = new Button { Text = L.T("Add interaction"), Size = new Size(126, 32), Location = new Point(0, 4), BackColor = Color.FromArgb(66, 103, 132), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font(UiTypography.FamilyName, 8.8f, FontStyle.Bold), Cursor = Cursors.Hand };
-            _btnNewTrigger.FlatAppearance.BorderSize = 0;
-            _btnLockPresets = new Button { Text = L.T("Lock"), Size = new Size(82, 32), Location = new Point(_btnNewTrigger.Right + 8, 4), BackColor = Color.FromArgb(52, 56, 68), ForeColor = Color.FromArgb(218, 226, 244), FlatStyle = FlatStyle.Flat, Font = new Font(UiTypography.FamilyName, 8.8f, FontStyle.Bold), Cursor = Cursors.Hand };
-            _btnLockPresets.FlatAppearance.BorderColor = Color.FromArgb(84, 92, 118);
-            _btnResetPresets = new Button { Text = L.T("Reset Presets"), Size = new Size(120, 32), Location = new Point(_btnLockPresets.Right + 8, 4), BackColor = Color.FromArgb(92, 42, 52), ForeColor = Color.FromArgb(255, 218, 224), FlatStyle = FlatStyle.Flat, Font = new Font(UiTypography.FamilyName, 8.8f, FontStyle.Bold), Cursor = Cursors.Hand };
-            _btnResetPresets.FlatAppearance.BorderColor = Color.FromArgb(170, 76, 92);
-            _presetActionsLocked = false;
-            _simulationHeader = null;
-            _testEventsButton = null;
-            _testContentToggle = null;
-            _simulatorUserLabel = null;
-            _simulatorUserPicker = null;
-            presetToolbar.Controls.Add(_btnNewTrigger);
-            presetToolbar.Controls.Add(_btnLockPresets);
-            presetToolbar.Controls.Add(_btnResetPresets);
-            _presetRuleList = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, WrapContents = false, FlowDirection = FlowDirection.TopDown, BackColor = Color.Transparent, Padding = new Padding(0, 6, 0, 0) };
-            _presetRuleList.SizeChanged += (_, _) => ResizePresetRuleRows();
+            state.presetToolbar = presetToolbar;
+            state.btnNewTrigger = new Button { Text = L.T("Add interaction"), Size = new Size(126, 32), Location = new Point(0, 4), BackColor = Color.FromArgb(66, 103, 132), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font(UiTypography.FamilyName, 8.8f, FontStyle.Bold), Cursor = Cursors.Hand };
+            state.btnNewTrigger.FlatAppearance.BorderSize = 0;
+            state.btnLockPresets = new Button { Text = L.T("Lock"), Size = new Size(82, 32), Location = new Point(state.btnNewTrigger.Right + 8, 4), BackColor = Color.FromArgb(52, 56, 68), ForeColor = Color.FromArgb(218, 226, 244), FlatStyle = FlatStyle.Flat, Font = new Font(UiTypography.FamilyName, 8.8f, FontStyle.Bold), Cursor = Cursors.Hand };
+            state.btnLockPresets.FlatAppearance.BorderColor = Color.FromArgb(84, 92, 118);
+            state.btnResetPresets = new Button { Text = L.T("Reset Presets"), Size = new Size(120, 32), Location = new Point(state.btnLockPresets.Right + 8, 4), BackColor = Color.FromArgb(92, 42, 52), ForeColor = Color.FromArgb(255, 218, 224), FlatStyle = FlatStyle.Flat, Font = new Font(UiTypography.FamilyName, 8.8f, FontStyle.Bold), Cursor = Cursors.Hand };
+            state.btnResetPresets.FlatAppearance.BorderColor = Color.FromArgb(170, 76, 92);
+            state.presetActionsLocked = false;
+            state.simulationHeader = null;
+            state.testEventsButton = null;
+            state.testContentToggle = null;
+            state.simulatorUserLabel = null;
+            state.simulatorUserPicker = null;
+            presetToolbar.Controls.Add(state.btnNewTrigger);
+            presetToolbar.Controls.Add(state.btnLockPresets);
+            presetToolbar.Controls.Add(state.btnResetPresets);
+            state.presetRuleList = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, WrapContents = false, FlowDirection = FlowDirection.TopDown, BackColor = Color.Transparent, Padding = new Padding(0, 6, 0, 0) };
+            state.presetRuleList.SizeChanged += (_, _) => ResizePresetRuleRows();
             presetToolbar.SizeChanged += (_, _) => PositionPresetToolbarButtons();
             presetListShell.Resize += (_, _) => PositionPresetTestManually();
             // Docking runs from the last added control to the first. The title docks at the very
             // top, the hint goes below it, the toolbar takes the bottom, and the Fill list is
             // sized last. Keep this Add order.
-            presetListShell.Controls.Add(_presetRuleList);
+            presetListShell.Controls.Add(state.presetRuleList);
             presetListShell.Controls.Add(presetToolbar);
             presetListShell.Controls.Add(presetHint);
             presetListShell.Controls.Add(presetToolbarTitle);
             var presetEditor = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(22, 24, 36), Padding = new Padding(14), Margin = new Padding(0) };
-            _presetEditor = presetEditor;
+            state.presetEditor = presetEditor;
                 presetEditor.Paint += (s, e) => DrawSurfaceRoundedBorderMuted((Control)s!, e.Graphics);
             presetColumns.Controls.Add(presetListShell, 0, 0);
             presetColumns.Controls.Add(presetEditor, 1, 0);
@@ -362,66 +363,66 @@ namespace BelbeFen
             presetEditor.Controls.Add(guide);
             presetEditor.Controls.Add(detailTitle);
             presetEditor.Controls.Add(actions);
-            _giftSimulator = new TikTokGiftSimulator();
-            _simulationQuantities = "1";
-            _simulationDuplicate = false;
-            _simulationEnd = false;
-            _simulationButtons = new List<Button>();
-            _giftDelivery = new GiftSimulationQueue();
-            _giftDeliveryBusy = false;
-            _receivedGiftFrames = new Queue<string>();
+            state.giftSimulator = new TikTokGiftSimulator();
+            state.simulationQuantities = "1";
+            state.simulationDuplicate = false;
+            state.simulationEnd = false;
+            state.simulationButtons = new List<Button>();
+            state.giftDelivery = new GiftSimulationQueue();
+            state.giftDeliveryBusy = false;
+            state.receivedGiftFrames = new Queue<string>();
             // This overrides the toolbar's initial 44-pixel height to make room for the test
             // controls.
-            _presetToolbar.Height = 64;
-            _testEventsButton = new Button { Text = L.T("Test Settings"), Size = new Size(120, 32), Location = new Point(_btnResetPresets.Right + 12, 4), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(35, 97, 78), ForeColor = Color.White, Cursor = Cursors.Hand };
-            presetToolbar.Controls.Add(_testEventsButton);
-            _testContentToggle = new CheckBox { Text = L.T("Show test content"), AutoSize = true, ForeColor = Color.FromArgb(240, 199, 92), Visible = IsStagingLauncherConfig(), Checked = ShowStagingTestContent };
-            presetToolbar.Controls.Add(_testContentToggle);
+            state.presetToolbar.Height = 64;
+            state.testEventsButton = new Button { Text = L.T("Test Settings"), Size = new Size(120, 32), Location = new Point(state.btnResetPresets.Right + 12, 4), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(35, 97, 78), ForeColor = Color.White, Cursor = Cursors.Hand };
+            presetToolbar.Controls.Add(state.testEventsButton);
+            state.testContentToggle = new CheckBox { Text = L.T("Show test content"), AutoSize = true, ForeColor = Color.FromArgb(240, 199, 92), Visible = IsStagingLauncherConfig(), Checked = ShowStagingTestContent };
+            presetToolbar.Controls.Add(state.testContentToggle);
             // Demo artwork is stored as an empty string so it doesn't count as official artwork.
             // Unlike the effect lookups above, this dictionary uses the default case-sensitive
             // comparer and covers all effects.
-            _officialArtwork = effs.Effects.ToDictionary(e => e.Id, e => EffectArtworkDemo.IsDemo(e.OverlayImage) ? "" : e.OverlayImage!);
-            _btnLockPresets.Visible = false;
+            state.officialArtwork = effs.Effects.ToDictionary(e => e.Id, e => EffectArtworkDemo.IsDemo(e.OverlayImage) ? "" : e.OverlayImage!);
+            state.btnLockPresets.Visible = false;
             presetToolbar.SizeChanged += (_, _) => UpdatePresetToolbarLayout();
             // Relayout runs whenever a button's text changes, since button widths depend on their
             // text.
-            foreach (var item in new[] { _btnNewTrigger, _btnLockPresets, _btnResetPresets, _testEventsButton })
+            foreach (var item in new[] { state.btnNewTrigger, state.btnLockPresets, state.btnResetPresets, state.testEventsButton })
                 item.TextChanged += (_, _) => UpdatePresetToolbarLayout();
             UpdatePresetToolbarLayout();
             var simulationHeader = new GroupBox { Text = L.T("Test Settings"), Size = new Size(700, 126), Visible = false,
                 ForeColor = Color.FromArgb(168, 210, 240), BackColor = Color.FromArgb(28, 38, 52), Font = new Font(UiTypography.FamilyName, 8f, FontStyle.Bold) };
-            _simulationHeader = simulationHeader;
+            state.simulationHeader = simulationHeader;
             presetListShell.Controls.Add(simulationHeader);
             simulationHeader.BringToFront();
-            _testEventsButton.Click += (_, _) => OpenTestPanelForCurrentPresetEvent();
-            var deliveryStatus = new Label { Text = L.T("Pending messages: 0"), AutoSize = true, Location = new Point(12, 61), ForeColor = Color.FromArgb(168, 190, 220) };
-            _giftDeliveryStatus = deliveryStatus;
+            state.testEventsButton.Click += (_, _) => OpenTestPanelForCurrentPresetEvent();
+            var deliveryStatus = state.deliveryStatus = new Label { Text = L.T("Pending messages: 0"), AutoSize = true, Location = new Point(12, 61), ForeColor = Color.FromArgb(168, 190, 220) };
+            state.deliveryStatus = deliveryStatus;
             var openTestButton = new Button { Text = "⚙ " + L.T("Test Settings"), Location = new Point(12, 86), Size = new Size(156, 28), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(32, 64, 83), ForeColor = Color.FromArgb(210, 234, 246), Cursor = Cursors.Hand };
             openTestButton.FlatAppearance.BorderColor = Color.FromArgb(70, 118, 148);
-            _simulationHeader.Controls.AddRange(new Control[] { openTestButton, deliveryStatus });
+            state.simulationHeader.Controls.AddRange(new Control[] { openTestButton, deliveryStatus });
             openTestButton.Click += (_, _) => OpenTestPanelForCurrentPresetEvent();
-            var comboIndicators = new List<(Control Control, Action Clear)>();
-            var eventTypeCombo = MakeCombo(280); eventTypeCombo.Items.AddRange(AllowedPresetEventChoices);
-            var effectCombo = MakeCombo(280);
+            var comboIndicators = state.comboIndicators = new List<(Control Control, Action Clear)>();
+            var eventTypeCombo = state.eventTypeCombo = MakeCombo(280); eventTypeCombo.Items.AddRange(AllowedPresetEventChoices);
+            var effectCombo = state.effectCombo = MakeCombo(280);
             effectCombo.Items.AddRange(effectChoices.Cast<object>().ToArray());
-            var configFields = new FlowLayoutPanel { Width = 500, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Color.Transparent, Margin = new Padding(0, 0, 0, 6) };
-            _giftConfigFields = configFields;
-            _presetGiftInput = null;
-            _presetGiftPreview = null;
-            _presetLikeCount = null;
-            _presetAllLikeCount = null;
-            _presetChatText = null;
-            _selectedPresetId = null;
-            _simulatorUserLabel = new Label { Text = L.T("User"), AutoSize = false, ForeColor = Color.FromArgb(168, 190, 220), BackColor = Color.Transparent, Font = new Font(UiTypography.FamilyName, 8f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleRight };
-            _simulatorUserPicker = CreatePresetSimulatorUserPicker();
-            _simulationHeader.Controls.AddRange(new Control[] { _simulatorUserLabel, _simulatorUserPicker });
+            var configFields = state.configFields = new FlowLayoutPanel { Width = 500, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Color.Transparent, Margin = new Padding(0, 0, 0, 6) };
+            state.configFields = configFields;
+            state.presetGiftInput = null;
+            state.presetGiftPreview = null;
+            state.presetLikeCount = null;
+            state.presetAllLikeCount = null;
+            state.presetChatText = null;
+            state.selectedPresetId = null;
+            state.simulatorUserLabel = new Label { Text = L.T("User"), AutoSize = false, ForeColor = Color.FromArgb(168, 190, 220), BackColor = Color.Transparent, Font = new Font(UiTypography.FamilyName, 8f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleRight };
+            state.simulatorUserPicker = CreatePresetSimulatorUserPicker();
+            state.simulationHeader.Controls.AddRange(new Control[] { state.simulatorUserLabel, state.simulatorUserPicker });
             PositionPresetTestManually();
             // Received frames are pumped every 50 ms. The catch keeps a failed frame from escaping
             // this async void handler onto the UI message loop, which would end the loop rather
             // than just skip one frame.
-            _giftSimulationTimer = new System.Windows.Forms.Timer { Interval = 50 };
-            _giftSimulationTimer.Tick += async (_, _) => { try { await SendReceivedGiftFrameAsync().ConfigureAwait(true); } catch (Exception ex) { Logger.Warn("[Gift] Received game frame failed: " + ex.Message); } };
-            _giftSimulationTimer.Start();
+            state.giftSimulationTimer = new System.Windows.Forms.Timer { Interval = 50 };
+            state.giftSimulationTimer.Tick += async (_, _) => { try { await SendReceivedGiftFrameAsync().ConfigureAwait(true); } catch (Exception ex) { Logger.Warn("[Gift] Received game frame failed: " + ex.Message); } };
+            state.giftSimulationTimer.Start();
             dlg.FormClosed += (_, _) => StopGiftSimulation();
             var eventTypeLabel = MakeLabel(L.T("Stream Event"), 22, new Font(UiTypography.FamilyName, 8.8f, FontStyle.Bold));
             var effectLabel = MakeLabel(L.T("Game Effect"), 22, new Font(UiTypography.FamilyName, 8.8f, FontStyle.Bold));
@@ -436,27 +437,27 @@ namespace BelbeFen
             actions.Controls.Add(addButton);
             actions.Controls.Add(newButton);
             newButton.Click += (_, _) => StartNewGiftMappingForm();
-            _btnNewTrigger.Click += (_, _) => StartNewGiftMappingForm();
-            _btnLockPresets.Click += (_, _) => SetGiftPresetActionsLocked(!_presetActionsLocked);
-            _btnResetPresets.Click += (_, _) => ResetGiftPresetRulesToDefault();
+            state.btnNewTrigger.Click += (_, _) => StartNewGiftMappingForm();
+            state.btnLockPresets.Click += (_, _) => SetGiftPresetActionsLocked(!state.presetActionsLocked);
+            state.btnResetPresets.Click += (_, _) => ResetGiftPresetRulesToDefault();
             addButton.Click += (_, _) => { if (SavePresetRuleFromCurrentForm(true)) UpdateSimulationHeaderForSelectedRule(); };
             // The header is refreshed immediately and again after the current message is
             // processed.
-            _testContentToggle.CheckedChanged += (_, _) => { _stagingTestContentEnabled = _testContentToggle.Checked; UpdateSimulationHeaderForSelectedRule(); UpdateGiftToolsPreviewAudioPlaybackState(); BeginInvoke(new Action(UpdateSimulationHeaderForSelectedRule)); };
+            state.testContentToggle.CheckedChanged += (_, _) => { _stagingTestContentEnabled = state.testContentToggle.Checked; UpdateSimulationHeaderForSelectedRule(); UpdateGiftToolsPreviewAudioPlaybackState(); BeginInvoke(new Action(UpdateSimulationHeaderForSelectedRule)); };
 
             // Passing null clears the selection and only rebuilds the list. Otherwise the trigger
             // and effect are loaded, then artwork is resolved in order: the installed local copy,
             // the design as a file path, a preview source read from the file, and finally the
             // effect's own artwork. A remote test effect with an empty gift preview gets the
             // default gift name.
-            void setSelectedPreset(LauncherForm.GiftPresetRule? rule) { DismissGuideIntroForPresetEditing(); if (rule == null) { _selectedPresetId = null; RebuildPresetRuleList(); return; } rule = NormalizePresetRule(rule); _selectedPresetId = rule.Id; _giftPoolPreviewScope = null; DisposeGiftToolsPreviewAudio(); SelectTriggerPart(rule.EventType, rule.EventConfig); SelectEffect(rule.EffectId, rule.EffectConfig); LoadTriggerConfig(rule.EventType, rule.EventConfig); if (IsRemoteTestEffect(_activePresetEffectChoice) && _presetGiftPreview != null && string.IsNullOrWhiteSpace(_presetGiftPreview.Text)) _presetGiftPreview.Text = DefaultPresetGiftName; var design = GetPresetArtworkForLiveEffect(rule.EffectId); if (!string.IsNullOrWhiteSpace(design) && File.Exists(InstalledGiftImageLocalPath(design!))) SetGiftPreviewImage(InstalledGiftImageLocalPath(design!)!); else if (!string.IsNullOrWhiteSpace(design) && File.Exists(design)) SetGiftPreviewImage(design); else if (!string.IsNullOrWhiteSpace(design) && TryGetGiftPreviewSourceFromFile(design, out string? source)) SetGiftPreviewImage(source!); else if (_activePresetEffectChoice != null) PreviewGiftArtwork(_activePresetEffectChoice.Effect); RebuildPresetRuleList(); HideGiftSimulationControls(false); }
+            void setSelectedPreset(LauncherForm.GiftPresetRule? rule) { DismissGuideIntroForPresetEditing(); if (rule == null) { state.selectedPresetId = null; RebuildPresetRuleList(); return; } rule = NormalizePresetRule(rule); state.selectedPresetId = rule.Id; _giftPoolPreviewScope = null; DisposeGiftToolsPreviewAudio(); SelectTriggerPart(rule.EventType, rule.EventConfig); SelectEffect(rule.EffectId, rule.EffectConfig); LoadTriggerConfig(rule.EventType, rule.EventConfig); if (IsRemoteTestEffect(_activePresetEffectChoice) && state.presetGiftPreview != null && string.IsNullOrWhiteSpace(state.presetGiftPreview.Text)) state.presetGiftPreview.Text = DefaultPresetGiftName; var design = GetPresetArtworkForLiveEffect(rule.EffectId); if (!string.IsNullOrWhiteSpace(design) && File.Exists(InstalledGiftImageLocalPath(design!))) SetGiftPreviewImage(InstalledGiftImageLocalPath(design!)!); else if (!string.IsNullOrWhiteSpace(design) && File.Exists(design)) SetGiftPreviewImage(design); else if (!string.IsNullOrWhiteSpace(design) && TryGetGiftPreviewSourceFromFile(design, out string? source)) SetGiftPreviewImage(source!); else if (_activePresetEffectChoice != null) PreviewGiftArtwork(_activePresetEffectChoice.Effect); RebuildPresetRuleList(); HideGiftSimulationControls(false); }
             // With no rules, this starts with nothing selected.
-            setSelectedPreset(_presetRules.FirstOrDefault());
+            setSelectedPreset(state.presetRules.FirstOrDefault());
             SetGiftPresetActionsLocked(false);
 
             var isStandalone = false;
-            var btnBar = new Panel { Dock = DockStyle.Bottom, Height = isStandalone ? 52 : 0, BackColor = panel2Bg, Visible = isStandalone };
-            var btnSaveDefault = new Button { Text = L.T("Save As Default"), Size = new Size(170, 36), BackColor = Color.FromArgb(72, 143, 92), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = Theme.SidebarFont, Cursor = Cursors.Hand };
+            var btnBar = state.btnBar = new Panel { Dock = DockStyle.Bottom, Height = isStandalone ? 52 : 0, BackColor = panel2Bg, Visible = isStandalone };
+            var btnSaveDefault = state.btnSaveDefault = new Button { Text = L.T("Save As Default"), Size = new Size(170, 36), BackColor = Color.FromArgb(72, 143, 92), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = Theme.SidebarFont, Cursor = Cursors.Hand };
             btnSaveDefault.FlatAppearance.BorderSize = 0;
             btnBar.Layout += (_, _) => PositionGiftMappingActions();
             PositionGiftMappingActions();
@@ -498,18 +499,18 @@ namespace BelbeFen
 
             // === Tab bar ===
             var dialogBody = new Panel { Dock = DockStyle.Fill, BackColor = mapShellBack };
-            var tabBar = new Panel { Dock = DockStyle.Top, Height = 38, BackColor = mapShellBack, Padding = new Padding(0) };
+            var tabBar = state.tabBar = new Panel { Dock = DockStyle.Top, Height = 38, BackColor = mapShellBack, Padding = new Padding(0) };
                 tabBar.Paint += DrawGiftTabBar;
             var giftContentHost = new Panel { Dock = DockStyle.Fill, BackColor = mapShellBack };
-            _mappingTabPage = new Panel { Dock = DockStyle.Fill, BackColor = mapShellBack };
-            _overlayTabPage = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(22, 22, 34), Visible = false };
-            _audioTabPage = new Panel { Dock = DockStyle.Fill, BackColor = mapShellBack, Visible = false };
+            state.mappingTabPage = new Panel { Dock = DockStyle.Fill, BackColor = mapShellBack };
+            state.overlayTabPage = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(22, 22, 34), Visible = false };
+            state.audioTabPage = new Panel { Dock = DockStyle.Fill, BackColor = mapShellBack, Visible = false };
 
-            var btnPresetsTab = MakeTabButton(L.T("Presets"), true);
+            var btnPresetsTab = state.btnPresetsTab = MakeTabButton(L.T("Presets"), true);
             btnPresetsTab.Location = new Point(0, 0);
-            var btnOverlayTab = MakeTabButton(L.T("Overlay"), false);
+            var btnOverlayTab = state.btnOverlayTab = MakeTabButton(L.T("Overlay"), false);
             btnOverlayTab.Location = new Point(btnPresetsTab.Right, 0);
-            var btnAudioTab = MakeTabButton(L.T("Audio"), false);
+            var btnAudioTab = state.btnAudioTab = MakeTabButton(L.T("Audio"), false);
             btnAudioTab.Location = new Point(btnOverlayTab.Right, 0);
 
             void selectTab(string tab) { SelectGiftTab(tab); btnPresetsTab.Invalidate(); btnOverlayTab.Invalidate(); btnAudioTab.Invalidate(); }
@@ -517,16 +518,16 @@ namespace BelbeFen
             btnOverlayTab.Click += (_, _) => selectTab("Overlay");
             btnAudioTab.Click += (_, _) => selectTab("Audio");
 
-            _mappingTabPage.Controls.Add(presetPage);
-            _mappingTabPage.Controls.Add(lblHelp);
-            _overlayTabPage.Controls.Add(_overlayPanel);
-            _audioTabPage.Controls.Add(BuildPresetAudioTabContent());
+            state.mappingTabPage.Controls.Add(presetPage);
+            state.mappingTabPage.Controls.Add(lblHelp);
+            state.overlayTabPage.Controls.Add(state.overlayPanel);
+            state.audioTabPage.Controls.Add(BuildPresetAudioTabContent());
 
             // All three tab pages fill the same host and overlap. The Visible flag decides which
             // one shows, and only the mappings page starts visible.
-            giftContentHost.Controls.Add(_audioTabPage);
-            giftContentHost.Controls.Add(_overlayTabPage);
-            giftContentHost.Controls.Add(_mappingTabPage);
+            giftContentHost.Controls.Add(state.audioTabPage);
+            giftContentHost.Controls.Add(state.overlayTabPage);
+            giftContentHost.Controls.Add(state.mappingTabPage);
 
             // The Audio tab button stays hidden; the audio page is still built and can be selected
             // in code.
@@ -542,22 +543,22 @@ namespace BelbeFen
             // The setup flow hides the tab bar and navigates through the start bar instead.
             tabBar.Visible = !launchAfterSetup;
 
-            _guideStartButton = null;
-            _guidePulse = new GuideAttentionState();
+            state.guideStartButton = null;
+            state.guidePulse = new GuideAttentionState();
             dlg.Disposed += OnGuideSetupDialogDisposed;
-            _guideReplayButton = null;
-            _quickGuide = new PresetQuickGuide(launchAfterSetup);
-            _guideInput = new GuideInputGuard(dlg, _quickGuide);
+            state.guideReplayButton = null;
+            state.quickGuide = new PresetQuickGuide(launchAfterSetup);
+            state.guideInput = new GuideInputGuard(dlg, state.quickGuide);
             dlg.Disposed += (_, _) => DisposeGuideInput();
-            _guideAnchor = null;
+            state.guideAnchor = null;
             dlg.Resize += (_, _) => SyncGuideAnchorToMatchingControl();
-            _quickGuide.StepChanged += SetGuideSelectedStep;
+            state.quickGuide.StepChanged += SetGuideSelectedStep;
             // In Intro mode, dismissing the guide calls Close on the launcher form itself, not on
             // dlg. Other modes record the guide refresh as completed.
-            _quickGuide.Dismissed += () => { if (_quickGuide.Mode == PresetQuickGuide.GuideMode.Intro) Close(); else PersistGuideRefreshCompleted(); };
+            state.quickGuide.Dismissed += () => { if (state.quickGuide.Mode == PresetQuickGuide.GuideMode.Intro) Close(); else PersistGuideRefreshCompleted(); };
             // The button is at least 116 pixels wide, or the text width plus 28 if that is wider.
             var replayButton = new Button { Text = L.T("Quick Guide"), Dock = DockStyle.Right, Width = Math.Max(116, TextRenderer.MeasureText(L.T("Quick Guide"), Theme.BodyFont).Width + 28), FlatStyle = FlatStyle.Flat, BackColor = panelBg, ForeColor = Color.FromArgb(255, 219, 132), Font = Theme.BodyFont, Cursor = Cursors.Hand };
-            _guideReplayButton = replayButton;
+            state.guideReplayButton = replayButton;
             replayButton.FlatAppearance.BorderSize = 0;
             replayButton.Click += (_, _) => ReplayPresetGuideFromBeginning();
             tabBar.Controls.Add(replayButton);
@@ -573,7 +574,7 @@ namespace BelbeFen
             if (isStandalone) btnBar.Controls.Add(btnSaveDefault);
             dlg.Controls.Add(dialogBody);
             if (isStandalone) dlg.Controls.Add(btnBar);
-            dlg.Controls.Add(_quickGuide);
+            dlg.Controls.Add(state.quickGuide);
             dlg.Shown += AutoSizeTabsToText;
 
             if (launchAfterSetup)
@@ -581,7 +582,7 @@ namespace BelbeFen
                 var startBar = new Panel { Dock = DockStyle.Bottom, Height = 78, Padding = new Padding(16, 12, 16, 12), BackColor = panel2Bg };
                 var startHint = new Label { Text = L.T("Ready? Save your settings and start playing."), Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Color.FromArgb(190, 197, 214), Font = Theme.BodyFont };
                 var startButton = new Button { Text = L.T("▶ Start Game"), Dock = DockStyle.Right, Width = 224, BackColor = Color.FromArgb(248, 201, 84), ForeColor = Color.FromArgb(28, 25, 19), FlatStyle = FlatStyle.Flat, Font = new Font(UiTypography.FamilyName, 13f, FontStyle.Bold), Cursor = Cursors.Hand };
-                _guideStartButton = startButton;
+                state.guideStartButton = startButton;
                 startButton.FlatAppearance.BorderSize = 0;
                 startButton.FlatAppearance.MouseOverBackColor = Color.FromArgb(255, 218, 118);
                 startBar.Controls.Add(startHint);
