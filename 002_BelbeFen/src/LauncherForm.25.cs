@@ -293,7 +293,7 @@ namespace BelbeFen
             }
 
             internal GiftMappingFile BuildMappingDocument() {
-                var doc = launcher.CreateGiftMappingDocument(presetRules, GetOverlayOptions(), GetActiveOverlayGroup(), effectLabels: effectLabelOverrides);
+                var doc = launcher.CreateGiftMappingDocument(presetRules, GetOverlayOptions(), GetActiveOverlayGroup(), effectLabelOverrides: effectLabelOverrides);
             ApplyOverlayData(doc);
             return doc;
             }

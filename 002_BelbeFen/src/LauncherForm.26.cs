@@ -86,11 +86,11 @@ namespace BelbeFen
             {
                 // With no rule, selection is cleared and the editor resets to a gift trigger with
                 // no config and the first effect, if there is one.
-                if (rule == null) { SelectPresetRow(null); LoadPresetEventSelection("gift", null); if (effectCombo.Items.Count > 0) effectCombo.SelectedIndex = 0; return; }
+                if (rule == null) { SelectPresetRow(null); SelectEventType("gift", null); if (effectCombo.Items.Count > 0) effectCombo.SelectedIndex = 0; return; }
                 rule = NormalizePresetRule(rule);
                 SelectPresetRow(rule.Id);
-                LoadPresetEventSelection(rule.EventType, rule.EventConfig);
-                SelectPresetEffect(rule.EffectId);
+                SelectEventType(rule.EventType, rule.EventConfig);
+                SelectEffect(rule.EffectId);
             }
 
             internal int GetPresetRuleListScrollY()
@@ -132,7 +132,7 @@ namespace BelbeFen
                 // presetRuleList.Controls during the loop.
                 foreach (Control child in presetRuleList.Controls.Cast<Control>().ToArray()) child.Dispose();
                 presetRuleList.Controls.Clear();
-                foreach (GiftPresetRule rule in presetRules.Select(NormalizePresetRule)) presetRuleList.Controls.Add(CreatePresetRuleCard(rule));
+                foreach (GiftPresetRule rule in presetRules.Select(NormalizePresetRule)) presetRuleList.Controls.Add(BuildPresetCard(rule));
                 presetRuleList.ResumeLayout();
                 UpdatePresetRowWidths();
                 // Freshly created delete buttons start enabled, so the lock state is reapplied
@@ -304,7 +304,7 @@ namespace BelbeFen
                 // height.
                 int scrollY = GetPresetRuleListScrollY();
                 int index = presetRuleList.Controls.GetChildIndex(card);
-                Panel replacement = CreatePresetRuleCard(rule);
+                Panel replacement = BuildPresetCard(rule);
                 // UpdatePresetRowWidths is not run for a single-card swap, so the replacement
                 // copies width and margin here.
                 replacement.Width = GetPresetCardWidth();
@@ -331,7 +331,7 @@ namespace BelbeFen
                 // A stored audio path for this id overrides the rule's own, trimmed. The volume
                 // always comes from GetPresetSoundVolume.
                 if (presetAudioPaths.TryGetValue(rule.Id, out string? localAudioPath)) rule.LocalAudioPath = localAudioPath.Trim();
-                rule.LocalAudioVolume = GetPresetSoundVolume(rule.Id);
+                rule.LocalAudioVolume = GetPresetAudioVolume(rule.Id);
                 // Normalized again because the audio fields changed after the first pass.
                 return NormalizePresetRule(rule);
             }
@@ -354,7 +354,7 @@ namespace BelbeFen
 
             internal string GetSimulatorUserPickerText()
             {
-                string text = GetSimulatorUserProfile()?.DisplayName ?? L.T("Set User");
+                string text = GetSelectedSimulatorUser()?.DisplayName ?? L.T("Set User");
                 text = text.Trim();
                 // Names over 14 characters become 11 characters plus "...", so the result is still
                 // 14 long.
@@ -373,7 +373,7 @@ namespace BelbeFen
                 eventName = "";
                 error = "";
                 data = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                PresetSimulatorUserProfile? user = suppliedProfile ?? GetSimulatorUserProfile();
+                PresetSimulatorUserProfile? user = suppliedProfile ?? GetSelectedSimulatorUser();
                 if (!IsPresetSimulatorUserProfileConfigured(user))
                 {
                     error = "Configure a simulator user before simulating this preset.";

@@ -59,7 +59,7 @@ public partial class LauncherForm : Form
         /// </summary>
         internal void OnPresetDraftSaved(object? sender, EventArgs e)
         {
-            var draft = ReadPresetDraft(out var error);
+            var draft = BuildPresetDraft(out var error);
             if (draft == null)
             {
                 LauncherDialog.Show(dlg, error, L.T("Presets"));
@@ -205,11 +205,11 @@ public partial class LauncherForm : Form
                     L.T("Presets"));
                 return false;
             }
-            saveDoc = launcher.CreateGiftMappingDocument(rules, CurrentOverlayOptions(), CurrentAlertOptions(),
+            saveDoc = launcher.CreateGiftMappingDocument(rules, GetOverlayOptions(), GetActiveOverlayGroup(),
                 presetsCustomized, effectLabelOverrides);
             // ApplyEditorSettings runs before the snapshot because the snapshot is built from
             // saveDoc.Overlay.
-            ApplyEditorSettings(saveDoc);
+            ApplyOverlayData(saveDoc);
             saveDoc.OverlaySnapshot = launcher.BuildGiftOverlaySnapshot(effs, saveDoc, giftCatalog,
                 FromGiftMappingOverlay(saveDoc.Overlay));
             return true;
@@ -223,7 +223,7 @@ public partial class LauncherForm : Form
             launcher._presetRuntimeMapping = mapping;
             launcher._presetRuntimeGameKey = launcher.GetActiveGameKey();
             launcher._presetRuntimeLoadedAtUtc = DateTime.UtcNow;
-            ApplyOverlayOptions(launcher.EffectiveGiftOverlayOptions(CurrentOverlayOptions()));
+            ConfigureOverlayService(launcher.EffectiveGiftOverlayOptions(GetOverlayOptions()));
         }
 
         internal async Task<bool> FlushPresetSaveAsync(GiftMappingFile saveDoc, string reason,

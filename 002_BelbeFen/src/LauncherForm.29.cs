@@ -37,7 +37,7 @@ public partial class LauncherForm : Form
             // Whatever the simulator has buffered goes into the delivery queue stamped with the
             // current tick, so the combo trigger below is broadcast after those gifts are queued.
             giftDelivery.Enqueue(giftSimulator.Flush(Environment.TickCount64), Environment.TickCount64);
-            await BroadcastComboTriggerAsync();
+            await DeliverPendingGiftsAsync();
             // Indicators whose control is disposed are dropped before the callbacks run, so no
             // callback touches a closed control.
             comboIndicators.RemoveAll(item => item.Item1.IsDisposed);
@@ -67,7 +67,7 @@ public partial class LauncherForm : Form
                 return;
             }
 
-            if (!TryBuildMappingFile(false, out GiftMappingFile mappingFile))
+            if (!TryBuildSaveDocument(false, out GiftMappingFile mappingFile))
             {
                 return;
             }
@@ -98,18 +98,18 @@ public partial class LauncherForm : Form
                 // keeps the user's override.
                 launcher.DeletePersistedGiftMappingOverrideIfExists();
                 launcher.CaptureActiveDefaultGiftMapping();
-                ApplySavedMapping(mappingFile);
+                ApplySavedDocument(mappingFile);
                 // The game is told to reload only after the mapping is applied locally, so it
                 // reads the files just written.
                 await launcher.SendGameCommand("reload_gift_mapping");
                 dlg.Close();
                 if (savesToSource)
                 {
-                    launcher.LogMessage(wroteRuntime ? ("[Presets] Default mapping saved to runtime and source: " + save.defaultMapPath) : ("[Presets] Default mapping saved to source: " + save.defaultMapPath), ColorGift, forPreviewLog: true);
+                    launcher.LogMessage(wroteRuntime ? ("[Presets] Default mapping saved to runtime and source: " + save.defaultMapPath) : ("[Presets] Default mapping saved to source: " + save.defaultMapPath), ColorGift, showInUI: true);
                 }
                 else
                 {
-                    launcher.LogMessage(wroteRuntime ? ("[Presets] Saved default mapping to current package cache and runtime: " + save.defaultMapPath) : ("[Presets] Saved default mapping to current package cache: " + save.defaultMapPath), ColorGift, forPreviewLog: true);
+                    launcher.LogMessage(wroteRuntime ? ("[Presets] Saved default mapping to current package cache and runtime: " + save.defaultMapPath) : ("[Presets] Saved default mapping to current package cache: " + save.defaultMapPath), ColorGift, showInUI: true);
                 }
             }
             catch (Exception ex)
@@ -154,7 +154,7 @@ public partial class LauncherForm : Form
                 Nickname = EffectTestPanel.ViewerName(viewer),
                 Avatar = EffectTestPanel.Avatar(viewer)
             };
-            if (!TryBuildPresetEvent(rule, out string group, out Dictionary<string, string> data, out string message, profile))
+            if (!TryCreatePresetSimulatedPacket(rule, out string group, out Dictionary<string, string> data, out string message, profile))
             {
                 // A rule that cannot form an event throws, unlike a missing rule, which returns 0.
                 throw new InvalidOperationException(message);
@@ -171,7 +171,7 @@ public partial class LauncherForm : Form
             }
 
             int result = await launcher.BroadcastEvent(group, data);
-            launcher.LogMessage($"[Sim] {profile.DisplayName}: {PresetEventLabel(rule)} → {GetEffectDisplayLabel(rule.EffectId)}", ColorGift, forPreviewLog: true);
+            launcher.LogMessage($"[Sim] {profile.DisplayName}: {PresetEventLabel(rule)} → {GetEffectDisplayLabel(rule.EffectId)}", ColorGift, showInUI: true);
             return result;
         }
 
@@ -181,7 +181,7 @@ public partial class LauncherForm : Form
             await launcher.SendGameAudioSettingsCommand();
             await launcher.SendGameCommand("reload_audio_overrides");
             launcher.RefreshLauncherGameAudioRuntimeSlots();
-            launcher.LogMessage(applied ? "[Audio] Game audio overrides updated." : "[Audio] Game audio saved locally. It will apply when this game starts.", ColorGift, forPreviewLog: true);
+            launcher.LogMessage(applied ? "[Audio] Game audio overrides updated." : "[Audio] Game audio saved locally. It will apply when this game starts.", ColorGift, showInUI: true);
         }
 
         private async Task PushGameAudioVolumesAsync()
@@ -233,12 +233,12 @@ public partial class LauncherForm : Form
             {
                 try
                 {
-                    if (dlg.IsDisposed || !TryBuildMappingFile(mapping.PresetsCustomized, out GiftMappingFile mappingFile))
+                    if (dlg.IsDisposed || !TryBuildSaveDocument(mapping.PresetsCustomized, out GiftMappingFile mappingFile))
                     {
                         return;
                     }
 
-                    if (await launcher.CopyGiftOverlayLink(SelectedOverlayGroup(), SelectedOverlayOptions(), false, effs, mappingFile))
+                    if (await launcher.CopyGiftOverlayLink(GetActiveOverlayGroup(), GetOverlayOptions(), false, effs, mappingFile))
                     {
                         groupEditor.ShowCopied(groupEditor.ActiveId);
                     }

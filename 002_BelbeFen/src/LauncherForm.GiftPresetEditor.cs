@@ -91,7 +91,7 @@ namespace BelbeFen
                 if (!presetAudioVolumes.ContainsKey(presetId))
                     presetAudioVolumes[presetId] = 100;
 
-                UpdatePresetAudioSummary(presetId);
+                UpdatePresetEventCard(presetId);
                 UpdatePresetEventCard(presetId);
                 MarkPresetsDirty("updated");
             }
@@ -157,7 +157,7 @@ namespace BelbeFen
                         presetGiftInput.GiftVisualChanged += (_, _) =>
                         {
                             if (presetGiftPreview is not null && presetGiftInput is not null)
-                                SetGiftPresetPreview(presetGiftPreview, presetGiftInput);
+                                UpdateGiftPreview(presetGiftPreview, presetGiftInput);
                             RebuildPresetRuleList();
                         };
                         giftPickerRow.Controls.Add(presetGiftInput);
@@ -165,14 +165,14 @@ namespace BelbeFen
                         configFields.Controls.Add(giftPickerRow);
                         // Shows the preview for the gift loaded from config before the user types
                         // anything.
-                        SetGiftPresetPreview(presetGiftPreview, presetGiftInput);
+                        UpdateGiftPreview(presetGiftPreview, presetGiftInput);
                         break;
 
                     case "likes_by_person":
                         configFields.Controls.Add(MakeDarkLabel(L.T("Likes per trigger, accumulated per viewer"), 20));
                         // Stored values below 1 are raised to 1. For example, a saved "0" or "-5"
                         // shows as 1, which keeps the trigger count positive.
-                        presetLikeCount = MakeNumberBox(Math.Max(1, GetPresetConfigInt(config, "count", 15)), 1, 50000, 120);
+                        presetLikeCount = CreateNumberInput(Math.Max(1, GetPresetConfigInt(config, "count", 15)), 1, 50000, 120);
                         configFields.Controls.Add(presetLikeCount);
                         break;
 
@@ -180,13 +180,13 @@ namespace BelbeFen
                         configFields.Controls.Add(MakeDarkLabel(L.T("Minimum total livestream likes"), 20));
                         // Same floor of 1 for the total, with an upper limit of 500000 instead of
                         // 50000.
-                        presetAllLikeCount = MakeNumberBox(Math.Max(1, GetPresetConfigInt(config, "total", 150)), 1, 500000, 120);
+                        presetAllLikeCount = CreateNumberInput(Math.Max(1, GetPresetConfigInt(config, "total", 150)), 1, 500000, 120);
                         configFields.Controls.Add(presetAllLikeCount);
                         break;
 
                     case "chat":
                         configFields.Controls.Add(MakeDarkLabel(L.T("Message text (leave empty for any chat)"), 20));
-                        presetChatText = MakeTextBox(GetPresetConfigValue(config, "content"), 360);
+                        presetChatText = CreateTextBox(GetPresetConfigValue(config, "content"), 360);
                         configFields.Controls.Add(presetChatText);
                         break;
 
@@ -475,7 +475,7 @@ namespace BelbeFen
                 else
                     presetRules.Add(draft);
 
-                UpdatePresetAudioSummary(draft.Id);
+                UpdatePresetEventCard(draft.Id);
                 return true;
             }
 
