@@ -142,7 +142,7 @@ namespace BelbeFen
             };
             Theme.EnableDoubleBuffer(dlg);
             var state = new GiftToolsDialogState { launcher = this, dlg = dlg, launchAfterSetup = launchAfterSetup, mapPath = mapPath, mapping = mapping, defaultMapping = defaultMapping, effs = effs, giftCatalog = giftCatalog };
-            dlg.Paint += DrawLauncherBackdrop;
+            dlg.Paint += PaintLauncherBackdrop;
             state.presetTips = new ToolTip { ShowAlways = true, AutoPopDelay = 15000, InitialDelay = 350, ReshowDelay = 100 };
             dlg.Disposed += OnPresetSetupDialogDisposed;
             var panelBg = Color.FromArgb(47, 35, 66);
@@ -154,7 +154,7 @@ namespace BelbeFen
             var colNeg = state.colNeg = Color.FromArgb(255, 100, 100);
             state.giftToolsPreviewAudioAliases = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             state.simulatorUserProfiles = LoadPresetSimulatorUserProfiles();
-            state.selectedPresetSimulatorUser = FindPresetSimulatorUser(state.simulatorUserProfiles, LoadPresetSimulatorSelectedUserId());
+            state.selectedPresetSimulatorUser = FindPresetSimulatorProfile(state.simulatorUserProfiles, LoadPresetSimulatorSelectedUserId());
             state.refreshPresetSimulatorUserPicker = null;
             var lblHelp = state.lblHelp = new Label { Text = L.T("Ready-to-use presets are included. Customize them or start playing now."), ForeColor = Color.FromArgb(158, 166, 186), Font = new Font(UiTypography.FamilyName, 8.8f), Dock = DockStyle.Top, Height = 35, TextAlign = ContentAlignment.MiddleCenter };
 
@@ -424,16 +424,16 @@ namespace BelbeFen
             state.giftSimulationTimer.Tick += async (_, _) => { try { await SendReceivedGiftFrameAsync().ConfigureAwait(true); } catch (Exception ex) { Logger.Warn("[Gift] Received game frame failed: " + ex.Message); } };
             state.giftSimulationTimer.Start();
             dlg.FormClosed += (_, _) => StopGiftSimulation();
-            var eventTypeLabel = MakeLabel(L.T("Stream Event"), 22, new Font(UiTypography.FamilyName, 8.8f, FontStyle.Bold));
-            var effectLabel = MakeLabel(L.T("Game Effect"), 22, new Font(UiTypography.FamilyName, 8.8f, FontStyle.Bold));
+            var eventTypeLabel = MakeInfoRowLabel(L.T("Stream Event"), 22, new Font(UiTypography.FamilyName, 8.8f, FontStyle.Bold));
+            var effectLabel = MakeInfoRowLabel(L.T("Game Effect"), 22, new Font(UiTypography.FamilyName, 8.8f, FontStyle.Bold));
             configCanvas.Controls.Add(eventTypeLabel); configCanvas.Controls.Add(eventTypeCombo);
             configCanvas.Controls.Add(configFields);
             configCanvas.Controls.Add(effectLabel); configCanvas.Controls.Add(effectCombo);
             // Leaving the gift preview scope disposes gift preview audio, so it doesn't keep
             // playing under another event type.
             eventTypeCombo.SelectedIndexChanged += (_, _) => { var old = _giftPoolPreviewScope; _giftPoolPreviewScope = null; if (string.Equals(old, "gift", StringComparison.OrdinalIgnoreCase)) DisposeGiftToolsPreviewAudio(); RebuildCurrentPresetForm(); UpdateSimulationHeaderForSelectedRule(); };
-            var addButton = MakeFormButton(L.T("Add / Update Rule"), Color.FromArgb(66, 103, 132), 154);
-            var newButton = MakeFormButton(L.T("New"), Color.FromArgb(52, 56, 75), 80);
+            var addButton = MakeWorkspaceButton(L.T("Add / Update Rule"), Color.FromArgb(66, 103, 132), 154);
+            var newButton = MakeWorkspaceButton(L.T("New"), Color.FromArgb(52, 56, 75), 80);
             actions.Controls.Add(addButton);
             actions.Controls.Add(newButton);
             newButton.Click += (_, _) => StartNewGiftMappingForm();

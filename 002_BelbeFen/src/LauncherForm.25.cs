@@ -152,7 +152,7 @@ namespace BelbeFen
                 if (IsPresetSimulatorUserProfileConfigured(selectedPresetSimulatorUser) &&
                     simulatorUserProfiles.Any(profile => String.Equals(profile.RawUserId, selectedPresetSimulatorUser.RawUserId, StringComparison.OrdinalIgnoreCase)))
                     return selectedPresetSimulatorUser;
-                selectedPresetSimulatorUser = BuildPresetSimulatorUserSelection(simulatorUserProfiles, LoadPresetSimulatorSelectedUserId());
+                selectedPresetSimulatorUser = FindPresetSimulatorProfile(simulatorUserProfiles, LoadPresetSimulatorSelectedUserId());
                 return selectedPresetSimulatorUser;
             }
 
@@ -180,7 +180,7 @@ namespace BelbeFen
                 // The list is normalized again after the change, and the selection is rebuilt from
                 // the stored profile's id. Profiles are saved before the selected user.
                 simulatorUserProfiles = NormalizePresetSimulatorUserProfiles(simulatorUserProfiles);
-                selectedPresetSimulatorUser = BuildPresetSimulatorUserSelection(simulatorUserProfiles, profile.RawUserId);
+                selectedPresetSimulatorUser = FindPresetSimulatorProfile(simulatorUserProfiles, profile.RawUserId);
                 SavePresetSimulatorUserProfiles(simulatorUserProfiles);
                 if (selectedPresetSimulatorUser != null)
                     SavePresetSimulatorSelectedUser(selectedPresetSimulatorUser);
@@ -208,7 +208,7 @@ namespace BelbeFen
                 // lightness 0.5, step 18 gives 1.0, step 54 gives 0.0.
                 hintPulseStep = (hintPulseStep + 1) % 72;
                 double lightness = (Math.Sin(hintPulseStep * Math.PI / 36.0) + 1) / 2.0;
-                lblHelp.ForeColor = GetHintPulseColor(lightness);
+                lblHelp.ForeColor = BlendGoldAccent(lightness);
             }
 
             internal void PaintOverlayPanel(object a, PaintEventArgs e) {
@@ -251,7 +251,7 @@ namespace BelbeFen
             }
 
             internal void PaintPreviewShell(object a, PaintEventArgs e) {
-                PaintCheckerboard(e.Graphics, overlayPreviewShell.ClientRectangle);
+                DrawCheckerboard(e.Graphics, overlayPreviewShell.ClientRectangle);
             using var pen = new Pen(Color.FromArgb(58, 93, 122));
             e.Graphics.DrawRectangle(pen, 0, 0, overlayPreviewShell.Width - 1, overlayPreviewShell.Height - 1);
             }

@@ -39,8 +39,8 @@ namespace BelbeFen
                     var actions = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 54, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, BackColor = Color.Transparent, Padding = new Padding(0, 10, 0, 0) };
                     state.polarityPanel = new Panel { Dock = DockStyle.Top, Height = state.allowPresetPolarityEdit ? 48 : 0, Visible = state.allowPresetPolarityEdit, BackColor = Color.FromArgb(27, ConnectedRoomCheckSeconds, 38), Padding = new Padding(10, 8, 10, 8) };
                     state.polarityLabel = new Label { Text = L.T("Staging Polarity"), Location = new Point(10, 10), Size = new Size(170, 28), ForeColor = Color.FromArgb(184, 198, 226), Font = new Font(UiTypography.FamilyName, 8.4f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft };
-                    state.btnPolarityPositive = CreateSmallButton(L.T("Positive"), Color.FromArgb(28, 112, 70), 100);
-                    state.btnPolarityNegative = CreateSmallButton(L.T("Negative"), Color.FromArgb(112, 42, 62), 100);
+                    state.btnPolarityPositive = MakeWorkspaceButton(L.T("Positive"), Color.FromArgb(28, 112, 70), 100);
+                    state.btnPolarityNegative = MakeWorkspaceButton(L.T("Negative"), Color.FromArgb(112, 42, 62), 100);
                     state.btnPolarityPositive.Margin = Padding.Empty; state.btnPolarityNegative.Margin = Padding.Empty;
                     state.polarityPanel.Controls.Add(state.btnPolarityPositive); state.polarityPanel.Controls.Add(state.btnPolarityNegative); state.polarityPanel.Controls.Add(state.polarityLabel);
                     // Same docking rule: the polarity panel, added last, takes the top of the
@@ -57,7 +57,7 @@ namespace BelbeFen
                     state.UpdatePolarityButtons();
                     state.UpdateFunctionControls();
                     state.RenderFunctionList(null);
-                    Button save = CreateSmallButton(L.T("Save"), Color.FromArgb(90, 170, 70), 100); Button cancel = CreateSmallButton(L.T("Cancel"), Color.FromArgb(52, 56, 75), 100);
+                    Button save = MakeWorkspaceButton(L.T("Save"), Color.FromArgb(90, 170, 70), 100); Button cancel = MakeWorkspaceButton(L.T("Cancel"), Color.FromArgb(52, 56, 75), 100);
                     actions.Controls.Add(save); actions.Controls.Add(cancel);
                     cancel.Click += state.Cancel_Click;
                     save.Click += state.Save_Click;
@@ -344,7 +344,7 @@ namespace BelbeFen
                 state.picker.FlatAppearance.BorderSize = 1;
                 state.picker.FlatAppearance.MouseOverBackColor = Color.FromArgb(24, 54, 82);
                 state.picker.FlatAppearance.MouseDownBackColor = Color.FromArgb(LibraryCardGap, 44, 70);
-                state.picker.Paint += PaintPickerDropDownArrow;
+                state.picker.Paint += PaintDropDownButtonChrome;
                 state.picker.Click += state.OnPickerClick;
                 state.RefreshPicker();
                 // Only the most recently created picker's refresh is kept.

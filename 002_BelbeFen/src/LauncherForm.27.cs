@@ -24,7 +24,7 @@ public partial class LauncherForm : Form
         {
             var rule = NormalizePresetRule(sourceRule);
             effectById.TryGetValue(rule.EffectId, out var effect);
-            var effectTitle = effect == null ? MissingEffectTitle(rule.EffectId) : QuantityEffectLabel(mapping.EffectLabelOverrides, effect, rule);
+            var effectTitle = effect == null ? GetEffectDisplayLabel(rule.EffectId) : QuantityEffectLabel(mapping.EffectLabelOverrides, effect, rule);
             // An effect counts only if one was found and the rule's id is not blank. Later code
             // uses effect! only behind this flag.
             bool hasEffect = effect != null && !string.IsNullOrWhiteSpace(rule.EffectId);
@@ -39,13 +39,13 @@ public partial class LauncherForm : Form
             bool selected = string.Equals(rule.Id, selectedPresetId, StringComparison.OrdinalIgnoreCase);
             // A negative index shows "-" and turns off both arrows: up needs an index above 0, and
             // down needs a non-negative index before the last rule.
-            int ruleIndex = PresetRuleIndex(rule.Id);
+            int ruleIndex = GetPresetRuleIndex(rule.Id);
             bool canMoveUp = ruleIndex > 0;
             bool canMoveDown = ruleIndex >= 0 && ruleIndex < presetRules.Count - 1;
 
             var card = new Panel
             {
-                Width = NormalizedPresetCardWidth(),
+                Width = GetPresetCardWidth(),
                 Height = 152,
                 BackColor = selected ? Color.FromArgb(34, 38, 58) : Color.FromArgb(28, 34, 35),
                 Margin = new Padding(0, 0, 0, 10),
@@ -79,9 +79,9 @@ public partial class LauncherForm : Form
             presetZoneBorder = Color.FromArgb(74, 82, 104);
             var orderZone = new Panel { Location = new Point(xOrder, 10), Size = new Size(orderWidth, 132), BackColor = Color.FromArgb(23, 26, 36) };
             orderZone.Paint += (_, e) => DrawPresetZone(e, orderZone);
-            var moveUp = BuildOrderButton("▲", 8, canMoveUp, () => MovePresetRule(rule.Id, -1));
+            var moveUp = MakeStepperLabel("▲", 8, canMoveUp, () => MovePresetRule(rule.Id, -1));
             var orderNumber = new Label { Text = ruleIndex < 0 ? "-" : (ruleIndex + 1).ToString(CultureInfo.InvariantCulture), Location = new Point((orderZone.Width - 34) / 2, (orderZone.Height - 26) / 2), Size = new Size(34, 26), BackColor = Color.Transparent, ForeColor = Color.White, Font = new Font(UiTypography.FamilyName, 10f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleCenter };
-            var moveDown = BuildOrderButton("▼", 96, canMoveDown, () => MovePresetRule(rule.Id, 1));
+            var moveDown = MakeStepperLabel("▼", 96, canMoveDown, () => MovePresetRule(rule.Id, 1));
             orderZone.Controls.Add(moveUp);
             orderZone.Controls.Add(orderNumber);
             orderZone.Controls.Add(moveDown);
@@ -94,10 +94,10 @@ public partial class LauncherForm : Form
             if (giftRecord != null)
             {
                 artwork = new PictureBox { Location = artworkPlaceholder.Location, Size = artworkPlaceholder.Size, BackColor = Color.FromArgb(24, 26, 34), SizeMode = PictureBoxSizeMode.Zoom };
-                LoadGiftImageInto(artwork, giftRecord);
+                ShowGiftPreview(artwork, giftRecord);
             }
             // The price is shown only for a catalog gift worth more than zero coins.
-            var priceLabel = new Label { Text = GiftPriceText(giftRecord), Location = new Point(8, 82), Size = new Size(74, 12), BackColor = Color.Transparent, ForeColor = Color.FromArgb(255, 214, 88), Font = new Font(UiTypography.FamilyName, 7.4f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleCenter, AutoEllipsis = true, Visible = giftRecord != null && giftRecord.Coins > 0 };
+            var priceLabel = new Label { Text = FormatGiftCoins(giftRecord), Location = new Point(8, 82), Size = new Size(74, 12), BackColor = Color.Transparent, ForeColor = Color.FromArgb(255, 214, 88), Font = new Font(UiTypography.FamilyName, 7.4f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleCenter, AutoEllipsis = true, Visible = giftRecord != null && giftRecord.Coins > 0 };
             var triggerText = new Label { Text = giftRecord != null ? giftRecord.Name : PresetEventLabel(rule), Location = new Point(88, 14), Size = new Size(Math.Max(104, triggerZone.Width - 108), 50), ForeColor = Color.White, Font = new Font(UiTypography.FamilyName, 8.7f, FontStyle.Bold), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
             var triggerMeta = new Label { Text = giftRecord != null ? L.T("Gift") : L.T("Trigger condition"), Location = new Point(88, 64), Size = new Size(Math.Max(104, triggerZone.Width - 108), 22), ForeColor = Color.FromArgb(190, 198, 220), Font = new Font(UiTypography.FamilyName, 8f), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
             var triggerChange = new Label { Text = L.T("Choose Live Event"), Name = "GuideLiveEvent", Location = new Point(88, 96), Size = new Size(Math.Min(128, Math.Max(104, triggerZone.Width - 120)), 24), BackColor = Color.FromArgb(20, 68, 96), ForeColor = Color.FromArgb(208, 245, 255), BorderStyle = BorderStyle.FixedSingle, Font = new Font(UiTypography.FamilyName, 8f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleCenter, Cursor = Cursors.Hand };
@@ -136,7 +136,7 @@ public partial class LauncherForm : Form
             };
             effectZone.Controls.Add(effectDescription);
             // effect! is reached only when hasEffect is true, which guarantees a found effect.
-            var effectDetails = new Label { Visible = false, Text = hasEffect ? PresetEffectOptionsText(effect!, rule) : L.T("None"), Location = new Point(96, 51), Size = new Size(Math.Max(110, effectZone.Width - 112), 19), ForeColor = Color.FromArgb(206, 214, 232), Font = new Font(UiTypography.FamilyName, 8.4f), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
+            var effectDetails = new Label { Visible = false, Text = hasEffect ? DescribePresetEffect(effect!, rule) : L.T("None"), Location = new Point(96, 51), Size = new Size(Math.Max(110, effectZone.Width - 112), 19), ForeColor = Color.FromArgb(206, 214, 232), Font = new Font(UiTypography.FamilyName, 8.4f), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
             var effectChange = new Label { Text = L.T("Change Game Action"), Name = "GuideGameAction", Location = new Point(96, 82), Size = new Size(104, 24), BackColor = Color.FromArgb(20, 68, 96), ForeColor = Color.FromArgb(208, 245, 255), BorderStyle = BorderStyle.FixedSingle, Font = new Font(UiTypography.FamilyName, 8f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleCenter, Cursor = Cursors.Hand };
             var overlayEdit = new Label { Text = L.T("Overlay..."), Size = new Size(90, 32), BackColor = Color.FromArgb(20, 68, 96), ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle, TextAlign = ContentAlignment.MiddleCenter, Font = new Font(UiTypography.FamilyName, 8f, FontStyle.Bold), Cursor = Cursors.Hand, Visible = false, Enabled = overlayCustomAllowed };
             overlayEdit.Click += (_, _) => ShowOverlayEffectEditor();
@@ -162,14 +162,14 @@ public partial class LauncherForm : Form
             var audioZone = new Panel { Location = new Point(xAudio, 10), Size = new Size(audioWidth, 132), BackColor = areaColor, Anchor = AnchorStyles.Top | AnchorStyles.Left };
             audioZone.Paint += (_, e) => DrawPresetZone(e, audioZone);
             var audioTitle = new Label { Text = L.T("Local Audio"), Location = new Point(12, 12), Size = new Size(audioZone.Width - 24, 20), ForeColor = Color.FromArgb(206, 214, 232), Font = new Font(UiTypography.FamilyName, 8f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
-            var audioStatus = new Label { Text = AudioFileDisplayName(rule.Id), Location = new Point(12, 36), Size = new Size(audioZone.Width - 24, 22), ForeColor = presetAudioPaths.ContainsKey(rule.Id) ? Color.FromArgb(224, 232, 255) : Color.FromArgb(170, 178, 196), Font = new Font(UiTypography.FamilyName, 7.8f), TextAlign = ContentAlignment.MiddleLeft, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, AutoEllipsis = true };
+            var audioStatus = new Label { Text = DescribePresetAudio(rule.Id), Location = new Point(12, 36), Size = new Size(audioZone.Width - 24, 22), ForeColor = presetAudioPaths.ContainsKey(rule.Id) ? Color.FromArgb(224, 232, 255) : Color.FromArgb(170, 178, 196), Font = new Font(UiTypography.FamilyName, 7.8f), TextAlign = ContentAlignment.MiddleLeft, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, AutoEllipsis = true };
             bool hasAudio = presetAudioPaths.ContainsKey(rule.Id);
             var audioSelect = new Label { Text = hasAudio ? L.T("Change Sound") : L.T("Add Sound (Optional)"), Name = "GuideSound", Location = new Point(12, 76), Size = new Size(106, 24), BackColor = Color.FromArgb(20, 68, 96), ForeColor = Color.FromArgb(208, 245, 255), BorderStyle = BorderStyle.FixedSingle, Font = new Font(UiTypography.FamilyName, 8f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleCenter, Cursor = Cursors.Hand };
             var audioFolder = new Label { Text = "📂", Location = new Point(audioZone.Width - 72, 12), Size = new Size(26, 24), BackColor = Color.FromArgb(20, 68, 96), ForeColor = Color.FromArgb(208, 245, 255), BorderStyle = BorderStyle.FixedSingle, Font = new Font("Segoe UI Emoji", 9f), TextAlign = ContentAlignment.MiddleCenter, Cursor = Cursors.Hand, Anchor = AnchorStyles.Top | AnchorStyles.Right, Visible = hasAudio };
             var audioClear = new Label { Text = L.T("X"), Location = new Point(audioZone.Width - 40, 12), Size = new Size(26, 24), BackColor = Color.FromArgb(52, 56, 68), ForeColor = Color.FromArgb(205, 214, 232), BorderStyle = BorderStyle.FixedSingle, Font = new Font(UiTypography.FamilyName, 8f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleCenter, Cursor = Cursors.Hand, Anchor = AnchorStyles.Top | AnchorStyles.Right, Visible = hasAudio };
             var audioPlay = BuildSmallActionButton("▶", 50, 24, Color.FromArgb(36, 58, 96));
             audioPlay.Location = new Point(128, 76); audioPlay.Visible = hasAudio;
-            var audioVolume = BuildVolumeControl(GetPresetAudioVolume(rule.Id), new Size(72, 26), new Point(184, 76), areaColor);
+            var audioVolume = MakeVolumeTrackBar(GetPresetAudioVolume(rule.Id), new Size(72, 26), new Point(184, 76), areaColor);
             audioVolume.Visible = hasAudio;
             var audioVolumeText = new Label { Text = $"{GetPresetAudioVolume(rule.Id)}%", Location = new Point(266, 77), Size = new Size(38, 22), ForeColor = Color.FromArgb(206, 214, 232), Font = new Font(UiTypography.FamilyName, 7.8f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft, Visible = hasAudio };
             presetTips.SetToolTip(effectChange, L.T("Choose what happens in the game when this LIVE event occurs."));
@@ -306,7 +306,7 @@ public partial class LauncherForm : Form
             var actionZone = new Panel { Location = new Point(xDelete, 10), Size = new Size(deleteWidth, 132), BackColor = card.BackColor, Anchor = AnchorStyles.Top | AnchorStyles.Left };
             actionZone.Paint += (_, e) => DrawPresetZone(e, actionZone);
             // Simulate and Delete share the same left edge, centered on the delete button's width.
-            const int actionTop = 38, deleteTop = 96; int actionLeft = (actionZone.Width - DeleteActionButtonWidth()) / 2;
+            const int actionTop = 38, deleteTop = 96; int actionLeft = (actionZone.Width - GetCompactColumnWidth()) / 2;
             var simulate = new Button { Name = "GuideSimulate", Text = L.T("Send 1"), Size = new Size(82, 34), Location = new Point(actionLeft, actionTop), Anchor = AnchorStyles.Top, BackColor = Color.FromArgb(42, 54, 82), ForeColor = Color.FromArgb(198, 228, 255), FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand, Font = new Font(UiTypography.FamilyName, 8f, FontStyle.Bold) };
             simulate.FlatAppearance.BorderColor = Color.FromArgb(90, 140, 205); simulate.FlatAppearance.BorderSize = 1;
             presetTips.SetToolTip(simulate, L.T("Send a test interaction for this rule. Start the game to see its effect. No real TikTok gift is sent."));
@@ -400,7 +400,7 @@ public partial class LauncherForm : Form
                 if (isCountRequest || ActivePresetSimulationRuleId == rule.Id) { ActivePresetSimulationRuleId = ""; ResetTestSendButtons(simulationButtons, comboIndicator); }
                 simulate.Enabled = originalEnabled;
             };
-            var delete = new Button { Name = "PresetDeleteButton", Text = L.T("Delete"), Size = new Size(DeleteActionButtonWidth(), 32), Location = new Point(actionLeft, deleteTop), Anchor = AnchorStyles.Top, BackColor = Color.FromArgb(92, 42, 52), ForeColor = Color.FromArgb(255, 210, 218), FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand, Font = new Font(UiTypography.FamilyName, 8f, FontStyle.Bold) };
+            var delete = new Button { Name = "PresetDeleteButton", Text = L.T("Delete"), Size = new Size(GetCompactColumnWidth(), 32), Location = new Point(actionLeft, deleteTop), Anchor = AnchorStyles.Top, BackColor = Color.FromArgb(92, 42, 52), ForeColor = Color.FromArgb(255, 210, 218), FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand, Font = new Font(UiTypography.FamilyName, 8f, FontStyle.Bold) };
             delete.FlatAppearance.BorderColor = Color.FromArgb(170, 76, 92);
             ((Control)delete).Enabled = !presetActionsLocked; ((Control)delete).BackColor = presetActionsLocked ? Color.FromArgb(58, 62, 76) : Color.FromArgb(92, 42, 52); ((Control)delete).ForeColor = presetActionsLocked ? Color.FromArgb(142, 150, 170) : Color.FromArgb(255, 210, 218);
             delete.Click += (_, _) => ShowPresetsLockedReminder();

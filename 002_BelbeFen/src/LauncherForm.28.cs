@@ -332,7 +332,7 @@ public partial class LauncherForm : Form
                 BackColor = Color.Transparent,
                 Margin = new Padding(0, 2, 0, 8),
             };
-            var resetButton = MakeBtn(L.T("Reset Audio"), 126, Color.FromArgb(104, 55, 68), null);
+            var resetButton = MakeToolbarButton(L.T("Reset Audio"), 126, Color.FromArgb(104, 55, 68), null);
             resetButton.Width = SetupTextLayout.Width(resetButton.Text, resetButton.Font, 126, 20);
             resetButton.Location = new Point(0, 6);
             resetButton.Click += audio.OnResetAudioClicked;

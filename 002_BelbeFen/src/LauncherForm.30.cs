@@ -75,17 +75,17 @@ public partial class LauncherForm : Form
                 // Profiles are matched by RawUserId, ignoring case, so a change in letter case
                 // still shows the profile as selected.
                 bool isSelected = selected != null && string.Equals(profile.RawUserId, selected.RawUserId, StringComparison.OrdinalIgnoreCase);
-                scope.menu.Items.Add(CreateMenuItem(profile.DisplayName, item.OnClick, false, isSelected));
+                scope.menu.Items.Add(MakeMenuItem(profile.DisplayName, item.OnClick, false, isSelected));
             }
             // The separator is added only when at least one profile precedes it, so the menu never
             // starts with a divider.
             if (scope.menu.Items.Count > 0)
                 scope.menu.Items.Add(new ToolStripSeparator());
             if (editor.simulatorUserProfiles.Count < 5)
-                scope.menu.Items.Add(CreateMenuItem(L.T("+ Add User"), OnAddUser, true, false));
+                scope.menu.Items.Add(MakeMenuItem(L.T("+ Add User"), OnAddUser, true, false));
             // "Edit User" needs a current selection to edit.
             if (selected != null)
-                scope.menu.Items.Add(CreateMenuItem(L.T("Edit User"), OnEditUser, true, false));
+                scope.menu.Items.Add(MakeMenuItem(L.T("Edit User"), OnEditUser, true, false));
             scope.menu.Show(scope.owner, new Point(0, scope.owner.Height + 2));
         }
 
@@ -261,7 +261,7 @@ public partial class LauncherForm : Form
 
         internal void PaintTriggerIcon(object sender, PaintEventArgs e)
         {
-            DrawTriggerIcon(e.Graphics, new Rectangle(12, 12, 38, 38), rule.EventType, TriggerAccentColor(rule.EventType));
+            DrawPresetEventIcon(e.Graphics, new Rectangle(12, 12, 38, 38), rule.EventType, GetPresetEventAccent(rule.EventType));
         }
 
         /// <summary>

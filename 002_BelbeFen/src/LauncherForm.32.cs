@@ -24,24 +24,24 @@ public partial class LauncherForm : Form
                 e.Graphics.DrawRectangle(pen, 0, 0, row.Width - 1, row.Height - 1);
             };
 
-            var label = Label(global::BelbeFen.L.T(slot.Label), 150);
+            var label = MakeToolbarLabel(global::BelbeFen.L.T(slot.Label), 150);
             label.Location = new Point(14, 16);
-            var kind = Label(slot.Kind == "music" ? global::BelbeFen.L.T("Music") : "SFX", 62, Color.FromArgb(150, 160, 184));
+            var kind = MakeToolbarLabel(slot.Kind == "music" ? global::BelbeFen.L.T("Music") : "SFX", 62, Color.FromArgb(150, 160, 184));
             kind.Location = new Point(168, 16);
             var fileWidth = SubscriptionFeatureLabelWidth;
-            var file = Label(item?.Name ?? global::BelbeFen.L.T("Default audio"), fileWidth, item == null ? Color.FromArgb(160, 170, 190) : Color.White);
+            var file = MakeToolbarLabel(item?.Name ?? global::BelbeFen.L.T("Default audio"), fileWidth, item == null ? Color.FromArgb(160, 170, 190) : Color.White);
             file.Location = new Point(238, 16);
-            var choose = Button(item == null ? global::BelbeFen.L.T("Choose") : global::BelbeFen.L.T("Change"), 82, Color.FromArgb(60, 150, 205));
+            var choose = MakeToolbarButton(item == null ? global::BelbeFen.L.T("Choose") : global::BelbeFen.L.T("Change"), 82, Color.FromArgb(60, 150, 205));
             choose.Location = new Point(532, 15);
-            var clear = Button(global::BelbeFen.L.T("Default"), 82, Color.FromArgb(52, 56, 70), Color.FromArgb(210, 218, 236));
+            var clear = MakeToolbarButton(global::BelbeFen.L.T("Default"), 82, Color.FromArgb(52, 56, 70), Color.FromArgb(210, 218, 236));
             clear.Location = new Point(624, 15);
             clear.Enabled = item != null;
             clear.ForeColor = clear.Enabled ? Color.FromArgb(210, 218, 236) : Color.FromArgb(126, 132, 150);
-            var playStop = Button("▶", 58, Color.FromArgb(36, 58, 96), Color.FromArgb(235, 242, 255));
+            var playStop = MakeToolbarButton("▶", 58, Color.FromArgb(36, 58, 96), Color.FromArgb(235, 242, 255));
             playStop.Location = new Point(716, 15);
-            SetGameAudioPreviewButtonState(playStop, available);
-            var slotVolume = NumericInput(volume, new Size(150, 34), new Point(786, 12), row.BackColor);
-            var slotVolumeText = Label($"{volume}%", 48, Color.FromArgb(115, 145, 170));
+            SetCompactButtonEnabled(playStop, available);
+            var slotVolume = MakeVolumeTrackBar(volume, new Size(150, 34), new Point(786, 12), row.BackColor);
+            var slotVolumeText = MakeToolbarLabel($"{volume}%", 48, Color.FromArgb(115, 145, 170));
             slotVolumeText.Location = new Point(948, 16);
             // Every row measures all slot labels and takes the widest, so the columns after the
             // label line up from row to row.
@@ -98,7 +98,7 @@ public partial class LauncherForm : Form
                     clear.Enabled = true;
                     clear.ForeColor = Color.FromArgb(210, 218, 236);
                     var preview = ResolveGameAudioPreview(slot);
-                    SetGameAudioPreviewButtonState(playStop, preview.available);
+                    SetCompactButtonEnabled(playStop, preview.available);
                 }
             };
             clear.Click += async (_, _) =>
@@ -112,7 +112,7 @@ public partial class LauncherForm : Form
                 clear.Enabled = false;
                 clear.ForeColor = Color.FromArgb(126, 132, 150);
                 var preview = ResolveGameAudioPreview(slot);
-                SetGameAudioPreviewButtonState(playStop, preview.available);
+                SetCompactButtonEnabled(playStop, preview.available);
             };
             playStop.Click += (_, _) =>
             {
@@ -128,7 +128,7 @@ public partial class LauncherForm : Form
                 }
 
                 var preview = ResolveGameAudioPreview(slot);
-                SetGameAudioPreviewButtonState(playStop, preview.available);
+                SetCompactButtonEnabled(playStop, preview.available);
                 if (!preview.available)
                 {
                     LauncherDialog.Show(this, preview.unavailableText ?? global::BelbeFen.L.T("Audio preview is not available for this slot."), global::BelbeFen.L.T("Audio Preview"));
@@ -203,7 +203,7 @@ public partial class LauncherForm : Form
         }
 
         foreach (var slot in slots) panel.Controls.Add(Row(slot));
-        var cleanupDefault = Button(global::BelbeFen.L.T("Reset"), 80, Color.FromArgb(52, 56, 70), Color.FromArgb(214, 222, 238));
+        var cleanupDefault = MakeToolbarButton(global::BelbeFen.L.T("Reset"), 80, Color.FromArgb(52, 56, 70), Color.FromArgb(214, 222, 238));
         // Placed below the rows. Each row is 48 high with an 8 margin, so rows take 56 each; three
         // slots put the button at 182.
         cleanupDefault.Location = new Point(20, slots.Count * 56 + 14);

@@ -117,12 +117,12 @@ namespace BelbeFen
                 if (eventTypeCombo.SelectedItem is not PresetEventChoice choice)
                     return;
 
-                configFields.Controls.Add(MakeDarkLabel(choice.Help, 34));
+                configFields.Controls.Add(MakeInfoRowLabel(choice.Help, 34));
                 string et = choice.Type;
                 switch (et)
                 {
                     case "gift":
-                        configFields.Controls.Add(MakeDarkLabel(L.T("Gift Name or Price"), 20));
+                        configFields.Controls.Add(MakeInfoRowLabel(L.T("Gift Name or Price"), 20));
                         FlowLayoutPanel giftPickerRow = new FlowLayoutPanel
                         {
                             Width = 500,
@@ -169,7 +169,7 @@ namespace BelbeFen
                         break;
 
                     case "likes_by_person":
-                        configFields.Controls.Add(MakeDarkLabel(L.T("Likes per trigger, accumulated per viewer"), 20));
+                        configFields.Controls.Add(MakeInfoRowLabel(L.T("Likes per trigger, accumulated per viewer"), 20));
                         // Stored values below 1 are raised to 1. For example, a saved "0" or "-5"
                         // shows as 1, which keeps the trigger count positive.
                         presetLikeCount = CreateNumberInput(Math.Max(1, GetPresetConfigInt(config, "count", 15)), 1, 50000, 120);
@@ -177,7 +177,7 @@ namespace BelbeFen
                         break;
 
                     case "all_likes":
-                        configFields.Controls.Add(MakeDarkLabel(L.T("Minimum total livestream likes"), 20));
+                        configFields.Controls.Add(MakeInfoRowLabel(L.T("Minimum total livestream likes"), 20));
                         // Same floor of 1 for the total, with an upper limit of 500000 instead of
                         // 50000.
                         presetAllLikeCount = CreateNumberInput(Math.Max(1, GetPresetConfigInt(config, "total", 150)), 1, 500000, 120);
@@ -185,18 +185,18 @@ namespace BelbeFen
                         break;
 
                     case "chat":
-                        configFields.Controls.Add(MakeDarkLabel(L.T("Message text (leave empty for any chat)"), 20));
+                        configFields.Controls.Add(MakeInfoRowLabel(L.T("Message text (leave empty for any chat)"), 20));
                         presetChatText = CreateTextBox(GetPresetConfigValue(config, "content"), 360);
                         configFields.Controls.Add(presetChatText);
                         break;
 
                     case "super_fan":
                         // Only a note is shown; this type has no condition fields.
-                        configFields.Controls.Add(MakeDarkLabel(L.T("This preset is saved now. It will fire when TikTok Super Fan events are exposed by the bridge."), 46));
+                        configFields.Controls.Add(MakeInfoRowLabel(L.T("This preset is saved now. It will fire when TikTok Super Fan events are exposed by the bridge."), 46));
                         break;
 
                     default:
-                        configFields.Controls.Add(MakeDarkLabel(L.T("No extra condition needed."), 28));
+                        configFields.Controls.Add(MakeInfoRowLabel(L.T("No extra condition needed."), 28));
                         break;
                 }
             }
@@ -398,9 +398,9 @@ namespace BelbeFen
                         BackColor = Color.Transparent,
                         Padding = new Padding(0, 10, 0, 0)
                     };
-                    Button saveButton = MakeDarkButton(L.T("Save"), Color.FromArgb(66, 103, 132), 92);
-                    Button resetButton = MakeDarkButton(L.T("Reset"), Color.FromArgb(92, 42, 52), 92);
-                    Button cancelButton = MakeDarkButton(L.T("Cancel"), Color.FromArgb(52, 56, 75), 92);
+                    Button saveButton = MakeWorkspaceButton(L.T("Save"), Color.FromArgb(66, 103, 132), 92);
+                    Button resetButton = MakeWorkspaceButton(L.T("Reset"), Color.FromArgb(92, 42, 52), 92);
+                    Button cancelButton = MakeWorkspaceButton(L.T("Cancel"), Color.FromArgb(52, 56, 75), 92);
                     actions.Controls.Add(saveButton);
                     actions.Controls.Add(resetButton);
                     actions.Controls.Add(cancelButton);
@@ -601,15 +601,15 @@ namespace BelbeFen
 
                 foreach (PresetEventChoice typeChoice in AllowedPresetEventChoices)
                 {
-                    pickerModel.tileGrid.Controls.Add(MakePresetEventTypeTile(
+                    pickerModel.tileGrid.Controls.Add(MakePresetEventChoiceButton(
                         typeChoice,
                         pickerModel.GetSelectedType,
                         pickerModel.SelectType));
                 }
                 pickerModel.ShowSelectedTypeConfig();
 
-                Button saveButton = MakeDarkButton(L.T("Save"), Color.FromArgb(90, 170, 70), 100);
-                Button cancelButton = MakeDarkButton(L.T("Cancel"), Color.FromArgb(52, 56, 75), 100);
+                Button saveButton = MakeWorkspaceButton(L.T("Save"), Color.FromArgb(90, 170, 70), 100);
+                Button cancelButton = MakeWorkspaceButton(L.T("Cancel"), Color.FromArgb(52, 56, 75), 100);
                 actions.Controls.Add(saveButton);
                 actions.Controls.Add(cancelButton);
 
