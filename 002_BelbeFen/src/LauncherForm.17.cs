@@ -142,9 +142,9 @@ namespace BelbeFen
             };
             Theme.EnableDoubleBuffer(dlg);
             var state = new GiftToolsDialogState { launcher = this, dlg = dlg, launchAfterSetup = launchAfterSetup, mapPath = mapPath, mapping = mapping, defaultMapping = defaultMapping, effs = effs, giftCatalog = giftCatalog };
-            dlg.Paint += PaintLauncherBackdrop;
+            dlg.Paint += state.PaintDialogBorder;
             state.presetTips = new ToolTip { ShowAlways = true, AutoPopDelay = 15000, InitialDelay = 350, ReshowDelay = 100 };
-            dlg.Disposed += OnPresetSetupDialogDisposed;
+            dlg.Disposed += state.DisposePresetTips;
             var panelBg = Color.FromArgb(47, 35, 66);
             var panel2Bg = Color.FromArgb(28, 21, 40);
             var mapShellBack = state.mapShellBack = Color.FromArgb(34, 24, 48);
@@ -174,48 +174,32 @@ namespace BelbeFen
             state.overlayCustomAllowed = CurrentGameHasCustomOverlay();
             state.overlayFilter = LoadGiftOverlayFilter();
             state.overlayPanel = new Panel { Dock = DockStyle.Fill, Height = 600, BackColor = mapShellBack, Padding = new Padding(20, 12, 20, 12) };
-                state.overlayPanel.Paint += (s, e) => DrawSurfaceRoundedBorder((Control)s!, e.Graphics);
+                state.overlayPanel.Paint += state.PaintOverlayPanel;
             var overlayIntro = new Label { Text = L.T("Overlay for TikTok LIVE Studio"), Location = new Point(20, 13), Size = new Size(state.overlayPanel.Width - 40, 28), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, ForeColor = Color.FromArgb(116, 224, 255), Font = new Font(UiTypography.FamilyName, 10f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft };
             // The editor is seeded from the mapping's overlays, keyed as in the mapping, and
             // listed with the first element of the built overlay items.
             state.groupEditor = new OverlayGroupsEditor(
                 OverlayGroupDefaults.Seed(GetActiveGameCloudSlug(),
-                    mapping.Overlays.ToDictionary(kv => kv.Key, kv => FromGiftMappingOverlay(kv.Value))),
+                    mapping.Overlays.ToDictionary(kv => kv.Key, kv => FromGiftMappingOverlay(kv.Value)),
+                BuildGiftOverlayItems(effs, mapping, giftCatalog).Item1),
                 BuildGiftOverlayItems(effs, mapping, giftCatalog).Item1)
             {
                 GameSlug = GetActiveGameCloudSlug(),
-                // Card artwork is loaded relative to the real installed game folder.
-                GiftImageLoader = async item =>
-                {
-                    string? source = await ResolveGiftImageSourceForSaveAsync(item.GiftId).ConfigureAwait(false);
-                    if (!IsUsableBitmapSource(source)) return null;
-                    string imagePath = source!.StartsWith("file:///", StringComparison.OrdinalIgnoreCase) ? Uri.UnescapeDataString(source["file:///".Length..]) : source;
-                    imagePath = imagePath.Replace('/', Path.DirectorySeparatorChar).Replace("%5C", Path.DirectorySeparatorChar.ToString(), StringComparison.OrdinalIgnoreCase);
-                    if (!File.Exists(imagePath))
-                        imagePath = Path.Combine(GameFolder ?? "", imagePath);
-                    if (!File.Exists(imagePath)) return null;
-                    byte[] imageData = await File.ReadAllBytesAsync(imagePath).ConfigureAwait(false);
-                    using var imageStream = new MemoryStream(imageData, writable: false);
-                    using SixLabors.ImageSharp.Image decoded = SixLabors.ImageSharp.Image.Load<Rgba32>(imageStream);
-                    using var bitmapStream = new MemoryStream();
-                    decoded.SaveAsPng(bitmapStream);
-                    bitmapStream.Position = 0;
-                    return Image.FromStream(bitmapStream);
-                }
+                GiftImageLoader = state.LoadOverlayItemImage
             };
-            var overlayBody = new Panel { Location = new Point(20, 80), Size = new Size(state.overlayPanel.Width - 40, 190), BackColor = mapShellBack };
+            var overlayBody = state.overlaySourcePanel = new Panel { Location = new Point(20, 80), Size = new Size(state.overlayPanel.Width - 40, 190), BackColor = mapShellBack };
             state.overlayPreviewTimer = new System.Windows.Forms.Timer { Interval = 700 };
             state.suppressOverlaySettingsChange = false;
             state.presetRules = FilterValidPresetRules(mapping.Presets, effs);
             // Only rules with both an id and a path get an audio entry. Volumes are kept for every
             // rule with an id and clamped. Keys ignore case, so two rules whose ids differ only in
             // case map to the same key, and ToDictionary throws on such a pair.
-            state.presetAudioPaths = state.presetRules.Select(r => NormalizePresetRule(r)).Where(x => !string.IsNullOrWhiteSpace(x.Id) && !string.IsNullOrWhiteSpace(x.Path)).ToDictionary(x => x.Id, x => x.Path, StringComparer.OrdinalIgnoreCase);
+            state.presetAudioPaths = state.presetRules.Select(r => state.GetPresetAudioPathEntry(NormalizePresetRule(r))).Where(x => !string.IsNullOrWhiteSpace(x.Key) && !string.IsNullOrWhiteSpace(x.Value)).ToDictionary(x => x.Key, x => x.Value, StringComparer.OrdinalIgnoreCase);
             state.presetAudioVolumes = state.presetRules.Select(r => NormalizePresetRule(r)).Where(r => !string.IsNullOrWhiteSpace(r.Id)).ToDictionary(r => r.Id, r => ClampPresetAudioVolume(r.LocalAudioVolume), StringComparer.OrdinalIgnoreCase);
             state.effectLabelOverrides = NormalizeEffectLabelOverrides(mapping.EffectLabelOverrides);
             state.artworkDrafts = new EffectArtworkDrafts();
             state.draftDirty = false;
-            dlg.Disposed += (_, _) => SavePendingEffectArtwork(false);
+            dlg.Disposed += state.ClearArtworkDrafts;
             // A one-slot semaphore lets only one preset save run at a time.
             state.presetSaveLock = new SemaphoreSlim(1, 1);
             state.presetSaveQueue = new LatestPresetSaveQueue(state.presetSaveLock);
@@ -224,14 +208,7 @@ namespace BelbeFen
             // The timer is stopped and disposed before the queue and semaphore. This keeps a later
             // tick from reaching a disposed save queue or lock.
             dlg.Disposed += (_, _) => { state.presetAutoSaveTimer?.Stop(); state.presetAutoSaveTimer?.Dispose(); state.presetSaveQueue?.Dispose(); state.presetSaveLock?.Dispose(); };
-            // The tick stops the timer before saving, so one Start yields at most one save, 350 ms
-            // later. _pendingAutoSaveReason is read at tick time, so the last reason set before
-            // the tick is the one saved.
-            state.presetAutoSaveTimer.Tick += async (_, _) =>
-            {
-                state.presetAutoSaveTimer.Stop();
-                await PersistGiftPresetRulesAsync(state.pendingAutoSaveReason, saveDraft: false).ConfigureAwait(false);
-            };
+            state.presetAutoSaveTimer.Tick += state.OnAutoSaveTick;
             state.copyingOverlay = false;
             var overlayPreviewStatus = state.overlayPreviewStatus = new Label
             {
@@ -247,7 +224,7 @@ namespace BelbeFen
                 DefaultBackgroundColor = Color.Transparent
             };
             state.overlayPreviewShell = new Panel { Dock = DockStyle.Fill, Padding = new Padding(12) };
-                state.overlayPreviewShell.Paint += (s, e) => DrawSurfaceRoundedBorder((Control)s!, e.Graphics);
+                state.overlayPreviewShell.Paint += state.PaintPreviewShell;
             // The status label is added after the Fill WebView so that it docks first and takes
             // the top 28 pixels. The WebView then fills what remains. If the two Add calls are
             // swapped, the label ends up under the WebView.
@@ -255,43 +232,16 @@ namespace BelbeFen
             state.overlayPreviewShell.Controls.Add(overlayPreviewStatus);
             state.overlaySourcePage = new Panel { Dock = DockStyle.Fill };
             state.overlaySourcePage.Controls.Add(state.groupEditor);
-            state.groupEditor.CopyRequested += target => CopyOverlayTargetLinks(target);
-            // An edit refreshes the settings page and reloads the preview. A selection change only
-            // refreshes the page.
-            state.groupEditor.Edited += () => { state.suppressOverlaySettingsChange = true; UpdateOverlaySettingsPage(); state.suppressOverlaySettingsChange = false; state.overlayPreviewWebView?.Reload(); };
-            state.groupEditor.SelectionChanged += () => { state.suppressOverlaySettingsChange = true; UpdateOverlaySettingsPage(); state.suppressOverlaySettingsChange = false; };
+            state.groupEditor.CopyRequested += target => _ = state.CopyOverlayLinkAsync(target);
+            // An edit or a selection change saves the overlay settings and refreshes the preview.
+            state.groupEditor.Edited += state.OnOverlaySettingsChanged;
+            state.groupEditor.SelectionChanged += state.OnOverlaySettingsChanged;
             overlayBody.Controls.Add(state.overlaySourcePage);
-            // The preview timer is one-shot: it stops itself on each tick. It does nothing until
-            // CoreWebView2 is initialised and the overlay server has a URL.
-            state.overlayPreviewTimer.Tick += async (_, _) =>
-            {
-                state.overlayPreviewTimer?.Stop();
-                if (state.overlayPreviewWebView?.CoreWebView2 == null) return;
-                string url = GiftOverlayServer.Url;
-                if (string.IsNullOrWhiteSpace(url)) return;
-                try
-                {
-                    // Show items exactly as LIVE Studio sees them; the saved
-                    // filter is the single source of truth.
-                    UpdateGiftOverlay(sampleMode: true);
-                    state.overlayPreviewWebView.CoreWebView2.Navigate(url);
-                    // Navigate is asynchronous; do not open DevTools until
-                    // the new page is document-ready.
-                    if (IsDiagnosticBuild)
-                    {
-                        await Task.Delay(1500).ConfigureAwait(true);
-                        // This check runs again after the 1.5 s delay because the dialog and its
-                        // WebView may have been disposed while waiting.
-                        if (state.overlayPreviewWebView?.CoreWebView2 != null)
-                            state.overlayPreviewWebView.CoreWebView2.OpenDevToolsWindow();
-                    }
-                }
-                catch (Exception ex) { Logger.Warn("[Gift] Overlay preview navigate failed: " + ex.Message); }
-            };
-            UpdateOverlaySettingsPage();
-            state.overlayPanel.SizeChanged += (_, _) => UpdateOverlaySettingsPage();
+            state.overlayPreviewTimer.Tick += state.OnOverlayPreviewTimerTick;
+            state.LayoutOverlaySourcePanel(null, EventArgs.Empty);
+            state.overlayPanel.SizeChanged += state.LayoutOverlaySourcePanel;
             state.overlayPanel.Controls.AddRange(new Control[] { overlayIntro, overlayBody });
-            ShowOverlaySettingsPage(BuildOverlaySettingsPage());
+            state.AttachOverlayPreviewShell();
 
             // Effects with blank ids are left out of every lookup. Ids differing only in case are
             // one key, and the first occurrence wins.
@@ -316,7 +266,7 @@ namespace BelbeFen
             presetPage.Controls.Add(presetColumns);
             var presetListShell = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(25, 26, 38), Padding = new Padding(12), Margin = new Padding(0) };
             state.presetListShell = presetListShell;
-                presetListShell.Paint += (s, e) => DrawSurfaceRoundedBorderMuted((Control)s!, e.Graphics);
+                presetListShell.Paint += state.PaintPresetListShell;
             var presetToolbarTitle = new Label { Text = L.T("LIVE event → Game action"), Dock = DockStyle.Top, Height = 46, TextAlign = ContentAlignment.MiddleCenter, ForeColor = Color.White, Font = new Font(UiTypography.FamilyName, 15f, FontStyle.Bold) };
             var presetHint = new Label { Text = L.T("Click the left side of a row to choose the stream trigger.\nClick the right side to choose the game effect."), Dock = DockStyle.Top, Height = 0, Visible = false, ForeColor = Color.FromArgb(166, 176, 206), Font = new Font(UiTypography.FamilyName, 8.6f) };
             var presetToolbar = new Panel { Dock = DockStyle.Bottom, Height = 44, BackColor = Color.Transparent, Padding = new Padding(0, 4, 0, 8) };
@@ -337,9 +287,9 @@ namespace BelbeFen
             presetToolbar.Controls.Add(state.btnLockPresets);
             presetToolbar.Controls.Add(state.btnResetPresets);
             state.presetRuleList = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, WrapContents = false, FlowDirection = FlowDirection.TopDown, BackColor = Color.Transparent, Padding = new Padding(0, 6, 0, 0) };
-            state.presetRuleList.SizeChanged += (_, _) => ResizePresetRuleRows();
-            presetToolbar.SizeChanged += (_, _) => PositionPresetToolbarButtons();
-            presetListShell.Resize += (_, _) => PositionPresetTestManually();
+            state.presetRuleList.SizeChanged += (_, _) => state.UpdatePresetRowWidths();
+            presetToolbar.SizeChanged += state.OnPresetToolbarResize;
+            presetListShell.Resize += (_, _) => state.UpdatePresetSimulatorRect();
             // Docking runs from the last added control to the first. The title docks at the very
             // top, the hint goes below it, the toolbar takes the bottom, and the Fill list is
             // sized last. Keep this Add order.
@@ -349,7 +299,7 @@ namespace BelbeFen
             presetListShell.Controls.Add(presetToolbarTitle);
             var presetEditor = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(22, 24, 36), Padding = new Padding(14), Margin = new Padding(0) };
             state.presetEditor = presetEditor;
-                presetEditor.Paint += (s, e) => DrawSurfaceRoundedBorderMuted((Control)s!, e.Graphics);
+                presetEditor.Paint += state.PaintPresetEditor;
             presetColumns.Controls.Add(presetListShell, 0, 0);
             presetColumns.Controls.Add(presetEditor, 1, 0);
             presetEditor.Visible = false;
@@ -383,27 +333,27 @@ namespace BelbeFen
             // comparer and covers all effects.
             state.officialArtwork = effs.Effects.ToDictionary(e => e.Id, e => EffectArtworkDemo.IsDemo(e.OverlayImage) ? "" : e.OverlayImage!);
             state.btnLockPresets.Visible = false;
-            presetToolbar.SizeChanged += (_, _) => UpdatePresetToolbarLayout();
+            presetToolbar.Layout += state.OnPresetToolbarLayout;
             // Relayout runs whenever a button's text changes, since button widths depend on their
             // text.
             foreach (var item in new[] { state.btnNewTrigger, state.btnLockPresets, state.btnResetPresets, state.testEventsButton })
-                item.TextChanged += (_, _) => UpdatePresetToolbarLayout();
-            UpdatePresetToolbarLayout();
+                item.TextChanged += (_, _) => state.LayoutPresetToolbar();
+            state.LayoutPresetToolbar();
             var simulationHeader = new GroupBox { Text = L.T("Test Settings"), Size = new Size(700, 126), Visible = false,
                 ForeColor = Color.FromArgb(168, 210, 240), BackColor = Color.FromArgb(28, 38, 52), Font = new Font(UiTypography.FamilyName, 8f, FontStyle.Bold) };
             state.simulationHeader = simulationHeader;
             presetListShell.Controls.Add(simulationHeader);
             simulationHeader.BringToFront();
-            state.testEventsButton.Click += (_, _) => OpenTestPanelForCurrentPresetEvent();
+            state.testEventsButton.Click += state.ToggleSimulationHeader;
             var deliveryStatus = state.deliveryStatus = new Label { Text = L.T("Pending messages: 0"), AutoSize = true, Location = new Point(12, 61), ForeColor = Color.FromArgb(168, 190, 220) };
             state.deliveryStatus = deliveryStatus;
             var openTestButton = new Button { Text = "⚙ " + L.T("Test Settings"), Location = new Point(12, 86), Size = new Size(156, 28), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(32, 64, 83), ForeColor = Color.FromArgb(210, 234, 246), Cursor = Cursors.Hand };
             openTestButton.FlatAppearance.BorderColor = Color.FromArgb(70, 118, 148);
             state.simulationHeader.Controls.AddRange(new Control[] { openTestButton, deliveryStatus });
-            openTestButton.Click += (_, _) => OpenTestPanelForCurrentPresetEvent();
+            openTestButton.Click += state.ShowSimulationSettings;
             var comboIndicators = state.comboIndicators = new List<(Control Control, Action Clear)>();
-            var eventTypeCombo = state.eventTypeCombo = MakeCombo(280); eventTypeCombo.Items.AddRange(AllowedPresetEventChoices);
-            var effectCombo = state.effectCombo = MakeCombo(280);
+            var eventTypeCombo = state.eventTypeCombo = state.CreateComboBox(280); eventTypeCombo.Items.AddRange(AllowedPresetEventChoices);
+            var effectCombo = state.effectCombo = state.CreateComboBox(280);
             effectCombo.Items.AddRange(effectChoices.Cast<object>().ToArray());
             var configFields = state.configFields = new FlowLayoutPanel { Width = 500, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Color.Transparent, Margin = new Padding(0, 0, 0, 6) };
             state.configFields = configFields;
@@ -414,93 +364,49 @@ namespace BelbeFen
             state.presetChatText = null;
             state.selectedPresetId = null;
             state.simulatorUserLabel = new Label { Text = L.T("User"), AutoSize = false, ForeColor = Color.FromArgb(168, 190, 220), BackColor = Color.Transparent, Font = new Font(UiTypography.FamilyName, 8f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleRight };
-            state.simulatorUserPicker = CreatePresetSimulatorUserPicker();
+            state.simulatorUserPicker = state.CreateSimulatorUserPicker();
             state.simulationHeader.Controls.AddRange(new Control[] { state.simulatorUserLabel, state.simulatorUserPicker });
-            PositionPresetTestManually();
-            // Received frames are pumped every 50 ms. The catch keeps a failed frame from escaping
-            // this async void handler onto the UI message loop, which would end the loop rather
-            // than just skip one frame.
+            state.UpdatePresetSimulatorRect();
+            // Every 50 ms the simulator's finished combos join the delivery queue and due frames
+            // are delivered.
             state.giftSimulationTimer = new System.Windows.Forms.Timer { Interval = 50 };
-            state.giftSimulationTimer.Tick += async (_, _) => { try { await SendReceivedGiftFrameAsync().ConfigureAwait(true); } catch (Exception ex) { Logger.Warn("[Gift] Received game frame failed: " + ex.Message); } };
+            state.giftSimulationTimer.Tick += (_, _) => state.FlushGiftSimulator();
             state.giftSimulationTimer.Start();
-            dlg.FormClosed += (_, _) => StopGiftSimulation();
+            dlg.FormClosed += state.OnPresetDialogClosed;
             var eventTypeLabel = MakeInfoRowLabel(L.T("Stream Event"), 22, new Font(UiTypography.FamilyName, 8.8f, FontStyle.Bold));
             var effectLabel = MakeInfoRowLabel(L.T("Game Effect"), 22, new Font(UiTypography.FamilyName, 8.8f, FontStyle.Bold));
             configCanvas.Controls.Add(eventTypeLabel); configCanvas.Controls.Add(eventTypeCombo);
             configCanvas.Controls.Add(configFields);
             configCanvas.Controls.Add(effectLabel); configCanvas.Controls.Add(effectCombo);
-            // Leaving the gift preview scope disposes gift preview audio, so it doesn't keep
-            // playing under another event type.
-            eventTypeCombo.SelectedIndexChanged += (_, _) => { var old = _giftPoolPreviewScope; _giftPoolPreviewScope = null; if (string.Equals(old, "gift", StringComparison.OrdinalIgnoreCase)) DisposeGiftToolsPreviewAudio(); RebuildCurrentPresetForm(); UpdateSimulationHeaderForSelectedRule(); };
+            eventTypeCombo.SelectedIndexChanged += (_, _) => state.RebuildConfigFields();
             var addButton = MakeWorkspaceButton(L.T("Add / Update Rule"), Color.FromArgb(66, 103, 132), 154);
             var newButton = MakeWorkspaceButton(L.T("New"), Color.FromArgb(52, 56, 75), 80);
             actions.Controls.Add(addButton);
             actions.Controls.Add(newButton);
-            newButton.Click += (_, _) => StartNewGiftMappingForm();
-            state.btnNewTrigger.Click += (_, _) => StartNewGiftMappingForm();
-            state.btnLockPresets.Click += (_, _) => SetGiftPresetActionsLocked(!state.presetActionsLocked);
-            state.btnResetPresets.Click += (_, _) => ResetGiftPresetRulesToDefault();
-            addButton.Click += (_, _) => { if (SavePresetRuleFromCurrentForm(true)) UpdateSimulationHeaderForSelectedRule(); };
-            // The header is refreshed immediately and again after the current message is
-            // processed.
-            state.testContentToggle.CheckedChanged += (_, _) => { _stagingTestContentEnabled = state.testContentToggle.Checked; UpdateSimulationHeaderForSelectedRule(); UpdateGiftToolsPreviewAudioPlaybackState(); BeginInvoke(new Action(UpdateSimulationHeaderForSelectedRule)); };
+            newButton.Click += state.OnNewTriggerClicked;
+            state.btnNewTrigger.Click += state.OnNewTriggerClicked;
+            state.btnLockPresets.Click += state.OnLockPresetsClicked;
+            state.btnResetPresets.Click += async (_, _) => await state.ReloadDefaultPresetsAsync();
+            addButton.Click += state.OnPresetDraftSaved;
+            state.testContentToggle.CheckedChanged += state.OnTestContentToggleChanged;
 
-            // Passing null clears the selection and only rebuilds the list. Otherwise the trigger
-            // and effect are loaded, then artwork is resolved in order: the installed local copy,
-            // the design as a file path, a preview source read from the file, and finally the
-            // effect's own artwork. A remote test effect with an empty gift preview gets the
-            // default gift name.
-            void setSelectedPreset(LauncherForm.GiftPresetRule? rule) { DismissGuideIntroForPresetEditing(); if (rule == null) { state.selectedPresetId = null; RebuildPresetRuleList(); return; } rule = NormalizePresetRule(rule); state.selectedPresetId = rule.Id; _giftPoolPreviewScope = null; DisposeGiftToolsPreviewAudio(); SelectTriggerPart(rule.EventType, rule.EventConfig); SelectEffect(rule.EffectId, rule.EffectConfig); LoadTriggerConfig(rule.EventType, rule.EventConfig); if (IsRemoteTestEffect(_activePresetEffectChoice) && state.presetGiftPreview != null && string.IsNullOrWhiteSpace(state.presetGiftPreview.Text)) state.presetGiftPreview.Text = DefaultPresetGiftName; var design = GetPresetArtworkForLiveEffect(rule.EffectId); if (!string.IsNullOrWhiteSpace(design) && File.Exists(InstalledGiftImageLocalPath(design!))) SetGiftPreviewImage(InstalledGiftImageLocalPath(design!)!); else if (!string.IsNullOrWhiteSpace(design) && File.Exists(design)) SetGiftPreviewImage(design); else if (!string.IsNullOrWhiteSpace(design) && TryGetGiftPreviewSourceFromFile(design, out string? source)) SetGiftPreviewImage(source!); else if (_activePresetEffectChoice != null) PreviewGiftArtwork(_activePresetEffectChoice.Effect); RebuildPresetRuleList(); HideGiftSimulationControls(false); }
             // With no rules, this starts with nothing selected.
-            setSelectedPreset(state.presetRules.FirstOrDefault());
-            SetGiftPresetActionsLocked(false);
+            state.LoadPresetStagingForRule(state.presetRules.FirstOrDefault());
+            state.UpdatePresetActionButtonState();
 
             var isStandalone = false;
             var btnBar = state.btnBar = new Panel { Dock = DockStyle.Bottom, Height = isStandalone ? 52 : 0, BackColor = panel2Bg, Visible = isStandalone };
             var btnSaveDefault = state.btnSaveDefault = new Button { Text = L.T("Save As Default"), Size = new Size(170, 36), BackColor = Color.FromArgb(72, 143, 92), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = Theme.SidebarFont, Cursor = Cursors.Hand };
             btnSaveDefault.FlatAppearance.BorderSize = 0;
-            btnBar.Layout += (_, _) => PositionGiftMappingActions();
-            PositionGiftMappingActions();
-            // The steps run in order, and each failure shows a message and stops before
-            // publishing. First drafts are written, then rules are persisted, then a target and an
-            // encoded default are required, then a Hub API key. NewRevision false means the same
-            // defaults were already published.
-            btnSaveDefault.Click += (_, _) =>
-            {
-                SavePendingEffectArtwork(false);
-                if (!PersistGiftPresetRules(L.T("Save As Default"))) return;
-                if (string.IsNullOrWhiteSpace(_activePresetsBase64))
-                {
-                    LauncherDialog.Show(this, L.T("Save failed:") + " trusted preset target unavailable", L.T("Pyro Game Launcher"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    return;
-                }
-                if (!TryEncodeTrustedDefaultDocument(out string trustedDefaultBase64, out string captureError))
-                {
-                    LauncherDialog.Show(this, L.T("Save failed:") + " " + captureError, L.T("Pyro Game Launcher"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    return;
-                }
-                string defaultHuggingFaceApiKey = RequireCurrentGameHubApiKey();
-                if (string.IsNullOrWhiteSpace(defaultHuggingFaceApiKey))
-                {
-                    LauncherDialog.Show(this, L.T("Large or video artwork uses a private Hub upload, so an API key is required for the default."), L.T("Pyro Game Launcher"));
-                    return;
-                }
-                try
-                {
-                    MaybeNotifyStagingConsoleAction("Save default", "accept");
-                    GamePresetDefaultPublishResult result = PresetCloudService.PublishGameDefaultAsync(CurrentGameCloudSlug(), trustedDefaultBase64, defaultHuggingFaceApiKey).GetAwaiter().GetResult();
-                    LauncherDialog.Show(this, result.NewRevision ? L.T("Published as the default for new users of this game.") : L.T("These defaults are already published."), L.T("Map Saved"));
-                }
-                catch (Exception defaultEx)
-                {
-                    LauncherDialog.Show(this, L.T("Save failed:") + " " + defaultEx.Message, L.T("Pyro Game Launcher"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                }
-            };
+            btnBar.Layout += state.OnButtonBarLayout;
+            state.CenterPrimaryAction();
+            // Save As Default is staging-only: SaveAsDefault asks for the staging password first.
+            btnSaveDefault.Click += (_, _) => state.SaveAsDefault();
 
             // === Tab bar ===
             var dialogBody = new Panel { Dock = DockStyle.Fill, BackColor = mapShellBack };
             var tabBar = state.tabBar = new Panel { Dock = DockStyle.Top, Height = 38, BackColor = mapShellBack, Padding = new Padding(0) };
-                tabBar.Paint += DrawGiftTabBar;
+                tabBar.Paint += state.OnTabBarPaint;
             var giftContentHost = new Panel { Dock = DockStyle.Fill, BackColor = mapShellBack };
             state.mappingTabPage = new Panel { Dock = DockStyle.Fill, BackColor = mapShellBack };
             state.overlayTabPage = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(22, 22, 34), Visible = false };
@@ -513,15 +419,14 @@ namespace BelbeFen
             var btnAudioTab = state.btnAudioTab = MakeTabButton(L.T("Audio"), false);
             btnAudioTab.Location = new Point(btnOverlayTab.Right, 0);
 
-            void selectTab(string tab) { SelectGiftTab(tab); btnPresetsTab.Invalidate(); btnOverlayTab.Invalidate(); btnAudioTab.Invalidate(); }
-            btnPresetsTab.Click += (_, _) => selectTab("Gifts");
-            btnOverlayTab.Click += (_, _) => selectTab("Overlay");
-            btnAudioTab.Click += (_, _) => selectTab("Audio");
+            btnPresetsTab.Click += state.OnPresetsTabClicked;
+            btnOverlayTab.Click += state.OnOverlayTabClicked;
+            btnAudioTab.Click += state.OnAudioTabClicked;
 
             state.mappingTabPage.Controls.Add(presetPage);
             state.mappingTabPage.Controls.Add(lblHelp);
             state.overlayTabPage.Controls.Add(state.overlayPanel);
-            state.audioTabPage.Controls.Add(BuildPresetAudioTabContent());
+            state.audioTabPage.Controls.Add(state.BuildAudioTab());
 
             // All three tab pages fill the same host and overlap. The Visible flag decides which
             // one shows, and only the mappings page starts visible.
@@ -545,37 +450,37 @@ namespace BelbeFen
 
             state.guideStartButton = null;
             state.guidePulse = new GuideAttentionState();
-            dlg.Disposed += OnGuideSetupDialogDisposed;
+            dlg.Disposed += state.DisposeGuidePulse;
             state.guideReplayButton = null;
             state.quickGuide = new PresetQuickGuide(launchAfterSetup);
             state.guideInput = new GuideInputGuard(dlg, state.quickGuide);
-            dlg.Disposed += (_, _) => DisposeGuideInput();
+            dlg.Disposed += state.DisposeGuideInput;
             state.guideAnchor = null;
-            dlg.Resize += (_, _) => SyncGuideAnchorToMatchingControl();
-            state.quickGuide.StepChanged += SetGuideSelectedStep;
-            // In Intro mode, dismissing the guide calls Close on the launcher form itself, not on
-            // dlg. Other modes record the guide refresh as completed.
-            state.quickGuide.Dismissed += () => { if (state.quickGuide.Mode == PresetQuickGuide.GuideMode.Intro) Close(); else PersistGuideRefreshCompleted(); };
+            dlg.Resize += state.OnGuideResizeTick;
+            state.quickGuide.StepChanged += state.UpdateQuickGuide;
+            // Dismissing the guide records it as seen and returns to the presets.
+            state.quickGuide.Dismissed += state.FinishQuickGuide;
             // The button is at least 116 pixels wide, or the text width plus 28 if that is wider.
             var replayButton = new Button { Text = L.T("Quick Guide"), Dock = DockStyle.Right, Width = Math.Max(116, TextRenderer.MeasureText(L.T("Quick Guide"), Theme.BodyFont).Width + 28), FlatStyle = FlatStyle.Flat, BackColor = panelBg, ForeColor = Color.FromArgb(255, 219, 132), Font = Theme.BodyFont, Cursor = Cursors.Hand };
             state.guideReplayButton = replayButton;
             replayButton.FlatAppearance.BorderSize = 0;
-            replayButton.Click += (_, _) => ReplayPresetGuideFromBeginning();
+            replayButton.Click += state.StartSetupTesting;
             tabBar.Controls.Add(replayButton);
             replayButton.BringToFront();
             // Positioning is queued to run after the Shown handlers return.
-            dlg.Shown += (_, _) => BeginInvoke(new Action(() => PositionGuideReplayButton(null)));
-            dlg.Disposed += (_, _) => StopPresetSetupTimers();
+            dlg.Shown += (_, _) => BeginInvoke(new Action(state.PositionQuickGuide));
+            dlg.FormClosing += state.OnEditorClosing;
             // This is set only once the dialog is fully wired. The Disposed handler below releases
             // it, so the reuse check at the top builds a fresh dialog next time.
             _giftMapDlg = dlg;
-            dlg.Disposed += (_, _) => ReleaseGiftMappingDialog(dlg);
+            dlg.Disposed += state.OnEditorClosed;
 
             if (isStandalone) btnBar.Controls.Add(btnSaveDefault);
             dlg.Controls.Add(dialogBody);
             if (isStandalone) dlg.Controls.Add(btnBar);
             dlg.Controls.Add(state.quickGuide);
-            dlg.Shown += AutoSizeTabsToText;
+            dlg.Shown += state.OnEditorShown;
+            dlg.Load += state.FitToWorkingArea;
 
             if (launchAfterSetup)
             {
@@ -588,15 +493,15 @@ namespace BelbeFen
                 startBar.Controls.Add(startHint);
                 startBar.Controls.Add(startButton);
                 var saveButton = new Button { Text = L.T("Save settings"), Name = "WorkspaceSave", Dock = DockStyle.Right, Width = 170, FlatStyle = FlatStyle.Flat, BackColor = EmbeddedGameWorkspace.SelectedBlue, ForeColor = Color.White, Font = Theme.BodyFont };
-                saveButton.Click += (_, _) => btnSaveDefault.PerformClick();
+                saveButton.Click += (_, _) => state.SaveWorkspaceClicked();
                 startBar.Controls.Add(saveButton);
                 _workspaceSave = saveButton;
                 var audioButton = new Button { Text = L.T("Speech settings"), Width = 156, FlatStyle = FlatStyle.Flat, BackColor = EmbeddedGameWorkspace.SelectedBlue, ForeColor = Color.White, Visible = LauncherTextToSpeechService.FeatureEnabled };
-                audioButton.Click += (_, _) => { SelectGiftTab("Audio"); ShowPanel("Library"); ShowLibrarySection("Games"); _gameWorkspace!.SelectAudio(); };
+                audioButton.Click += state.OnRoomAudioRequested;
                 startBar.Controls.Add(audioButton);
-                _workspaceSetupStep = ShowWorkspaceSetupStep;
+                _workspaceSetupStep = state.ShowGuideStepTab;
                 var previousButton = new Button { Text = L.T("Previous"), Dock = DockStyle.Left, Width = 120, FlatStyle = FlatStyle.Flat, BackColor = EmbeddedGameWorkspace.SelectedBlue, ForeColor = Color.White, Font = Theme.BodyFont };
-                previousButton.Click += (_, _) => _gameWorkspace!.GoToPreviousStep();
+                previousButton.Click += (_, _) => state.StepBackClicked();
                 startBar.Controls.Add(previousButton);
                 // Docking is cleared so the Layout handler below places these controls by hand.
                 foreach (var right in new[] { previousButton, startButton, saveButton }) right.Dock = DockStyle.None;
@@ -618,35 +523,9 @@ namespace BelbeFen
                 foreach (var right in new[] { previousButton, startButton, saveButton })
                     right.VisibleChanged += syncSetupNavigation;
                 _workspacePrevious = previousButton; _workspaceStart = startButton; _workspaceHint = startHint;
-                // The Gifts tab is selected and the current form saved first. An invalid form
-                // aborts the launch before any settings are written.
-                startButton.Click += async (_, _) =>
-                {
-                    SelectGiftTab("Gifts");
-                    if (!SavePresetRuleFromCurrentForm()) return;
-                    string? gameFolder = GetGameFolder();
-                    if (gameFolder == null) return;
-                    // The current value is read before validation so it can be restored if
-                    // ValidateAndSaveLaunchSettings fails after changing it.
-                    int previousRat = LauncherDebugAccess.ReadPingOnceInstructionFieldSeconds(gameFolder);
-                    (bool validationOk, string validationMessage) = ValidateAndSaveLaunchSettings();
-                    if (!validationOk)
-                    {
-                        LauncherDebugAccess.RestorePingOnceInstructionFieldSeconds(gameFolder, previousRat);
-                        LauncherDialog.Show(this, validationMessage, L.T("Sign in for Beta"));
-                        return;
-                    }
-                    SetGameBoardHandoffIndicator(GameBoardHandoffIndicatorState.Waiting);
-                    // Without a workspace the game launches directly; with one, the workspace
-                    // saves and launches. The handoff indicator is cleared only when that fails.
-                    bool launched = _gameWorkspace == null
-                        ? await LaunchGameAfterSetupAsync()
-                        : await _gameWorkspace.SaveSelectedAsync();
-                    if (!launched)
-                        ClearGameBoardHandoffIndicator();
-                };
-                MountGameWorkspace(dlg, startBar, LaunchGameAfterSetupAsync, HasPendingPresetChanges);
-                _gameWorkspace?.ConfigureTesting(BuildEffectTestItems, IsEffectTestAvailable, SendEffectTestAsync);
+                startButton.Click += (_, _) => state.PrimaryActionClicked();
+                MountGameWorkspace(dlg, startBar, state.SaveEmbeddedWorkspaceAsync, state.HasUnsavedDraft);
+                _gameWorkspace?.ConfigureTesting(state.PresetTestItems, state.CanRunPresetTests, state.SimulatePresetAsync);
             }
             else
             {

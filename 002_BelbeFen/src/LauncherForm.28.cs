@@ -326,20 +326,7 @@ public partial class LauncherForm : Form
             audio.activeGameAudioPreviewAlias = null;
             audio.activeGameAudioPreviewSlotId = null;
             audio.resetActiveGameAudioPreviewUi = null;
-            var toolbar = new Panel
-            {
-                Size = new Size(1020, 44),
-                BackColor = Color.Transparent,
-                Margin = new Padding(0, 2, 0, 8),
-            };
-            var resetButton = MakeToolbarButton(L.T("Reset Audio"), 126, Color.FromArgb(104, 55, 68), null);
-            resetButton.Width = SetupTextLayout.Width(resetButton.Text, resetButton.Font, 126, 20);
-            resetButton.Location = new Point(0, 6);
-            resetButton.Click += audio.OnResetAudioClicked;
-            toolbar.Controls.Add(resetButton);
-            slotList.Controls.Add(toolbar);
-            foreach (var slot in audio.slots)
-                slotList.Controls.Add(audio.BuildSlotRow(slot));
+            audio.LoadGameAudioSlotRows(slotList);
             audio.panel.Controls.Add(slotList);
             audio.panel.Controls.Add(subtitle);
             audio.panel.Controls.Add(title);
@@ -350,7 +337,7 @@ public partial class LauncherForm : Form
         /// Returns (ok, path, error). The log records only the exception type, while the dialog
         /// text includes its message.
         /// </summary>
-        internal (bool, string, string?) PrepareGameAudioPreview(GameAudioSlotDefinition slot)
+        internal (bool available, string path, string? unavailableText) PrepareGameAudioPreview(GameAudioSlotDefinition slot)
         {
             try
             {

@@ -27,7 +27,7 @@ public partial class LauncherForm : Form
         /// Runs only while staging test content is shown. As async void, an exception thrown after
         /// the first await is not returned to the caller.
         /// </summary>
-        private async void FlushGiftSimulator()
+        internal async void FlushGiftSimulator()
         {
             if (!launcher.ShowStagingTestContent)
             {
@@ -50,7 +50,7 @@ public partial class LauncherForm : Form
             }
         }
 
-        private async void SaveAsDefault()
+        internal async void SaveAsDefault()
         {
             var save = new MappingFileSave();
             save.editor = this;
@@ -118,22 +118,22 @@ public partial class LauncherForm : Form
             }
         }
 
-        private async void SaveWorkspaceClicked()
+        internal async void SaveWorkspaceClicked()
         {
             await launcher.SaveWorkspaceInPlaceAsync();
         }
 
-        private async void StepBackClicked()
+        internal async void StepBackClicked()
         {
             await launcher.MoveWorkspaceStepAsync(-1);
         }
 
-        private async void PrimaryActionClicked()
+        internal async void PrimaryActionClicked()
         {
             await launcher.WorkspacePrimaryActionAsync();
         }
 
-        private async Task<int> SimulatePresetAsync(string id, int viewer)
+        internal async Task<int> SimulatePresetAsync(string id, int viewer)
         {
             // Returns 0 broadcasts when the game is not ready, not running, or busy. No event is
             // built in that case.
@@ -175,7 +175,7 @@ public partial class LauncherForm : Form
             return result;
         }
 
-        private async Task ApplyGameAudioAsync()
+        internal async Task ApplyGameAudioAsync()
         {
             bool applied = launcher.ApplyGameAudioOverridesToActiveGame();
             await launcher.SendGameAudioSettingsCommand();
@@ -184,7 +184,7 @@ public partial class LauncherForm : Form
             launcher.LogMessage(applied ? "[Audio] Game audio overrides updated." : "[Audio] Game audio saved locally. It will apply when this game starts.", ColorGift, showInUI: true);
         }
 
-        private async Task PushGameAudioVolumesAsync()
+        internal async Task PushGameAudioVolumesAsync()
         {
             // Unlike ApplyGameAudioAsync, this sends no reload command and logs nothing.
             launcher.ApplyGameAudioOverridesToActiveGame();
@@ -192,7 +192,7 @@ public partial class LauncherForm : Form
             launcher.ApplyLauncherGameAudioRuntimeVolumes();
         }
 
-        private async Task CopyOverlayLinkAsync(string? groupId)
+        internal async Task CopyOverlayLinkAsync(string? groupId)
         {
             // `&&` binds tighter, so this returns during a copy, or when launching after setup
             // while the workspace is busy.
@@ -269,7 +269,7 @@ public partial class LauncherForm : Form
             }
         }
 
-        private async Task DeliverPendingGiftsAsync()
+        internal async Task DeliverPendingGiftsAsync()
         {
             // Closing the dialog or hiding staging content discards both queues instead of
             // delivering them later.

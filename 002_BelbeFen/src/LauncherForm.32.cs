@@ -2,16 +2,17 @@ namespace BelbeFen;
 
 public partial class LauncherForm : Form
 {
-    void LoadGameAudioSlotRows(Panel panel)
+    private sealed partial class GameAudioPreview
+    {
+    internal void LoadGameAudioSlotRows(Panel panel)
     {
         panel.Controls.Clear();
-        var slots = _service.GetGameAudioSlots();
 
         Panel Row(GameAudioSlotDefinition slot)
         {
-            _service.LoadGameAudioSlotOverrides().TryGetValue(slot.Id, out var item);
-            var volume = _service.LoadGameAudioSlotVolume(slot.Id);
-            var (available, _, _) = ResolveGameAudioPreview(slot);
+            editor.launcher.LoadGameAudioSlotOverrides().TryGetValue(slot.Id, out var item);
+            var volume = editor.launcher.LoadGameAudioSlotVolume(slot.Id);
+            var (available, _, _) = editor.PrepareGameAudioPreview(slot);
             var row = new Panel
             {
                 Size = new Size(1020, 48),
@@ -73,7 +74,7 @@ public partial class LauncherForm : Form
             {
                 // The preview stops before the file can change, so the sound playing never belongs
                 // to a file the slot no longer uses.
-                StopCurrentGameAudioPreview();
+                StopActivePreview();
                 using var dialog = new OpenFileDialog
                 {
                     Title = L.F("Choose audio for {0}", L.T(slot.Label)),
@@ -81,13 +82,13 @@ public partial class LauncherForm : Form
                     CheckFileExists = true,
                     Multiselect = false
                 };
-                if (dialog.ShowDialog(this) != DialogResult.OK) return;
-                if (!_service.SaveGameAudioSlotOverride(slot, dialog.FileName, out var saved, out var error))
+                if (dialog.ShowDialog(editor.dlg) != DialogResult.OK) return;
+                if (!editor.launcher.SaveGameAudioSlotOverride(slot, dialog.FileName, out var saved, out var error))
                 {
-                    LauncherDialog.Show(this, error, L.T("Audio"));
+                    LauncherDialog.Show(editor.dlg, error, L.T("Audio"));
                     return;
                 }
-                await SetGameAudioOverridesAsync();
+                await editor.ApplyGameAudioAsync();
                 // A successful save can still return no entry. In that case the row keeps its
                 // current captions.
                 if (saved != null)
@@ -97,21 +98,21 @@ public partial class LauncherForm : Form
                     choose.Text = L.T("Change");
                     clear.Enabled = true;
                     clear.ForeColor = Color.FromArgb(210, 218, 236);
-                    var preview = ResolveGameAudioPreview(slot);
+                    var preview = editor.PrepareGameAudioPreview(slot);
                     SetCompactButtonEnabled(playStop, preview.available);
                 }
             };
             clear.Click += async (_, _) =>
             {
-                StopCurrentGameAudioPreview();
-                _service.ClearGameAudioSlotOverride(slot.Id);
-                await SetGameAudioOverridesAsync();
+                StopActivePreview();
+                editor.launcher.ClearGameAudioSlotOverride(slot.Id);
+                await editor.ApplyGameAudioAsync();
                 file.Text = L.T("Default audio");
                 file.ForeColor = Color.FromArgb(160, 170, 190);
                 choose.Text = L.T("Choose");
                 clear.Enabled = false;
                 clear.ForeColor = Color.FromArgb(126, 132, 150);
-                var preview = ResolveGameAudioPreview(slot);
+                var preview = editor.PrepareGameAudioPreview(slot);
                 SetCompactButtonEnabled(playStop, preview.available);
             };
             playStop.Click += (_, _) =>
@@ -123,30 +124,30 @@ public partial class LauncherForm : Form
                     // playing. A click on the playing slot's own button only stops it and acts as
                     // a toggle.
                     var currentSlotId = activeGameAudioPreviewSlotId;
-                    StopCurrentGameAudioPreview();
+                    StopActivePreview();
                     if (string.Equals(currentSlotId, slot.Id, StringComparison.OrdinalIgnoreCase)) return;
                 }
 
-                var preview = ResolveGameAudioPreview(slot);
+                var preview = editor.PrepareGameAudioPreview(slot);
                 SetCompactButtonEnabled(playStop, preview.available);
                 if (!preview.available)
                 {
-                    LauncherDialog.Show(this, preview.unavailableText ?? global::BelbeFen.L.T("Audio preview is not available for this slot."), global::BelbeFen.L.T("Audio Preview"));
+                    LauncherDialog.Show(editor.dlg, preview.unavailableText ?? global::BelbeFen.L.T("Audio preview is not available for this slot."), global::BelbeFen.L.T("Audio Preview"));
                     return;
                 }
 
                 // Filled by the warning callback. It is shown only when Play returns no alias.
                 string? warning = null;
-                var alias = _service._localTriggerAudioService.Play(
+                var alias = editor.launcher._localTriggerAudioService.Play(
                     preview.path!,
-                    _service.LoadGameAudioSlotVolume(slot.Id),
+                    editor.launcher.LoadGameAudioSlotVolume(slot.Id),
                     message => warning = message,
                     completedAlias =>
                     {
                         // A stale completion from a preview that a newer one has replaced must not
                         // clear the newer preview's state.
                         if (!string.Equals(activeGameAudioPreviewAlias, completedAlias, StringComparison.OrdinalIgnoreCase)) return;
-                        OnPreviewCompleted(completedAlias);
+                        editor.UntrackPreviewAudioAlias(completedAlias);
                         activeGameAudioPreviewAlias = null;
                         activeGameAudioPreviewSlotId = null;
                         resetActiveGameAudioPreviewUi = null;
@@ -164,19 +165,19 @@ public partial class LauncherForm : Form
                         slotId = slot.Id,
                         diagnostics
                     }),
-                    loopAfterInitialPlayback: false);
+                    loop: false);
                 if (string.IsNullOrWhiteSpace(alias))
                 {
                     if (!string.IsNullOrWhiteSpace(warning))
                     {
-                        LauncherDialog.Show(this, warning, global::BelbeFen.L.T("Audio Preview"));
+                        LauncherDialog.Show(editor.dlg, warning, global::BelbeFen.L.T("Audio Preview"));
                     }
                     return;
                 }
 
                 activeGameAudioPreviewAlias = alias;
                 activeGameAudioPreviewSlotId = slot.Id;
-                OnPreviewStarted(alias);
+                editor.TrackPreviewAudioAlias(alias);
                 resetActiveGameAudioPreviewUi = () =>
                 {
                     if (!playStop.IsDisposed) playStop.Text = "▶";
@@ -185,16 +186,16 @@ public partial class LauncherForm : Form
             };
             slotVolume.ValueChanged += async (_, _) =>
             {
-                _service.SaveGameAudioSlotVolume(slot.Id, slotVolume.Value);
+                editor.launcher.SaveGameAudioSlotVolume(slot.Id, slotVolume.Value);
                 slotVolumeText.Text = $"{slotVolume.Value}%";
                 // Live volume is pushed only while this slot's own preview is playing. Otherwise
                 // the value is just saved.
                 if (!string.IsNullOrWhiteSpace(activeGameAudioPreviewAlias) &&
                     string.Equals(activeGameAudioPreviewSlotId, slot.Id, StringComparison.OrdinalIgnoreCase))
                 {
-                    _service._localTriggerAudioService.SetVolume(activeGameAudioPreviewAlias, slotVolume.Value);
+                    editor.launcher._localTriggerAudioService.SetVolume(activeGameAudioPreviewAlias, slotVolume.Value);
                 }
-                await SetGameAudioVolumesAsync();
+                await editor.PushGameAudioVolumesAsync();
             };
 
             row.Controls.Add(label); row.Controls.Add(kind); row.Controls.Add(file); row.Controls.Add(choose); row.Controls.Add(clear); row.Controls.Add(playStop);
@@ -209,10 +210,10 @@ public partial class LauncherForm : Form
         cleanupDefault.Location = new Point(20, slots.Count * 56 + 14);
         cleanupDefault.Click += async (_, _) =>
         {
-            if (!LauncherDialog.Confirm(this, global::BelbeFen.L.T("Reset custom audio for this game and use the default game audio?"), global::BelbeFen.L.T("Reset Audio"), "Reset", "Cancel")) return;
-            StopCurrentGameAudioPreview();
-            _service.ResetGameAudioOverrides();
-            await SetGameAudioOverridesAsync();
+            if (!LauncherDialog.Confirm(editor.dlg, global::BelbeFen.L.T("Reset custom audio for this game and use the default game audio?"), global::BelbeFen.L.T("Reset Audio"), "Reset", "Cancel")) return;
+            StopActivePreview();
+            editor.launcher.ResetGameAudioOverrides();
+            await editor.ApplyGameAudioAsync();
             // New rows are built off-screen first, so the panel is cleared only once the
             // replacements exist. This also clears the button whose handler is running.
             var refreshed = new Panel();
@@ -228,6 +229,7 @@ public partial class LauncherForm : Form
             }
         };
         panel.Controls.Add(cleanupDefault);
+    }
     }
 
     private sealed class StartBarLayout
