@@ -322,7 +322,7 @@ namespace BelbeFen
                     // Handlers are attached only after the browser setup is awaited, because
                     // CoreWebView2 is null until the control is initialized. The view is created
                     // once and reused.
-                    await launcher.EnsureOverlayPreviewBrowser(overlayPreviewWebView, dlg.Close);
+                    await overlayPreviewWebView.EnsureCoreWebView2Async();
                     overlayPreviewWebView.WebMessageReceived += OnOverlayPreviewMessage;
                     overlayPreviewWebView.CoreWebView2.ProcessFailed += OnOverlayPreviewProcessFailed;
                 }
@@ -380,15 +380,14 @@ namespace BelbeFen
             string group = GetActiveOverlayGroup();
             // The mapping token must exist before the preview URL is built. If it cannot be
             // ensured, the status says so and the view keeps its current page.
-            if (!launcher.EnsureGiftMappingToken())
+            if (string.IsNullOrWhiteSpace(token))
             {
                 if (!overlayPreviewStatus.IsDisposed)
                     overlayPreviewStatus.Text = L.T("Preview unavailable: Overlay mapping data could not be saved.");
                 return;
             }
-            var preview = launcher.BuildGiftOverlayPreviewSnapshot(effs, group, giftCatalog, options, out int version);
-            string url = launcher.BuildGiftOverlayUrl(preview, group, true, version);
-            string browserUri = launcher.GetOverlayPreviewBrowserUri(url, launcher.GetOverlayPreviewAssetRoot());
+            ConfigureOverlayService(options);
+            string browserUri = launcher.BuildGiftOverlayUrl(options, group);
             // Navigation happens only when the computed URI differs, compared case-insensitively.
             // The version from the preview snapshot is part of the URL, so a changed snapshot
             // forces a new navigation.
@@ -478,15 +477,15 @@ namespace BelbeFen
             }
 
             internal void OnPresetEditorEvent(object a, EventArgs b) {
-                UpdatePresetEditorState();
+                UpdatePresetActionButtonState();
             }
 
             internal void OnPresetListResized(object a, EventArgs b) {
-                LayoutPresetPanels();
+                UpdatePresetRowWidths();
             }
 
             internal void OnPresetEditorResized(object a, EventArgs b) {
-                LayoutPresetPanels();
+                UpdatePresetRowWidths();
             }
 
             internal void PaintPresetEditor(object a, PaintEventArgs e) {
@@ -543,7 +542,7 @@ namespace BelbeFen
             internal void ToggleSimulationHeader(object a, EventArgs b) {
                 simulationHeader.Visible = !simulationHeader.Visible;
             testEventsButton.Text = simulationHeader.Visible ? L.T("Hide Tests") : L.T("Test Settings");
-            LayoutPresetPanels();
+            UpdatePresetRowWidths();
             }
 
             internal void ShowSimulationSettings(object a, EventArgs b) {
@@ -559,13 +558,8 @@ namespace BelbeFen
 
             internal async Task ReloadDefaultPresetsAsync() {
             if (presetRuleList == null || presetRuleList.IsDisposed || dlg.IsDisposed) return;
-            // The default mapping is saved before the rules are read back, so the reload reflects
-            // what was just written.
-            await launcher.SaveDefaultGiftTriggerMapping(L.T("Default"));
-            presetRules = (await launcher.LoadSavedGiftPresetRulesAsync(L.T("Default"))).ToList();
-            // The performance lock stays held until the method returns, which covers the audio
-            // maps and the row rebuild.
-            using var performanceLock = await launcher.BeginGiftPerformanceMutationAsync();
+            // The rules go back to the game's default mapping, read when the dialog opened.
+            presetRules = FilterValidPresetRules(CloneGiftMappingDocument(defaultMapping).Presets, effs);
             // ToDictionary throws on duplicate rule ids, with ids compared case-insensitively.
             // Rules with no local audio path fall back to the legacy per-id path.
             presetAudioPaths = presetRules.ToDictionary(
@@ -573,22 +567,11 @@ namespace BelbeFen
                 r => String.IsNullOrWhiteSpace(r.LocalAudioPath) ? launcher.LoadLegacyPresetLocalAudioPath(r.Id) : r.LocalAudioPath,
                 StringComparer.OrdinalIgnoreCase);
             presetAudioVolumes = presetRules.ToDictionary(r => r.Id, r => r.LocalAudioVolume, StringComparer.OrdinalIgnoreCase);
-            // Rows are cleared before layout is suspended. The new rows are added in one suspended
-            // pass, and scrolling is reset to the top.
-            presetRuleList.Controls.Clear();
-            presetRuleList.SuspendLayout();
-            try
-            {
-                foreach (var r in presetRules)
-                    launcher.AddPresetRow(presetRuleList, r, () => { ClearTriggerEditor(); LayoutPresetPanels(); });
-            }
-            finally
-            {
-                presetRuleList.ResumeLayout(true);
-                presetRuleList.AutoScrollPosition = new Point(0, 0);
-            }
-            // The first rule is opened in the editor. With no rules, an empty id is passed.
-            LoadTriggerEditor(presetRules.FirstOrDefault()?.Id ?? "");
+            RebuildPresetRuleList();
+            presetRuleList.AutoScrollPosition = new Point(0, 0);
+            // The first rule is opened in the editor, and the reset is saved.
+            LoadPresetStagingForRule(presetRules.FirstOrDefault());
+            MarkPresetsDirty("reset");
             }
 
             internal TextBox CreateTextBox(string text, int width) {

@@ -43,7 +43,7 @@ public partial class LauncherForm : Form
         internal void OnLockPresetsClicked(object? sender, EventArgs e)
         {
             presetActionsLocked = !presetActionsLocked;
-            ApplyPresetLockState();
+            UpdatePresetActionButtonState();
         }
 
         internal async void OnImportPresetsClicked(object? sender, EventArgs e)
@@ -99,8 +99,8 @@ public partial class LauncherForm : Form
             // scrolled into view.
             RebuildPresetRuleList(existing);
             if (!existing)
-                ScrollToPresetRule(draft.Id);
-            UpdatePresetMetrics();
+                ScrollPresetRuleIntoView(draft.Id);
+            UpdatePresetRowWidths();
             MarkPresetsDirty("updated");
         }
 
@@ -137,8 +137,8 @@ public partial class LauncherForm : Form
                 }
             }
             RebuildPresetRuleList(true);
-            UpdatePresetMetrics();
-            RefreshPresetActionsRows();
+            UpdatePresetRowWidths();
+            UpdatePresetActionButtonState();
         }
 
         internal void CenterPrimaryAction()
@@ -373,11 +373,11 @@ public partial class LauncherForm : Form
             mappingTabPage.Visible = presetsVisible;
             overlayTabPage.Visible = overlayVisible;
             audioTabPage.Visible = audioVisible;
-            StyleMapTab(btnPresetsTab, presetsVisible);
-            StyleMapTab(btnOverlayTab, overlayVisible);
-            StyleMapTab(btnAudioTab, audioVisible);
+            ApplyTabButtonState(btnPresetsTab, presetsVisible);
+            ApplyTabButtonState(btnOverlayTab, overlayVisible);
+            ApplyTabButtonState(btnAudioTab, audioVisible);
             if (overlayVisible)
-                UpdatePresetMetrics();
+                UpdatePresetRowWidths();
         }
 
         internal void OnPresetsTabClicked(object? sender, EventArgs e) => SetPresetTab("presets");
@@ -554,7 +554,7 @@ public partial class LauncherForm : Form
             dlg.Size = new Size(Math.Min(dlg.Width, workingArea.Width), Math.Min(dlg.Height, workingArea.Height));
             launcher.CenterDetachedToolWindow(dlg);
             if (overlayTabPage.Visible)
-                UpdatePresetMetrics();
+                UpdatePresetRowWidths();
         }
 
         internal void OnRoomAudioRequested(object? sender, EventArgs e)

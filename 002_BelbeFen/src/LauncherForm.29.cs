@@ -238,7 +238,7 @@ public partial class LauncherForm : Form
                         return;
                     }
 
-                    if (await launcher.CopyGiftOverlayLink(GetActiveOverlayGroup(), GetOverlayOptions(), false, effs, mappingFile))
+                    if (await launcher.CopyGiftOverlayLink(GetOverlayOptions(), GetActiveOverlayGroup(), false, effs, mappingFile))
                     {
                         groupEditor.ShowCopied(groupEditor.ActiveId);
                     }

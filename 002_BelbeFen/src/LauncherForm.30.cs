@@ -302,7 +302,7 @@ public partial class LauncherForm : Form
             var original = new OverlayEditorValue(scope.target.OverlayLayout, scope.target.OverlayVisible ?? effect.OverlayVisible, scope.target.OverlayLabel ?? "", scope.target.OverlayGroup ?? effect.OverlayGroup, "", "#65cfff");
             // scope.Apply is handed to the dialog as well as called below, so the rule can change
             // while the dialog is still open.
-            using var dialog = new OverlayLayoutDialog(original, false, editor.effs.OverlayGroups, editor.launcher.BuildGiftOverlayUrl(editor.OverlayBaseUrl(), editor.OverlayProfileKey(), false), scope.ApplyOverlayValue);
+            using var dialog = new OverlayLayoutDialog(original, false, editor.effs.OverlayGroups, editor.launcher.BuildGiftOverlayUrl(editor.GetOverlayOptions(), editor.GetActiveOverlayGroup(), false), scope.ApplyOverlayValue);
             if (dialog.ShowDialog(editor.dlg) == DialogResult.OK)
             {
                 scope.ApplyOverlayValue(dialog.Value);
