@@ -391,7 +391,7 @@ namespace BelbeFen
             state.testContentToggle.CheckedChanged += state.OnTestContentToggleChanged;
 
             // With no rules, this starts with nothing selected.
-            state.LoadPresetStagingForRule(state.presetRules.FirstOrDefault());
+            state.LoadPresetStagingForRule(state.presetRules.FirstOrDefault()); state.RebuildPresetRuleList();
             state.UpdatePresetActionButtonState();
 
             var isStandalone = false;

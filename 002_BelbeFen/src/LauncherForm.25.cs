@@ -517,6 +517,8 @@ namespace BelbeFen
                 b.Top = (presetToolbar.ClientSize.Height - b.Height) / 2;
                 x = b.Right + 10;
             }
+            // The toolbar is laid out once before the test button exists.
+            if (testEventsButton == null) return;
             testEventsButton.Visible = launcher.ShowStagingTestContent;
             if(testContentToggle!=null)
             {

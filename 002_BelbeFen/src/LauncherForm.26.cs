@@ -179,7 +179,6 @@ namespace BelbeFen
                 // Every button except the user picker is stretched to leave 12px on each side.
                 foreach (Button button in simulationHeader.Controls.OfType<Button>().Where(button => !ReferenceEquals(button, simulatorUserPicker)))
                     button.Width = width - 24;
-                UpdatePresetSimulatorRect();
                 simulationHeader.BringToFront();
             }
 
