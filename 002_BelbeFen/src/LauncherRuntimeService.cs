@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace BelbeFen
 {
-    internal class LauncherRuntimeService
+    internal partial class LauncherRuntimeService
     {
         private static readonly JsonSerializerOptions Json = new()
         {
@@ -43,6 +43,11 @@ namespace BelbeFen
             // constructor never throws; callers see GameId 0 and the "dev" environment instead.
             return new GameConfig(0, "Unknown Game", "http://localhost:8002", "http://127.0.0.1:4322", "dev");
         }
+
+        /// <summary>Installs and opens the game's package (see GamePackageService).</summary>
+        public Task<PreparedGamePackage> PrepareGamePackageAsync(
+            LauncherStartGameInfo game, IProgress<PackageProgressUpdate> progress, CancellationToken cancellationToken)
+            => GamePackageService.EnsureReadyAsync(game, _config.ApiBaseUrl, message => Logger.Info(message), cancellationToken, progress, false);
 
         public string GetHwid()
         {
