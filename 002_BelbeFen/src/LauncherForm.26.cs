@@ -9,7 +9,7 @@ namespace BelbeFen
 {
     public partial class LauncherForm : Form
     {
-        private sealed partial class PresetSettingsDialogState
+        private sealed partial class GiftToolsDialogState
         {
             internal bool ChoosePresetFunction(GiftPresetRule sourceRule)
             {
@@ -39,8 +39,8 @@ namespace BelbeFen
                     var actions = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 54, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, BackColor = Color.Transparent, Padding = new Padding(0, 10, 0, 0) };
                     state.polarityPanel = new Panel { Dock = DockStyle.Top, Height = state.allowPresetPolarityEdit ? 48 : 0, Visible = state.allowPresetPolarityEdit, BackColor = Color.FromArgb(27, ConnectedRoomCheckSeconds, 38), Padding = new Padding(10, 8, 10, 8) };
                     state.polarityLabel = new Label { Text = L.T("Staging Polarity"), Location = new Point(10, 10), Size = new Size(170, 28), ForeColor = Color.FromArgb(184, 198, 226), Font = new Font(UiTypography.FamilyName, 8.4f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft };
-                    state.btnPolarityPositive = CreateSmallButton(L.T("Positive"), Color.FromArgb(28, 112, 70), 100);
-                    state.btnPolarityNegative = CreateSmallButton(L.T("Negative"), Color.FromArgb(112, 42, 62), 100);
+                    state.btnPolarityPositive = MakeWorkspaceButton(L.T("Positive"), Color.FromArgb(28, 112, 70), 100);
+                    state.btnPolarityNegative = MakeWorkspaceButton(L.T("Negative"), Color.FromArgb(112, 42, 62), 100);
                     state.btnPolarityPositive.Margin = Padding.Empty; state.btnPolarityNegative.Margin = Padding.Empty;
                     state.polarityPanel.Controls.Add(state.btnPolarityPositive); state.polarityPanel.Controls.Add(state.btnPolarityNegative); state.polarityPanel.Controls.Add(state.polarityLabel);
                     // Same docking rule: the polarity panel, added last, takes the top of the
@@ -57,7 +57,7 @@ namespace BelbeFen
                     state.UpdatePolarityButtons();
                     state.UpdateFunctionControls();
                     state.RenderFunctionList(null);
-                    Button save = CreateSmallButton(L.T("Save"), Color.FromArgb(90, 170, 70), 100); Button cancel = CreateSmallButton(L.T("Cancel"), Color.FromArgb(52, 56, 75), 100);
+                    Button save = MakeWorkspaceButton(L.T("Save"), Color.FromArgb(90, 170, 70), 100); Button cancel = MakeWorkspaceButton(L.T("Cancel"), Color.FromArgb(52, 56, 75), 100);
                     actions.Controls.Add(save); actions.Controls.Add(cancel);
                     cancel.Click += state.Cancel_Click;
                     save.Click += state.Save_Click;
@@ -70,7 +70,7 @@ namespace BelbeFen
                         // what listeners are told.
                         UpdatePresetEventCard(state.sourceRule.Id);
                         SavePresetRules();
-                        PublishPresetRulesChanged("updated");
+                        MarkPresetsDirty("updated");
                     }
                     return saved;
                 }
@@ -86,11 +86,11 @@ namespace BelbeFen
             {
                 // With no rule, selection is cleared and the editor resets to a gift trigger with
                 // no config and the first effect, if there is one.
-                if (rule == null) { SelectPresetRule(null); LoadPresetEventSelection("gift", null); if (effectCombo.Items.Count > 0) effectCombo.SelectedIndex = 0; return; }
+                if (rule == null) { SelectPresetRow(null); SelectEventType("gift", null); if (effectCombo.Items.Count > 0) effectCombo.SelectedIndex = 0; return; }
                 rule = NormalizePresetRule(rule);
-                SelectPresetRule(rule.Id);
-                LoadPresetEventSelection(rule.EventType, rule.EventConfig);
-                SelectPresetEffect(rule.EffectId);
+                SelectPresetRow(rule.Id);
+                SelectEventType(rule.EventType, rule.EventConfig);
+                SelectEffect(rule.EffectId);
             }
 
             internal int GetPresetRuleListScrollY()
@@ -132,7 +132,7 @@ namespace BelbeFen
                 // presetRuleList.Controls during the loop.
                 foreach (Control child in presetRuleList.Controls.Cast<Control>().ToArray()) child.Dispose();
                 presetRuleList.Controls.Clear();
-                foreach (GiftPresetRule rule in presetRules.Select(NormalizePresetRule)) presetRuleList.Controls.Add(CreatePresetRuleCard(rule));
+                foreach (GiftPresetRule rule in presetRules.Select(NormalizePresetRule)) presetRuleList.Controls.Add(BuildPresetCard(rule));
                 presetRuleList.ResumeLayout();
                 UpdatePresetRowWidths();
                 // Freshly created delete buttons start enabled, so the lock state is reapplied
@@ -179,7 +179,6 @@ namespace BelbeFen
                 // Every button except the user picker is stretched to leave 12px on each side.
                 foreach (Button button in simulationHeader.Controls.OfType<Button>().Where(button => !ReferenceEquals(button, simulatorUserPicker)))
                     button.Width = width - 24;
-                UpdateGiftSimulationPresetLaneRect();
                 simulationHeader.BringToFront();
             }
 
@@ -275,14 +274,14 @@ namespace BelbeFen
                 // and no event.
                 if (index < 0 || target < 0 || target >= presetRules.Count) return;
                 (presetRules[index], presetRules[target]) = (presetRules[target], presetRules[index]);
-                SelectPresetRule(ruleId);
+                SelectPresetRow(ruleId);
                 // The rebuild queues its scroll restore before ScrollPresetRuleIntoView queues its
                 // own call. Both run in posting order, so bringing the moved card into view runs
                 // last and wins.
                 RebuildPresetRuleList(preserveScroll: true);
                 ScrollPresetRuleIntoView(ruleId);
                 SavePresetRules();
-                PublishPresetRulesChanged("reordered");
+                MarkPresetsDirty("reordered");
             }
 
             internal void UpdatePresetEventCard(string? ruleId)
@@ -304,7 +303,7 @@ namespace BelbeFen
                 // height.
                 int scrollY = GetPresetRuleListScrollY();
                 int index = presetRuleList.Controls.GetChildIndex(card);
-                Panel replacement = CreatePresetRuleCard(rule);
+                Panel replacement = BuildPresetCard(rule);
                 // UpdatePresetRowWidths is not run for a single-card swap, so the replacement
                 // copies width and margin here.
                 replacement.Width = GetPresetCardWidth();
@@ -331,30 +330,30 @@ namespace BelbeFen
                 // A stored audio path for this id overrides the rule's own, trimmed. The volume
                 // always comes from GetPresetSoundVolume.
                 if (presetAudioPaths.TryGetValue(rule.Id, out string? localAudioPath)) rule.LocalAudioPath = localAudioPath.Trim();
-                rule.LocalAudioVolume = GetPresetSoundVolume(rule.Id);
+                rule.LocalAudioVolume = GetPresetAudioVolume(rule.Id);
                 // Normalized again because the audio fields changed after the first pass.
                 return NormalizePresetRule(rule);
             }
 
             internal Button CreateSimulatorUserPicker()
             {
-                var state = new SimulatorUserPickerState { owner = this };
+                var state = new SimulatorUserPicker { editor = this };
                 state.picker = new Button { TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(8, 0, 24, 0), BackColor = Color.FromArgb(35, 44, 66), ForeColor = Color.FromArgb(226, 236, 255), FlatStyle = FlatStyle.Flat, Font = new Font(UiTypography.FamilyName, 7.8f, FontStyle.Bold), Cursor = Cursors.Hand, AutoEllipsis = true };
                 state.picker.FlatAppearance.BorderColor = Color.FromArgb(78, 156, 222);
                 state.picker.FlatAppearance.BorderSize = 1;
                 state.picker.FlatAppearance.MouseOverBackColor = Color.FromArgb(24, 54, 82);
                 state.picker.FlatAppearance.MouseDownBackColor = Color.FromArgb(LibraryCardGap, 44, 70);
-                state.picker.Paint += PaintPickerDropDownArrow;
-                state.picker.Click += state.Picker_Click;
-                state.RefreshText();
+                state.picker.Paint += PaintDropDownButtonChrome;
+                state.picker.Click += state.OnPickerClick;
+                state.RefreshPicker();
                 // Only the most recently created picker's refresh is kept.
-                refreshPresetSimulatorUserPicker = state.RefreshText;
+                refreshPresetSimulatorUserPicker = state.RefreshPicker;
                 return state.picker;
             }
 
             internal string GetSimulatorUserPickerText()
             {
-                string text = GetSimulatorUserProfile()?.DisplayName ?? L.T("Set User");
+                string text = GetSelectedSimulatorUser()?.DisplayName ?? L.T("Set User");
                 text = text.Trim();
                 // Names over 14 characters become 11 characters plus "...", so the result is still
                 // 14 long.
@@ -373,7 +372,7 @@ namespace BelbeFen
                 eventName = "";
                 error = "";
                 data = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                PresetSimulatorUserProfile? user = suppliedProfile ?? GetSimulatorUserProfile();
+                PresetSimulatorUserProfile? user = suppliedProfile ?? GetSelectedSimulatorUser();
                 if (!IsPresetSimulatorUserProfileConfigured(user))
                 {
                     error = "Configure a simulator user before simulating this preset.";
