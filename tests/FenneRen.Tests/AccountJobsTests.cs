@@ -1,15 +1,23 @@
 using System.Diagnostics;
+using System.IO.Compression;
 using System.Net.Http;
 using System.Reflection;
-using System.Text;
 using BelbeFen;
 using Xunit;
 
 namespace FenneRen.Tests;
 
-/// <summary>The account page, feedback, tutorial and updater jobs, against the backend stand-in.</summary>
-public class AccountJobsTests
+/// <summary>
+/// The account page, feedback, tutorial and updater jobs, against the backend stand-in. In the window
+/// tests' collection: the saved session is one file for the process, cleared after each test.
+/// </summary>
+[Collection("Windows")]
+public sealed class AccountJobsTests(BackendFixture backend) : IClassFixture<BackendFixture>, IDisposable
 {
+    static readonly HttpClient Http = new();
+
+    public void Dispose() => new LauncherAccountService(new GameConfig(0, "Test", backend.Url)).ClearSession();
+
     static string Temp()
     {
         var dir = Path.Combine(Path.GetTempPath(), "fenneren-tests-" + Guid.NewGuid().ToString("N"));
@@ -17,48 +25,152 @@ public class AccountJobsTests
         return dir;
     }
 
+    const string Password = "correct-horse-1";
+
+    /// <summary>Registers a new account on the stand-in with its dev code and signs the launcher in.</summary>
+    async Task<(LauncherAccountService Service, string Hwid, string Email)> SignInAsync()
+    {
+        var service = new LauncherAccountService(new GameConfig(0, "Test", backend.Url));
+        var email = Guid.NewGuid().ToString("N").Substring(0, 12) + "@example.test";
+        var code = await service.SendRegisterCodeAsync(email);
+        Assert.True((await service.RegisterAsync(email, Password, code.DevCode!, false)).Ok);
+        var hwid = "tests-" + Guid.NewGuid().ToString("N");
+        Assert.Null((await service.LoginAsync(email, Password, hwid)).Error);
+        return (service, hwid, email);
+    }
+
+    [Fact]
+    public async Task Notification_preferences_are_saved_and_read_back()
+    {
+        var (service, hwid, _) = await SignInAsync();
+        Assert.True((await service.SaveNotificationPreferencesAsync(hwid, false, true, false)).Ok);
+        var account = (await service.GetLibraryAsync(hwid)).Data!.Account;
+        Assert.Equal((1, 0, 1, 0), (account.NotifyGameUpdates, account.NotifyNewGames, account.NotifyWeeklyFree, account.NotifyProductUpdates));
+    }
+
+    [Fact]
+    public async Task Password_change_is_refused_with_a_wrong_old_password()
+    {
+        var (service, hwid, email) = await SignInAsync();
+        var refused = await service.ChangePasswordAsync(hwid, "wrong-password-1", "another-password-1");
+        Assert.False(refused.Ok);
+        Assert.Equal("The current password is incorrect.", refused.Error);
+        Assert.True((await service.ChangePasswordAsync(hwid, Password, "another-password-1")).Ok);
+        Assert.Null((await service.LoginAsync(email, "another-password-1", hwid)).Error);
+    }
+
+    [Fact]
+    public async Task Cancel_renewal_keeps_the_paid_period_and_stops_the_renewal()
+    {
+        var (service, hwid, email) = await SignInAsync();
+        await backend.PostAsync($"/__test/accounts/{email}/plan", "{\"plan_code\":\"pro\",\"source_type\":\"subscription\",\"days\":30}");
+        var subscription = (await service.GetLibraryAsync(hwid)).Data!.Subscription;
+        Assert.Equal("active", subscription.Status);
+        Assert.True((await service.CancelMembershipSubscriptionAsync(hwid, subscription.Id, "too_expensive", "Too expensive")).Ok);
+        var library = (await service.GetLibraryAsync(hwid)).Data!;
+        Assert.Equal(("pro", "cancel_at_period_end"), (library.Membership.PlanCode, library.Subscription.Status));
+        Assert.False((await service.CancelMembershipSubscriptionAsync(hwid, subscription.Id, "too_expensive", "")).Ok);
+    }
+
+    [Fact]
+    public async Task Checkout_passes_the_chosen_plan_and_offer_and_leaves_the_account_unpaid()
+    {
+        var (service, hwid, _) = await SignInAsync();
+        var lifetime = (await service.CreateMembershipCheckoutAsync(hwid, isLifetime: true)).Data!;
+        Assert.Contains("(lifetime)", await Http.GetStringAsync(lifetime.RedirectUrl));
+        var exitOffer = (await service.CreateMembershipCheckoutAsync(hwid, isExitOffer: true)).Data!;
+        var page = await Http.GetStringAsync(exitOffer.RedirectUrl);
+        Assert.Contains("(pro, exit_offer)", page);
+        Assert.Contains("No payment is possible here", page);
+        Assert.Equal("free", (await service.GetLibraryAsync(hwid)).Data!.Membership.PlanCode);
+    }
+
+    [Fact]
+    public async Task Feedback_is_submitted_with_an_attachment_uploaded_in_chunks_and_shown_in_the_inbox()
+    {
+        var (service, hwid, _) = await SignInAsync();
+        var shot = Path.Combine(Temp(), "screen.png");
+        File.WriteAllBytes(shot, new byte[5 << 20]);
+        var selection = new[] { new FeedbackFileSelection("upload-1", "screen.png", 5 << 20) };
+        Assert.True((await service.FeedbackQuotaAsync(hwid, "check", 0, selection, default)).Allowed);
+        var (id, error) = await service.SubmitFeedbackAsync(hwid, Guid.NewGuid().ToString("N"), "launcher", 0, "bug", "The window stays blank.");
+        Assert.Null(error);
+        Assert.True((await service.FeedbackQuotaAsync(hwid, "reserve", id, selection, default)).Allowed);
+        var confirmed = new List<long>();
+        await service.UploadFeedbackFileAsync(hwid, id, "upload-1", shot, p => confirmed.Add(p.ConfirmedBytes), default);
+        Assert.Equal(new long[] { 0, 4 << 20, 5 << 20, 5 << 20 }, confirmed);
+        var inbox = (await service.GetMyFeedbackAsync(hwid)).Page!;
+        Assert.Equal(("The window stays blank.", "bug"), (inbox.Items.Single().Message, inbox.Items.Single().Kind));
+        Assert.Null(await service.MarkFeedbackReadAsync(hwid, id, inbox.Items.Single().PublicRevision));
+    }
+
+    [Fact]
+    public async Task A_forced_update_is_classified_and_its_download_refused_on_a_wrong_hash()
+    {
+        var data = Temp();
+        var dll = typeof(BackendFixture).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "BackendDll").Value!;
+        var served = Path.Combine(Path.GetDirectoryName(dll)!, "data");
+        foreach (var file in Directory.GetFiles(served, "*", SearchOption.AllDirectories))
+        {
+            var copy = Path.Combine(data, file.Substring(served.Length + 1));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy);
+        }
+        Directory.CreateDirectory(Path.Combine(data, "downloads"));
+        File.WriteAllBytes(Path.Combine(data, "downloads", "GalriVan-9.0.0.zip"), new byte[] { 1, 2, 3 });
+        File.WriteAllText(Path.Combine(data, "version.json"), "{\"latest\":\"9.0.0\",\"min_version\":\"9.0.0\",\"download_url\":\"/downloads/GalriVan-9.0.0.zip\","
+            + "\"sha256\":\"" + new string('0', 64) + "\",\"size_bytes\":3,\"changelog\":\"\"}");
+        using var forced = new BackendFixture(data);
+        var raw = await VersionRequest.ReadAsync(() => Http.GetStringAsync(forced.Url + "/api/launcher/version"));
+        // The check the launcher makes on start and before Start.
+        var check = new object[] { raw, -1 };
+        var info = (VersionInfo)typeof(UpdateService).GetMethod("ParseVersionInfo", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, check)!;
+        Assert.Equal(2, check[1]);
+        var package = Path.Combine(Temp(), "GalriVanUpdate.zip");
+        await UpdateDownload.RunAsync(Http, new Uri(new Uri(forced.Url), info.DownloadUrl), package, info.SizeBytes, (_, _) => { }, default);
+        Assert.Equal(3, new FileInfo(package).Length);
+        Assert.False(NativeMethods.VerifyFileSha256(package, info.Sha256));
+    }
+
+    [Fact]
+    public async Task A_zip_update_is_applied_into_the_launcher_folder_by_apply_update()
+    {
+        var work = Temp();
+        var payload = Path.Combine(work, "payload");
+        Directory.CreateDirectory(Path.Combine(payload, "bridge"));
+        foreach (var name in new[] { "GalriVan.exe", "launcher_core.dll", Path.Combine("bridge", "FenneRen.Bridge.exe") })
+            File.WriteAllText(Path.Combine(payload, name), "new " + name);
+        var package = Path.Combine(work, "update.zip");
+        ZipFile.CreateFromDirectory(payload, package);
+        var app = Path.Combine(work, "app");
+        using var ended = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false })!;
+        ended.WaitForExit();
+        // The arguments UpdateService hands the updater; the old launcher (pid) has already exited.
+        var launcher = typeof(LauncherUpdaterHost).Assembly.Location;
+        var start = new ProcessStartInfo("mono", $"\"{launcher}\" --apply-update --kind zip --language en --pid {ended.Id} --package \"{package}\" --ext .zip"
+            + $" --app-dir \"{app}\" --target \"{Path.Combine(app, "GalriVan.exe")}\" --legacy-target \"\" --install-folder Launcher")
+        { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        var robocopy = typeof(AccountJobsTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "RobocopyDir").Value!;
+        start.EnvironmentVariables["PATH"] = robocopy + Path.PathSeparator + start.EnvironmentVariables["PATH"];
+        // Under Mono the relaunch through the shell's COM object ends the updater (README); no debugger dump then.
+        start.EnvironmentVariables["MONO_DEBUG"] = "no-gdb-backtrace";
+        using var updater = Process.Start(start)!;
+        var output = Task.WhenAll(updater.StandardOutput.ReadToEndAsync(), updater.StandardError.ReadToEndAsync());
+        Assert.True(updater.WaitForExit(60000));
+        await output;
+        Assert.Equal("new GalriVan.exe", File.ReadAllText(Path.Combine(app, "GalriVan.exe")));
+        Assert.Equal("new launcher_core.dll", File.ReadAllText(Path.Combine(app, "launcher_core.dll")));
+        Assert.True(File.Exists(Path.Combine(app, "bridge", "FenneRen.Bridge.exe")));
+    }
+
     [Fact]
     public async Task Tutorial_shows_the_bundled_steps_until_the_server_revision_replaces_them()
     {
-        using var backend = await BackendStandIn.StartAsync();
         var client = new TutorialContentClient(backend.Url, "en", Temp());
         Assert.Null(client.ReadCache());
         Assert.Equal("sign-in", BundledTutorial.GetSteps("fr")[0].Id);
         var served = await client.FetchAsync(default);
         Assert.True(served.Revision > BundledTutorial.Revision);
         Assert.Equal(served.Revision, client.ReadCache().Revision);
-    }
-
-    /// <summary>Runs stubs/Backend on a free port with its own data folder.</summary>
-    sealed class BackendStandIn : IDisposable
-    {
-        readonly Process _process;
-        internal readonly HttpClient Http = new();
-        internal string Url { get; private set; } = "";
-
-        BackendStandIn(Process process) => _process = process;
-
-        internal static async Task<BackendStandIn> StartAsync()
-        {
-            var dll = typeof(AccountJobsTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "BackendDll").Value!;
-            var start = new ProcessStartInfo("dotnet", $"\"{dll}\" --urls http://127.0.0.1:0") { RedirectStandardOutput = true, UseShellExecute = false };
-            var backend = new BackendStandIn(Process.Start(start)!);
-            var listening = new TaskCompletionSource<string>();
-            backend._process.OutputDataReceived += (_, e) =>
-            {
-                if (e.Data?.IndexOf("http://127.0.0.1:", StringComparison.Ordinal) is >= 0 and var at) listening.TrySetResult(e.Data.Substring(at).Trim());
-            };
-            backend._process.BeginOutputReadLine();
-            Assert.Same(listening.Task, await Task.WhenAny(listening.Task, Task.Delay(30000)));
-            backend.Url = listening.Task.Result;
-            return backend;
-        }
-
-        public void Dispose()
-        {
-            _process.Kill();
-            _process.Dispose();
-            Http.Dispose();
-        }
     }
 }

@@ -22,14 +22,19 @@ public sealed class BackendFixture : IDisposable
     private readonly HttpClient _http = new();
     public string Url { get; }
 
-    public BackendFixture()
+    public BackendFixture() : this(null) { }
+
+    /// <summary>The stand-in with another data folder (--data) when one is given.</summary>
+    internal BackendFixture(string? data)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         Url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         var dll = typeof(BackendFixture).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "BackendDll").Value!;
-        _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Url}") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Url}" + (data is null ? "" : $" --data \"{data}\"")) { UseShellExecute = false, RedirectStandardOutput = true })!;
+        // Its request log is read and dropped, so a full pipe never stops it.
+        _process.BeginOutputReadLine();
         for (var i = 0; i < 300 && !Answers(); i++)
             Thread.Sleep(100);
     }
