@@ -536,8 +536,9 @@ internal static class UpdateService
     private static Uri ResolveDownloadUri(GameConfig config, string downloadUrl)
     {
         // Absolute URLs are used as they are; relative ones resolve against the API host's origin,
-        // dropping any API path.
-        if (Uri.TryCreate(downloadUrl, UriKind.Absolute, out var absolute))
+        // dropping any API path. Mono reads a rooted path such as "/downloads/x.zip" as an absolute
+        // file URI, which is a relative URL here.
+        if (Uri.TryCreate(downloadUrl, UriKind.Absolute, out var absolute) && !absolute.IsFile)
             return absolute;
 
         if (string.IsNullOrWhiteSpace(config.ApiBaseUrl))

@@ -127,7 +127,9 @@ public sealed class AccountJobsTests(BackendFixture backend) : IClassFixture<Bac
         var info = (VersionInfo)typeof(UpdateService).GetMethod("ParseVersionInfo", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, check)!;
         Assert.Equal(2, check[1]);
         var package = Path.Combine(Temp(), "GalriVanUpdate.zip");
-        await UpdateDownload.RunAsync(Http, new Uri(new Uri(forced.Url), info.DownloadUrl), package, info.SizeBytes, (_, _) => { }, default);
+        var uri = (Uri)typeof(UpdateService).GetMethod("ResolveDownloadUri", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, [new GameConfig(0, "Test", forced.Url), info.DownloadUrl])!;
+        await UpdateDownload.RunAsync(Http, uri, package, info.SizeBytes, (_, _) => { }, default);
         Assert.Equal(3, new FileInfo(package).Length);
         Assert.False(NativeMethods.VerifyFileSha256(package, info.Sha256));
     }
