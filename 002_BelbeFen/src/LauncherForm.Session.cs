@@ -268,6 +268,8 @@ public partial class LauncherForm : Form
         _lastLibraryRefreshAt = DateTimeOffset.UtcNow;
         _lastLibraryRefreshSession = session.SessionToken;
         UpdateAccountSummary(session);
+        // The membership decides speech access; this also shows it on the account page and badges.
+        ApplyTtsStateToService();
         UpdateSubscriptionStatusCard();
         // A live-capture denial holds for the sign-in it was given under, until Pro is active.
         if (_roomMembershipDenied && (_deniedRoomSession != session.SessionToken || AccountHasProMembership()))
@@ -662,8 +664,8 @@ public partial class LauncherForm : Form
             var width = Math.Max(320, view.ClientSize.Width - view.Padding.Horizontal - 24);
             foreach (var step in items)
             {
-                steps.Controls.Add(new Label { Text = step.Title, AutoSize = false, Width = width, Height = 30, ForeColor = Color.White, Font = new Font(UiTypography.FamilyName, 11.5f, FontStyle.Bold), Margin = new Padding(0, 12, 0, 2) });
-                steps.Controls.Add(new Label { Text = step.Body, MaximumSize = new Size(width, 0), AutoSize = true, ForeColor = Color.FromArgb(185, 192, 214), Font = new Font(UiTypography.FamilyName, 10f), Margin = new Padding(0, 0, 0, 8) });
+                steps.Controls.Add(new Label { Text = step.Title, UseMnemonic = false, AutoSize = false, Width = width, Height = 30, ForeColor = Color.White, Font = new Font(UiTypography.FamilyName, 11.5f, FontStyle.Bold), Margin = new Padding(0, 12, 0, 2) });
+                steps.Controls.Add(new Label { Text = step.Body, UseMnemonic = false, MaximumSize = new Size(width, 0), AutoSize = true, ForeColor = Color.FromArgb(185, 192, 214), Font = new Font(UiTypography.FamilyName, 10f), Margin = new Padding(0, 0, 0, 8) });
             }
             steps.ResumeLayout(true);
         }
