@@ -99,11 +99,14 @@ namespace BelbeFen
             catch (Exception ex)
             {
                 Logger.Debug("[GiftFeed] widget init failed: " + ex.Message);
+                // Like a library preview that fails, a feed browser that could not start is
+                // removed, so no empty browser is left to paint.
+                if (_giftFeedView != null) { host.Controls.Remove(_giftFeedView); _giftFeedView.Dispose(); _giftFeedView = null; }
             }
 
             // The timer starts even when widget setup failed. Polls then return early because
             // _giftFeedViewReady stays false.
-            _giftFeedTimer = new Timer { Interval = 2000 };
+            _giftFeedTimer = new System.Windows.Forms.Timer { Interval = 2000 };
             _giftFeedTimer.Tick += async (_, _) => await PollGiftFeedAsync();
             _giftFeedTimer.Start();
         }
