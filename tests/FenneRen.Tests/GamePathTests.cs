@@ -103,7 +103,7 @@ public sealed class GamePathTests(BackendFixture backend) : IClassFixture<Backen
             await MiddlewareTests.Until(() => dispatcher.SessionCount == 1);
             await dispatcher.BroadcastAsync(EventName.PresetEffect, new() { ["event_id"] = "fx-1", ["effect_id"] = "shake" });
             Assert.Same(executed.Task, await Task.WhenAny(executed.Task, Task.Delay(10_000)));
-            Assert.Equal("fx-1:executed", executed.Task.Result);
+            Assert.Equal("fx-1:executed", await executed.Task);
             Assert.Contains("Event preset_effect fx-1", File.ReadAllText(Path.Combine(prepared.ContentRoot!, "standin_game.log")));
         }
         finally
