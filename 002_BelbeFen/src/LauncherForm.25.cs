@@ -152,7 +152,7 @@ namespace BelbeFen
                 if (IsPresetSimulatorUserProfileConfigured(selectedPresetSimulatorUser) &&
                     simulatorUserProfiles.Any(profile => String.Equals(profile.RawUserId, selectedPresetSimulatorUser.RawUserId, StringComparison.OrdinalIgnoreCase)))
                     return selectedPresetSimulatorUser;
-                selectedPresetSimulatorUser = BuildPresetSimulatorUserSelection(simulatorUserProfiles, LoadPresetSimulatorSelectedUserId());
+                selectedPresetSimulatorUser = FindPresetSimulatorProfile(simulatorUserProfiles, LoadPresetSimulatorSelectedUserId());
                 return selectedPresetSimulatorUser;
             }
 
@@ -180,7 +180,7 @@ namespace BelbeFen
                 // The list is normalized again after the change, and the selection is rebuilt from
                 // the stored profile's id. Profiles are saved before the selected user.
                 simulatorUserProfiles = NormalizePresetSimulatorUserProfiles(simulatorUserProfiles);
-                selectedPresetSimulatorUser = BuildPresetSimulatorUserSelection(simulatorUserProfiles, profile.RawUserId);
+                selectedPresetSimulatorUser = FindPresetSimulatorProfile(simulatorUserProfiles, profile.RawUserId);
                 SavePresetSimulatorUserProfiles(simulatorUserProfiles);
                 if (selectedPresetSimulatorUser != null)
                     SavePresetSimulatorSelectedUser(selectedPresetSimulatorUser);
@@ -191,7 +191,7 @@ namespace BelbeFen
             internal bool EditSimulatorUser(Form owner, PresetSimulatorUserProfile current, bool refreshRows) {
                 if (!launcher.ShowPresetSimulatorUserDialog(owner, current, out var edited)) return false;
                 if (!StoreSimulatorUser(owner, edited, current)) return false;
-                if (refreshRows) RefreshPresetRows(true);
+                if (refreshRows) RebuildPresetRuleList(true);
                 return true;
             }
 
@@ -208,7 +208,7 @@ namespace BelbeFen
                 // lightness 0.5, step 18 gives 1.0, step 54 gives 0.0.
                 hintPulseStep = (hintPulseStep + 1) % 72;
                 double lightness = (Math.Sin(hintPulseStep * Math.PI / 36.0) + 1) / 2.0;
-                lblHelp.ForeColor = GetHintPulseColor(lightness);
+                lblHelp.ForeColor = BlendGoldAccent(lightness);
             }
 
             internal void PaintOverlayPanel(object a, PaintEventArgs e) {
@@ -243,7 +243,7 @@ namespace BelbeFen
                 // at tick time, so the latest reason set before the tick is the one saved.
                 presetAutoSaveTimer.Stop();
             // Nothing is saved once the dialog has been disposed.
-            if (!dlg.IsDisposed) await SavePresetsAsync(pendingAutoSaveReason, true);
+            if (!dlg.IsDisposed) await SavePresetRulesAsync(pendingAutoSaveReason, true);
             }
 
             internal Task OnOverlayGroupChangedAsync(string groupId = null) {
@@ -251,7 +251,7 @@ namespace BelbeFen
             }
 
             internal void PaintPreviewShell(object a, PaintEventArgs e) {
-                PaintCheckerboard(e.Graphics, overlayPreviewShell.ClientRectangle);
+                DrawCheckerboard(e.Graphics, overlayPreviewShell.ClientRectangle);
             using var pen = new Pen(Color.FromArgb(58, 93, 122));
             e.Graphics.DrawRectangle(pen, 0, 0, overlayPreviewShell.Width - 1, overlayPreviewShell.Height - 1);
             }
@@ -293,7 +293,7 @@ namespace BelbeFen
             }
 
             internal GiftMappingFile BuildMappingDocument() {
-                var doc = launcher.CreateGiftMappingDocument(presetRules, GetOverlayOptions(), GetActiveOverlayGroup(), effectLabels: effectLabelOverrides);
+                var doc = launcher.CreateGiftMappingDocument(presetRules, GetOverlayOptions(), GetActiveOverlayGroup(), effectLabelOverrides: effectLabelOverrides);
             ApplyOverlayData(doc);
             return doc;
             }
@@ -322,7 +322,7 @@ namespace BelbeFen
                     // Handlers are attached only after the browser setup is awaited, because
                     // CoreWebView2 is null until the control is initialized. The view is created
                     // once and reused.
-                    await launcher.EnsureOverlayPreviewBrowser(overlayPreviewWebView, dlg.Close);
+                    await overlayPreviewWebView.EnsureCoreWebView2Async();
                     overlayPreviewWebView.WebMessageReceived += OnOverlayPreviewMessage;
                     overlayPreviewWebView.CoreWebView2.ProcessFailed += OnOverlayPreviewProcessFailed;
                 }
@@ -380,15 +380,14 @@ namespace BelbeFen
             string group = GetActiveOverlayGroup();
             // The mapping token must exist before the preview URL is built. If it cannot be
             // ensured, the status says so and the view keeps its current page.
-            if (!launcher.EnsureGiftMappingToken())
+            if (string.IsNullOrWhiteSpace(token))
             {
                 if (!overlayPreviewStatus.IsDisposed)
                     overlayPreviewStatus.Text = L.T("Preview unavailable: Overlay mapping data could not be saved.");
                 return;
             }
-            var preview = launcher.BuildGiftOverlayPreviewSnapshot(effs, group, giftCatalog, options, out int version);
-            string url = launcher.BuildGiftOverlayUrl(preview, group, true, version);
-            string browserUri = launcher.GetOverlayPreviewBrowserUri(url, launcher.GetOverlayPreviewAssetRoot());
+            ConfigureOverlayService(options);
+            string browserUri = launcher.BuildGiftOverlayUrl(options, group);
             // Navigation happens only when the computed URI differs, compared case-insensitively.
             // The version from the preview snapshot is part of the URL, so a changed snapshot
             // forces a new navigation.
@@ -436,7 +435,7 @@ namespace BelbeFen
             ConfigureOverlayService(options);
             if (refreshPreview) ScheduleOverlayPreviewRefresh();
             // Publishing is not awaited, so a failure there does not block the settings change.
-            _ = PublishPresetsAsync("overlay updated");
+            _ = SavePresetRulesAsync("overlay updated");
             }
 
             internal void AttachOverlayPreviewShell() {
@@ -478,15 +477,15 @@ namespace BelbeFen
             }
 
             internal void OnPresetEditorEvent(object a, EventArgs b) {
-                UpdatePresetEditorState();
+                UpdatePresetActionButtonState();
             }
 
             internal void OnPresetListResized(object a, EventArgs b) {
-                LayoutPresetPanels();
+                UpdatePresetRowWidths();
             }
 
             internal void OnPresetEditorResized(object a, EventArgs b) {
-                LayoutPresetPanels();
+                UpdatePresetRowWidths();
             }
 
             internal void PaintPresetEditor(object a, PaintEventArgs e) {
@@ -518,6 +517,8 @@ namespace BelbeFen
                 b.Top = (presetToolbar.ClientSize.Height - b.Height) / 2;
                 x = b.Right + 10;
             }
+            // The toolbar is laid out once before the test button exists.
+            if (testEventsButton == null) return;
             testEventsButton.Visible = launcher.ShowStagingTestContent;
             if(testContentToggle!=null)
             {
@@ -543,7 +544,7 @@ namespace BelbeFen
             internal void ToggleSimulationHeader(object a, EventArgs b) {
                 simulationHeader.Visible = !simulationHeader.Visible;
             testEventsButton.Text = simulationHeader.Visible ? L.T("Hide Tests") : L.T("Test Settings");
-            LayoutPresetPanels();
+            UpdatePresetRowWidths();
             }
 
             internal void ShowSimulationSettings(object a, EventArgs b) {
@@ -559,13 +560,8 @@ namespace BelbeFen
 
             internal async Task ReloadDefaultPresetsAsync() {
             if (presetRuleList == null || presetRuleList.IsDisposed || dlg.IsDisposed) return;
-            // The default mapping is saved before the rules are read back, so the reload reflects
-            // what was just written.
-            await launcher.SaveDefaultGiftTriggerMapping(L.T("Default"));
-            presetRules = (await launcher.LoadSavedGiftPresetRulesAsync(L.T("Default"))).ToList();
-            // The performance lock stays held until the method returns, which covers the audio
-            // maps and the row rebuild.
-            using var performanceLock = await launcher.BeginGiftPerformanceMutationAsync();
+            // The rules go back to the game's default mapping, read when the dialog opened.
+            presetRules = FilterValidPresetRules(CloneGiftMappingDocument(defaultMapping).Presets, effs);
             // ToDictionary throws on duplicate rule ids, with ids compared case-insensitively.
             // Rules with no local audio path fall back to the legacy per-id path.
             presetAudioPaths = presetRules.ToDictionary(
@@ -573,22 +569,11 @@ namespace BelbeFen
                 r => String.IsNullOrWhiteSpace(r.LocalAudioPath) ? launcher.LoadLegacyPresetLocalAudioPath(r.Id) : r.LocalAudioPath,
                 StringComparer.OrdinalIgnoreCase);
             presetAudioVolumes = presetRules.ToDictionary(r => r.Id, r => r.LocalAudioVolume, StringComparer.OrdinalIgnoreCase);
-            // Rows are cleared before layout is suspended. The new rows are added in one suspended
-            // pass, and scrolling is reset to the top.
-            presetRuleList.Controls.Clear();
-            presetRuleList.SuspendLayout();
-            try
-            {
-                foreach (var r in presetRules)
-                    launcher.AddPresetRow(presetRuleList, r, () => { ClearTriggerEditor(); LayoutPresetPanels(); });
-            }
-            finally
-            {
-                presetRuleList.ResumeLayout(true);
-                presetRuleList.AutoScrollPosition = new Point(0, 0);
-            }
-            // The first rule is opened in the editor. With no rules, an empty id is passed.
-            LoadTriggerEditor(presetRules.FirstOrDefault()?.Id ?? "");
+            RebuildPresetRuleList();
+            presetRuleList.AutoScrollPosition = new Point(0, 0);
+            // The first rule is opened in the editor, and the reset is saved.
+            LoadPresetStagingForRule(presetRules.FirstOrDefault());
+            MarkPresetsDirty("reset");
             }
 
             internal TextBox CreateTextBox(string text, int width) {

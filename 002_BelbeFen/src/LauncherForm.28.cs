@@ -6,7 +6,7 @@ namespace BelbeFen;
 
 public partial class LauncherForm : Form
 {
-    private sealed partial class PresetEditorContext
+    private sealed partial class GiftToolsDialogState
     {
         internal void OnPresetDetailsDismissed(object? sender, EventArgs e)
         {
@@ -16,7 +16,7 @@ public partial class LauncherForm : Form
         internal void OnPresetEditCancelled(object? sender, EventArgs e)
         {
             BeginPresetEdit(null);
-            RenderPresetRuleRows(false);
+            RebuildPresetRuleList(false);
         }
 
         internal void OnNewTriggerClicked(object? sender, EventArgs e)
@@ -36,14 +36,14 @@ public partial class LauncherForm : Form
                 EffectId = effectId,
                 EventConfig = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase),
             });
-            SelectPresetRule(added.Id);
+            SelectPresetRow(added.Id);
             OpenPresetDraft(added);
         }
 
         internal void OnLockPresetsClicked(object? sender, EventArgs e)
         {
             presetActionsLocked = !presetActionsLocked;
-            ApplyPresetLockState();
+            UpdatePresetActionButtonState();
         }
 
         internal async void OnImportPresetsClicked(object? sender, EventArgs e)
@@ -59,7 +59,7 @@ public partial class LauncherForm : Form
         /// </summary>
         internal void OnPresetDraftSaved(object? sender, EventArgs e)
         {
-            var draft = ReadPresetDraft(out var error);
+            var draft = BuildPresetDraft(out var error);
             if (draft == null)
             {
                 LauncherDialog.Show(dlg, error, L.T("Presets"));
@@ -78,7 +78,7 @@ public partial class LauncherForm : Form
                 // action is only the local sound.
                 var effectName = string.IsNullOrWhiteSpace(conflict.EffectId)
                     ? "Local Audio"
-                    : EffectDisplayName(conflict.EffectId);
+                    : GetEffectDisplayLabel(conflict.EffectId);
                 LauncherDialog.Show(dlg,
                     L.F("One event condition can trigger only one effect.\n\n{0} is already assigned to \"{1}\".",
                         PresetEventLabel(draft), effectName),
@@ -94,13 +94,13 @@ public partial class LauncherForm : Form
                 presetRules[index] = draft;
             else
                 presetRules.Add(draft);
-            SelectPresetRule(draft.Id);
+            SelectPresetRow(draft.Id);
             // Passes true only when an existing row is replaced. Only newly added rows are
             // scrolled into view.
-            RenderPresetRuleRows(existing);
+            RebuildPresetRuleList(existing);
             if (!existing)
-                ScrollToPresetRule(draft.Id);
-            UpdatePresetMetrics();
+                ScrollPresetRuleIntoView(draft.Id);
+            UpdatePresetRowWidths();
             MarkPresetsDirty("updated");
         }
 
@@ -108,7 +108,7 @@ public partial class LauncherForm : Form
         {
             // Test content can only be enabled on a staging launcher config, whatever the toggle
             // shows.
-            owner._stagingTestContentEnabled = owner.IsStagingLauncherConfig() && testContentToggle.Checked;
+            launcher._stagingTestContentEnabled = launcher.IsStagingLauncherConfig() && testContentToggle.Checked;
             giftDelivery.Clear();
             receivedGiftFrames.Clear();
             giftSimulator = new TikTokGiftSimulator();
@@ -117,7 +117,7 @@ public partial class LauncherForm : Form
             // original images.
             foreach (var effect in effs.Effects)
                 effect.OverlayImage = officialArtwork.GetValueOrDefault(effect.Id, "");
-            if (owner.ShowStagingTestContent)
+            if (launcher.ShowStagingTestContent)
             {
                 // Demo artwork is applied by serializing the catalog, transforming it and
                 // deserializing it. Only OverlayImage is copied back, matched by effect Id. effs
@@ -126,7 +126,7 @@ public partial class LauncherForm : Form
                 var testCatalog = JsonSerializer.Deserialize<GiftEffectsFile>(
                     EffectArtworkDemo.Apply(
                         JsonSerializer.Serialize(effs, _giftJson),
-                        owner.GetActiveGameCloudSlug(),
+                        launcher.GetActiveGameCloudSlug(),
                         true),
                     _giftJson);
                 if (testCatalog != null)
@@ -136,9 +136,9 @@ public partial class LauncherForm : Form
                             ?.OverlayImage ?? effect.OverlayImage;
                 }
             }
-            RenderPresetRuleRows(true);
-            UpdatePresetMetrics();
-            RefreshPresetActionsRows();
+            RebuildPresetRuleList(true);
+            UpdatePresetRowWidths();
+            UpdatePresetActionButtonState();
         }
 
         internal void CenterPrimaryAction()
@@ -205,12 +205,12 @@ public partial class LauncherForm : Form
                     L.T("Presets"));
                 return false;
             }
-            saveDoc = owner.CreateGiftMappingDocument(rules, CurrentOverlayOptions(), CurrentAlertOptions(),
+            saveDoc = launcher.CreateGiftMappingDocument(rules, GetOverlayOptions(), GetActiveOverlayGroup(),
                 presetsCustomized, effectLabelOverrides);
             // ApplyEditorSettings runs before the snapshot because the snapshot is built from
             // saveDoc.Overlay.
-            ApplyEditorSettings(saveDoc);
-            saveDoc.OverlaySnapshot = owner.BuildGiftOverlaySnapshot(effs, saveDoc, giftCatalog,
+            ApplyOverlayData(saveDoc);
+            saveDoc.OverlaySnapshot = launcher.BuildGiftOverlaySnapshot(effs, saveDoc, giftCatalog,
                 FromGiftMappingOverlay(saveDoc.Overlay));
             return true;
         }
@@ -218,20 +218,20 @@ public partial class LauncherForm : Form
         internal void ApplySavedDocument(GiftMappingFile saveDoc)
         {
             mapping = NormalizeGiftMappingDocument(saveDoc);
-            owner.ApplyGiftMappingOverlaysToConfig(mapping);
-            owner._presetRuntimeEffects = effs;
-            owner._presetRuntimeMapping = mapping;
-            owner._presetRuntimeGameKey = owner.GetActiveGameKey();
-            owner._presetRuntimeLoadedAtUtc = DateTime.UtcNow;
-            ApplyOverlayOptions(owner.EffectiveGiftOverlayOptions(CurrentOverlayOptions()));
+            launcher.ApplyGiftMappingOverlaysToConfig(mapping);
+            launcher._presetRuntimeEffects = effs;
+            launcher._presetRuntimeMapping = mapping;
+            launcher._presetRuntimeGameKey = launcher.GetActiveGameKey();
+            launcher._presetRuntimeLoadedAtUtc = DateTime.UtcNow;
+            ConfigureOverlayService(launcher.EffectiveGiftOverlayOptions(GetOverlayOptions()));
         }
 
         internal async Task<bool> FlushPresetSaveAsync(GiftMappingFile saveDoc, string reason,
             GiftMappingFile? runtimeDoc = null, bool replacePending = false)
         {
-            var save = new PresetSaveScope
+            var save = new PresetSave
             {
-                context = this,
+                editor = this,
                 saveDoc = saveDoc,
                 runtimeDoc = runtimeDoc,
                 reason = reason,
@@ -239,7 +239,7 @@ public partial class LauncherForm : Form
             // Stopping the autosave timer keeps a pending tick from queueing a second save of the
             // same edits.
             presetAutoSaveTimer.Stop();
-            return await presetSaveQueue.SaveAsync(save.RunAsync, replacePending);
+            return await presetSaveQueue.SaveAsync(save.SaveWithProgressAsync, replacePending);
         }
 
         internal async Task<bool> SavePresetRulesAsync(string reason = "updated",
@@ -268,7 +268,7 @@ public partial class LauncherForm : Form
 
         internal Panel BuildAudioTab()
         {
-            var audio = new AudioTabScope { context = this };
+            var audio = new GameAudioPreview { editor = this };
             audio.panel = new Panel
             {
                 Dock = DockStyle.Fill,
@@ -293,7 +293,7 @@ public partial class LauncherForm : Form
                 Font = new Font(UiTypography.FamilyName, 8.6f),
                 TextAlign = ContentAlignment.MiddleLeft,
             };
-            audio.slots = owner.GameAudioSlotDefinitionsForCurrentGame();
+            audio.slots = launcher.GameAudioSlotDefinitionsForCurrentGame();
             // Controls added last dock first, so title ends up above subtitle, and the Fill list
             // added first takes the remaining space.
             if (audio.slots.Count == 0)
@@ -326,20 +326,7 @@ public partial class LauncherForm : Form
             audio.activeGameAudioPreviewAlias = null;
             audio.activeGameAudioPreviewSlotId = null;
             audio.resetActiveGameAudioPreviewUi = null;
-            var toolbar = new Panel
-            {
-                Size = new Size(1020, 44),
-                BackColor = Color.Transparent,
-                Margin = new Padding(0, 2, 0, 8),
-            };
-            var resetButton = MakeBtn(L.T("Reset Audio"), 126, Color.FromArgb(104, 55, 68), null);
-            resetButton.Width = SetupTextLayout.Width(resetButton.Text, resetButton.Font, 126, 20);
-            resetButton.Location = new Point(0, 6);
-            resetButton.Click += audio.OnResetAudioClicked;
-            toolbar.Controls.Add(resetButton);
-            slotList.Controls.Add(toolbar);
-            foreach (var slot in audio.slots)
-                slotList.Controls.Add(audio.BuildSlotRow(slot));
+            audio.LoadGameAudioSlotRows(slotList);
             audio.panel.Controls.Add(slotList);
             audio.panel.Controls.Add(subtitle);
             audio.panel.Controls.Add(title);
@@ -350,12 +337,12 @@ public partial class LauncherForm : Form
         /// Returns (ok, path, error). The log records only the exception type, while the dialog
         /// text includes its message.
         /// </summary>
-        internal (bool, string, string?) PrepareGameAudioPreview(GameAudioSlotDefinition slot)
+        internal (bool available, string path, string? unavailableText) PrepareGameAudioPreview(GameAudioSlotDefinition slot)
         {
             try
             {
-                owner.LoadGameAudioSlotOverrides().TryGetValue(slot.Id, out var slotOverride);
-                var previewPath = owner.GameAudioSlotPreviewPath(slot, slotOverride);
+                launcher.LoadGameAudioSlotOverrides().TryGetValue(slot.Id, out var slotOverride);
+                var previewPath = launcher.GameAudioSlotPreviewPath(slot, slotOverride);
                 // A path that no longer exists on disk is reported as unavailable rather than as
                 // an error.
                 if (!string.IsNullOrWhiteSpace(previewPath) && File.Exists(previewPath))
@@ -386,11 +373,11 @@ public partial class LauncherForm : Form
             mappingTabPage.Visible = presetsVisible;
             overlayTabPage.Visible = overlayVisible;
             audioTabPage.Visible = audioVisible;
-            StyleMapTab(btnPresetsTab, presetsVisible);
-            StyleMapTab(btnOverlayTab, overlayVisible);
-            StyleMapTab(btnAudioTab, audioVisible);
+            ApplyTabButtonState(btnPresetsTab, presetsVisible);
+            ApplyTabButtonState(btnOverlayTab, overlayVisible);
+            ApplyTabButtonState(btnAudioTab, audioVisible);
             if (overlayVisible)
-                UpdatePresetMetrics();
+                UpdatePresetRowWidths();
         }
 
         internal void OnPresetsTabClicked(object? sender, EventArgs e) => SetPresetTab("presets");
@@ -552,27 +539,27 @@ public partial class LauncherForm : Form
             overlayPreviewTimer.Stop(); overlayPreviewTimer.Dispose();
             // The owner's reference is cleared only if it still points to this dialog, so a newer
             // editor stays registered.
-            if (owner._giftMapDlg == dlg) owner._giftMapDlg = null;
+            if (launcher._giftMapDlg == dlg) launcher._giftMapDlg = null;
         }
 
         internal void FitToWorkingArea(object? sender, EventArgs e)
         {
             // Only a top-level dialog is resized. An embedded editor keeps its host's layout.
             if (!dlg.TopLevel) return;
-            var workingArea = Screen.FromControl(owner).WorkingArea;
+            var workingArea = Screen.FromControl(launcher).WorkingArea;
             // MinimumSize is reduced first, because a Size below MinimumSize would be pushed back
             // up.
             dlg.MinimumSize = new Size(Math.Min(dlg.MinimumSize.Width, workingArea.Width),
                 Math.Min(dlg.MinimumSize.Height, workingArea.Height));
             dlg.Size = new Size(Math.Min(dlg.Width, workingArea.Width), Math.Min(dlg.Height, workingArea.Height));
-            owner.CenterDetachedToolWindow(dlg);
+            launcher.CenterDetachedToolWindow(dlg);
             if (overlayTabPage.Visible)
-                UpdatePresetMetrics();
+                UpdatePresetRowWidths();
         }
 
         internal void OnRoomAudioRequested(object? sender, EventArgs e)
         {
-            owner.ShowRoomAudioPanel();
+            launcher.ShowRoomAudioPanel();
         }
 
         internal void ShowGuideStepTab(int step)
@@ -608,7 +595,7 @@ public partial class LauncherForm : Form
                 PresetEventLabel(rule),
                 effectById.TryGetValue(rule.EffectId, out var effect)
                     ? QuantityEffectLabel(effectLabelOverrides, effect, rule)
-                    : EffectDisplayName(rule.EffectId),
+                    : GetEffectDisplayLabel(rule.EffectId),
                 rule.EffectImageUrl ?? (effectById.TryGetValue(rule.EffectId, out var imageEffect)
                     ? imageEffect.OverlayImage
                     : null));
@@ -617,7 +604,7 @@ public partial class LauncherForm : Form
         internal bool CanRunPresetTests()
         {
             // Tests need a ready game, an active run token and no workspace operation in progress.
-            return owner._workspaceGameReady && owner._runCts != null && !owner._workspaceBusy;
+            return launcher._workspaceGameReady && launcher._runCts != null && !launcher._workspaceBusy;
         }
     }
 }

@@ -9,11 +9,11 @@ public partial class LauncherForm : Form
     private sealed class PresetScrollRestore
     {
         public int scrollY;
-        public PresetsEditor editor;
+        public GiftToolsDialogState editor;
 
         internal void Restore()
         {
-            editor.RestorePresetScroll(scrollY);
+            editor.RestorePresetRuleListScroll(scrollY);
         }
     }
 
@@ -24,7 +24,7 @@ public partial class LauncherForm : Form
     private sealed class PresetRuleReveal
     {
         public string ruleId;
-        public PresetsEditor editor;
+        public GiftToolsDialogState editor;
 
         internal void Reveal()
         {
@@ -40,13 +40,13 @@ public partial class LauncherForm : Form
     private sealed class SimulatorUserPicker
     {
         public Button picker;
-        public PresetsEditor editor;
+        public GiftToolsDialogState editor;
 
         internal void RefreshPicker()
         {
-            picker.Text = editor.SimulatorUserPickerText();
+            picker.Text = editor.GetSimulatorUserPickerText();
             // The darker background marks the state where no simulated user is selected.
-            picker.BackColor = editor.SelectedSimulatorUser() == null ? Color.FromArgb(43, 50, 68) : Color.FromArgb(35, 44, 66);
+            picker.BackColor = editor.GetSelectedSimulatorUser() == null ? Color.FromArgb(43, 50, 68) : Color.FromArgb(35, 44, 66);
             picker.Invalidate();
         }
 
@@ -68,36 +68,36 @@ public partial class LauncherForm : Form
                 Renderer = new ToolStripProfessionalRenderer(new PresetSimulatorUserMenuColorTable())
             };
             scope.menu.Closed += scope.OnMenuClosed;
-            var selected = editor.SelectedSimulatorUser();
+            var selected = editor.GetSelectedSimulatorUser();
             foreach (var profile in editor.simulatorUserProfiles.Take(5))
             {
                 var item = new SimulatorUserMenuItem { menu = scope, profileForClick = profile };
                 // Profiles are matched by RawUserId, ignoring case, so a change in letter case
                 // still shows the profile as selected.
                 bool isSelected = selected != null && string.Equals(profile.RawUserId, selected.RawUserId, StringComparison.OrdinalIgnoreCase);
-                scope.menu.Items.Add(CreateMenuItem(profile.DisplayName, item.OnClick, false, isSelected));
+                scope.menu.Items.Add(MakeMenuItem(profile.DisplayName, item.OnClick, false, isSelected));
             }
             // The separator is added only when at least one profile precedes it, so the menu never
             // starts with a divider.
             if (scope.menu.Items.Count > 0)
                 scope.menu.Items.Add(new ToolStripSeparator());
             if (editor.simulatorUserProfiles.Count < 5)
-                scope.menu.Items.Add(CreateMenuItem(L.T("+ Add User"), OnAddUser, true, false));
+                scope.menu.Items.Add(MakeMenuItem(L.T("+ Add User"), OnAddUser, true, false));
             // "Edit User" needs a current selection to edit.
             if (selected != null)
-                scope.menu.Items.Add(CreateMenuItem(L.T("Edit User"), OnEditUser, true, false));
+                scope.menu.Items.Add(MakeMenuItem(L.T("Edit User"), OnEditUser, true, false));
             scope.menu.Show(scope.owner, new Point(0, scope.owner.Height + 2));
         }
 
         internal void OnAddUser(object sender, EventArgs e)
         {
-            if (editor.EditSimulatorUser(editor.dialog, null, false))
+            if (editor.EditSimulatorUser(editor.dlg, null, false))
                 RefreshPicker();
         }
 
         internal void OnEditUser(object sender, EventArgs e)
         {
-            if (editor.EditSimulatorUser(editor.dialog, editor.SelectedSimulatorUser(), false))
+            if (editor.EditSimulatorUser(editor.dlg, editor.GetSelectedSimulatorUser(), false))
                 RefreshPicker();
         }
 
@@ -221,7 +221,7 @@ public partial class LauncherForm : Form
         public Label audioFolder;
         public Label audioSelect;
         public Button delete;
-        public PresetsEditor editor;
+        public GiftToolsDialogState editor;
 
         internal bool MatchesGiftName(GiftCatalogItem g)
         {
@@ -261,7 +261,7 @@ public partial class LauncherForm : Form
 
         internal void PaintTriggerIcon(object sender, PaintEventArgs e)
         {
-            DrawTriggerIcon(e.Graphics, new Rectangle(12, 12, 38, 38), rule.EventType, TriggerAccentColor(rule.EventType));
+            DrawPresetEventIcon(e.Graphics, new Rectangle(12, 12, 38, 38), rule.EventType, GetPresetEventAccent(rule.EventType));
         }
 
         /// <summary>
@@ -270,9 +270,9 @@ public partial class LauncherForm : Form
         /// </summary>
         internal void OnTriggerChange(object sender, EventArgs e)
         {
-            editor.SelectPresetRule(rule.Id);
+            editor.SelectPresetRow(rule.Id);
             editor.RebuildPresetRuleList(false);
-            editor.ChooseTrigger(rule);
+            editor.PickPresetTrigger(rule);
         }
 
         internal void PaintArrow(object sender, PaintEventArgs e)
@@ -290,7 +290,7 @@ public partial class LauncherForm : Form
 
         internal void OnOverlayEdit(object sender, EventArgs e)
         {
-            var scope = new OverlayEditScope { ruleCard = this };
+            var scope = new OverlayEditTarget { cardView = this };
             scope.target = editor.presetRules.FirstOrDefault(IsSameRule);
             // Overlay defaults come from the effect, so without one there is nothing to edit.
             if (scope.target == null || effect == null) return;
@@ -302,18 +302,18 @@ public partial class LauncherForm : Form
             var original = new OverlayEditorValue(scope.target.OverlayLayout, scope.target.OverlayVisible ?? effect.OverlayVisible, scope.target.OverlayLabel ?? "", scope.target.OverlayGroup ?? effect.OverlayGroup, "", "#65cfff");
             // scope.Apply is handed to the dialog as well as called below, so the rule can change
             // while the dialog is still open.
-            using var dialog = new OverlayLayoutDialog(original, false, editor.effs.OverlayGroups, editor.launcher.BuildGiftOverlayUrl(editor.OverlayBaseUrl(), editor.OverlayProfileKey(), false), scope.Apply);
-            if (dialog.ShowDialog(editor.dialog) == DialogResult.OK)
+            using var dialog = new OverlayLayoutDialog(original, false, editor.effs.OverlayGroups, editor.launcher.BuildGiftOverlayUrl(editor.GetOverlayOptions(), editor.GetActiveOverlayGroup(), false), scope.ApplyOverlayValue);
+            if (dialog.ShowDialog(editor.dlg) == DialogResult.OK)
             {
-                scope.Apply(dialog.Value);
+                scope.ApplyOverlayValue(dialog.Value);
                 editor.SavePresetRules();
-                editor.ShowPresetStatus("overlay updated");
+                editor.MarkPresetsDirty("overlay updated");
                 return;
             }
             // On cancel, applying the resolved original values is not enough by itself. The raw
             // previous values, which can be null, are then put back so unset fields stay unset
             // instead of keeping the filled-in defaults.
-            scope.Apply(original);
+            scope.ApplyOverlayValue(original);
             scope.target.OverlayVisible = previousVisible;
             scope.target.OverlayLabel = previousLabel;
             scope.target.OverlayGroup = previousGroup;
@@ -353,15 +353,15 @@ public partial class LauncherForm : Form
 
         internal void OnEffectChange(object sender, EventArgs e)
         {
-            editor.SelectPresetRule(rule.Id);
-            editor.RefreshPresetRuleCard(rule.Id);
-            editor.ChooseEffect(rule);
+            editor.SelectPresetRow(rule.Id);
+            editor.UpdatePresetEventCard(rule.Id);
+            editor.ChoosePresetFunction(rule);
         }
 
         internal void OnAudioSelect(object sender, EventArgs e)
         {
-            editor.SelectPresetRule(rule.Id);
-            editor.ChooseLocalAudio(rule.Id);
+            editor.SelectPresetRow(rule.Id);
+            editor.ChoosePresetAudio(rule.Id);
         }
 
         internal void ClearEffectDisplay()
@@ -375,7 +375,7 @@ public partial class LauncherForm : Form
             effectBadge.BackColor = Color.FromArgb(42, 48, 64);
             effectBadge.ForeColor = Color.FromArgb(255, 120, 140);
             effectBadge.Font = new Font(UiTypography.FamilyName, 24f, FontStyle.Bold);
-            effectName.Text = editor.EffectDisplayName("");
+            effectName.Text = editor.GetEffectDisplayLabel("");
             effectDescription.Text = "";
             effectDetails.Text = L.T("None");
             effectChange.Text = L.T("Change Game Action");
@@ -389,8 +389,8 @@ public partial class LauncherForm : Form
         internal void OnEffectEditText(object sender, EventArgs e)
         {
             if (!hasEffect || string.IsNullOrWhiteSpace(rule.EffectId)) return;
-            editor.SelectPresetRule(rule.Id);
-            editor.EditEffectText(rule.EffectId);
+            editor.SelectPresetRow(rule.Id);
+            editor.EditEffectDisplayText(rule.EffectId);
         }
 
         internal void OnEffectClear(object sender, EventArgs e)
@@ -400,7 +400,7 @@ public partial class LauncherForm : Form
             // saved on the rule and when it is only pending in presetAudioPaths.
             if (target != null && string.IsNullOrWhiteSpace(target.LocalAudioPath) && !editor.presetAudioPaths.ContainsKey(rule.Id))
             {
-                LauncherDialog.Show(editor.dialog, L.T("A trigger needs either a game effect or local audio. Add audio first, or delete the trigger."), L.T("Presets"));
+                LauncherDialog.Show(editor.dlg, L.T("A trigger needs either a game effect or local audio. Add audio first, or delete the trigger."), L.T("Presets"));
                 return;
             }
             if (target != null)
@@ -410,10 +410,10 @@ public partial class LauncherForm : Form
                 target.EffectId = "";
                 target.EffectPolarity = "";
             }
-            editor.SelectPresetRule(rule.Id);
+            editor.SelectPresetRow(rule.Id);
             ClearEffectDisplay();
             editor.SavePresetRules();
-            editor.ShowPresetStatus("updated");
+            editor.MarkPresetsDirty("updated");
         }
 
         internal bool IsSameRuleIgnoreCase(GiftPresetRule r)
@@ -423,12 +423,12 @@ public partial class LauncherForm : Form
 
         internal void OnAudioFolder(object sender, EventArgs e)
         {
-            editor.OpenAudioFolder(rule.Id);
+            editor.OpenPresetAudioFolder(rule.Id);
         }
 
         internal void ResetAudioPreview()
         {
-            editor.ForgetPreviewAudio(previewAudioAlias);
+            editor.UntrackPreviewAudioAlias(previewAudioAlias);
             previewAudioAlias = null;
             if (!audioPlay.IsDisposed)
                 audioPlay.Text = "▶";
@@ -445,19 +445,19 @@ public partial class LauncherForm : Form
             }
             // Only audio pending in presetAudioPaths for this rule can be previewed.
             if (!editor.presetAudioPaths.TryGetValue(rule.Id, out var path)) return;
-            var playback = new AudioPlayScope();
-            var alias = editor.launcher._localTriggerAudioService.Play(path, audioVolume.Value, playback.OnWarning, OnAudioCompleted, playback.OnLog, false);
+            var playback = new AudioPreviewWarning();
+            var alias = editor.launcher._localTriggerAudioService.Play(path, audioVolume.Value, playback.SetWarning, OnAudioCompleted, playback.SetWarningWithDiagnostics, false);
             // An empty alias means playback did not start. In that case, any warning captured
             // during the call is shown instead.
             if (!string.IsNullOrWhiteSpace(alias))
             {
                 previewAudioAlias = alias;
-                editor.TrackPreviewAudio(alias);
+                editor.TrackPreviewAudioAlias(alias);
                 audioPlay.Text = "■";
                 return;
             }
             if (!string.IsNullOrWhiteSpace(playback.warning))
-                LauncherDialog.Show(editor.dialog, playback.warning, L.T("Local Audio"));
+                LauncherDialog.Show(editor.dlg, playback.warning, L.T("Local Audio"));
         }
 
         /// <summary>
@@ -486,7 +486,7 @@ public partial class LauncherForm : Form
             audioVolumeText.Text = $"{audioVolume.Value}%";
             if (!string.IsNullOrWhiteSpace(previewAudioAlias))
                 editor.launcher._localTriggerAudioService.SetVolume(previewAudioAlias, audioVolume.Value);
-            editor.ShowPresetStatus("updated");
+            editor.MarkPresetsDirty("updated");
         }
 
         internal void OnAudioClear(object sender, EventArgs e)
@@ -496,7 +496,7 @@ public partial class LauncherForm : Form
             // has no effect.
             if (target != null && string.IsNullOrWhiteSpace(target.EffectId))
             {
-                LauncherDialog.Show(editor.dialog, L.T("A trigger needs either a game effect or local audio. Choose an effect first, or delete the trigger."), L.T("Presets"));
+                LauncherDialog.Show(editor.dlg, L.T("A trigger needs either a game effect or local audio. Choose an effect first, or delete the trigger."), L.T("Presets"));
                 return;
             }
             // Stop must run before ResetAudioPreview, because the reset clears the alias that Stop
@@ -506,25 +506,25 @@ public partial class LauncherForm : Form
             ResetAudioPreview();
             editor.presetAudioPaths.Remove(rule.Id);
             editor.presetAudioVolumes.Remove(rule.Id);
-            editor.SelectPresetRule(rule.Id);
-            editor.RefreshPresetRuleCard(rule.Id);
-            editor.ShowPresetStatus("updated");
+            editor.SelectPresetRow(rule.Id);
+            editor.UpdatePresetEventCard(rule.Id);
+            editor.MarkPresetsDirty("updated");
         }
 
         internal void OnQuantityClick(object sender, EventArgs e)
         {
             if (!quantityEditable)
             {
-                LauncherDialog.Show(editor.dialog, L.T("This game action does not support quantity editing."), L.T("Quantity"));
+                LauncherDialog.Show(editor.dlg, L.T("This game action does not support quantity editing."), L.T("Quantity"));
                 return;
             }
-            using var dialog = new EffectQuantityDialog(editor.EffectDisplayName(rule.EffectId), quantityCapability, rule.EffectQuantity, editor.dialog.BackColor);
+            using var dialog = new EffectQuantityDialog(editor.GetEffectDisplayLabel(rule.EffectId), quantityCapability, rule.EffectQuantity, editor.dlg.BackColor);
             // Cancelling leaves the stored quantity as it was.
-            if (dialog.ShowDialog(editor.dialog) != DialogResult.OK) return;
+            if (dialog.ShowDialog(editor.dlg) != DialogResult.OK) return;
             rule.EffectQuantity = dialog.Quantity;
-            editor.RefreshPresetRuleCard(rule.Id);
+            editor.UpdatePresetEventCard(rule.Id);
             editor.SavePresetRules();
-            editor.ShowPresetStatus("updated");
+            editor.MarkPresetsDirty("updated");
         }
 
         internal void OnArtworkClick(object sender, EventArgs e)
@@ -551,7 +551,7 @@ public partial class LauncherForm : Form
                 CheckFileExists = true,
                 Title = L.T("Choose PNG / JPG / GIF")
             };
-            if (file.ShowDialog(editor.dialog) != DialogResult.OK) return;
+            if (file.ShowDialog(editor.dlg) != DialogResult.OK) return;
             // The button stays disabled while the image is prepared, which blocks a second pick
             // from starting in parallel.
             artworkButton.Enabled = false;
@@ -561,16 +561,16 @@ public partial class LauncherForm : Form
                 // Preparation runs off the UI thread. After the await, the dialog may be closed or
                 // the rule deleted, so both are checked before the draft is stored.
                 var image = await Task.Run(() => CustomEffectArtwork.Prepare(file.FileName));
-                if (editor.dialog.IsDisposed || !editor.presetRules.Any(IsSameRule)) return;
+                if (editor.dlg.IsDisposed || !editor.presetRules.Any(IsSameRule)) return;
                 editor.artworkDrafts.Set(rule.Id, image);
-                editor.RefreshPresetRuleCard(rule.Id);
+                editor.UpdatePresetEventCard(rule.Id);
                 editor.SavePresetRules();
-                editor.ShowPresetStatus("updated");
+                editor.MarkPresetsDirty("updated");
             }
             catch (Exception ex)
             {
-                if (!editor.dialog.IsDisposed)
-                    LauncherDialog.Show(editor.dialog, L.T(ex.Message), L.T("Custom effect image..."));
+                if (!editor.dlg.IsDisposed)
+                    LauncherDialog.Show(editor.dlg, L.T(ex.Message), L.T("Custom effect image..."));
             }
             finally
             {
@@ -593,9 +593,9 @@ public partial class LauncherForm : Form
             if (target == null) return;
             editor.artworkDrafts.Remove(rule.Id);
             target.EffectImageUrl = null;
-            editor.RefreshPresetRuleCard(rule.Id);
+            editor.UpdatePresetEventCard(rule.Id);
             editor.SavePresetRules();
-            editor.ShowPresetStatus("updated");
+            editor.MarkPresetsDirty("updated");
         }
 
         internal void PaintActionZone(object sender, PaintEventArgs e)
@@ -608,7 +608,7 @@ public partial class LauncherForm : Form
 
         internal void UpdateComboIndicator()
         {
-            var user = editor.SelectedSimulatorUser();
+            var user = editor.GetSelectedSimulatorUser();
             // With no simulated user selected, progress is looked up under an empty user id.
             string userId = user == null ? "" : BuildPresetSimulatorUserId(user.RawUserId);
             var (count, remaining) = editor.giftSimulator.Progress(userId, giftName, Environment.TickCount64);
@@ -634,17 +634,17 @@ public partial class LauncherForm : Form
         internal void OnDelete(object sender, EventArgs e)
         {
             if (editor.presetActionsLocked) return;
-            if (!LauncherDialog.Confirm(editor.dialog, L.T("Delete this trigger? This cannot be undone."), L.T("Delete Trigger"), "Delete", "Cancel")) return;
+            if (!LauncherDialog.Confirm(editor.dlg, L.T("Delete this trigger? This cannot be undone."), L.T("Delete Trigger"), "Delete", "Cancel")) return;
             editor.presetRules.RemoveAll(IsSameRuleIgnoreCase);
             editor.presetAudioPaths.Remove(rule.Id);
             editor.presetAudioVolumes.Remove(rule.Id);
             // The selection is cleared before the list is rebuilt, so it never points at the
             // removed rule.
             if (string.Equals(editor.selectedPresetId, rule.Id, StringComparison.OrdinalIgnoreCase))
-                editor.SelectPresetRule(null);
+                editor.SelectPresetRow(null);
             editor.RebuildPresetRuleList(true);
             editor.SavePresetRules();
-            editor.ShowPresetStatus("deleted");
+            editor.MarkPresetsDirty("deleted");
         }
 
         internal void OnSoundToggle(object sender, EventArgs e)

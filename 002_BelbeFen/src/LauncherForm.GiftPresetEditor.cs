@@ -15,7 +15,7 @@ namespace BelbeFen
 {
     public partial class LauncherForm : Form
     {
-        private sealed partial class GiftPresetEditor
+        private sealed partial class GiftToolsDialogState
         {
             internal void OpenPresetAudioFolder(string presetId)
             {
@@ -91,9 +91,9 @@ namespace BelbeFen
                 if (!presetAudioVolumes.ContainsKey(presetId))
                     presetAudioVolumes[presetId] = 100;
 
-                UpdatePresetAudioSummary(presetId);
-                RefreshPresetCard(presetId);
-                ReportPresetStatus("updated");
+                UpdatePresetEventCard(presetId);
+                UpdatePresetEventCard(presetId);
+                MarkPresetsDirty("updated");
             }
 
             internal void RebuildConfigFields(Dictionary<string, string>? config = null)
@@ -117,12 +117,12 @@ namespace BelbeFen
                 if (eventTypeCombo.SelectedItem is not PresetEventChoice choice)
                     return;
 
-                configFields.Controls.Add(MakeDarkLabel(choice.Help, 34));
+                configFields.Controls.Add(MakeInfoRowLabel(choice.Help, 34));
                 string et = choice.Type;
                 switch (et)
                 {
                     case "gift":
-                        configFields.Controls.Add(MakeDarkLabel(L.T("Gift Name or Price"), 20));
+                        configFields.Controls.Add(MakeInfoRowLabel(L.T("Gift Name or Price"), 20));
                         FlowLayoutPanel giftPickerRow = new FlowLayoutPanel
                         {
                             Width = 500,
@@ -153,50 +153,50 @@ namespace BelbeFen
                         };
                         // Any edit to the gift text refreshes the cards. A change of resolved gift
                         // also updates the preview image.
-                        presetGiftInput.TextChanged += (_, _) => RefreshPresetCards();
+                        presetGiftInput.TextChanged += (_, _) => RebuildPresetRuleList();
                         presetGiftInput.GiftVisualChanged += (_, _) =>
                         {
                             if (presetGiftPreview is not null && presetGiftInput is not null)
-                                SetGiftPresetPreview(presetGiftPreview, presetGiftInput);
-                            RefreshPresetCards();
+                                UpdateGiftPreview(presetGiftPreview, presetGiftInput);
+                            RebuildPresetRuleList();
                         };
                         giftPickerRow.Controls.Add(presetGiftInput);
                         giftPickerRow.Controls.Add(presetGiftPreview);
                         configFields.Controls.Add(giftPickerRow);
                         // Shows the preview for the gift loaded from config before the user types
                         // anything.
-                        SetGiftPresetPreview(presetGiftPreview, presetGiftInput);
+                        UpdateGiftPreview(presetGiftPreview, presetGiftInput);
                         break;
 
                     case "likes_by_person":
-                        configFields.Controls.Add(MakeDarkLabel(L.T("Likes per trigger, accumulated per viewer"), 20));
+                        configFields.Controls.Add(MakeInfoRowLabel(L.T("Likes per trigger, accumulated per viewer"), 20));
                         // Stored values below 1 are raised to 1. For example, a saved "0" or "-5"
                         // shows as 1, which keeps the trigger count positive.
-                        presetLikeCount = MakeNumberBox(Math.Max(1, GetPresetConfigInt(config, "count", 15)), 1, 50000, 120);
+                        presetLikeCount = CreateNumberInput(Math.Max(1, GetPresetConfigInt(config, "count", 15)), 1, 50000, 120);
                         configFields.Controls.Add(presetLikeCount);
                         break;
 
                     case "all_likes":
-                        configFields.Controls.Add(MakeDarkLabel(L.T("Minimum total livestream likes"), 20));
+                        configFields.Controls.Add(MakeInfoRowLabel(L.T("Minimum total livestream likes"), 20));
                         // Same floor of 1 for the total, with an upper limit of 500000 instead of
                         // 50000.
-                        presetAllLikeCount = MakeNumberBox(Math.Max(1, GetPresetConfigInt(config, "total", 150)), 1, 500000, 120);
+                        presetAllLikeCount = CreateNumberInput(Math.Max(1, GetPresetConfigInt(config, "total", 150)), 1, 500000, 120);
                         configFields.Controls.Add(presetAllLikeCount);
                         break;
 
                     case "chat":
-                        configFields.Controls.Add(MakeDarkLabel(L.T("Message text (leave empty for any chat)"), 20));
-                        presetChatText = MakeTextBox(GetPresetConfigValue(config, "content"), 360);
+                        configFields.Controls.Add(MakeInfoRowLabel(L.T("Message text (leave empty for any chat)"), 20));
+                        presetChatText = CreateTextBox(GetPresetConfigValue(config, "content"), 360);
                         configFields.Controls.Add(presetChatText);
                         break;
 
                     case "super_fan":
                         // Only a note is shown; this type has no condition fields.
-                        configFields.Controls.Add(MakeDarkLabel(L.T("This preset is saved now. It will fire when TikTok Super Fan events are exposed by the bridge."), 46));
+                        configFields.Controls.Add(MakeInfoRowLabel(L.T("This preset is saved now. It will fire when TikTok Super Fan events are exposed by the bridge."), 46));
                         break;
 
                     default:
-                        configFields.Controls.Add(MakeDarkLabel(L.T("No extra condition needed."), 28));
+                        configFields.Controls.Add(MakeInfoRowLabel(L.T("No extra condition needed."), 28));
                         break;
                 }
             }
@@ -336,7 +336,7 @@ namespace BelbeFen
 
             internal void EditEffectDisplayText(string effectId)
             {
-                EffectLabelEditorState state = new EffectLabelEditorState { owner = this, effectId = effectId };
+                EffectLabelEditor state = new EffectLabelEditor { effectLabelOverrides = effectLabelOverrides, effectId = effectId };
                 // Only effects known to this editor can be relabeled.
                 if (string.IsNullOrWhiteSpace(state.effectId) || !effectById.ContainsKey(state.effectId))
                     return;
@@ -398,9 +398,9 @@ namespace BelbeFen
                         BackColor = Color.Transparent,
                         Padding = new Padding(0, 10, 0, 0)
                     };
-                    Button saveButton = MakeDarkButton(L.T("Save"), Color.FromArgb(66, 103, 132), 92);
-                    Button resetButton = MakeDarkButton(L.T("Reset"), Color.FromArgb(92, 42, 52), 92);
-                    Button cancelButton = MakeDarkButton(L.T("Cancel"), Color.FromArgb(52, 56, 75), 92);
+                    Button saveButton = MakeWorkspaceButton(L.T("Save"), Color.FromArgb(66, 103, 132), 92);
+                    Button resetButton = MakeWorkspaceButton(L.T("Reset"), Color.FromArgb(92, 42, 52), 92);
+                    Button cancelButton = MakeWorkspaceButton(L.T("Cancel"), Color.FromArgb(52, 56, 75), 92);
                     actions.Controls.Add(saveButton);
                     actions.Controls.Add(resetButton);
                     actions.Controls.Add(cancelButton);
@@ -425,8 +425,8 @@ namespace BelbeFen
                     if (state.editor.ShowDialog(dlg) == System.Windows.Forms.DialogResult.OK && state.changed)
                     {
                         RefreshEffectOptions(true);
-                        RefreshPresetCards();
-                        ReportPresetStatus("updated");
+                        RebuildPresetRuleList();
+                        MarkPresetsDirty("updated");
                     }
                 }
                 finally
@@ -475,20 +475,20 @@ namespace BelbeFen
                 else
                     presetRules.Add(draft);
 
-                UpdatePresetAudioSummary(draft.Id);
+                UpdatePresetEventCard(draft.Id);
                 return true;
             }
 
             internal bool PickPresetTrigger(GiftPresetRule sourceRule)
             {
-                PresetTriggerPickerState pickerModel = new PresetTriggerPickerState
+                GiftPresetPicker pickerModel = new GiftPresetPicker
                 {
                     owner = this,
                     sourceRule = sourceRule
                 };
                 // Checked before the dialog opens. The result decides afterwards whether one card
                 // is refreshed or the effect list is rebuilt and the new preset selected.
-                bool pickerWasEditingPreset = presetRules.Any(pickerModel.MatchesSourceRule);
+                bool pickerWasEditingPreset = presetRules.Any(pickerModel.IsSourceRule);
                 pickerModel.draft = NormalizePresetRule(new GiftPresetRule
                 {
                     Id = sourceRule.Id,
@@ -522,7 +522,7 @@ namespace BelbeFen
                 pickerModel.selectedType = NormalizePresetEventType(pickerModel.draft.EventType);
                 // A type the picker does not offer falls back to "gift" so one tile is always
                 // selected.
-                if (!AllowedPresetEventChoices.Any(pickerModel.MatchesSelectedType))
+                if (!AllowedPresetEventChoices.Any(pickerModel.IsSelectedChoice))
                     pickerModel.selectedType = "gift";
                 // The picker edits its own copy of the config; the draft's dictionary stays as it
                 // was until save.
@@ -583,7 +583,7 @@ namespace BelbeFen
                 };
                 pickerModel.body.Controls.Add(pickerModel.tileGrid);
                 pickerModel.body.Controls.Add(pickerModel.configHost);
-                pickerModel.body.SizeChanged += pickerModel.OnBodySizeChanged;
+                pickerModel.body.SizeChanged += pickerModel.OnBodyResized;
                 pickerModel.picker.Shown += pickerModel.OnPickerShown;
 
                 // The picker's input controls start unset; code reading them must handle null
@@ -601,15 +601,15 @@ namespace BelbeFen
 
                 foreach (PresetEventChoice typeChoice in AllowedPresetEventChoices)
                 {
-                    pickerModel.tileGrid.Controls.Add(MakePresetEventTypeTile(
+                    pickerModel.tileGrid.Controls.Add(MakePresetEventChoiceButton(
                         typeChoice,
                         pickerModel.GetSelectedType,
                         pickerModel.SelectType));
                 }
                 pickerModel.ShowSelectedTypeConfig();
 
-                Button saveButton = MakeDarkButton(L.T("Save"), Color.FromArgb(90, 170, 70), 100);
-                Button cancelButton = MakeDarkButton(L.T("Cancel"), Color.FromArgb(52, 56, 75), 100);
+                Button saveButton = MakeWorkspaceButton(L.T("Save"), Color.FromArgb(90, 170, 70), 100);
+                Button cancelButton = MakeWorkspaceButton(L.T("Cancel"), Color.FromArgb(52, 56, 75), 100);
                 actions.Controls.Add(saveButton);
                 actions.Controls.Add(cancelButton);
 
@@ -622,15 +622,15 @@ namespace BelbeFen
                     // An existing preset needs only its card redrawn. A new one needs the effect
                     // options rebuilt before it can be selected.
                     if (pickerWasEditingPreset)
-                        RefreshPresetCard(pickerModel.sourceRule.Id);
+                        UpdatePresetEventCard(pickerModel.sourceRule.Id);
                     else
                     {
                         RefreshEffectOptions(false);
-                        SelectPreset(pickerModel.sourceRule.Id);
+                        SelectPresetRow(pickerModel.sourceRule.Id);
                     }
 
-                    RefreshPresetCards();
-                    ReportPresetStatus("updated");
+                    RebuildPresetRuleList();
+                    MarkPresetsDirty("updated");
                 }
                 return ok;
             }
