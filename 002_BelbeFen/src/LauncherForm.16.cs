@@ -167,7 +167,7 @@ public partial class LauncherForm : Form
                 {
                     // The game type is read at click time, not when the dialog opened.
                     if (_activeGameIsRoblox)
-                        await RobloxGiftPresetInvoker.EnqueueAsync(_activeRobloxSession!, cap.Name, coins, 1, (_runCts?.Token ?? CancellationToken.None));
+                        await SendRobloxPresetEffectIfActiveAsync(new Dictionary<string, string> { ["event_id"] = Guid.NewGuid().ToString("N"), ["effect_id"] = cap.Def.Id, ["effect_label"] = cap.Def.Label, ["polarity"] = cap.Def.Polarity, ["gift_name"] = cap.Name, ["diamond_count"] = coins.ToString(System.Globalization.CultureInfo.InvariantCulture), ["repeat_count"] = "1" });
                     else
                     {
                         var effectDataObj = ConvertEffectDefToObject(cap.Def);
@@ -232,7 +232,7 @@ public partial class LauncherForm : Form
                 try
                 {
                     if (_activeGameIsRoblox)
-                        await RobloxGiftPresetInvoker.EnqueueAsync(_activeRobloxSession!, cap.Name, coins, 1, (_runCts?.Token ?? CancellationToken.None));
+                        await SendRobloxPresetEffectIfActiveAsync(new Dictionary<string, string> { ["event_id"] = Guid.NewGuid().ToString("N"), ["effect_id"] = cap.Def.Id, ["effect_label"] = cap.Def.Label, ["polarity"] = cap.Def.Polarity, ["gift_name"] = cap.Name, ["diamond_count"] = coins.ToString(System.Globalization.CultureInfo.InvariantCulture), ["repeat_count"] = "1" });
                     else
                     {
                         var effectDataObj = ConvertEffectDefToObject(cap.Def);

@@ -283,15 +283,13 @@ public partial class LauncherForm
             var currentGeneration = generation;
             try
             {
-                var state = await _runtimeService.CheckRobloxAsync(code.Text);
+                var (state, stateError) = await _accountService.GetRobloxConnectionStatusAsync(code.Text, _runtimeService.GetHwid());
                 // The await can finish after the dialog has closed, after _runVersion has changed,
                 // or after a retry. In each case the result is stale and is ignored.
                 if (closed || runVersion != _runVersion || currentGeneration != generation) { return; }
-                // This pattern never matches a null state. A null state falls through to the
-                // waiting message, because null?.Operational is not true.
-                if (state is { Exists: false, Operational: false }) { status.Text = L.T("This code has expired. Click Reconnect or use Manual connection for a new on-screen code."); return; }
-                if (state?.HasError == true) { status.Text = state.Error ?? L.T("Unable to check connection status."); return; }
-                if (state?.Operational != true) { status.Text = L.T("Waiting for the game to confirm your connection..."); return; }
+                if (state is { Status: "expired" or "closed" }) { status.Text = L.T("This code has expired. Click Reconnect or use Manual connection for a new on-screen code."); return; }
+                if (state == null) { status.Text = stateError ?? L.T("Unable to check connection status."); return; }
+                if (!state.Connected) { status.Text = L.T("Waiting for the game to confirm your connection..."); return; }
                 startMonitor = true;
                 dlg.Close();
             }

@@ -29,7 +29,7 @@ public partial class LauncherForm : Form
 
     /// <summary>
     /// Ends the current run: its token is cancelled, the version moves on, and the game process,
-    /// pipe server and dispatcher of the run are released. skipServerNotify stops it locally only,
+    /// pipe server, dispatcher and Roblox outbox of the run are released. skipServerNotify stops it locally only,
     /// without reporting the stop to the server (the session may belong to another user).
     /// </summary>
     private void StopCurrentRun(bool skipServerNotify = false, bool reconcileRoom = false, bool suppressAccountWorkspaceNavigation = false)
@@ -51,6 +51,7 @@ public partial class LauncherForm : Form
         _pipeServer = null;
         try { _dispatcher?.Dispose(); } catch { }
         _dispatcher = null;
+        _accountService.StopRobloxDelivery();
         if (!IsDisposed && _btnLibraryStart != null)
         {
             _btnLibraryStart.Enabled = true;

@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace BelbeFen
 {
-    internal partial class LauncherRuntimeService
+    internal class LauncherRuntimeService
     {
         private static readonly JsonSerializerOptions Json = new()
         {
