@@ -48,17 +48,34 @@ public sealed class BackendFixture : IDisposable
         return doc.RootElement.GetProperty("data").Clone();
     }
 
-    /// <summary>A new paid account's start_game reply for the game.</summary>
-    internal async Task<LauncherStartGameInfo> StartGameAsync(int gameId)
+    /// <summary>A new account's e-mail (password "password1"), marked paid through the test-only route when asked.</summary>
+    internal async Task<string> NewAccountAsync(bool paid)
     {
         var email = Guid.NewGuid().ToString("N") + "@test.invalid";
         var code = (await PostAsync("/api/auth/send_code", JsonSerializer.Serialize(new { email }))).GetProperty("dev_code").GetString();
         await PostAsync("/api/auth/register", JsonSerializer.Serialize(new { email, password = "password1", code }));
-        var token = (await PostAsync("/api/launcher/login", NativeMethods.BuildLauncherLoginRequest(email, "password1", "hw1", "test")))
-            .GetProperty("session_token").GetString()!;
-        await PostAsync($"/__test/accounts/{email}/plan", "{\"plan_code\":\"pro\",\"source_type\":\"subscription\",\"days\":30}");
-        var started = await PostAsync("/api/launcher/start_game", NativeMethods.BuildLauncherStartGameRequest(token, "hw1", gameId));
-        return JsonSerializer.Deserialize<LauncherStartGameInfo>(started.GetProperty("game").GetRawText())!;
+        if (paid)
+            await PostAsync($"/__test/accounts/{email}/plan", "{\"plan_code\":\"pro\",\"source_type\":\"subscription\",\"days\":30}");
+        return email;
+    }
+
+    internal LauncherAccountService NewAccountService() => new(new GameConfig(0, "Test", Url));
+
+    /// <summary>A new account signed in through the launcher's account service on this machine's hwid.</summary>
+    internal async Task<(LauncherAccountService Service, string Hwid)> SignInAsync(bool paid)
+    {
+        var email = await NewAccountAsync(paid);
+        var service = NewAccountService();
+        var hwid = new LauncherRuntimeService().GetHwid();
+        Assert.NotNull((await service.LoginAsync(email, "password1", hwid)).Data);
+        return (service, hwid);
+    }
+
+    /// <summary>A new paid account's start_game reply for the game.</summary>
+    internal async Task<LauncherStartGameInfo> StartGameAsync(int gameId)
+    {
+        var (service, hwid) = await SignInAsync(paid: true);
+        return (await service.StartGameAsync(gameId, hwid)).Data!.Game;
     }
 
     public void Dispose()
@@ -69,6 +86,7 @@ public sealed class BackendFixture : IDisposable
     }
 }
 
+[Collection("Windows")]
 public sealed class GamePathTests(BackendFixture backend) : IClassFixture<BackendFixture>
 {
     private const int StandinGame = 3;
@@ -76,43 +94,64 @@ public sealed class GamePathTests(BackendFixture backend) : IClassFixture<Backen
     private Task<PreparedGamePackage> PrepareAsync(LauncherStartGameInfo game, List<string> status)
         => GamePackageService.EnsureReadyAsync(game, backend.Url, status.Add, CancellationToken.None, null, false);
 
+    private static object? Field(object target, string name) =>
+        typeof(LauncherForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target);
+
+    private static object? Call(LauncherForm form, string name, params object?[] args) =>
+        form.Invoke(new Func<object?>(() => typeof(LauncherForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(form, args)));
+
     [Fact]
-    public async Task The_stand_in_game_is_installed_started_handshaken_gets_an_effect_and_is_stopped()
+    public async Task A_game_started_from_the_library_is_installed_handshaken_gets_an_effect_and_stops_on_Back_to_Games()
     {
-        var prepared = await new LauncherRuntimeService().PrepareGamePackageAsync(
-            await backend.StartGameAsync(StandinGame), new Progress<PackageProgressUpdate>(), CancellationToken.None);
-        Assert.Equal("native", prepared.Config.Type);
-
-        // The session as InitGameSession opens it: session file, dispatcher and pipe server.
-        var secret = NativeMethods.GenerateSessionSecret();
-        var pipeName = $"fenneren_{StandinGame}_{Guid.NewGuid():N}";
-        var journal = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        File.WriteAllText(Path.Combine(Path.GetTempPath(), "interact_game_session.tmp"),
-            JsonSerializer.Serialize(new { pipe_name = pipeName, secret, account_hash = "scope" }), Encoding.UTF8);
-        using var dispatcher = new MessageDispatcher(secret, "scope", ex => throw ex, journal);
-        using var server = new PipeServer(pipeName, secret, dispatcher);
-        var executed = new TaskCompletionSource<string>();
-        dispatcher.ExecutionReported += (id, state, _) => executed.TrySetResult(id + ":" + state);
-        server.Start();
-
-        var stopped = false;
-        var launcher = new GameLauncher(prepared.Config, StandinGame, _ => { }, () => stopped = true, prepared.Files, prepared.ContentRoot);
+        var email = await backend.NewAccountAsync(paid: true);
+        var service = backend.NewAccountService();
+        LauncherForm? form = null;
+        var shown = new ManualResetEventSlim();
+        StartModesTests.UiJobs.Add(() =>
+        {
+            form = new LauncherForm();
+            // The window's account service on the backend stand-in; the library's selection and the saved LIVE target.
+            typeof(LauncherForm).GetField("_accountService", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, service);
+            typeof(LauncherForm).GetField("_selectedGameId", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, StandinGame);
+            typeof(LauncherForm).GetMethod("SaveConfig", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, ["address", "@standin"]);
+            form.Show();
+            shown.Set();
+            System.Windows.Forms.Application.Run(form);
+        });
+        Assert.True(shown.Wait(30000));
+        // Signed in once the window uses this service, so no call the window began before holds the session.
+        Assert.NotNull((await service.LoginAsync(email, "password1", new LauncherRuntimeService().GetHwid())).Data);
         try
         {
-            Assert.True(await launcher.LaunchAsync());
+            var start = (Task)Call(form!, "StartCurrentGameFromLibraryAsync")!;
+            await MiddlewareTests.Until(() => start.IsCompleted);
+            var launcher = (GameLauncher)Field(form!, "_gameLauncher")!;
+            var dispatcher = (MessageDispatcher)Field(form!, "_dispatcher")!;
             await MiddlewareTests.Until(() => dispatcher.SessionCount == 1);
+            var executed = new TaskCompletionSource<string>();
+            dispatcher.ExecutionReported += (id, state, _) => executed.TrySetResult(id + ":" + state);
             await dispatcher.BroadcastAsync(EventName.PresetEffect, new() { ["event_id"] = "fx-1", ["effect_id"] = "shake" });
             Assert.Same(executed.Task, await Task.WhenAny(executed.Task, Task.Delay(10_000)));
             Assert.Equal("fx-1:executed", await executed.Task);
-            Assert.Contains("Event preset_effect fx-1", File.ReadAllText(Path.Combine(prepared.ContentRoot!, "standin_game.log")));
+
+            Call(form!, "StopRunAndReturnToLibrary");
+            Assert.Null(Field(form!, "_gameLauncher"));
+            await MiddlewareTests.Until(() => launcher.NativeProcessExited);
         }
         finally
         {
-            launcher.Dispose();
-            Directory.Delete(journal, true);
+            form!.BeginInvoke(new Action(form.Close));
         }
-        Assert.True(stopped);
-        await MiddlewareTests.Until(() => launcher.NativeProcessExited);
+    }
+
+    [Fact]
+    public async Task An_unpaid_account_is_refused_before_any_download()
+    {
+        var (service, hwid) = await backend.SignInAsync(paid: false);
+        Assert.False((await service.AuthorizePlayAsync(hwid)).Data!.Allowed);
+        var (launch, error) = await service.StartGameAsync(StandinGame, hwid);
+        Assert.Null(launch);
+        Assert.Contains("Pro is required", error);
     }
 
     [Fact]
