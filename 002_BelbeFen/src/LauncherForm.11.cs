@@ -571,6 +571,9 @@ namespace BelbeFen
 
         internal async Task ProcessRelayEventAsync(TikTokRelayMonitor.RelayEvent ev, bool simulation = false)
         {
+            // The relay user fields carry this event's simulation flag.
+            void AddTikTokUserFields(Dictionary<string, string> payload, TikTokRelayMonitor.RelayEvent relayEvent) =>
+                LauncherForm.AddTikTokUserFields(payload, relayEvent, simulation);
             // Simulated events skip the active-room requirement, the ended-stream gate, liveness
             // marking and the game-ready check.
             if (IsDisposed || Disposing || (!simulation && _roomCts is null)) return;

@@ -123,6 +123,10 @@ namespace BelbeFen
             }
             if (isError) Logger.Error(msg);
             else Logger.Info(msg);
+            // A shown line also goes to the monitor feed, in its colour, on the UI thread.
+            if (_rtbMonitorLog == null || _rtbMonitorLog.IsDisposed || !IsHandleCreated) return;
+            if (InvokeRequired) BeginInvoke(new Action(() => { if (!_rtbMonitorLog.IsDisposed) AppendLog(msg, color ?? ColorSystem); }));
+            else AppendLog(msg, color ?? ColorSystem);
         }
 
         private void MaybeSpeakLiveEvent(SpeechEvents kind, string user, string detail = "", string identity = "", int coins = 0)

@@ -347,12 +347,13 @@ public partial class LauncherForm : Form
     // ------------------------------------------------------------------ LIVE TRANSPORTS
 
     /// <summary>
-    /// Relay credentials for a streamer's unique id; null when the server has no relay session for
-    /// it, which tells the relay monitor to give up.
+    /// Relay credentials for the live room the relay monitor found, asked for by the room's handle
+    /// (the streamer's unique id); null when the server has no relay session for it, which tells
+    /// the relay monitor to give up.
     /// </summary>
-    private async Task<TikTokRelayMonitor.RelayCredentials?> GetRelayCredentialsAsync(string uniqueId, int runVersion, CancellationToken cancellationToken)
+    private async Task<TikTokRelayMonitor.RelayCredentials?> GetRelayCredentialsAsync(string roomId, int runVersion, CancellationToken cancellationToken)
     {
-        var (data, error) = await _accountService.GetTikTokRelayTokenAsync(uniqueId, _runtimeService.GetHwid(), cancellationToken);
+        var (data, error) = await _accountService.GetTikTokRelayTokenAsync(_monitorHandle, _runtimeService.GetHwid(), cancellationToken);
         if (!IsCurrentRoom(runVersion, cancellationToken)) return null;
         if (data == null || string.IsNullOrEmpty(data.Token))
         {
@@ -409,12 +410,12 @@ public partial class LauncherForm : Form
     }
 
     /// <summary>
-    /// The user fields of a relay event, written as the simulated events write them (user,
-    /// user_id, unique_id, avatar_url).
+    /// The user fields of a relay event (user, user_id, unique_id, avatar_url), and "simulation"
+    /// for a simulated one.
     /// </summary>
-    private static void AddTikTokUserFields(Dictionary<string, string> payload, TikTokRelayMonitor.RelayEvent ev)
+    private static void AddTikTokUserFields(Dictionary<string, string> payload, TikTokRelayMonitor.RelayEvent ev, bool simulation)
     {
-        var context = new SimulationUserDataContext { ev = ev };
+        var context = new SimulationUserDataContext { ev = ev, simulation = simulation };
         var identity = new SimulationUserIdentity { user = string.IsNullOrWhiteSpace(ev.Nickname) ? "unknown" : ev.Nickname };
         AppendSimulationUserData(payload, ref context, ref identity);
     }
