@@ -28,6 +28,10 @@ public class LivePathTests
         var data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "live-path-" + Guid.NewGuid().ToString("N"))).FullName;
         var liveFile = Path.Combine(data, "live.json");
         File.WriteAllText(Path.Combine(data, "games.json"), "[]");
+        // The started game's package: its effects and its mapping, which turns a Rose into speed_up.
+        File.WriteAllText(Path.Combine(data, "gift_effects.json"), "{\"effects\":[{\"id\":\"speed_up\",\"label\":\"Speed up\"}]}");
+        File.WriteAllText(Path.Combine(data, "gift_effect_mapping.json"),
+            "{\"presets\":[{\"id\":\"rose\",\"event_type\":\"gift\",\"event_config\":{\"gift_name\":\"Rose\"},\"effect_id\":\"speed_up\"}]}");
         using var live = await StandIn.StartAsync("LiveDll", $"--rooms \"{liveFile}\"");
         void Live(bool socket) => File.WriteAllText(liveFile, JsonSerializer.Serialize(new
         {
@@ -42,6 +46,8 @@ public class LivePathTests
             var (secret, pipeName) = await OnUi(form, () =>
             {
                 Call(form, "StartNewRun", [0]);
+                Set(form, "_activeLaunchCfg", new LaunchConfig { Type = "native", PresetEffectsForGifts = true });
+                Set(form, "_activePackageRoot", data);
                 Call(form, "InitGameSession", [3]);
                 Set(form, "_workspaceGameReady", true);
                 using var session = JsonDocument.Parse(File.ReadAllText(Path.Combine(Path.GetTempPath(), "interact_game_session.tmp")));
@@ -55,6 +61,8 @@ public class LivePathTests
             await OnUi(form, () => Call(form, "SaveTikTokTargetFromPrompt", ["@LivePath", null, null]));
             await MiddlewareTests.Until(() => OnUi(form, () => Get(form, "_socketMonitor") is TikTokSocketMonitor { IsConnected: true }).Result);
             await live.PostAsync("/event", """{"handle":"livepath","type":"gift","gift_id":5655,"gift_name":"Rose","count":3,"user":{"id":"42","name":"Bo","unique_id":"bo"}}""");
+            // The gift presets run first: the game gets the mapped effect, then the gift.
+            Assert.Equal("speed_up", (await ReadEventAsync(pipe, secret, "preset_effect", _ => true)).GetProperty("effect_id").GetString());
             var gift = await ReadGiftAsync(pipe, secret, "42");
             Assert.Equal(("Rose", 3), (gift.GetProperty("gift_name").GetString(), gift.GetProperty("repeat_count").GetInt32()));
             Assert.Contains("Bo sent Rose x3", await OnUi(form, () => ((Control)Get(form, "_rtbMonitorLog")!).Text));
@@ -144,8 +152,11 @@ public class LivePathTests
         });
     }
 
-    /// <summary>Reads the pipe up to the signed gift event of the viewer, acknowledging each event.</summary>
-    static async Task<JsonElement> ReadGiftAsync(Stream pipe, string secret, string userId)
+    /// <summary>Reads the pipe up to the wanted signed event (a gift: of the viewer), acknowledging each event.</summary>
+    static Task<JsonElement> ReadGiftAsync(Stream pipe, string secret, string userId)
+        => ReadEventAsync(pipe, secret, "gift", data => data.GetProperty("user_id").ToString() == userId);
+
+    static async Task<JsonElement> ReadEventAsync(Stream pipe, string secret, string name, Func<JsonElement, bool> wanted)
     {
         while (true)
         {
@@ -154,8 +165,8 @@ public class LivePathTests
             if (root.GetProperty("type").GetString() != "event") continue;
             await MiddlewareTests.WriteFrame(pipe, JsonSerializer.Serialize(new { type = "event_received", event_id = root.GetProperty("event_id").GetString() }));
             var data = root.GetProperty("data");
-            if (root.GetProperty("event").GetString() != "gift" || data.GetProperty("user_id").ToString() != userId) continue;
-            Assert.Equal(OutboundMessage.ComputeHmac(secret, "gift", root.GetProperty("ts").GetInt64()), root.GetProperty("sig").GetString());
+            if (root.GetProperty("event").GetString() != name || !wanted(data)) continue;
+            Assert.Equal(OutboundMessage.ComputeHmac(secret, name, root.GetProperty("ts").GetInt64()), root.GetProperty("sig").GetString());
             return data.Clone();
         }
     }
