@@ -48,15 +48,22 @@ public sealed class BackendFixture : IDisposable
         return doc.RootElement.GetProperty("data").Clone();
     }
 
-    /// <summary>A new paid account's start_game reply for the game.</summary>
-    internal async Task<LauncherStartGameInfo> StartGameAsync(int gameId)
+    /// <summary>A new account (password "password1") marked paid through the test-only route; its email.</summary>
+    internal async Task<string> PaidAccountAsync()
     {
         var email = Guid.NewGuid().ToString("N") + "@test.invalid";
         var code = (await PostAsync("/api/auth/send_code", JsonSerializer.Serialize(new { email }))).GetProperty("dev_code").GetString();
         await PostAsync("/api/auth/register", JsonSerializer.Serialize(new { email, password = "password1", code }));
+        await PostAsync($"/__test/accounts/{email}/plan", "{\"plan_code\":\"pro\",\"source_type\":\"subscription\",\"days\":30}");
+        return email;
+    }
+
+    /// <summary>A new paid account's start_game reply for the game.</summary>
+    internal async Task<LauncherStartGameInfo> StartGameAsync(int gameId)
+    {
+        var email = await PaidAccountAsync();
         var token = (await PostAsync("/api/launcher/login", NativeMethods.BuildLauncherLoginRequest(email, "password1", "hw1", "test")))
             .GetProperty("session_token").GetString()!;
-        await PostAsync($"/__test/accounts/{email}/plan", "{\"plan_code\":\"pro\",\"source_type\":\"subscription\",\"days\":30}");
         var started = await PostAsync("/api/launcher/start_game", NativeMethods.BuildLauncherStartGameRequest(token, "hw1", gameId));
         return JsonSerializer.Deserialize<LauncherStartGameInfo>(started.GetProperty("game").GetRawText())!;
     }

@@ -14,7 +14,7 @@ public class StartModesTests
     private static readonly string Exe = typeof(LauncherForm).Assembly.Location;
 
     // Every window runs on this one STA thread: under Mono a second UI thread's awaits do not come back to it.
-    private static readonly System.Collections.Concurrent.BlockingCollection<Action> UiJobs = StartUiThread();
+    internal static readonly System.Collections.Concurrent.BlockingCollection<Action> UiJobs = StartUiThread();
 
     private static System.Collections.Concurrent.BlockingCollection<Action> StartUiThread()
     {

@@ -1,0 +1,194 @@
+using System.IO;
+using System.IO.Pipes;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Text.Json;
+using System.Windows.Forms;
+using BelbeFen;
+using Xunit;
+
+namespace FenneRen.Tests;
+
+/// <summary>
+/// The gift tools' form-bound jobs, through the launcher window and its gift tools dialog on the shared UI thread:
+/// preset save (local override and cloud, against the backend stand-in), cloud mapping sync, effect tests.
+/// </summary>
+[Collection("Windows")]
+public sealed class GiftToolsFormTests(BackendFixture backend) : IClassFixture<BackendFixture>
+{
+    const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+    static object? Get(object target, string name) =>
+        target.GetType().GetField(name, Any)?.GetValue(target) ?? target.GetType().GetProperty(name, Any)!.GetValue(target);
+
+    static void Set(object target, string name, object? value) => target.GetType().GetField(name, Any)!.SetValue(target, value);
+
+    static object? Call(object target, string name, params object?[] args) => target.GetType().GetMethod(name, Any)!.Invoke(target, args);
+
+    /// <summary>Runs on the form's thread; a returned task is awaited there too.</summary>
+    static async Task<T> OnUi<T>(Control form, Func<object?> job)
+    {
+        var result = form.Invoke(job);
+        if (result is Task task)
+        {
+            Assert.Same(task, await Task.WhenAny(task, Task.Delay(30000)));
+            await task;
+            return (T)task.GetType().GetProperty("Result")?.GetValue(task)!;
+        }
+        return (T)result!;
+    }
+
+    sealed class Window : IDisposable
+    {
+        internal LauncherForm Form = null!;
+        internal object State = null!;
+        internal readonly string Game = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "gift-form-" + Guid.NewGuid().ToString("N"))).FullName;
+        internal string Hwid => (string)Call(Get(Form, "_runtimeService")!, "GetHwid")!;
+        internal LauncherAccountService Account => (LauncherAccountService)Get(Form, "_accountService")!;
+
+        public void Dispose()
+        {
+            Account.ClearSession();
+            Form.BeginInvoke(new Action(Form.Close));
+            Directory.Delete(Game, true);
+        }
+    }
+
+    /// <summary>The launcher with a game of two presets active, its account service pointed at apiUrl.</summary>
+    static Window Open(string apiUrl, bool dialog = true)
+    {
+        var window = new Window();
+        File.WriteAllText(Path.Combine(window.Game, "gift_effects.json"),
+            "{\"effects\":[{\"id\":\"speed_up\",\"label\":\"Speed up\"},{\"id\":\"slow_down\",\"label\":\"Slow down\"}]}");
+        File.WriteAllText(Path.Combine(window.Game, "gift_effect_mapping.json"),
+            "{\"presets\":[{\"id\":\"rose\",\"event_type\":\"gift\",\"event_config\":{\"gift_name\":\"Rose\"},\"effect_id\":\"speed_up\"},"
+            + "{\"id\":\"follow\",\"event_type\":\"follow\",\"effect_id\":\"slow_down\"}]}");
+        var shown = new ManualResetEventSlim();
+        StartModesTests.UiJobs.Add(() =>
+        {
+            var form = window.Form = new LauncherForm();
+            Set(form, "_accountService", new LauncherAccountService(new GameConfig(0, "test", apiUrl)));
+            Set(form, "_activeLaunchCfg", new LaunchConfig { Type = "web", WebFolder = "." });
+            Set(form, "_activePackageRoot", window.Game);
+            Set(form, "_activeGameSlug", "gift-form-" + Guid.NewGuid().ToString("N"));
+            // The gift catalogue is taken as loaded (it would otherwise be fetched from the network).
+            var cache = typeof(LauncherForm).GetField("_giftCatalogCache", Any)!;
+            cache.SetValue(form, Activator.CreateInstance(cache.FieldType));
+            form.Show();
+            shown.Set();
+            if (dialog) Call(form, "ShowGiftMappingDialog", false);
+            Application.Run(form);
+        });
+        Assert.True(shown.Wait(30000));
+        for (var i = 0; i < 300 && dialog && window.State == null; i++, Thread.Sleep(100))
+            window.Form.Invoke(new Action(() =>
+            {
+                // The dialog's state is the target of its quick guide's Dismissed handler.
+                var guide = ((Form?)Get(window.Form, "_giftMapDlg"))?.Controls.OfType<PresetQuickGuide>().FirstOrDefault();
+                window.State = guide == null ? null! : ((Delegate)Get(guide, "Dismissed")!).Target!;
+            }));
+        // The start's session check has found no session and shown the sign-in panel before a test signs in.
+        for (var i = 0; i < 300 && !(bool)window.Form.Invoke(new Func<bool>(() => ((Control)Get(window.Form, "_pnlVerify")!).Visible)); i++)
+            Thread.Sleep(100);
+        return window;
+    }
+
+    static List<string> PresetIds(object document) =>
+        ((System.Collections.IEnumerable)Get(document, "Presets")!).Cast<object>().Select(rule => (string)Get(rule, "Id")!).ToList();
+
+    [Fact]
+    public async Task A_saved_preset_is_read_back_from_the_local_override_the_cloud_and_the_game_folder()
+    {
+        using var window = Open(backend.Url);
+        var email = await backend.PaidAccountAsync();
+        var (session, error) = await window.Account.LoginAsync(email, "password1", window.Hwid);
+        Assert.True(session != null, error);
+
+        var saved = await OnUi<bool>(window.Form, () =>
+        {
+            ((System.Collections.IList)Get(window.State, "presetRules")!).RemoveAt(1);
+            return Call(window.State, "SavePresetRulesAsync", "updated", false);
+        });
+
+        Assert.True(saved);
+        var local = new object?[] { null, null };
+        Assert.True(await OnUi<bool>(window.Form, () => typeof(LauncherForm).GetMethod("TryReadPersistedGiftMappingDocument", Any)!.Invoke(window.Form, local)));
+        Assert.Equal(["rose"], PresetIds(local[0]!));
+        var slug = await OnUi<string>(window.Form, () => Call(window.Form, "GetActiveGameCloudSlug"));
+        var (cloud, cloudError) = await window.Account.GetCloudGiftMappingAsync(slug, window.Hwid);
+        Assert.True(cloud != null, cloudError);
+        Assert.Contains("\"rose\"", cloud!.MappingJson);
+        Assert.DoesNotContain("\"follow\"", cloud.MappingJson);
+        Assert.DoesNotContain("\"follow\"", File.ReadAllText(Path.Combine(window.Game, "gift_effect_mapping.json")));
+    }
+
+    [Fact]
+    public async Task A_cloud_mapping_whose_checksum_does_not_match_is_ignored_and_a_matching_one_applied()
+    {
+        // A cloud that answers the mapping GET with the checksum it is given.
+        var cloudServer = new TcpListener(IPAddress.Loopback, 0);
+        cloudServer.Start();
+        var url = "http://127.0.0.1:" + ((IPEndPoint)cloudServer.LocalEndpoint).Port;
+        using var window = Open(url, dialog: false);
+        window.Account.SaveSession(new LauncherSessionData("token", DateTime.UtcNow.AddDays(1).ToString("o"), new LauncherSessionUser(1, "a@test.invalid")), window.Hwid);
+        var schema = "gift_mapping_document_v" + GiftMappingSchemaCompatibility.SupportedSchemaVersion;
+        var mapping = JsonSerializer.Serialize(new { schema_version = GiftMappingSchemaCompatibility.SupportedSchemaVersion, schema_id = schema, updated_at = DateTime.UtcNow.ToString("o"),
+            presets = new[] { new { id = "cloud", event_type = "follow", effect_id = "speed_up" } } });
+        var sha = string.Concat(System.Security.Cryptography.SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(mapping)).Select(b => b.ToString("x2")));
+
+        var checksum = "";
+        // Every request (the launcher also posts funnel events) gets the mapping with the current checksum.
+        _ = Task.Run(() =>
+        {
+            while (true)
+            {
+                using var client = cloudServer.AcceptTcpClient();
+                var stream = client.GetStream();
+                var request = new StringBuilder();
+                for (int c; !request.ToString().EndsWith("\r\n\r\n") && (c = stream.ReadByte()) >= 0;) request.Append((char)c);
+                var body = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { ok = true, data = new { game_slug = "g", schema_version = 2, schema_id = schema, mapping_json = mapping, checksum, updated_at = "2026-01-01T00:00:00Z" } }));
+                var head = Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n");
+                stream.Write(head.Concat(body).ToArray(), 0, head.Length + body.Length);
+            }
+        });
+
+        async Task<bool> SyncWith(string sent)
+        {
+            checksum = sent;
+            await OnUi<object?>(window.Form, () => Call(window.Form, "SyncCloudGiftMappingBeforeApplyAsync", CancellationToken.None));
+            return await OnUi<bool>(window.Form, () => File.Exists((string)Call(window.Form, "GetGiftMappingOverridePath")!));
+        }
+
+        Assert.False(await SyncWith(new string('0', 64)));
+        Assert.True(await SyncWith(sha));
+        cloudServer.Stop();
+    }
+
+    [Fact]
+    public async Task An_effect_test_reaches_a_game_on_the_pipe_as_a_simulated_event()
+    {
+        using var window = Open("http://127.0.0.1:9");
+        var (pipeName, secret) = await OnUi<(string, string)>(window.Form, () =>
+        {
+            Call(window.Form, "InitGameSession", 7);
+            Set(window.Form, "_workspaceGameReady", true);
+            Set(window.Form, "_runCts", new CancellationTokenSource());
+            return ((string)Get(Get(window.Form, "_pipeServer")!, "_pipeName")!, (string)Get(window.Form, "_gameSessionSecret")!);
+        });
+        using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+        await Task.Run(() => pipe.Connect(10000));
+        await MiddlewareTests.WriteFrame(pipe, JsonSerializer.Serialize(new { type = "handshake", game_id = 7, secret, version = "1.1", connection_kind = "Test" }));
+        await MiddlewareTests.ReadFrame(pipe);
+
+        // What the workspace's "Try game effects" panel calls for a preset and a simulator viewer.
+        var sent = await OnUi<int>(window.Form, () => Call(window.State, "SimulatePresetAsync", "follow", 1));
+
+        Assert.Equal(1, sent);
+        using var frame = JsonDocument.Parse((await MiddlewareTests.ReadFrame(pipe))!);
+        Assert.Equal("event", frame.RootElement.GetProperty("type").GetString());
+        var data = frame.RootElement.GetProperty("data");
+        Assert.Equal(("follow", "launcher-sim:quick-test-viewer-2"), (data.GetProperty("preset_id").GetString(), data.GetProperty("user_id").GetString()));
+    }
+}
