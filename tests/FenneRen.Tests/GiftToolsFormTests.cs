@@ -43,6 +43,7 @@ public sealed class GiftToolsFormTests(BackendFixture backend) : IClassFixture<B
     sealed class Window : IDisposable
     {
         internal LauncherForm Form = null!;
+        internal readonly ManualResetEventSlim Closed = new();
         internal object State = null!;
         internal readonly string Game = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "gift-form-" + Guid.NewGuid().ToString("N"))).FullName;
         internal string Hwid => (string)Call(Get(Form, "_runtimeService")!, "GetHwid")!;
@@ -51,7 +52,9 @@ public sealed class GiftToolsFormTests(BackendFixture backend) : IClassFixture<B
         public void Dispose()
         {
             Account.ClearSession();
-            Form.BeginInvoke(new Action(Form.Close));
+            // The gift tools dialog is a window of its own: it is closed with the form, and the next window waits for both.
+            Form.BeginInvoke(new Action(() => { ((Form?)Get(Form, "_giftMapDlg"))?.Close(); Form.Close(); }));
+            Assert.True(Closed.Wait(20000), "the window did not close");
             Directory.Delete(Game, true);
         }
     }
@@ -80,6 +83,7 @@ public sealed class GiftToolsFormTests(BackendFixture backend) : IClassFixture<B
             shown.Set();
             if (dialog) Call(form, "ShowGiftMappingDialog", false);
             Application.Run(form);
+            window.Closed.Set();
         });
         Assert.True(shown.Wait(30000));
         for (var i = 0; i < 300 && dialog && window.State == null; i++, Thread.Sleep(100))

@@ -134,6 +134,7 @@ public class StartModesTests
             + "{\"id\":\"follow\",\"event_type\":\"follow\",\"effect_id\":\"slow_down\"}]}");
         LauncherForm? form = null;
         var shown = new ManualResetEventSlim();
+        var closed = new ManualResetEventSlim();
         UiJobs.Add(() =>
         {
             form = new LauncherForm();
@@ -146,6 +147,7 @@ public class StartModesTests
             shown.Set();
             typeof(LauncherForm).GetMethod("ShowGiftMappingDialog", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, [false]);
             Application.Run(form);
+            closed.Set();
         });
         Assert.True(shown.Wait(30000));
         try
@@ -160,7 +162,9 @@ public class StartModesTests
         }
         finally
         {
-            form?.BeginInvoke(new Action(form.Close));
+            // The dialog is a window of its own: it is closed with the form, and the next window waits for both.
+            form?.BeginInvoke(new Action(() => { ((Form?)Field(form, "_giftMapDlg"))?.Close(); form.Close(); }));
+            Assert.True(closed.Wait(20000), "the window did not close");
             Directory.Delete(game, true);
         }
     }
