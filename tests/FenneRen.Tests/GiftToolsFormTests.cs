@@ -52,9 +52,7 @@ public sealed class GiftToolsFormTests(BackendFixture backend) : IClassFixture<B
         public void Dispose()
         {
             Account.ClearSession();
-            // The gift tools dialog is a window of its own: it is closed with the form, and the next window waits for both.
-            Form.BeginInvoke(new Action(() => { ((Form?)Get(Form, "_giftMapDlg"))?.Close(); Form.Close(); }));
-            Assert.True(Closed.Wait(20000), "the window did not close");
+            Assert.True(StartModesTests.CloseWindows(Closed), "the window did not close");
             Directory.Delete(Game, true);
         }
     }

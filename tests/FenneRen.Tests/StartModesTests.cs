@@ -25,6 +25,22 @@ public class StartModesTests
         return jobs;
     }
 
+    /// <summary>
+    /// Closes every window on the UI thread, the last opened (a dialog) first, until the job that ran them has
+    /// ended, so the next window test's job can run on the thread.
+    /// </summary>
+    internal static bool CloseWindows(ManualResetEventSlim ended)
+    {
+        for (var i = 0; i < 200; i++)
+        {
+            if (Application.OpenForms.Cast<Form>().FirstOrDefault() is { } any)
+                try { any.BeginInvoke(new Action(() => { foreach (var form in Application.OpenForms.Cast<Form>().Reverse().ToList()) form.Close(); })); }
+                catch (InvalidOperationException) { }
+            if (ended.Wait(100)) return true;
+        }
+        return false;
+    }
+
     /// <summary>Runs Program.Main on the UI thread, waits for a form of type T and reads it on its thread, then closes it.</summary>
     private static TResult RunWindow<T, TResult>(string[] args, Func<T, bool> ready, Func<T, TResult> read) where T : Form
     {
@@ -162,9 +178,7 @@ public class StartModesTests
         }
         finally
         {
-            // The dialog is a window of its own: it is closed with the form, and the next window waits for both.
-            form?.BeginInvoke(new Action(() => { ((Form?)Field(form, "_giftMapDlg"))?.Close(); form.Close(); }));
-            Assert.True(closed.Wait(20000), "the window did not close");
+            Assert.True(CloseWindows(closed), "the window did not close");
             Directory.Delete(game, true);
         }
     }
