@@ -598,21 +598,7 @@ public partial class LauncherForm : Form
     /// The screen's DPI. Control.DeviceDpi and LogicalToDeviceUnits came with .NET Framework 4.7
     /// and Mono's Windows Forms lacks both, so the form reads the DPI itself.
     /// </summary>
-    private new int DeviceDpi
-    {
-        get
-        {
-            try
-            {
-                using var graphics = Graphics.FromHwnd(IntPtr.Zero);
-                return (int)Math.Round(graphics.DpiX);
-            }
-            catch (Exception)
-            {
-                return 96;
-            }
-        }
-    }
+    private new int DeviceDpi => UiTypography.ScreenDpi;
 
     private new int LogicalToDeviceUnits(int value) => (int)Math.Round(value * DeviceDpi / 96.0);
 
