@@ -168,12 +168,7 @@ internal sealed class TikTokRelayMonitor : IAsyncDisposable, IDisposable
     public async ValueTask DisposeAsync()
     {
         _cts.Cancel();
-        if (_socket is { State: WebSocketState.Open } socket)
-        {
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
-            try { await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", timeout.Token); }
-            catch (Exception ex) when (ex is WebSocketException or OperationCanceledException or ObjectDisposedException or IOException) { }
-        }
+        await WebcastFrames.CloseAsync(_socket);
         Dispose();
         if (_receive is not null) await _receive.ContinueWith(_ => { }, TaskScheduler.Default);
     }

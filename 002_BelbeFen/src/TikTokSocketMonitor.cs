@@ -187,12 +187,7 @@ internal sealed class TikTokSocketMonitor : IAsyncDisposable, IDisposable
     public async ValueTask DisposeAsync()
     {
         _cts.Cancel();
-        if (_socket is { State: WebSocketState.Open } socket)
-        {
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
-            try { await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", timeout.Token); }
-            catch (Exception ex) when (ex is WebSocketException or OperationCanceledException or ObjectDisposedException or IOException) { }
-        }
+        await WebcastFrames.CloseAsync(_socket);
         Dispose();
         foreach (var task in new[] { _receive, _heartbeat })
             if (task is not null) await task.ContinueWith(_ => { }, TaskScheduler.Default);

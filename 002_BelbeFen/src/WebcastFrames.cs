@@ -70,6 +70,15 @@ internal static class WebcastFrames
     /// Reads whole messages off a websocket until it closes, fails or is cancelled, and hands each
     /// on with its type. The task never faults.
     /// </summary>
+    /// <summary>Sends an open socket's close frame, waiting at most 2 s; a socket already gone is left as it is.</summary>
+    internal static async Task CloseAsync(ClientWebSocket? socket)
+    {
+        if (socket is not { State: WebSocketState.Open }) return;
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+        try { await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", timeout.Token); }
+        catch (Exception ex) when (ex is WebSocketException or OperationCanceledException or ObjectDisposedException or IOException) { }
+    }
+
     internal static async Task ReadMessagesAsync(ClientWebSocket socket, Action<WebSocketMessageType, byte[]> onMessage, Action<string, bool>? diagnostic, CancellationToken cancellationToken)
     {
         var buffer = new byte[16384];
