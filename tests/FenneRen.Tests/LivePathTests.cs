@@ -22,7 +22,7 @@ public class LivePathTests
     const string Room = "7300000000000000002";
     const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
 
-    [Fact(Skip = "Leaves the test host unable to start the next window or stand-in under Mono in a full run (issue 8 stays open); passes run alone: dotnet test --filter LivePathTests")]
+    [Fact]
     public async Task A_paid_account_connects_and_a_fed_gift_reaches_the_game_by_the_socket_then_by_the_relay()
     {
         var data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "live-path-" + Guid.NewGuid().ToString("N"))).FullName;
@@ -92,7 +92,7 @@ public class LivePathTests
         }
     }
 
-    [Fact(Skip = "Leaves the test host unable to start the next window or stand-in under Mono in a full run (issue 8 stays open); passes run alone: dotnet test --filter LivePathTests")]
+    [Fact]
     public async Task An_unpaid_account_is_refused_LIVE_and_the_room_card_asks_for_Pro()
     {
         using var backend = await StandIn.StartAsync("BackendDll", "");
@@ -124,7 +124,7 @@ public class LivePathTests
             await backend.PostAsync("/api/auth/register", JsonSerializer.Serialize(new { email, password = "password1", code = code.RootElement.GetProperty("data").GetProperty("dev_code").GetString() }));
         if (paid) await backend.PostAsync($"/__test/accounts/{email}/plan", "{\"plan_code\":\"pro\",\"source_type\":\"subscription\",\"days\":30}");
         LauncherForm? form = null;
-        var context = new ApplicationContext();
+        var ended = new ManualResetEventSlim();
         var ready = new TaskCompletionSource<bool>();
         StartModesTests.UiJobs.Add(() =>
         {
@@ -132,7 +132,8 @@ public class LivePathTests
             Set(form, "_accountService", new LauncherAccountService(new GameConfig(0, "Test", backend.Url)));
             _ = form.Handle;
             ready.SetResult(true);
-            Application.Run(context);
+            Application.Run(form);
+            ended.Set();
         });
         await ready.Task;
         var account = (LauncherAccountService)Get(form!, "_accountService")!;
@@ -145,10 +146,9 @@ public class LivePathTests
                 Call(form!, "EndSidebarRoom", []);
                 Call(form!, "StopCurrentRun", [true, false, true]);
                 account.ClearSession();
-                form!.Dispose();
-                context.ExitThread();
                 return 0;
             });
+            Assert.True(StartModesTests.CloseWindows(ended), "the window did not close");
         });
     }
 
