@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Net.Http;
 using System.Reflection;
+using System.Windows.Forms;
 using BelbeFen;
 using Xunit;
 
@@ -23,6 +24,19 @@ public sealed class AccountJobsTests(BackendFixture backend) : IClassFixture<Bac
         var dir = Path.Combine(Path.GetTempPath(), "fenneren-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         return dir;
+    }
+
+    /// <summary>A copy of the backend stand-in's data folder, for a stand-in whose version.json a test writes.</summary>
+    static string ServedDataCopy()
+    {
+        var data = Temp();
+        foreach (var file in Directory.GetFiles(StandIn.DataFolder, "*", SearchOption.AllDirectories))
+        {
+            var copy = Path.Combine(data, file.Substring(StandIn.DataFolder.Length + 1));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy);
+        }
+        return data;
     }
 
     const string Password = "correct-horse-1";
@@ -107,15 +121,7 @@ public sealed class AccountJobsTests(BackendFixture backend) : IClassFixture<Bac
     [Fact]
     public async Task A_forced_update_is_classified_and_its_download_refused_on_a_wrong_hash()
     {
-        var data = Temp();
-        var dll = typeof(BackendFixture).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "BackendDll").Value!;
-        var served = Path.Combine(Path.GetDirectoryName(dll)!, "data");
-        foreach (var file in Directory.GetFiles(served, "*", SearchOption.AllDirectories))
-        {
-            var copy = Path.Combine(data, file.Substring(served.Length + 1));
-            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
-            File.Copy(file, copy);
-        }
+        var data = ServedDataCopy();
         Directory.CreateDirectory(Path.Combine(data, "downloads"));
         File.WriteAllBytes(Path.Combine(data, "downloads", "GalriVan-9.0.0.zip"), new byte[] { 1, 2, 3 });
         File.WriteAllText(Path.Combine(data, "version.json"), "{\"latest\":\"9.0.0\",\"min_version\":\"9.0.0\",\"download_url\":\"/downloads/GalriVan-9.0.0.zip\","
@@ -132,6 +138,48 @@ public sealed class AccountJobsTests(BackendFixture backend) : IClassFixture<Bac
         await UpdateDownload.RunAsync(Http, uri, package, info.SizeBytes, (_, _) => { }, default);
         Assert.Equal(3, new FileInfo(package).Length);
         Assert.False(NativeMethods.VerifyFileSha256(package, info.Sha256));
+    }
+
+    [Fact]
+    public async Task The_update_check_goes_on_with_no_update_and_offers_an_optional_one_that_may_be_skipped()
+    {
+        var data = ServedDataCopy();
+        using var served = new BackendFixture(data);
+        // The dismissal the dialog the check shows offers, if it shows one; it is taken.
+        async Task<string?> CheckAsync(string latest)
+        {
+            File.WriteAllText(Path.Combine(data, "version.json"), "{\"latest\":\"" + latest + "\",\"min_version\":\"" + UpdateService.CurrentVersion
+                + "\",\"download_url\":\"/downloads/GalriVanUpdate.zip\",\"sha256\":\"\",\"size_bytes\":1024,\"changelog\":\"\",\"release_notes\":[]}");
+            // The check runs from a window's message loop on the window tests' UI thread; the dialog runs its own loop.
+            var check = new TaskCompletionSource<bool>();
+            var ended = new ManualResetEventSlim();
+            StartModesTests.UiJobs.Add(() =>
+            {
+                using var owner = new Form();
+                owner.Load += async (_, _) =>
+                {
+                    try { check.SetResult(await UpdateService.CheckAndUpdateBeforeLibraryActionAsync(new GameConfig(0, "Test", served.Url), owner, "start_game")); }
+                    catch (Exception ex) { check.SetException(ex); }
+                    owner.Close();
+                };
+                Application.Run(owner);
+                ended.Set();
+            });
+            string? dismissal = null;
+            for (var i = 0; i < 300 && await Task.WhenAny(check.Task, Task.Delay(100)) != check.Task; i++)
+                if (Application.OpenForms.OfType<UpdateDialog>().FirstOrDefault() is { IsHandleCreated: true } dialog)
+                    dismissal = (string)dialog.Invoke(new Func<string>(() =>
+                    {
+                        var dismiss = dialog.Controls.OfType<Button>().Single(b => b.DialogResult == DialogResult.Cancel);
+                        dismiss.PerformClick();
+                        return dismiss.Text;
+                    }));
+            Assert.True(StartModesTests.CloseWindows(ended), "the window did not close");
+            Assert.True(check.Task.IsCompleted && check.Task.Result);
+            return dismissal;
+        }
+        Assert.Null(await CheckAsync(UpdateService.CurrentVersion));
+        Assert.Equal("Skip", await CheckAsync("99.0.0"));
     }
 
     [Fact]

@@ -1,6 +1,3 @@
-using System.Net.Http;
-using System.Text;
-using System.Windows.Forms;
 using BelbeFen;
 using Xunit;
 
@@ -20,10 +17,10 @@ public class BackendJobsTests
     static readonly LauncherRuntimeService Runtime = new();
     static readonly string Hwid = Runtime.GetHwid();
 
-    static GameConfig Config(BackendStandIn backend) => Runtime.Config with { ApiBaseUrl = backend.Url };
+    static GameConfig Config(StandIn backend) => Runtime.Config with { ApiBaseUrl = backend.Url };
 
     /// <summary>Registers a new account with the code the stand-in hands back, and signs it in.</summary>
-    static async Task<(LauncherAccountService Service, string Email)> SignInAsync(BackendStandIn backend)
+    static async Task<(LauncherAccountService Service, string Email)> SignInAsync(StandIn backend)
     {
         var service = new LauncherAccountService(Config(backend));
         var email = Guid.NewGuid().ToString("N") + "@test.invalid";
@@ -39,7 +36,7 @@ public class BackendJobsTests
     [Fact]
     public async Task A_new_account_registers_signs_in_and_its_session_is_saved()
     {
-        using var backend = await BackendStandIn.StartAsync();
+        using var backend = await StandIn.BackendAsync();
         var (service, email) = await SignInAsync(backend);
         Assert.Equal(email, service.LoadSession(Hwid)!.User!.Email);
     }
@@ -47,7 +44,7 @@ public class BackendJobsTests
     [Fact]
     public async Task A_wrong_password_is_refused_and_nothing_is_saved()
     {
-        using var backend = await BackendStandIn.StartAsync();
+        using var backend = await StandIn.BackendAsync();
         var (service, email) = await SignInAsync(backend);
         service.ClearSession();
         var (session, error) = await service.LoginAsync(email, "password2", Hwid);
@@ -59,7 +56,7 @@ public class BackendJobsTests
     [Fact]
     public async Task The_library_lists_the_catalogues_games()
     {
-        using var backend = await BackendStandIn.StartAsync();
+        using var backend = await StandIn.BackendAsync();
         var (service, _) = await SignInAsync(backend);
         var (library, error) = await service.GetLibraryAsync(Hwid);
         Assert.True(library is not null, error);
@@ -70,7 +67,7 @@ public class BackendJobsTests
     [Fact]
     public async Task A_session_the_server_ended_signs_out_on_its_401()
     {
-        using var backend = await BackendStandIn.StartAsync();
+        using var backend = await StandIn.BackendAsync();
         var (service, email) = await SignInAsync(backend);
         var userId = service.LoadSession(Hwid)!.User!.Id;
         // A password reset ends the account's sessions on the server.
@@ -88,19 +85,17 @@ public class BackendJobsTests
     [Fact]
     public async Task An_unpaid_account_may_not_play_until_it_is_paid()
     {
-        using var backend = await BackendStandIn.StartAsync();
+        using var backend = await StandIn.BackendAsync();
         var (service, email) = await SignInAsync(backend);
         Assert.False((await service.AuthorizePlayAsync(Hwid)).Data!.Allowed);
-        var paid = await backend.Http.PostAsync(backend.Url + $"/__test/accounts/{email}/plan",
-            new StringContent("{\"plan_code\":\"pro\"}", Encoding.UTF8, "application/json"));
-        Assert.True(paid.IsSuccessStatusCode);
+        await backend.PostAsync($"/__test/accounts/{email}/plan", "{\"plan_code\":\"pro\"}");
         Assert.True((await service.AuthorizePlayAsync(Hwid)).Data!.Allowed);
     }
 
     [Fact]
     public async Task A_gift_mapping_saved_to_the_cloud_loads_back()
     {
-        using var backend = await BackendStandIn.StartAsync();
+        using var backend = await StandIn.BackendAsync();
         var (service, _) = await SignInAsync(backend);
         const string mapping = "{\"schema_version\":1,\"schema_id\":\"gift-map\",\"presets\":[{\"id\":\"rose\",\"event_type\":\"gift\",\"effect_id\":\"speed_up\"}]}";
         var (saved, error) = await service.SaveCloudGiftMappingAsync("standin-game", 1, "gift-map", mapping, NativeMethods.Sha256Text(mapping), Hwid);
@@ -114,52 +109,12 @@ public class BackendJobsTests
     [Fact]
     public async Task Feedback_is_submitted_and_listed_among_the_accounts_own()
     {
-        using var backend = await BackendStandIn.StartAsync();
+        using var backend = await StandIn.BackendAsync();
         var (service, _) = await SignInAsync(backend);
         var (id, error) = await service.SubmitFeedbackAsync(Hwid, Guid.NewGuid().ToString("N"), "game", 3, "bug", "The game stops.");
         Assert.True(id > 0, error);
         var (page, listError) = await service.GetMyFeedbackAsync(Hwid);
         Assert.True(page is not null, listError);
         Assert.Equal([id], page!.Items.Select(item => item.Id));
-    }
-
-    [Fact]
-    public async Task The_update_check_goes_on_with_no_update_and_offers_an_optional_one_that_may_be_skipped()
-    {
-        var data = Path.Combine(Path.GetTempPath(), "backend-data-" + Guid.NewGuid().ToString("N"));
-        foreach (var file in Directory.GetFiles(BackendStandIn.DataFolder, "*", SearchOption.AllDirectories))
-        {
-            var copy = Path.Combine(data, file.Substring(BackendStandIn.DataFolder.Length + 1));
-            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
-            File.Copy(file, copy);
-        }
-        using var backend = await BackendStandIn.StartAsync(data);
-        // The dismissal the dialog the check shows offers, if it shows one; it is taken.
-        async Task<string?> CheckAsync(string latest)
-        {
-            File.WriteAllText(Path.Combine(data, "version.json"), "{\"latest\":\"" + latest + "\",\"min_version\":\"" + UpdateService.CurrentVersion
-                + "\",\"download_url\":\"/downloads/GalriVanUpdate.zip\",\"sha256\":\"\",\"size_bytes\":1024,\"changelog\":\"\",\"release_notes\":[]}");
-            var check = Task.Run(async () =>
-            {
-                using var owner = new Form();
-                // Creating the window installed a WinForms context on this pool thread, which runs no message
-                // loop: the check's awaits go on on the pool instead (the dialog runs its own loop).
-                SynchronizationContext.SetSynchronizationContext(null);
-                return await UpdateService.CheckAndUpdateBeforeLibraryActionAsync(Config(backend), owner, "start_game");
-            });
-            string? dismissal = null;
-            for (var i = 0; i < 300 && await Task.WhenAny(check, Task.Delay(100)) != check; i++)
-                if (Application.OpenForms.OfType<UpdateDialog>().FirstOrDefault() is { IsHandleCreated: true } dialog)
-                    dismissal = (string)dialog.Invoke(new Func<string>(() =>
-                    {
-                        var dismiss = dialog.Controls.OfType<Button>().Single(b => b.DialogResult == DialogResult.Cancel);
-                        dismiss.PerformClick();
-                        return dismiss.Text;
-                    }));
-            Assert.True(check.IsCompleted && check.Result);
-            return dismissal;
-        }
-        Assert.Null(await CheckAsync(UpdateService.CurrentVersion));
-        Assert.Equal("Skip", await CheckAsync("99.0.0"));
     }
 }

@@ -1,9 +1,4 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Http;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
 using System.Text.Json;
 using BelbeFen;
 using FenneRen.Middleware;
@@ -18,37 +13,17 @@ namespace FenneRen.Tests;
 /// </summary>
 public sealed class BackendFixture : IDisposable
 {
-    private readonly Process _process;
-    private readonly HttpClient _http = new();
-    public string Url { get; }
+    private readonly StandIn _standIn;
+    public string Url => _standIn.Url;
 
     public BackendFixture() : this(null) { }
 
     /// <summary>The stand-in with another data folder (--data) when one is given.</summary>
-    internal BackendFixture(string? data)
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        var dll = typeof(BackendFixture).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "BackendDll").Value!;
-        _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Url}" + (data is null ? "" : $" --data \"{data}\"")) { UseShellExecute = false, RedirectStandardOutput = true })!;
-        // Its request log is read and dropped, so a full pipe never stops it.
-        _process.BeginOutputReadLine();
-        for (var i = 0; i < 300 && !Answers(); i++)
-            Thread.Sleep(100);
-    }
-
-    private bool Answers()
-    {
-        try { return _http.GetAsync(Url + "/api/launcher/version").Result.IsSuccessStatusCode; }
-        catch (AggregateException) { return false; }
-    }
+    internal BackendFixture(string? data) => _standIn = Task.Run(() => StandIn.BackendAsync(data)).GetAwaiter().GetResult();
 
     public async Task<JsonElement> PostAsync(string path, string body)
     {
-        var reply = await _http.PostAsync(Url + path, new StringContent(body, Encoding.UTF8, "application/json"));
-        using var doc = JsonDocument.Parse(await reply.Content.ReadAsStringAsync());
+        using var doc = JsonDocument.Parse(await _standIn.PostAsync(path, body));
         Assert.True(doc.RootElement.GetProperty("ok").GetBoolean(), doc.RootElement.ToString());
         return doc.RootElement.GetProperty("data").Clone();
     }
@@ -83,12 +58,7 @@ public sealed class BackendFixture : IDisposable
         return (await service.StartGameAsync(gameId, hwid)).Data!.Game;
     }
 
-    public void Dispose()
-    {
-        _process.Kill();
-        _process.WaitForExit();
-        _http.Dispose();
-    }
+    public void Dispose() => _standIn.Dispose();
 }
 
 [Collection("Windows")]

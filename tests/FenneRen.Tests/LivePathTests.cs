@@ -1,8 +1,6 @@
-using System.Diagnostics;
 using System.IO.Pipes;
 using System.Net.Http;
 using System.Reflection;
-using System.Text;
 using System.Text.Json;
 using System.Windows.Forms;
 using BelbeFen;
@@ -180,45 +178,4 @@ public class LivePathTests
     static object? Get(object target, string name) => target.GetType().GetField(name, Private)!.GetValue(target);
 
     static void Set(object target, string name, object value) => target.GetType().GetField(name, Private)!.SetValue(target, value);
-
-    /// <summary>A stand-in (stubs/Backend or stubs/Live) run with dotnet on a free port.</summary>
-    sealed class StandIn : IDisposable
-    {
-        readonly Process _process;
-        readonly HttpClient _http = new();
-        internal string Url { get; private set; } = "";
-        internal string Ws => "ws" + Url.Substring(4);
-
-        StandIn(Process process) => _process = process;
-
-        internal static async Task<StandIn> StartAsync(string dll, string args)
-        {
-            var path = typeof(LivePathTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == dll).Value!;
-            var start = new ProcessStartInfo("dotnet", $"\"{path}\" {args} --urls http://127.0.0.1:0") { RedirectStandardOutput = true, UseShellExecute = false };
-            var standIn = new StandIn(Process.Start(start)!);
-            var listening = new TaskCompletionSource<string>();
-            standIn._process.OutputDataReceived += (_, e) =>
-            {
-                if (e.Data?.IndexOf("http://127.0.0.1:", StringComparison.Ordinal) is >= 0 and var at) listening.TrySetResult(e.Data.Substring(at).Trim());
-            };
-            standIn._process.BeginOutputReadLine();
-            Assert.Same(listening.Task, await Task.WhenAny(listening.Task, Task.Delay(30000)));
-            standIn.Url = listening.Task.Result;
-            return standIn;
-        }
-
-        internal async Task<string> PostAsync(string path, string json)
-        {
-            var reply = await _http.PostAsync(Url + path, new StringContent(json, Encoding.UTF8, "application/json"));
-            reply.EnsureSuccessStatusCode();
-            return await reply.Content.ReadAsStringAsync();
-        }
-
-        public void Dispose()
-        {
-            _process.Kill();
-            _process.Dispose();
-            _http.Dispose();
-        }
-    }
 }

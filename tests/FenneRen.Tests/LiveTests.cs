@@ -1,8 +1,4 @@
-using System.Diagnostics;
 using System.IO.Compression;
-using System.Net.Http;
-using System.Reflection;
-using System.Text;
 using BelbeFen;
 using Google.Protobuf;
 using TikTokLive;
@@ -87,7 +83,7 @@ public class LiveTests
     [Fact]
     public async Task Socket_monitor_connects_to_the_stand_in_and_hands_on_a_fed_gift_and_acknowledges_it()
     {
-        using var live = await LiveStandIn.StartAsync();
+        using var live = await LiveAsync();
         var frames = new System.Collections.Concurrent.BlockingCollection<byte[]>();
         await using var monitor = new Socket((_, _) => Task.FromResult(Room),
             (room, _) => Task.FromResult(new Socket.SignedConnect([], "session=1", live.Ws + "/webcast?room_id=" + room, "Test agent", null, null)),
@@ -95,25 +91,26 @@ public class LiveTests
         Assert.Equal(Socket.StartResult.Connected, await monitor.StartAsync("alice", default));
         Assert.True(monitor.IsConnected);
         Assert.Equal(Room, monitor.RoomId);
-        await live.FeedAsync("""{"handle":"Alice","type":"gift","gift_id":5655,"gift_name":"Rose","count":3,"user":{"id":"42","name":"Bo","unique_id":"bo"}}""");
+        await live.PostAsync("/event", """{"handle":"Alice","type":"gift","gift_id":5655,"gift_name":"Rose","count":3,"user":{"id":"42","name":"Bo","unique_id":"bo"}}""");
 
         var gift = Messages(frames).First(m => m.Method == "WebcastGiftMessage");
         var message = WebcastGiftMessage.Parser.ParseFrom(gift.Payload);
         Assert.Equal((5655L, 3L, 42UL, "Rose"), (message.GiftId, message.RepeatCount, message.User.Id, message.Gift.Name));
-        await live.WaitAsync(status => !status.Contains("\"acks\":0"));
+        for (var i = 0; i < 100 && (await live.Http.GetStringAsync(live.Url + "/status")).Contains("\"acks\":0"); i++) await Task.Delay(100);
+        Assert.DoesNotContain("\"acks\":0", await live.Http.GetStringAsync(live.Url + "/status"));
     }
 
     [Fact]
     public async Task Relay_monitor_attaches_to_the_live_room_and_hands_on_a_fed_chat_and_an_ended_session_fails()
     {
-        using var live = await LiveStandIn.StartAsync();
+        using var live = await LiveAsync();
         var events = new System.Collections.Concurrent.BlockingCollection<Relay.RelayEvent>();
         Relay Monitor(string handle) => new((_, _) => Task.FromResult(Room),
             (room, _) => Task.FromResult<Relay.RelayCredentials?>(new("token", live.Ws + "/relay", handle)), events.Add, (_, _) => { }, (_, _) => { });
         await using var monitor = Monitor("@Alice");
         Assert.Equal(Relay.StartResult.Connected, await monitor.StartAsync("alice", default));
         Assert.Equal((true, Room), (monitor.IsConnected, monitor.AttachedRoomId));
-        await live.FeedAsync("""{"handle":"alice","type":"chat","comment":"hello"}""");
+        await live.PostAsync("/event", """{"handle":"alice","type":"chat","comment":"hello"}""");
         Assert.True(events.TryTake(out var chat, 10000));
         Assert.Equal(("chat", "hello", Room), (chat!.Type, chat.Comment, chat.RoomId));
 
@@ -129,50 +126,11 @@ public class LiveTests
                 yield return message;
     }
 
-    /// <summary>Runs stubs/Live on a free port with a rooms file where alice is live.</summary>
-    sealed class LiveStandIn : IDisposable
+    /// <summary>stubs/Live with a rooms file where alice is live.</summary>
+    static Task<StandIn> LiveAsync()
     {
-        readonly Process _process;
-        readonly string _rooms;
-        readonly HttpClient _http = new();
-        string _base = "";
-        internal string Ws => "ws" + _base.Substring(4);
-
-        LiveStandIn(Process process, string rooms) { _process = process; _rooms = rooms; }
-
-        internal static async Task<LiveStandIn> StartAsync()
-        {
-            var dll = typeof(LiveTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "LiveDll").Value!;
-            var rooms = Path.GetTempFileName();
-            File.WriteAllText(rooms, "{\"rooms\":{\"alice\":\"" + Room + "\"}}");
-            var start = new ProcessStartInfo("dotnet", $"\"{dll}\" --rooms \"{rooms}\" --urls http://127.0.0.1:0") { RedirectStandardOutput = true, UseShellExecute = false };
-            var live = new LiveStandIn(Process.Start(start)!, rooms);
-            var listening = new TaskCompletionSource<string>();
-            live._process.OutputDataReceived += (_, e) =>
-            {
-                if (e.Data?.IndexOf("http://127.0.0.1:", StringComparison.Ordinal) is >= 0 and var at) listening.TrySetResult(e.Data.Substring(at).Trim());
-            };
-            live._process.BeginOutputReadLine();
-            Assert.Same(listening.Task, await Task.WhenAny(listening.Task, Task.Delay(30000)));
-            live._base = listening.Task.Result;
-            return live;
-        }
-
-        internal async Task FeedAsync(string json)
-            => (await _http.PostAsync(_base + "/event", new StringContent(json, Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
-
-        internal async Task WaitAsync(Func<string, bool> condition)
-        {
-            for (var i = 0; i < 100 && !condition(await _http.GetStringAsync(_base + "/status")); i++) await Task.Delay(100);
-            Assert.True(condition(await _http.GetStringAsync(_base + "/status")));
-        }
-
-        public void Dispose()
-        {
-            _process.Kill();
-            _process.Dispose();
-            _http.Dispose();
-            File.Delete(_rooms);
-        }
+        var rooms = Path.GetTempFileName();
+        File.WriteAllText(rooms, "{\"rooms\":{\"alice\":\"" + Room + "\"}}");
+        return StandIn.StartAsync("LiveDll", $"--rooms \"{rooms}\"");
     }
 }
