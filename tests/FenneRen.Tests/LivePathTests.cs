@@ -36,7 +36,7 @@ public class LivePathTests
             provider = "local", ws_url = socket ? live.Ws + "/webcast" : "", relay_ws_base = live.Ws + "/relay", rooms = new { livepath = Room },
         }));
         Live(socket: true);
-        using var backend = await StandIn.StartAsync("BackendDll", $"--data \"{data}\"");
+        using var backend = new BackendFixture(data);
         var (form, exit) = await OpenFormAsync(backend, paid: true);
         try
         {
@@ -93,7 +93,7 @@ public class LivePathTests
     [Fact]
     public async Task An_unpaid_account_is_refused_LIVE_and_the_room_card_asks_for_Pro()
     {
-        using var backend = await StandIn.StartAsync("BackendDll", "");
+        using var backend = new BackendFixture();
         var (form, exit) = await OpenFormAsync(backend, paid: false);
         try
         {
@@ -115,12 +115,9 @@ public class LivePathTests
     /// The window on the tests' UI thread, pointed at the backend stand-in and signed in to a new
     /// account (paid through the stand-in's test-only route when asked), its library loaded.
     /// </summary>
-    static async Task<(LauncherForm Form, Func<Task> Exit)> OpenFormAsync(StandIn backend, bool paid)
+    static async Task<(LauncherForm Form, Func<Task> Exit)> OpenFormAsync(BackendFixture backend, bool paid)
     {
-        var email = Guid.NewGuid().ToString("N") + "@test.invalid";
-        using (var code = JsonDocument.Parse(await backend.PostAsync("/api/auth/send_code", JsonSerializer.Serialize(new { email }))))
-            await backend.PostAsync("/api/auth/register", JsonSerializer.Serialize(new { email, password = "password1", code = code.RootElement.GetProperty("data").GetProperty("dev_code").GetString() }));
-        if (paid) await backend.PostAsync($"/__test/accounts/{email}/plan", "{\"plan_code\":\"pro\",\"source_type\":\"subscription\",\"days\":30}");
+        var email = await backend.NewAccountAsync(paid);
         LauncherForm? form = null;
         var ended = new ManualResetEventSlim();
         var ready = new TaskCompletionSource<bool>();
