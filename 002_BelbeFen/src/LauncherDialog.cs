@@ -40,11 +40,11 @@ internal static class LauncherDialog
         {
             Text = message ?? "",
             Location = new Point(20, 20),
-            MaximumSize = new Size(380, 0),
-            AutoSize = true,
         };
         dialog.Controls.Add(text);
         var height = TextRenderer.MeasureText(text.Text, dialog.Font, new Size(380, 0), TextFormatFlags.WordBreak).Height;
+        // Sized to the measured text: under Mono an AutoSize label does not wrap at a MaximumSize.
+        text.Size = new Size(380, height);
         var y = 20 + height + 20;
         Button AddButton(string caption, DialogResult result, int right)
         {
