@@ -17,7 +17,8 @@ internal static class LauncherDataPaths
     internal static string RootDirectory { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DrameVik", "Environments", EnvironmentName);
 
-    internal static string TemporaryRoot => Path.Combine(Path.GetTempPath(), "DrameVik-" + EnvironmentName);
+    /// <summary>The environment's temporary folder, created when it is asked for.</summary>
+    internal static string TemporaryRoot => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "DrameVik-" + EnvironmentName)).FullName;
 
     /// <summary>
     /// Environment.GetFolderPath for this environment: the per-user application data folders map

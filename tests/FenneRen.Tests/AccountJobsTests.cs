@@ -99,23 +99,84 @@ public sealed class AccountJobsTests(BackendFixture backend) : IClassFixture<Bac
         Assert.Equal("free", (await service.GetLibraryAsync(hwid)).Data!.Membership.PlanCode);
     }
 
-    [Fact]
-    public async Task Feedback_is_submitted_with_an_attachment_uploaded_in_chunks_and_shown_in_the_inbox()
+    /// <summary>
+    /// The launcher window on the UI thread, its account service on the stand-in, once its start's session check has
+    /// found no session and shown the sign-in panel.
+    /// </summary>
+    LauncherForm OpenWindow(ManualResetEventSlim closed)
     {
-        var (service, hwid, _) = await SignInAsync();
-        var shot = Path.Combine(Temp(), "screen.png");
-        File.WriteAllBytes(shot, new byte[5 << 20]);
-        var selection = new[] { new FeedbackFileSelection("upload-1", "screen.png", 5 << 20) };
-        Assert.True((await service.FeedbackQuotaAsync(hwid, "check", 0, selection, default)).Allowed);
-        var (id, error) = await service.SubmitFeedbackAsync(hwid, Guid.NewGuid().ToString("N"), "launcher", 0, "bug", "The window stays blank.");
-        Assert.Null(error);
-        Assert.True((await service.FeedbackQuotaAsync(hwid, "reserve", id, selection, default)).Allowed);
-        var confirmed = new List<long>();
-        await service.UploadFeedbackFileAsync(hwid, id, "upload-1", shot, p => confirmed.Add(p.ConfirmedBytes), default);
-        Assert.Equal(new long[] { 0, 4 << 20, 5 << 20, 5 << 20 }, confirmed);
-        var inbox = (await service.GetMyFeedbackAsync(hwid)).Page!;
-        Assert.Equal(("The window stays blank.", "bug"), (inbox.Items.Single().Message, inbox.Items.Single().Kind));
-        Assert.Null(await service.MarkFeedbackReadAsync(hwid, id, inbox.Items.Single().PublicRevision));
+        LauncherForm? form = null;
+        var shown = new ManualResetEventSlim();
+        StartModesTests.UiJobs.Add(() =>
+        {
+            form = new LauncherForm();
+            typeof(LauncherForm).GetField("_accountService", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, backend.NewAccountService());
+            form.Show();
+            shown.Set();
+            Application.Run(form);
+            closed.Set();
+        });
+        Assert.True(shown.Wait(30000));
+        Assert.NotNull(Shown<LauncherForm>(f => f == form && Field<Control>(f, "_pnlVerify").Visible));
+        return form!;
+    }
+
+    static T Field<T>(object target, string name) => (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target)!;
+
+    static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
+
+    /// <summary>The open window of type T for which ready holds on its thread; null after 30 s.</summary>
+    static T? Shown<T>(Func<T, bool> ready) where T : Form
+    {
+        for (var i = 0; i < 300; i++, Thread.Sleep(100))
+            foreach (var form in Application.OpenForms.OfType<T>().ToList())
+                if (form.IsHandleCreated && (bool)form.Invoke(() => ready(form)))
+                    return form;
+        return null;
+    }
+
+    [Fact]
+    public async Task Feedback_sent_from_Account_Actions_uploads_two_screenshots_and_the_diagnostics_and_shows_in_the_inbox()
+    {
+        // A fresh install: the environment's temporary folder, where the diagnostics are written, is not there yet.
+        if (Directory.Exists(LauncherDataPaths.TemporaryRoot)) Directory.Delete(LauncherDataPaths.TemporaryRoot, true);
+        var shots = Temp();
+        File.WriteAllBytes(Path.Combine(shots, "screen.png"), new byte[5 << 20]);
+        File.WriteAllBytes(Path.Combine(shots, "window.jpg"), new byte[1024]);
+        var closed = new ManualResetEventSlim();
+        var form = OpenWindow(closed);
+        try
+        {
+            var service = Field<LauncherAccountService>(form, "_accountService");
+            var hwid = new LauncherRuntimeService().GetHwid();
+            Assert.NotNull((await service.LoginAsync(await backend.NewAccountAsync(paid: false), "password1", hwid)).Data);
+            form.BeginInvoke(() => typeof(LauncherForm).GetMethod("ShowAccountActionsDialog", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, []));
+            var actions = Shown<Form>(f => f.Text == "Account Actions")!;
+            actions.Invoke(() => All(actions).OfType<Button>().Single(b => b.Text == "Feedback / Report a Problem").PerformClick());
+            var dialog = Shown<ProductFeedbackDialog>(_ => true)!;
+            var buttons = (Button[])dialog.Invoke(() => All(dialog).OfType<Button>().ToArray());
+            dialog.Invoke(() => All(dialog).OfType<TextBox>().Single().Text = "The window stays blank.");
+            // The file dialog the picker opens: both screenshots typed into its file name box, then Open.
+            dialog.BeginInvoke(buttons.Single(b => b.AccessibleName == "+ Add a video or screenshot (required)").PerformClick);
+            var files = Shown<Form>(f => f.GetType().Name == "DialogForm")!;
+            files.Invoke(() =>
+            {
+                All(files).OfType<ComboBox>().Single(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = $"\"{shots}/screen.png\" \"{shots}/window.jpg\"";
+                ((Button)files.AcceptButton).PerformClick();
+            });
+            var send = buttons.Single(b => b.Text == "Submit feedback");
+            Assert.NotNull(Shown<ProductFeedbackDialog>(d => All(d).Any(c => c.Text == "window.jpg")));
+            dialog.Invoke(send.PerformClick);
+            // Done once the button hides (all uploaded) or offers a retry.
+            Assert.NotNull(Shown<ProductFeedbackDialog>(_ => !send.Visible || send.Text != "Submit feedback"));
+            var texts = (string[])dialog.Invoke(() => All(dialog).Select(c => c.Text).ToArray());
+            var item = (await service.GetMyFeedbackAsync(hwid)).Page!.Items.SingleOrDefault();
+            Assert.Contains($"Feedback #{item?.Id} and attachments submitted. Check My feedback for review results.", texts);
+            Assert.Equal(("The window stays blank.", "bug"), (item!.Message, item.Kind));
+            Assert.Contains(texts, t => t.StartsWith("Attachments: 3/3 complete"));
+            Assert.Contains(texts, t => t.StartsWith("dramevik-diagnostics-") && t.EndsWith(".txt"));
+        }
+        finally { Assert.True(StartModesTests.CloseWindows(closed), "the window did not close"); }
     }
 
     [Fact]

@@ -26,15 +26,16 @@ public class StartModesTests
     }
 
     /// <summary>
-    /// Closes every window on the UI thread, the last opened (a dialog) first, until the job that ran them has
-    /// ended, so the next window test's job can run on the thread.
+    /// Closes every window on the UI thread, one at a time, the last opened (a dialog) first, so a dialog's own loop
+    /// has ended before its owner closes, until the job that ran them has ended, so the next window test's job can
+    /// run on the thread.
     /// </summary>
     internal static bool CloseWindows(ManualResetEventSlim ended)
     {
         for (var i = 0; i < 200; i++)
         {
             if (Application.OpenForms.Cast<Form>().FirstOrDefault() is { } any)
-                try { any.BeginInvoke(new Action(() => { foreach (var form in Application.OpenForms.Cast<Form>().Reverse().ToList()) form.Close(); })); }
+                try { any.BeginInvoke(new Action(() => Application.OpenForms.Cast<Form>().Last().Close())); }
                 catch (InvalidOperationException) { }
             if (ended.Wait(100)) return true;
         }
