@@ -52,10 +52,16 @@ internal static class LauncherReset
         {
             if (pid > 0)
             {
-                // Waits up to 60 seconds for the old launcher to exit. ArgumentException means
-                // that process is already gone, which counts as exited.
-                try { using var p = System.Diagnostics.Process.GetProcessById(pid); if (!p.WaitForExit(60000)) throw new IOException("Launcher did not exit"); }
-                catch (ArgumentException) { }
+                // Waits up to 60 seconds for the old launcher to exit, asking every 300 ms as the
+                // updater does: Mono's WaitForExit answers false at once for a process that is not
+                // its child. ArgumentException means that process is already gone, which counts as exited.
+                for (var waited = 0; ; waited += 300)
+                {
+                    try { using var p = System.Diagnostics.Process.GetProcessById(pid); if (p.HasExited) break; }
+                    catch (ArgumentException) { break; }
+                    if (waited >= 60000) throw new IOException("Launcher did not exit");
+                    Thread.Sleep(300);
+                }
             }
             using (var single = LauncherSingleInstance.TryAcquire([]))
             {

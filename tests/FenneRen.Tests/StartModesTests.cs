@@ -101,8 +101,10 @@ public class StartModesTests
         Assert.Equal(0, process.ExitCode);
     }
 
-    [Fact]
-    public void Reset_local_data_deletes_this_environments_data_and_starts_the_launcher_again()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void Reset_local_data_deletes_this_environments_data_and_starts_the_launcher_again(bool launcherRunning)
     {
         // Mono reads LocalApplicationData from XDG_DATA_HOME; the environment is "dev" (no game_config.json embedded).
         var dataHome = Path.Combine(Path.GetTempPath(), "reset-" + Guid.NewGuid().ToString("N"));
@@ -112,10 +114,13 @@ public class StartModesTests
         Directory.CreateDirectory(other);
         File.WriteAllText(root + ".reset-pending", "reset");
         var before = Process.GetProcesses().Select(p => p.Id).ToHashSet();
+        // The launcher the reset waits for: a process that ends a moment later, or none (pid 0).
+        using var launcher = launcherRunning ? Process.Start(new ProcessStartInfo("sleep", "2") { UseShellExecute = false }) : null;
         try
         {
-            using var process = Start("--reset-local-data 0", dataHome);
+            using var process = Start($"--reset-local-data {launcher?.Id ?? 0}", dataHome);
             Assert.True(process.WaitForExit(60000));
+            Assert.True(launcher?.HasExited ?? true);
             Assert.False(Directory.Exists(root));
             Assert.False(File.Exists(root + ".reset-pending"));
             Assert.True(Directory.Exists(other));
