@@ -174,7 +174,7 @@ static class AccountApi
     private static string Password(Call call, string name)
     {
         var password = call.Raw(name);
-        return password.Length >= 8 ? password : throw new Refusal(400, "Password must be at least 8 characters.");
+        return password.Length >= 6 ? password : throw new Refusal(400, "Password must be at least 6 characters.");
     }
 
     private static string SubscriptionStatus(Subscription subscription)
