@@ -194,12 +194,12 @@ public partial class LauncherForm : Form
         StopCurrentRun(reconcileRoom: false);
         EndSidebarRoom();
         StopMembershipWatch();
+        TrackLauncherFunnel("launcher_logout");
         _accountService.ClearSession();
         _expiredSessionUserId = null;
         _lastLibraryRefreshSession = null;
         _lastLibraryRefreshAt = null;
         UpdateAccountSummary(null!);
-        TrackLauncherFunnel("launcher_logout");
         _resetAuthPanelToLogin?.Invoke();
         ShowPanel("Verify");
     }
