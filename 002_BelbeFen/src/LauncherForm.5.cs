@@ -522,7 +522,7 @@ namespace BelbeFen
                     SetAuthStatus(L.T("Enter a valid email first"), true);
                     return;
                 }
-                await SendAuthVerifyCodeAsync(email, "register");
+                await SendAuthVerifyCodeAsync(email, currentMode == AuthMode.ResetPassword ? "reset" : "register");
                 // The cooldown starts once the send call returns. The button stays disabled until
                 // the timer runs out.
                 codeCountdown = 60;

@@ -180,6 +180,46 @@ public sealed class AccountJobsTests(BackendFixture backend) : IClassFixture<Bac
     }
 
     [Fact]
+    public async Task Forgot_password_sends_a_reset_code_and_the_new_password_signs_in()
+    {
+        var email = await backend.NewAccountAsync(paid: false);
+        var closed = new ManualResetEventSlim();
+        var form = OpenWindow(closed);
+        try
+        {
+            // The sign-in panel's controls: links and buttons by their text, boxes by their cue text.
+            var panel = All(Field<Control>(form, "_pnlVerify")).ToArray();
+            var status = Field<Label>(form, "_lblAuthStatus");
+            T Find<T>(string text) where T : Control => panel.OfType<T>().Single(c => c.Text == text || c is TextBox && c.AccessibleDescription == text);
+            var forgot = Find<LinkLabel>("Forgot password?");
+            var password = Find<TextBox>("Enter your password");
+            var submit = Find<Button>("Sign In");
+            form.Invoke(() =>
+            {
+                typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(forgot, [EventArgs.Empty]);
+                Find<TextBox>("Enter your email address").Text = email;
+                Find<Button>("Send Code").PerformClick();
+            });
+            // The backend stand-in hands the code back, which the panel shows.
+            Shown<LauncherForm>(_ => status.Text.Length > 0);
+            var code = (string)form.Invoke(() => status.Text);
+            Assert.StartsWith("Dev verification code: ", code);
+            form.Invoke(() =>
+            {
+                Find<TextBox>("6-digit code from your email").Text = code.Substring(code.Length - 6);
+                password.Text = "secret";
+                submit.PerformClick();
+            });
+            // Reset, the panel is back in its sign-in mode; the new password signs in.
+            Assert.NotNull(Shown<LauncherForm>(_ => forgot.Visible));
+            form.Invoke(() => { password.Text = "secret"; submit.PerformClick(); });
+            var service = Field<LauncherAccountService>(form, "_accountService");
+            Assert.NotNull(Shown<LauncherForm>(_ => service.LoadSession(new LauncherRuntimeService().GetHwid())?.User?.Email == email));
+        }
+        finally { Assert.True(StartModesTests.CloseWindows(closed), "the window did not close"); }
+    }
+
+    [Fact]
     public async Task A_forced_update_is_classified_and_its_download_refused_on_a_wrong_hash()
     {
         var data = ServedDataCopy();
