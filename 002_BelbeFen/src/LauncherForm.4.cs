@@ -415,7 +415,7 @@ namespace BelbeFen
                         runVersion,
                         cancellationToken).ConfigureAwait(true);
                     if (!IsDisposed && runVersion == _runVersion)
-                        readyConnect?.Invoke(connectReadyRunning);
+                        readyConnect?.Invoke(!connectReadyRunning);
                     return connectReadyRunning;
                 }
                 // This is reached only when the form is already disposed; it reports true without
@@ -541,7 +541,7 @@ namespace BelbeFen
                     runVersion,
                     cancellationToken).ConfigureAwait(true);
                 if (!IsDisposed && runVersion == _runVersion)
-                    readyConnect?.Invoke(connectReady);
+                    readyConnect?.Invoke(!connectReady);
                 // The result depends on the connect port becoming ready, not only on the process
                 // starting.
                 launched = connectReady;

@@ -4,12 +4,21 @@
 // to the launcher's pipe, handshakes with the secret, logs each event it receives (to the console
 // and standin_game.log beside it), answers event_received and, for each effect, a game_execution
 // receipt. Frames: 4-byte little-endian length, then UTF-8 JSON. It reconnects when the pipe closes.
+// As a server game (--ready-port N after --game-id) it first opens port N, where its players join.
 using System.IO.Pipes;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Web.Script.Serialization;
 
 var json = new JavaScriptSerializer();
 var gameId = args.Length > 1 && args[0] == "--game-id" && int.TryParse(args[1], out var id) ? id : 0;
+if (args.Length > 3 && args[2] == "--ready-port" && int.TryParse(args[3], out var readyPort))
+{
+    var server = new TcpListener(IPAddress.Loopback, readyPort);
+    server.Start();
+    Task.Run(() => { while (true) server.AcceptTcpClient().Close(); });
+}
 var logPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "standin_game.log");
 void Log(string line)
 {

@@ -60,7 +60,7 @@ public class BackendJobsTests
         var (service, _) = await SignInAsync(backend);
         var (library, error) = await service.GetLibraryAsync(Hwid);
         Assert.True(library is not null, error);
-        Assert.Equal(["standin-arena", "standin-game", "standin-roblox"], library!.Games.Select(g => g.Slug));
+        Assert.Equal(["standin-arena", "standin-game", "standin-roblox", "goal-rush"], library!.Games.Select(g => g.Slug));
         Assert.Equal("free", library.Membership.PlanCode);
     }
 

@@ -65,6 +65,7 @@ public sealed class BackendFixture : IDisposable
 public sealed class GamePathTests(BackendFixture backend) : IClassFixture<BackendFixture>
 {
     private const int StandinGame = 3;
+    private const int ServerGame = 4;
 
     private Task<PreparedGamePackage> PrepareAsync(LauncherStartGameInfo game, List<string> status)
         => GamePackageService.EnsureReadyAsync(game, backend.Url, status.Add, CancellationToken.None, null, false);
@@ -111,6 +112,50 @@ public sealed class GamePathTests(BackendFixture backend) : IClassFixture<Backen
 
             Call(form!, "StopRunAndReturnToLibrary");
             Assert.Null(Field(form!, "_gameLauncher"));
+            await MiddlewareTests.Until(() => launcher.NativeProcessExited);
+        }
+        finally
+        {
+            form!.BeginInvoke(new Action(form.Close));
+        }
+    }
+
+    [Fact]
+    public async Task A_server_games_connect_notice_turns_to_its_ready_part_once_the_game_opens_its_port()
+    {
+        var email = await backend.NewAccountAsync(paid: true);
+        var service = backend.NewAccountService();
+        LauncherForm? form = null;
+        var shown = new ManualResetEventSlim();
+        StartModesTests.UiJobs.Add(() =>
+        {
+            form = new LauncherForm();
+            typeof(LauncherForm).GetField("_accountService", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, service);
+            typeof(LauncherForm).GetField("_selectedGameId", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, ServerGame);
+            typeof(LauncherForm).GetMethod("SaveConfig", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, ["address", "@standin"]);
+            form.Show();
+            shown.Set();
+            System.Windows.Forms.Application.Run(form);
+        });
+        Assert.True(shown.Wait(30000));
+        Assert.NotNull((await service.LoginAsync(email, "password1", new LauncherRuntimeService().GetHwid())).Data);
+        try
+        {
+            var start = (Task)Call(form!, "StartCurrentGameFromLibraryAsync")!;
+            await MiddlewareTests.Until(() => start.IsCompleted);
+            var launcher = (GameLauncher)Field(form!, "_gameLauncher")!;
+            // The notice the package's launch_config.json titles shows its steps and Close button, no longer its waiting text.
+            var texts = (List<string>)form!.Invoke(new Func<List<string>>(() =>
+            {
+                static IEnumerable<System.Windows.Forms.Control> All(System.Windows.Forms.Control c) =>
+                    c.Controls.Cast<System.Windows.Forms.Control>().SelectMany(child => All(child).Prepend(child));
+                var notice = form.OwnedForms.Single(f => f.Text == ((LaunchConfig)Field(form, "_activeLaunchCfg")!).ConnectTitle);
+                return All(notice).Where(c => c.Visible).Select(c => c.Text).ToList();
+            }));
+            Assert.Contains("Close window", texts);
+            Assert.DoesNotContain("Starting server...", texts);
+
+            Call(form!, "StopRunAndReturnToLibrary");
             await MiddlewareTests.Until(() => launcher.NativeProcessExited);
         }
         finally
