@@ -57,8 +57,8 @@ public sealed class GiftToolsFormTests(BackendFixture backend) : IClassFixture<B
         }
     }
 
-    /// <summary>The launcher with a game of two presets active, its account service pointed at apiUrl.</summary>
-    static Window Open(string apiUrl, bool dialog = true)
+    /// <summary>The launcher with a game of two presets active (a new slug unless given), its account service pointed at apiUrl.</summary>
+    static Window Open(string apiUrl, bool dialog = true, string? slug = null)
     {
         var window = new Window();
         File.WriteAllText(Path.Combine(window.Game, "gift_effects.json"),
@@ -73,7 +73,7 @@ public sealed class GiftToolsFormTests(BackendFixture backend) : IClassFixture<B
             Set(form, "_accountService", new LauncherAccountService(new GameConfig(0, "test", apiUrl)));
             Set(form, "_activeLaunchCfg", new LaunchConfig { Type = "web", WebFolder = "." });
             Set(form, "_activePackageRoot", window.Game);
-            Set(form, "_activeGameSlug", "gift-form-" + Guid.NewGuid().ToString("N"));
+            Set(form, "_activeGameSlug", slug ?? "gift-form-" + Guid.NewGuid().ToString("N"));
             // The gift catalogue is taken as loaded (it would otherwise be fetched from the network).
             var cache = typeof(LauncherForm).GetField("_giftCatalogCache", Any)!;
             cache.SetValue(form, Activator.CreateInstance(cache.FieldType));
@@ -192,5 +192,33 @@ public sealed class GiftToolsFormTests(BackendFixture backend) : IClassFixture<B
         Assert.Equal("event", frame.RootElement.GetProperty("type").GetString());
         var data = frame.RootElement.GetProperty("data");
         Assert.Equal(("follow", "launcher-sim:quick-test-viewer-2"), (data.GetProperty("preset_id").GetString(), data.GetProperty("user_id").GetString()));
+    }
+
+    [Fact]
+    public async Task A_game_audio_file_set_on_a_slot_is_applied_to_the_game_folder_and_reset_clears_it()
+    {
+        // Stand-in Server Game's slug (stubs/Backend/data/games.json), one the gift tools have audio slots for.
+        using var window = Open(backend.Url, slug: "goal-rush");
+        var (session, error) = await window.Account.LoginAsync(await backend.NewAccountAsync(paid: true), "password1", window.Hwid);
+        Assert.True(session != null, error);
+        var wav = Path.Combine(window.Game, "horn.wav");
+        using (new NAudio.Wave.WaveFileWriter(wav, new NAudio.Wave.WaveFormat(8000, 16, 1))) { }
+        JsonElement Slots() => JsonDocument.Parse(File.ReadAllText(Path.Combine(window.Game, "game_audio_overrides.json"))).RootElement.GetProperty("slots");
+
+        // What a slot row's Choose does with the file picked, then what Reset does once confirmed.
+        await OnUi<object?>(window.Form, () =>
+        {
+            var slot = ((System.Collections.IEnumerable)Call(window.Form, "GameAudioSlotDefinitionsForCurrentGame")!).Cast<object>().First();
+            Call(window.Form, "SaveGameAudioSlotOverride", slot, wav, null, null);
+            return Call(window.State, "ApplyGameAudioAsync");
+        });
+        var url = Slots().EnumerateObject().Single().Value.GetProperty("url").GetString()!;
+        Assert.Equal(File.ReadAllBytes(wav), File.ReadAllBytes(Path.Combine(window.Game, url)));
+        await OnUi<object?>(window.Form, () =>
+        {
+            Call(window.Form, "ResetGameAudioOverrides");
+            return Call(window.State, "ApplyGameAudioAsync");
+        });
+        Assert.Empty(Slots().EnumerateObject());
     }
 }
