@@ -27,7 +27,7 @@ public sealed class AccountJobsTests(BackendFixture backend) : IClassFixture<Bac
     }
 
     /// <summary>A copy of the backend stand-in's data folder, for a stand-in whose version.json a test writes.</summary>
-    static string ServedDataCopy()
+    internal static string ServedDataCopy()
     {
         var data = Temp();
         foreach (var file in Directory.GetFiles(StandIn.DataFolder, "*", SearchOption.AllDirectories))

@@ -221,4 +221,25 @@ public sealed class GiftToolsFormTests(BackendFixture backend) : IClassFixture<B
         });
         Assert.Empty(Slots().EnumerateObject());
     }
+
+    [Fact]
+    public async Task The_gift_catalogue_is_loaded_from_the_backends_gifts_and_from_the_bundled_file_when_the_backend_has_none()
+    {
+        var data = AccountJobsTests.ServedDataCopy();
+        File.WriteAllText(Path.Combine(data, "gifts.json"), "[{\"name\":\"Stand-in Star\",\"coins\":7}]");
+        using var served = new BackendFixture(data);
+        using var window = Open(served.Url, dialog: false);
+        Set(Get(window.Form, "_runtimeService")!, "_config", new GameConfig(0, "test", served.Url));
+        async Task<List<string>> LoadAsync() => (await OnUi<System.Collections.IEnumerable>(window.Form, () =>
+        {
+            // Neither the catalogue Open presets nor the copy an earlier load saved is taken.
+            Set(window.Form, "_giftCatalogCache", null);
+            File.Delete((string)Call(window.Form, "GiftCatalogCachePath")!);
+            return Call(window.Form, "LoadGiftCatalogAsync");
+        })).Cast<object>().Select(gift => (string)Get(gift, "Name")!).ToList();
+
+        Assert.Equal(["Stand-in Star"], await LoadAsync());
+        File.WriteAllText(Path.Combine(data, "gifts.json"), "[]");
+        Assert.Contains("Rose", await LoadAsync());
+    }
 }
