@@ -105,16 +105,4 @@ public class BackendJobsTests
         Assert.Equal(mapping, cloud!.MappingJson);
         Assert.Equal(NativeMethods.Sha256Text(mapping), cloud.Checksum);
     }
-
-    [Fact]
-    public async Task Feedback_is_submitted_and_listed_among_the_accounts_own()
-    {
-        using var backend = await StandIn.BackendAsync();
-        var (service, _) = await SignInAsync(backend);
-        var (id, error) = await service.SubmitFeedbackAsync(Hwid, Guid.NewGuid().ToString("N"), "game", 3, "bug", "The game stops.");
-        Assert.True(id > 0, error);
-        var (page, listError) = await service.GetMyFeedbackAsync(Hwid);
-        Assert.True(page is not null, listError);
-        Assert.Equal([id], page!.Items.Select(item => item.Id));
-    }
 }

@@ -59,8 +59,15 @@ internal sealed class StandIn : IDisposable
     /// <summary>
     /// The launcher keeps its session, hwid fallback and logs under LocalApplicationData, which Mono
     /// reads from XDG_DATA_HOME: the tests get a folder of their own, never the user's.
+    /// It also reaches no address outside this machine: the public host the code names (the gift
+    /// catalogue's last network source) goes through a "proxy" on a closed local port, which Mono's
+    /// HttpClient reads from these variables.
     /// </summary>
     [ModuleInitializer]
     internal static void KeepLauncherDataInTemp()
-        => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "fenneren-user-data-" + Guid.NewGuid().ToString("N")));
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "fenneren-user-data-" + Guid.NewGuid().ToString("N")));
+        Environment.SetEnvironmentVariable("https_proxy", "http://127.0.0.1:9");
+        Environment.SetEnvironmentVariable("no_proxy", "127.0.0.1,localhost");
+    }
 }
