@@ -328,7 +328,7 @@ namespace BelbeFen
                 return;
             }
 
-            ShowGiftMappingDialog();
+            ShowGiftMappingDialog(launchAfterSetup: true);
         }
 
         private async Task CopySelectedGameOverlayLinkAsync()
