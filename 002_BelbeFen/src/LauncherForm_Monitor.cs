@@ -27,7 +27,6 @@ public partial class LauncherForm : Form
         btnApplyTarget.Click += (_, _) => PromptForTikTokLiveTargetBeforeStart("", out _);
         var btnEditTriggers = CreateLibraryActionButton(L.T("Gift Setup"), Color.FromArgb(ConnectedRoomCheckSeconds, 150, 205), Color.White, false, false);
         btnEditTriggers.Size = new Size(132, 32);
-        btnEditTriggers.Click += (_, _) => _ = ReconnectRoomAsync();
         var btnRightOnly = CreateLibraryActionButton(L.T("Right Only"), Color.FromArgb(50, 45, 75), Color.FromArgb(185, 160, 255), false, false);
         btnRightOnly.Size = new Size(112, 32);
         var btnBackToLibrary = CreateLibraryActionButton(L.T("Back to Games"), Color.FromArgb(35, 38, 50), Color.White, false, false);
@@ -51,6 +50,7 @@ public partial class LauncherForm : Form
         var monitorState = new MonitorWorkspaceState { form = this, topBar = topBar, btnApplyTarget = btnApplyTarget, btnRightOnly = btnRightOnly, btnBackToLibrary = btnBackToLibrary, btnEditTriggers = btnEditTriggers };
         _lblLiveConnectionStatus.TextChanged += monitorState.RelayoutTopBar;
         topBar.Layout += monitorState.LayoutTopBar;
+        btnEditTriggers.Click += monitorState.OnEditTriggersClick;
 
         var logPanel = new Panel { Dock = DockStyle.Right, Width = 380, BackColor = Color.FromArgb(15, 17, 24) };
         // A 2px pen at x=1 draws the divider along the panel's left edge, between the browser and
