@@ -1,5 +1,8 @@
+using System.IO.Pipes;
+using System.Net.Http;
 using System.Reflection;
 using System.Text.Json;
+using System.Windows.Forms;
 using BelbeFen;
 using FenneRen.Middleware;
 using FenneRen.Middleware.Protocol;
@@ -64,7 +67,7 @@ public sealed class BackendFixture : IDisposable
 [Collection("Windows")]
 public sealed class GamePathTests(BackendFixture backend) : IClassFixture<BackendFixture>
 {
-    private const int StandinGame = 3;
+    private const int StandinArena = 1, StandinRobloxPlace = 2, StandinGame = 3;
 
     private Task<PreparedGamePackage> PrepareAsync(LauncherStartGameInfo game, List<string> status)
         => GamePackageService.EnsureReadyAsync(game, backend.Url, status.Add, CancellationToken.None, null, false);
@@ -72,50 +75,139 @@ public sealed class GamePathTests(BackendFixture backend) : IClassFixture<Backen
     private static object? Field(object target, string name) =>
         typeof(LauncherForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target);
 
-    private static object? Call(LauncherForm form, string name, params object?[] args) =>
-        form.Invoke(new Func<object?>(() => typeof(LauncherForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(form, args)));
+    private static IEnumerable<Control> Tree(Control control) => control.Controls.Cast<Control>().SelectMany(Tree).Prepend(control);
 
-    [Fact]
-    public async Task A_game_started_from_the_library_is_installed_handshaken_gets_an_effect_and_stops_on_Back_to_Games()
+    /// <summary>The shown and enabled button of an open window that reads text, found on the UI thread.</summary>
+    private static Button? Find(Control ui, string text) => (Button?)ui.Invoke(new Func<Button?>(() =>
+        Application.OpenForms.Cast<Form>().SelectMany(Tree).OfType<Button>().FirstOrDefault(b => b.Text == text && b.Visible && b.Enabled)));
+
+    /// <summary>Clicks that button once there is one (without waiting for what the click opens).</summary>
+    private static async Task ClickAsync(Control ui, string text)
     {
-        var email = await backend.NewAccountAsync(paid: true);
+        Button? button = null;
+        await MiddlewareTests.Until(() => (button = Find(ui, text)) != null);
+        ui.BeginInvoke(new Action(button!.PerformClick));
+    }
+
+    /// <summary>
+    /// The window, started with a new paid account's saved session, the game's card chosen in the library, then
+    /// the hero's Setup &amp; Play and the workspace's steps up to its Start Game pressed; closed signals its end.
+    /// </summary>
+    private async Task<LauncherForm> StartFromLibraryAsync(int gameId, ManualResetEventSlim closed)
+    {
         var service = backend.NewAccountService();
+        Assert.NotNull((await service.LoginAsync(await backend.NewAccountAsync(paid: true), "password1", new LauncherRuntimeService().GetHwid())).Data);
         LauncherForm? form = null;
         var shown = new ManualResetEventSlim();
         StartModesTests.UiJobs.Add(() =>
         {
             form = new LauncherForm();
-            // The window's account service on the backend stand-in; the library's selection and the saved LIVE target.
+            // The window's account service on the backend stand-in; the saved LIVE target.
             typeof(LauncherForm).GetField("_accountService", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, service);
-            typeof(LauncherForm).GetField("_selectedGameId", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, StandinGame);
             typeof(LauncherForm).GetMethod("SaveConfig", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, ["address", "@standin"]);
             form.Show();
             shown.Set();
-            System.Windows.Forms.Application.Run(form);
+            Application.Run(form);
+            service.ClearSession();
+            closed.Set();
         });
-        Assert.True(shown.Wait(30000));
-        // Signed in once the window uses this service, so no call the window began before holds the session.
-        Assert.NotNull((await service.LoginAsync(email, "password1", new LauncherRuntimeService().GetHwid())).Data);
         try
         {
-            var start = (Task)Call(form!, "StartCurrentGameFromLibraryAsync")!;
-            await MiddlewareTests.Until(() => start.IsCompleted);
-            var launcher = (GameLauncher)Field(form!, "_gameLauncher")!;
-            var dispatcher = (MessageDispatcher)Field(form!, "_dispatcher")!;
-            await MiddlewareTests.Until(() => dispatcher.SessionCount == 1);
+            Assert.True(shown.Wait(30000));
+            Control? card = null;
+            await MiddlewareTests.Until(() => (card = (Control?)form!.Invoke(new Func<Control?>(() =>
+                ((Control)Field(form, "_libraryGrid")!).Controls.Cast<Control>().FirstOrDefault(c => c.Tag is int id && id == gameId)))) != null);
+            form!.Invoke(new Action(() => typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(card, [EventArgs.Empty])));
+            foreach (var button in new[] { "▶ Setup && Play", "Next", "Next: Start Game", "▶ Start Game" })
+                await ClickAsync(form, button);
+            return form;
+        }
+        catch
+        {
+            StartModesTests.CloseWindows(closed);
+            throw;
+        }
+    }
+
+    [Fact]
+    public async Task A_game_started_from_the_library_is_installed_handshaken_gets_an_effect_and_stops_on_Back_to_Games()
+    {
+        var closed = new ManualResetEventSlim();
+        var form = await StartFromLibraryAsync(StandinGame, closed);
+        try
+        {
+            // The package installed and the stand-in game started from it, connected to the session's pipe.
+            MessageDispatcher? dispatcher = null;
+            await MiddlewareTests.Until(() => (dispatcher = (MessageDispatcher?)Field(form, "_dispatcher"))?.SessionCount == 1);
+            var launcher = (GameLauncher)Field(form, "_gameLauncher")!;
             var executed = new TaskCompletionSource<string>();
-            dispatcher.ExecutionReported += (id, state, _) => executed.TrySetResult(id + ":" + state);
+            dispatcher!.ExecutionReported += (id, state, _) => executed.TrySetResult(id + ":" + state);
             await dispatcher.BroadcastAsync(EventName.PresetEffect, new() { ["event_id"] = "fx-1", ["effect_id"] = "shake" });
             Assert.Same(executed.Task, await Task.WhenAny(executed.Task, Task.Delay(10_000)));
             Assert.Equal("fx-1:executed", await executed.Task);
 
-            Call(form!, "StopRunAndReturnToLibrary");
-            Assert.Null(Field(form!, "_gameLauncher"));
+            await ClickAsync(form, "← Back to Games");
+            await ClickAsync(form, "Stop Game");
+            await MiddlewareTests.Until(() => Field(form, "_gameLauncher") == null);
             await MiddlewareTests.Until(() => launcher.NativeProcessExited);
         }
         finally
         {
-            form!.BeginInvoke(new Action(form.Close));
+            Assert.True(StartModesTests.CloseWindows(closed), "the window did not close");
+        }
+    }
+
+    [Fact]
+    public async Task A_web_game_started_from_the_library_is_served_on_its_web_port_with_the_session_file_written_for_the_bridge()
+    {
+        var closed = new ManualResetEventSlim();
+        var form = await StartFromLibraryAsync(StandinArena, closed);
+        try
+        {
+            await MiddlewareTests.Until(() => (bool)Field(form, "_workspaceGameReady")!);
+            using var http = new HttpClient();
+            Assert.Contains("/events", await http.GetStringAsync($"http://127.0.0.1:{((LaunchConfig)Field(form, "_activeLaunchCfg")!).WebPort}/"));
+
+            // What the bridge reads, and the pipe and handshake it names.
+            using var session = JsonDocument.Parse(File.ReadAllText(Path.Combine(Path.GetTempPath(), "interact_game_session.tmp")));
+            Assert.NotEmpty(session.RootElement.GetProperty("account_hash").GetString());
+            using var pipe = new NamedPipeClientStream(".", session.RootElement.GetProperty("pipe_name").GetString()!, PipeDirection.InOut, PipeOptions.Asynchronous);
+            await Task.Run(() => pipe.Connect(10000));
+            await MiddlewareTests.WriteFrame(pipe, JsonSerializer.Serialize(new { type = "handshake", game_id = StandinArena, secret = session.RootElement.GetProperty("secret").GetString(), version = "1.1", connection_kind = "Bridge" }));
+            using var ack = JsonDocument.Parse((await MiddlewareTests.ReadFrame(pipe))!);
+            Assert.Equal("true", ack.RootElement.GetProperty("success").GetString());
+        }
+        finally
+        {
+            Assert.True(StartModesTests.CloseWindows(closed), "the window did not close");
+        }
+    }
+
+    [Fact]
+    public async Task A_Roblox_game_started_from_the_library_is_connected_by_its_code_through_the_place_and_gets_an_effect()
+    {
+        var closed = new ManualResetEventSlim();
+        var form = await StartFromLibraryAsync(StandinRobloxPlace, closed);
+        try
+        {
+            string? code = null;
+            await MiddlewareTests.Until(() => (code = (string?)form.Invoke(new Func<string?>(() =>
+                Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Connect to Roblox") is { } dialog ? Tree(dialog).OfType<TextBox>().Single().Text : null))) != null);
+            var place = JsonSerializer.Serialize(new { code });
+            await backend.PostAsync("/api/roblox/place/connect", place);
+            // The launcher's poll finds the place connected, closes the code and runs the game.
+            await MiddlewareTests.Until(() => Find(form, "Stop Game") != null);
+
+            await ClickAsync(form, "Try game effects");
+            await ClickAsync(form, "Try effect");
+            var effects = "[]";
+            for (var i = 0; i < 100 && effects == "[]"; i++, await Task.Delay(100))
+                effects = (await backend.PostAsync("/api/roblox/place/connect", place)).GetProperty("effects").ToString();
+            Assert.Contains("\"shake\"", effects);
+        }
+        finally
+        {
+            Assert.True(StartModesTests.CloseWindows(closed), "the window did not close");
         }
     }
 

@@ -19,6 +19,9 @@ public class StartModesTests
     private static System.Collections.Concurrent.BlockingCollection<Action> StartUiThread()
     {
         var jobs = new System.Collections.Concurrent.BlockingCollection<Action>();
+        // Mono here, not user-interactive, ends every window at an exception on the UI thread. The WebView2 control
+        // (no runtime here) throws each time it is painted: that one passes, and Mono shows a red cross in its place.
+        Application.ThreadException += (_, e) => { if (!e.Exception.Message.StartsWith("BeginPaint")) { Console.WriteLine(e.Exception); Application.Exit(); } };
         var thread = new Thread(() => { foreach (var job in jobs.GetConsumingEnumerable()) job(); }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
