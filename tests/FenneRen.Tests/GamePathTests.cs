@@ -150,6 +150,8 @@ public sealed class GamePathTests(BackendFixture backend) : IClassFixture<Backen
             await ClickAsync(form, "Stop Game");
             await MiddlewareTests.Until(() => Field(form, "_gameLauncher") == null);
             await MiddlewareTests.Until(() => launcher.NativeProcessExited);
+            // Back in the library, without the workspace, so Setup & Play builds the next one.
+            await MiddlewareTests.Until(() => Field(form, "_gameWorkspace") == null);
         }
         finally
         {
