@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using BelbeFen;
 using Xunit;
+using static FenneRen.Tests.Reach;
 
 namespace FenneRen.Tests;
 
@@ -110,20 +111,16 @@ public sealed class AccountJobsTests(BackendFixture backend) : IClassFixture<Bac
         StartModesTests.UiJobs.Add(() =>
         {
             form = new LauncherForm();
-            typeof(LauncherForm).GetField("_accountService", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, backend.NewAccountService());
+            Set(form, "_accountService", backend.NewAccountService());
             form.Show();
             shown.Set();
             Application.Run(form);
             closed.Set();
         });
         Assert.True(shown.Wait(30000));
-        Assert.NotNull(Shown<LauncherForm>(f => f == form && Field<Control>(f, "_pnlVerify").Visible));
+        Assert.NotNull(Shown<LauncherForm>(f => f == form && ((Control)Get(f, "_pnlVerify")!).Visible));
         return form!;
     }
-
-    static T Field<T>(object target, string name) => (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target)!;
-
-    static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
 
     /// <summary>The open window of type T for which ready holds on its thread; null after 30 s.</summary>
     static T? Shown<T>(Func<T, bool> ready) where T : Form
@@ -147,10 +144,10 @@ public sealed class AccountJobsTests(BackendFixture backend) : IClassFixture<Bac
         var form = OpenWindow(closed);
         try
         {
-            var service = Field<LauncherAccountService>(form, "_accountService");
+            var service = (LauncherAccountService)Get(form, "_accountService")!;
             var hwid = new LauncherRuntimeService().GetHwid();
             Assert.NotNull((await service.LoginAsync(await backend.NewAccountAsync(paid: false), "password1", hwid)).Data);
-            form.BeginInvoke(() => typeof(LauncherForm).GetMethod("ShowAccountActionsDialog", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, []));
+            form.BeginInvoke(() => Call(form, "ShowAccountActionsDialog"));
             var actions = Shown<Form>(f => f.Text == "Account Actions")!;
             actions.Invoke(() => All(actions).OfType<Button>().Single(b => b.Text == "Feedback / Report a Problem").PerformClick());
             var dialog = Shown<ProductFeedbackDialog>(_ => true)!;
@@ -188,15 +185,15 @@ public sealed class AccountJobsTests(BackendFixture backend) : IClassFixture<Bac
         try
         {
             // The sign-in panel's controls: links and buttons by their text, boxes by their cue text.
-            var panel = All(Field<Control>(form, "_pnlVerify")).ToArray();
-            var status = Field<Label>(form, "_lblAuthStatus");
+            var panel = All((Control)Get(form, "_pnlVerify")!).ToArray();
+            var status = (Label)Get(form, "_lblAuthStatus")!;
             T Find<T>(string text) where T : Control => panel.OfType<T>().Single(c => c.Text == text || c is TextBox && c.AccessibleDescription == text);
             var forgot = Find<LinkLabel>("Forgot password?");
             var password = Find<TextBox>("Enter your password");
             var submit = Find<Button>("Sign In");
             form.Invoke(() =>
             {
-                typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(forgot, [EventArgs.Empty]);
+                Call(forgot, "OnClick", EventArgs.Empty);
                 Find<TextBox>("Enter your email address").Text = email;
                 Find<Button>("Send Code").PerformClick();
             });
@@ -213,7 +210,7 @@ public sealed class AccountJobsTests(BackendFixture backend) : IClassFixture<Bac
             // Reset, the panel is back in its sign-in mode; the new password signs in.
             Assert.NotNull(Shown<LauncherForm>(_ => forgot.Visible));
             form.Invoke(() => { password.Text = "secret"; submit.PerformClick(); });
-            var service = Field<LauncherAccountService>(form, "_accountService");
+            var service = (LauncherAccountService)Get(form, "_accountService")!;
             Assert.NotNull(Shown<LauncherForm>(_ => service.LoadSession(new LauncherRuntimeService().GetHwid())?.User?.Email == email));
         }
         finally { Assert.True(StartModesTests.CloseWindows(closed), "the window did not close"); }

@@ -1,12 +1,12 @@
 using System.IO.Pipes;
 using System.Net.Http;
-using System.Reflection;
 using System.Text.Json;
 using System.Windows.Forms;
 using BelbeFen;
 using FenneRen.Middleware;
 using FenneRen.Middleware.Protocol;
 using Xunit;
+using static FenneRen.Tests.Reach;
 
 namespace FenneRen.Tests;
 
@@ -72,14 +72,9 @@ public sealed class GamePathTests(BackendFixture backend) : IClassFixture<Backen
     private Task<PreparedGamePackage> PrepareAsync(LauncherStartGameInfo game, List<string> status)
         => GamePackageService.EnsureReadyAsync(game, backend.Url, status.Add, CancellationToken.None, null, false);
 
-    private static object? Field(object target, string name) =>
-        typeof(LauncherForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target);
-
-    private static IEnumerable<Control> Tree(Control control) => control.Controls.Cast<Control>().SelectMany(Tree).Prepend(control);
-
     /// <summary>The shown and enabled button of an open window that reads text, found on the UI thread.</summary>
     private static Button? Find(Control ui, string text) => (Button?)ui.Invoke(new Func<Button?>(() =>
-        Application.OpenForms.Cast<Form>().SelectMany(Tree).OfType<Button>().FirstOrDefault(b => b.Text == text && b.Visible && b.Enabled)));
+        Application.OpenForms.Cast<Form>().SelectMany(All).OfType<Button>().FirstOrDefault(b => b.Text == text && b.Visible && b.Enabled)));
 
     /// <summary>Clicks that button once there is one (without waiting for what the click opens).</summary>
     private static async Task ClickAsync(Control ui, string text)
@@ -103,8 +98,8 @@ public sealed class GamePathTests(BackendFixture backend) : IClassFixture<Backen
         {
             form = new LauncherForm();
             // The window's account service on the backend stand-in; the saved LIVE target.
-            typeof(LauncherForm).GetField("_accountService", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, service);
-            typeof(LauncherForm).GetMethod("SaveConfig", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, ["address", "@standin"]);
+            Set(form, "_accountService", service);
+            Call(form, "SaveConfig", "address", "@standin");
             form.Show();
             shown.Set();
             Application.Run(form);
@@ -116,8 +111,8 @@ public sealed class GamePathTests(BackendFixture backend) : IClassFixture<Backen
             Assert.True(shown.Wait(30000));
             Control? card = null;
             await MiddlewareTests.Until(() => (card = (Control?)form!.Invoke(new Func<Control?>(() =>
-                ((Control)Field(form, "_libraryGrid")!).Controls.Cast<Control>().FirstOrDefault(c => c.Tag is int id && id == gameId)))) != null);
-            form!.Invoke(new Action(() => typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(card, [EventArgs.Empty])));
+                ((Control)Get(form, "_libraryGrid")!).Controls.Cast<Control>().FirstOrDefault(c => c.Tag is int id && id == gameId)))) != null);
+            form!.Invoke(new Action(() => Call(card!, "OnClick", EventArgs.Empty)));
             foreach (var button in new[] { "▶ Setup && Play", "Next", "Next: Start Game", "▶ Start Game" })
                 await ClickAsync(form, button);
             return form;
@@ -138,8 +133,8 @@ public sealed class GamePathTests(BackendFixture backend) : IClassFixture<Backen
         {
             // The package installed and the stand-in game started from it, connected to the session's pipe.
             MessageDispatcher? dispatcher = null;
-            await MiddlewareTests.Until(() => (dispatcher = (MessageDispatcher?)Field(form, "_dispatcher"))?.SessionCount == 1);
-            var launcher = (GameLauncher)Field(form, "_gameLauncher")!;
+            await MiddlewareTests.Until(() => (dispatcher = (MessageDispatcher?)Get(form, "_dispatcher"))?.SessionCount == 1);
+            var launcher = (GameLauncher)Get(form, "_gameLauncher")!;
             var executed = new TaskCompletionSource<string>();
             dispatcher!.ExecutionReported += (id, state, _) => executed.TrySetResult(id + ":" + state);
             await dispatcher.BroadcastAsync(EventName.PresetEffect, new() { ["event_id"] = "fx-1", ["effect_id"] = "shake" });
@@ -148,10 +143,10 @@ public sealed class GamePathTests(BackendFixture backend) : IClassFixture<Backen
 
             await ClickAsync(form, "← Back to Games");
             await ClickAsync(form, "Stop Game");
-            await MiddlewareTests.Until(() => Field(form, "_gameLauncher") == null);
+            await MiddlewareTests.Until(() => Get(form, "_gameLauncher") == null);
             await MiddlewareTests.Until(() => launcher.NativeProcessExited);
             // Back in the library, without the workspace, so Setup & Play builds the next one.
-            await MiddlewareTests.Until(() => Field(form, "_gameWorkspace") == null);
+            await MiddlewareTests.Until(() => Get(form, "_gameWorkspace") == null);
         }
         finally
         {
@@ -166,9 +161,9 @@ public sealed class GamePathTests(BackendFixture backend) : IClassFixture<Backen
         var form = await StartFromLibraryAsync(StandinArena, closed);
         try
         {
-            await MiddlewareTests.Until(() => (bool)Field(form, "_workspaceGameReady")!);
+            await MiddlewareTests.Until(() => (bool)Get(form, "_workspaceGameReady")!);
             using var http = new HttpClient();
-            Assert.Contains("/events", await http.GetStringAsync($"http://127.0.0.1:{((LaunchConfig)Field(form, "_activeLaunchCfg")!).WebPort}/"));
+            Assert.Contains("/events", await http.GetStringAsync($"http://127.0.0.1:{((LaunchConfig)Get(form, "_activeLaunchCfg")!).WebPort}/"));
 
             // What the bridge reads, and the pipe and handshake it names.
             using var session = JsonDocument.Parse(File.ReadAllText(Path.Combine(Path.GetTempPath(), "interact_game_session.tmp")));
@@ -194,7 +189,7 @@ public sealed class GamePathTests(BackendFixture backend) : IClassFixture<Backen
         {
             string? code = null;
             await MiddlewareTests.Until(() => (code = (string?)form.Invoke(new Func<string?>(() =>
-                Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Connect to Roblox") is { } dialog ? Tree(dialog).OfType<TextBox>().Single().Text : null))) != null);
+                Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Connect to Roblox") is { } dialog ? All(dialog).OfType<TextBox>().Single().Text : null))) != null);
             var place = JsonSerializer.Serialize(new { code });
             await backend.PostAsync("/api/roblox/place/connect", place);
             // The launcher's poll finds the place connected, closes the code and runs the game.
@@ -223,11 +218,11 @@ public sealed class GamePathTests(BackendFixture backend) : IClassFixture<Backen
             // The notice the package's launch_config.json titles shows its steps and Close button, no longer its waiting text.
             var texts = new List<string>();
             await MiddlewareTests.Until(() => (texts = (List<string>)form.Invoke(new Func<List<string>>(() => form.OwnedForms
-                .Where(f => f.Text == ((LaunchConfig?)Field(form, "_activeLaunchCfg"))?.ConnectTitle)
-                .SelectMany(Tree).Where(c => c.Visible).Select(c => c.Text).ToList()))).Contains("Close window"));
+                .Where(f => f.Text == ((LaunchConfig?)Get(form, "_activeLaunchCfg"))?.ConnectTitle)
+                .SelectMany(All).Where(c => c.Visible).Select(c => c.Text).ToList()))).Contains("Close window"));
             Assert.DoesNotContain("Starting server...", texts);
 
-            var launcher = (GameLauncher)Field(form, "_gameLauncher")!;
+            var launcher = (GameLauncher)Get(form, "_gameLauncher")!;
             await ClickAsync(form, "← Back to Games");
             await ClickAsync(form, "Stop Game");
             await MiddlewareTests.Until(() => launcher.NativeProcessExited);

@@ -8,6 +8,7 @@ using System.Text.Json;
 using System.Windows.Forms;
 using BelbeFen;
 using Xunit;
+using static FenneRen.Tests.Reach;
 
 namespace FenneRen.Tests;
 
@@ -18,15 +19,6 @@ namespace FenneRen.Tests;
 [Collection("Windows")]
 public sealed class GiftToolsFormTests(BackendFixture backend) : IClassFixture<BackendFixture>
 {
-    const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-
-    static object? Get(object target, string name) =>
-        target.GetType().GetField(name, Any)?.GetValue(target) ?? target.GetType().GetProperty(name, Any)!.GetValue(target);
-
-    static void Set(object target, string name, object? value) => target.GetType().GetField(name, Any)!.SetValue(target, value);
-
-    static object? Call(object target, string name, params object?[] args) => target.GetType().GetMethod(name, Any)!.Invoke(target, args);
-
     /// <summary>Runs on the form's thread; a returned task is awaited there too.</summary>
     static async Task<T> OnUi<T>(Control form, Func<object?> job)
     {
@@ -75,7 +67,7 @@ public sealed class GiftToolsFormTests(BackendFixture backend) : IClassFixture<B
             Set(form, "_activePackageRoot", window.Game);
             Set(form, "_activeGameSlug", slug ?? "gift-form-" + Guid.NewGuid().ToString("N"));
             // The gift catalogue is taken as loaded (it would otherwise be fetched from the network).
-            var cache = typeof(LauncherForm).GetField("_giftCatalogCache", Any)!;
+            var cache = typeof(LauncherForm).GetField("_giftCatalogCache", BindingFlags.Instance | BindingFlags.NonPublic)!;
             cache.SetValue(form, Activator.CreateInstance(cache.FieldType));
             form.Show();
             shown.Set();
@@ -101,6 +93,15 @@ public sealed class GiftToolsFormTests(BackendFixture backend) : IClassFixture<B
         ((System.Collections.IEnumerable)Get(document, "Presets")!).Cast<object>().Select(rule => (string)Get(rule, "Id")!).ToList();
 
     [Fact]
+    public void Gift_tools_dialog_opens_with_a_card_for_each_preset_of_the_games_mapping()
+    {
+        using var window = Open(backend.Url);
+        var cards = (string[])window.Form.Invoke(new Func<string[]>(() => ((Form)Get(window.Form, "_giftMapDlg")!).Controls
+            .Find("PresetDeleteButton", true).Select(button => (string)button.Parent!.Parent!.Tag!).ToArray()));
+        Assert.Equal(["rose", "follow"], cards);
+    }
+
+    [Fact]
     public async Task A_saved_preset_is_read_back_from_the_local_override_the_cloud_and_the_game_folder()
     {
         using var window = Open(backend.Url);
@@ -116,7 +117,7 @@ public sealed class GiftToolsFormTests(BackendFixture backend) : IClassFixture<B
 
         Assert.True(saved);
         var local = new object?[] { null, null };
-        Assert.True(await OnUi<bool>(window.Form, () => typeof(LauncherForm).GetMethod("TryReadPersistedGiftMappingDocument", Any)!.Invoke(window.Form, local)));
+        Assert.True(await OnUi<bool>(window.Form, () => Call(window.Form, "TryReadPersistedGiftMappingDocument", local)));
         Assert.Equal(["rose"], PresetIds(local[0]!));
         var slug = await OnUi<string>(window.Form, () => Call(window.Form, "GetActiveGameCloudSlug"));
         var (cloud, cloudError) = await window.Account.GetCloudGiftMappingAsync(slug, window.Hwid);

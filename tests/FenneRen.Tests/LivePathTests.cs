@@ -1,11 +1,11 @@
 using System.IO.Pipes;
 using System.Net.Http;
-using System.Reflection;
 using System.Text.Json;
 using System.Windows.Forms;
 using BelbeFen;
 using FenneRen.Middleware.Protocol;
 using Xunit;
+using static FenneRen.Tests.Reach;
 
 namespace FenneRen.Tests;
 
@@ -18,7 +18,6 @@ namespace FenneRen.Tests;
 public class LivePathTests
 {
     const string Room = "7300000000000000002";
-    const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
 
     [Fact]
     public async Task A_paid_account_connects_and_a_fed_gift_reaches_the_game_by_the_socket_then_by_the_relay()
@@ -169,10 +168,4 @@ public class LivePathTests
     static Task<T> OnUi<T>(Control form, Func<T> work) => Task.Run(() => (T)form.Invoke(work));
 
     static Task CallOnUiAsync(Control form, string name, params object?[] args) => OnUi(form, () => (Task)Call(form, name, args)!).Unwrap();
-
-    static object? Call(object target, string name, object?[] args) => target.GetType().GetMethod(name, Private)!.Invoke(target, args);
-
-    static object? Get(object target, string name) => target.GetType().GetField(name, Private)!.GetValue(target);
-
-    static void Set(object target, string name, object value) => target.GetType().GetField(name, Private)!.SetValue(target, value);
 }

@@ -1,9 +1,9 @@
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 using System.Windows.Forms;
 using BelbeFen;
 using Xunit;
+using static FenneRen.Tests.Reach;
 
 namespace FenneRen.Tests;
 
@@ -71,7 +71,7 @@ public class StartModesTests
     }
 
     private static bool PanelVisible(LauncherForm form, string field) =>
-        ((Control)typeof(LauncherForm).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!).Visible;
+        ((Control)Get(form, field)!).Visible;
 
     [Fact]
     public void No_arguments_opens_the_window_on_the_sign_in_panel_when_the_session_check_fails()
@@ -142,53 +142,5 @@ public class StartModesTests
     {
         try { return File.ReadAllText($"/proc/{process.Id}/environ"); }
         catch (Exception) { return ""; }
-    }
-
-    private static object? Field(object target, string name) =>
-        target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target);
-
-    [Fact]
-    public void Gift_tools_dialog_opens_with_a_card_for_each_preset_of_the_games_mapping()
-    {
-        var game = Path.Combine(Path.GetTempPath(), "gift-tools-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(game);
-        File.WriteAllText(Path.Combine(game, "gift_effects.json"),
-            "{\"effects\":[{\"id\":\"speed_up\",\"label\":\"Speed up\"},{\"id\":\"slow_down\",\"label\":\"Slow down\"}]}");
-        File.WriteAllText(Path.Combine(game, "gift_effect_mapping.json"),
-            "{\"presets\":[{\"id\":\"rose\",\"event_type\":\"gift\",\"event_config\":{\"gift_name\":\"Rose\"},\"effect_id\":\"speed_up\"},"
-            + "{\"id\":\"follow\",\"event_type\":\"follow\",\"effect_id\":\"slow_down\"}]}");
-        LauncherForm? form = null;
-        var shown = new ManualResetEventSlim();
-        var closed = new ManualResetEventSlim();
-        UiJobs.Add(() =>
-        {
-            form = new LauncherForm();
-            typeof(LauncherForm).GetField("_activeLaunchCfg", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, new LaunchConfig { Type = "web", WebFolder = "." });
-            typeof(LauncherForm).GetField("_activePackageRoot", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, game);
-            // The gift catalogue is taken as loaded (it would otherwise be fetched from the network).
-            var cache = typeof(LauncherForm).GetField("_giftCatalogCache", BindingFlags.Instance | BindingFlags.NonPublic)!;
-            cache.SetValue(form, Activator.CreateInstance(cache.FieldType));
-            form.Show();
-            shown.Set();
-            typeof(LauncherForm).GetMethod("ShowGiftMappingDialog", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, [false]);
-            Application.Run(form);
-            closed.Set();
-        });
-        Assert.True(shown.Wait(30000));
-        try
-        {
-            Form? dialog = null;
-            for (var i = 0; i < 300 && dialog == null; i++, Thread.Sleep(100))
-                dialog = (Form?)form!.Invoke(new Func<object?>(() => Field(form, "_giftMapDlg")));
-            Assert.NotNull(dialog);
-            var cards = (string[])form!.Invoke(new Func<string[]>(() => dialog!.Controls.Find("PresetDeleteButton", true)
-                .Select(button => (string)button.Parent!.Parent!.Tag!).ToArray()));
-            Assert.Equal(["rose", "follow"], cards);
-        }
-        finally
-        {
-            Assert.True(CloseWindows(closed), "the window did not close");
-            Directory.Delete(game, true);
-        }
     }
 }
