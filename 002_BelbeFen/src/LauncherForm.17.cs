@@ -345,7 +345,7 @@ namespace BelbeFen
             presetListShell.Controls.Add(simulationHeader);
             simulationHeader.BringToFront();
             state.testEventsButton.Click += state.ToggleSimulationHeader;
-            var deliveryStatus = state.deliveryStatus = new Label { Text = L.T("Pending messages: 0"), AutoSize = true, Location = new Point(12, 61), ForeColor = Color.FromArgb(168, 190, 220) };
+            var deliveryStatus = new Label { Text = L.T("Pending messages: 0"), AutoSize = true, Location = new Point(12, 61), ForeColor = Color.FromArgb(168, 190, 220) };
             state.deliveryStatus = deliveryStatus;
             var openTestButton = new Button { Text = "⚙ " + L.T("Test Settings"), Location = new Point(12, 86), Size = new Size(156, 28), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(32, 64, 83), ForeColor = Color.FromArgb(210, 234, 246), Cursor = Cursors.Hand };
             openTestButton.FlatAppearance.BorderColor = Color.FromArgb(70, 118, 148);
@@ -355,7 +355,7 @@ namespace BelbeFen
             var eventTypeCombo = state.eventTypeCombo = state.CreateComboBox(280); eventTypeCombo.Items.AddRange(AllowedPresetEventChoices);
             var effectCombo = state.effectCombo = state.CreateComboBox(280);
             effectCombo.Items.AddRange(effectChoices.Cast<object>().ToArray());
-            var configFields = state.configFields = new FlowLayoutPanel { Width = 500, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Color.Transparent, Margin = new Padding(0, 0, 0, 6) };
+            var configFields = new FlowLayoutPanel { Width = 500, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Color.Transparent, Margin = new Padding(0, 0, 0, 6) };
             state.configFields = configFields;
             state.presetGiftInput = null;
             state.presetGiftPreview = null;
