@@ -201,6 +201,50 @@ namespace BelbeFen
                 }
             }
 
+            /// <summary>
+            /// A trigger's condition from its fields, for the editor's draft and the trigger picker; null, with
+            /// the error, when a gift trigger has no gift.
+            /// </summary>
+            internal static Dictionary<string, string>? PresetEventConfig(string type, GiftCatalogComboBox? giftInput,
+                NumericUpDown? likeCount, NumericUpDown? allLikeCount, TextBox? chatText, out string error)
+            {
+                error = string.Empty;
+                Dictionary<string, string> eventConfig = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                // Event types without a case here are saved with an empty config.
+                switch (type)
+                {
+                    case "gift":
+                        string giftName = giftInput?.Text.Trim() ?? "";
+                        GiftCatalogItem? selectedGift = giftInput?.FindGiftByText();
+                        // When the text resolves to a catalog gift, that gift's trimmed name is
+                        // stored instead of the typed text.
+                        if (selectedGift is not null && !string.IsNullOrWhiteSpace(selectedGift.Name))
+                            giftName = selectedGift.Name.Trim();
+                        if (string.IsNullOrWhiteSpace(giftName))
+                        {
+                            error = "Choose a TikTok gift for this preset.";
+                            return null;
+                        }
+                        eventConfig["gift_name"] = giftName;
+                        break;
+                    case "likes_by_person":
+                        // The number box value is cast to int, dropping any fraction. A missing
+                        // control stores "1". Invariant culture keeps the digits free of locale
+                        // formatting.
+                        eventConfig["count"] = ((int)(likeCount?.Value ?? 1)).ToString(CultureInfo.InvariantCulture);
+                        break;
+                    case "all_likes":
+                        eventConfig["total"] = ((int)(allLikeCount?.Value ?? 1)).ToString(CultureInfo.InvariantCulture);
+                        break;
+                    case "chat":
+                        // An empty string is stored on purpose; per the field label it matches any
+                        // chat message.
+                        eventConfig["content"] = chatText?.Text.Trim() ?? "";
+                        break;
+                }
+                return eventConfig;
+            }
+
             internal GiftPresetRule? BuildPresetDraft(out string error)
             {
                 error = string.Empty;
@@ -217,39 +261,8 @@ namespace BelbeFen
                 else
                     effectId = "";
 
-                Dictionary<string, string> eventConfig = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                // Event types without a case here are saved with an empty config.
-                switch (choice.Type)
-                {
-                    case "gift":
-                        string giftName = presetGiftInput?.Text.Trim() ?? "";
-                        GiftCatalogItem? selectedGift = presetGiftInput?.FindGiftByText();
-                        // When the text resolves to a catalog gift, that gift's trimmed name is
-                        // stored instead of the typed text.
-                        if (selectedGift is not null && !string.IsNullOrWhiteSpace(selectedGift.Name))
-                            giftName = selectedGift.Name.Trim();
-                        if (string.IsNullOrWhiteSpace(giftName))
-                        {
-                            error = "Choose a TikTok gift for this preset.";
-                            return null;
-                        }
-                        eventConfig["gift_name"] = giftName;
-                        break;
-                    case "likes_by_person":
-                        // The number box value is cast to int, dropping any fraction. A missing
-                        // control stores "1". Invariant culture keeps the digits free of locale
-                        // formatting.
-                        eventConfig["count"] = ((int)(presetLikeCount?.Value ?? 1)).ToString(CultureInfo.InvariantCulture);
-                        break;
-                    case "all_likes":
-                        eventConfig["total"] = ((int)(presetAllLikeCount?.Value ?? 1)).ToString(CultureInfo.InvariantCulture);
-                        break;
-                    case "chat":
-                        // An empty string is stored on purpose; per the field label it matches any
-                        // chat message.
-                        eventConfig["content"] = presetChatText?.Text.Trim() ?? "";
-                        break;
-                }
+                var eventConfig = PresetEventConfig(choice.Type, presetGiftInput, presetLikeCount, presetAllLikeCount, presetChatText, out error);
+                if (eventConfig == null) return null;
 
                 // The other presentation settings (polarity, overlay, image) come from the stored
                 // rule with the selected id, so editing the trigger or effect here keeps them.

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text.Json;
 
 namespace BelbeFen;
@@ -305,27 +304,11 @@ public partial class LauncherForm : Form
         /// </summary>
         public void OnSaveClick(object? sender, EventArgs e)
         {
-            var config = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            switch (selectedType)
+            var config = GiftToolsDialogState.PresetEventConfig(selectedType, giftInput, likeCount, allLikeCount, chatText, out var error);
+            if (config == null)
             {
-                case "gift":
-                    var name = giftInput?.FindGiftByText()?.Name ?? giftInput?.Text ?? "";
-                    if (string.IsNullOrWhiteSpace(name))
-                    {
-                        LauncherDialog.Show(picker, L.T("Choose a TikTok gift for this preset."), L.T("Select Trigger"));
-                        return;
-                    }
-                    config["gift_name"] = name.Trim();
-                    break;
-                case "likes_by_person":
-                    config["count"] = ((int)(likeCount?.Value ?? 1)).ToString(CultureInfo.InvariantCulture);
-                    break;
-                case "all_likes":
-                    config["total"] = ((int)(allLikeCount?.Value ?? 1)).ToString(CultureInfo.InvariantCulture);
-                    break;
-                case "chat":
-                    config["content"] = chatText?.Text.Trim() ?? "";
-                    break;
+                LauncherDialog.Show(picker, L.T(error), L.T("Select Trigger"));
+                return;
             }
             draft.EventType = selectedType;
             draft.EventConfig = config;
