@@ -15,21 +15,21 @@ internal static class UiTypography
     /// The screen's DPI, for the windows that read Control.DeviceDpi: that property came with .NET
     /// Framework 4.7 and Mono's Windows Forms lacks it.
     /// </summary>
-    public static int ScreenDpi
+    public static int ScreenDpi => ScreenDpiOnce.Value;
+
+    /// <summary>Read once: paints ask for it, and nothing here raises a change of it.</summary>
+    private static readonly Lazy<int> ScreenDpiOnce = new(() =>
     {
-        get
+        try
         {
-            try
-            {
-                using var graphics = Graphics.FromHwnd(IntPtr.Zero);
-                return (int)Math.Round(graphics.DpiX);
-            }
-            catch (Exception)
-            {
-                return 96;
-            }
+            using var graphics = Graphics.FromHwnd(IntPtr.Zero);
+            return (int)Math.Round(graphics.DpiX);
         }
-    }
+        catch (Exception)
+        {
+            return 96;
+        }
+    });
 
     private static string[] Candidates(string language) => language switch
     {
