@@ -66,10 +66,6 @@ internal static class WebcastFrames
     internal static string NormaliseHandle(string? handle)
         => (handle ?? "").Trim().TrimStart('@').ToLowerInvariant();
 
-    /// <summary>
-    /// Reads whole messages off a websocket until it closes, fails or is cancelled, and hands each
-    /// on with its type. The task never faults.
-    /// </summary>
     /// <summary>Sends an open socket's close frame, waiting at most 2 s; a socket already gone is left as it is.</summary>
     internal static async Task CloseAsync(ClientWebSocket? socket)
     {
@@ -79,6 +75,10 @@ internal static class WebcastFrames
         catch (Exception ex) when (ex is WebSocketException or OperationCanceledException or ObjectDisposedException or IOException) { }
     }
 
+    /// <summary>
+    /// Reads whole messages off a websocket until it closes, fails or is cancelled, and hands each
+    /// on with its type. The task never faults.
+    /// </summary>
     internal static async Task ReadMessagesAsync(ClientWebSocket socket, Action<WebSocketMessageType, byte[]> onMessage, Action<string, bool>? diagnostic, CancellationToken cancellationToken)
     {
         var buffer = new byte[16384];
