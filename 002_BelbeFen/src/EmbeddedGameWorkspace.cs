@@ -190,8 +190,8 @@ internal sealed class EmbeddedGameWorkspace : Panel
 
     internal void SelectStep(int step)
     {
-        // With three steps, the step is clamped to 0..2.
-        CurrentStep = Math.Clamp(step, 0, _steps.Length - 1);
+        // Steps 0..2 match the three step labels; step 3 shows the live view.
+        CurrentStep = Math.Clamp(step, 0, _steps.Length);
         LiveSelected = CurrentStep == 3;
         SettingsHost.Visible = CurrentStep < 2;
         GuideHost.Visible = false;

@@ -152,7 +152,7 @@ namespace BelbeFen
         private async Task WorkspacePrimaryActionAsync()
         {
             if (_workspaceBusy || !HasGameWorkspace) return;
-            if (_gameWorkspace!.CurrentStep == 2) await StartOrStopWorkspaceGameAsync();
+            if (_gameWorkspace!.CurrentStep >= 2) await StartOrStopWorkspaceGameAsync();
             else await MoveWorkspaceStepAsync(1);
         }
         private async Task MoveWorkspaceStepAsync(int direction)

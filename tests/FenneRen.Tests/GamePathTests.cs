@@ -141,6 +141,10 @@ public sealed class GamePathTests(BackendFixture backend) : IClassFixture<Backen
             Assert.Same(executed.Task, await Task.WhenAny(executed.Task, Task.Delay(10_000)));
             Assert.Equal("fx-1:executed", await executed.Task);
 
+            // Gift tools asked for while the workspace stands show its live view, the monitor.
+            await (Task)form.Invoke(new Func<object?>(() => Call(form, "OpenSelectedGameGiftToolsAsync")))!;
+            Assert.True((bool)form.Invoke(new Func<object?>(() => ((Control)Get(form, "_pnlMonitor")!).Visible))!);
+
             await ClickAsync(form, "← Back to Games");
             await ClickAsync(form, "Stop Game");
             await MiddlewareTests.Until(() => Get(form, "_gameLauncher") == null);
