@@ -195,7 +195,7 @@ namespace BelbeFen
 <div id=""wrap""><div id=""title"" dir=""auto"">" + WebUtility.HtmlEncode(L.T("Live Gifts")) + @"</div><div id=""list""></div></div>
 <script>
   var MAX=40, list=document.getElementById('list');
-  function esc(s){var d=document.createElement('div');d.textContent=String(s==null?'':s);return d.innerHTML;}
+  function esc(s){var d=document.createElement('div');d.textContent=String(s==null?'':s);return d.innerHTML.replace(/""/g,'&quot;').replace(/'/g,'&#39;');}
   function addOne(ev){
     var row=document.createElement('div');row.className='row';
     var name=(ev&&ev.name)||'', count=parseInt(ev&&ev.count,10)||1, icon=(ev&&ev.icon)||'';
