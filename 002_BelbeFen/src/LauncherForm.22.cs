@@ -133,7 +133,8 @@ public partial class LauncherForm : Form
             BorderStyle = BorderStyle.None,
             Font = new Font("Segoe UI", 11),
             Location = new Point(2, 0),
-            Width = 316
+            Width = 316,
+            UseSystemPasswordChar = true
         };
         passwordField.Controls.Add(txtPassword);
 
@@ -184,7 +185,7 @@ public partial class LauncherForm : Form
             if (!txtPassword.UseSystemPasswordChar)
                 graphics.DrawLine(pen, centerX - 8f, centerY + 7f, centerX + 8f, centerY - 7f);
         };
-        card.Controls.Add(btnTogglePassword);
+        passwordField.Controls.Add(btnTogglePassword);
 
         lblConfirm = new Label
         {
@@ -202,7 +203,8 @@ public partial class LauncherForm : Form
             BackColor = Theme.Surface2,
             BorderStyle = BorderStyle.FixedSingle,
             Font = new Font("Segoe UI", 11),
-            Size = new Size(360, 36)
+            Size = new Size(360, 36),
+            UseSystemPasswordChar = true
         };
         card.Controls.Add(txtConfirm);
 
@@ -283,6 +285,7 @@ public partial class LauncherForm : Form
         cmbSource.Items.AddRange([L.T("Please Select"), "Google", "itch.io", "YouTube", "Friend", L.T("Other")]);
         cmbSource.SelectedIndex = 0;
         card.Controls.Add(cmbSource);
+        cmbSource.VisibleChanged += (_, _) => sourceLabel.Visible = currentMode == AuthMode.Register;
 
         lblStatus = new Label
         {
@@ -468,6 +471,8 @@ public partial class LauncherForm : Form
         // The card height is 480 for login, 734 for register and 600 for reset. The version label
         // is re-anchored below from this height.
         card.Size = new Size(500, isLogin ? 480 : isRegister ? 734 : 600);
+        using (var cardPath = Theme.RoundedPath(new RectangleF(0, 0, card.Width, card.Height), 14))
+            card.Region = new Region(cardPath);
         card.Location = new Point(Math.Max(0, (_pnlVerify.Width - card.Width) / 2), Math.Max(0, (_pnlVerify.Height - card.Height) / 2));
         lblTitle.Text = isLogin ? L.T("Welcome Back") : isRegister ? L.T("Create Account") : L.T("Reset Password");
         lblHint.Text = isLogin ? L.T("Sign in to your account and continue your journey")
