@@ -61,10 +61,10 @@ namespace BelbeFen
                         data.Token, data.WsBase, data.UniqueId);
                 },
                 (eventType, detail) => TrackLauncherFunnel(eventType, detail));
-            // Bumping the shared attempt counter marks every callback captured by an earlier
-            // monitor as stale. ResetTransport and the socket path bump it as well, so only the
-            // newest attempt's events are ever processed.
-            int attemptVersion = Interlocked.Increment(ref _transportAttemptVersion);
+            // The shared attempt counter is bumped only once this monitor is installed, which
+            // marks every callback captured by an earlier monitor as stale. ResetTransport and the
+            // socket path bump it as well, so only the installed transport's events are processed.
+            int attemptVersion = -1;
             monitor.OnEvent = ev =>
             {
                 // Scope check happens inside the marshaled to-do
@@ -111,6 +111,7 @@ namespace BelbeFen
             // A run superseded while ConnectAsync was awaited must not install its monitor over
             // the current room's transport.
             if (!IsCurrentRoom(runVersion, cancellationToken)) return;
+            attemptVersion = Interlocked.Increment(ref _transportAttemptVersion);
             _transport = monitor;
             Logger.Debug("Link established: " + cfg.TikTokUniqueId);
             TrackLauncherFunnel("relay_connected");
@@ -126,9 +127,9 @@ namespace BelbeFen
                 return;
             }
             var handle = cfg.TikTokUniqueId;
-            // The counter is bumped before the room id is parsed, so callbacks from earlier
-            // monitors are discarded even when this attempt then returns without connecting.
-            int attemptVersion = Interlocked.Increment(ref _transportAttemptVersion);
+            // The counter is bumped only after a successful connect, so a retained transport keeps
+            // delivering when this attempt returns without connecting.
+            int attemptVersion = -1;
             long roomId;
             // The room must parse as a positive 64-bit id; anything else keeps the current
             // transport.
@@ -177,6 +178,7 @@ namespace BelbeFen
             // The same staleness check as the relay path, so a superseded run never replaces
             // _transport.
             if (!IsCurrentRoom(runVersion, cancellationToken)) return;
+            attemptVersion = Interlocked.Increment(ref _transportAttemptVersion);
             _transport = monitor;
             Logger.Debug("Webcast connection established: " + cfg.TikTokUniqueId);
             TrackLauncherFunnel("ws_connected");
