@@ -273,13 +273,13 @@ namespace BelbeFen
                 byEventKey[rule.EventKey] = rule;
 
             // A default rule is written back under its own event key when no current rule uses its
-            // effect. Each reinstated effect is marked as used, so it is added at most once.
+            // effect and no rule holds that key. Each reinstated effect is marked as used, so it is
+            // added at most once.
             var usedEffectIds = byEventKey.Values.Select(r => r.EffectId).ToHashSet(StringComparer.OrdinalIgnoreCase);
             foreach (var rule in defaultPresets)
             {
-                if (usedEffectIds.Contains(rule.EffectId))
+                if (usedEffectIds.Contains(rule.EffectId) || !byEventKey.TryAdd(rule.EventKey, rule))
                     continue;
-                byEventKey[rule.EventKey] = rule;
                 usedEffectIds.Add(rule.EffectId);
             }
 

@@ -128,6 +128,23 @@ public sealed class GiftToolsFormTests(BackendFixture backend) : IClassFixture<B
     }
 
     [Fact]
+    public async Task A_saved_preset_that_gives_a_default_event_another_effect_keeps_it_when_applied_to_the_game()
+    {
+        using var window = Open("http://127.0.0.1:9", dialog: false);
+        var version = GiftMappingSchemaCompatibility.SupportedSchemaVersion;
+        // Not customized: its rules override the game's default rules by event key.
+        var saved = JsonSerializer.Serialize(new { schema_version = version, schema_id = "gift_mapping_document_v" + version, presets_customized = false,
+            presets = new[] { new { id = "rose", event_type = "gift", event_config = new { gift_name = "Rose" }, effect_id = "slow_down" } } });
+        await OnUi<object?>(window.Form, () =>
+        {
+            Call(window.Form, "SavePersistedGiftMapping", saved);
+            return Call(window.Form, "ApplyPersistedGiftMappingOverride");
+        });
+        var presets = JsonDocument.Parse(File.ReadAllText(Path.Combine(window.Game, "gift_effect_mapping.json"))).RootElement.GetProperty("presets");
+        Assert.Equal("slow_down", presets.EnumerateArray().Single(p => p.GetProperty("id").GetString() == "rose").GetProperty("effect_id").GetString());
+    }
+
+    [Fact]
     public async Task A_cloud_mapping_whose_checksum_does_not_match_is_ignored_and_a_matching_one_applied()
     {
         // A cloud that answers the mapping GET with the checksum it is given.
