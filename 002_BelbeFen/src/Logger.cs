@@ -324,12 +324,12 @@ internal static class Logger
 
     private static async Task FlushRemoteAsync()
     {
+        var batch = new List<RemoteLogItem>();
         try
         {
             var apiBaseUrl = RemoteApiBaseUrl;
             if (apiBaseUrl == null) return;
 
-            var batch = new List<RemoteLogItem>();
             while (batch.Count < 50 && RemoteQueue.TryDequeue(out var item))
             {
                 batch.Add(item);
@@ -373,7 +373,7 @@ internal static class Logger
         catch
         {
             DiagnosticContext.ResetTransport();
-            MarkRemoteFailure([]);
+            MarkRemoteFailure(batch);
         }
     }
 
