@@ -160,16 +160,13 @@ internal static class OfficialEffectArtwork
             // Case-insensitive names let "Effects" or "ID" in the catalog match the lookups below.
             JsonNode? root = JsonNode.Parse(catalog, new JsonNodeOptions { PropertyNameCaseInsensitive = true });
             // Returns the original text when the root is null or not an object, or when "effects"
-            // is missing or is not an array. Indexing a non-object root by name throws
-            // InvalidOperationException, which the JsonException handler below does not catch.
-            if (root?["effects"] is not JsonArray effects) return catalog;
+            // is missing or is not an array.
+            if (root is not JsonObject rootObject || rootObject["effects"] is not JsonArray effects) return catalog;
             foreach (JsonNode? effect in effects)
             {
-                // GetValue<string> throws InvalidOperationException when "id" is a number or
-                // another non-string value. That exception also escapes the JsonException handler,
-                // so one malformed id aborts the whole call instead of skipping that effect. Null
+                // Effects whose "id" is a number or another non-string value are skipped. Null
                 // effects and effects without an id are skipped.
-                string? id = effect?["id"]?.GetValue<string>();
+                string? id = effect?["id"] is JsonValue idValue && idValue.TryGetValue(out string? idText) ? idText : null;
                 // Any existing "overlay_image" is overwritten, not merged. For example, slug
                 // "tk-disco" with id "disco_spotlight" becomes a link ending in
                 // "/effect-art/20261111-v1/tk-disco/disco_spotlight.gif".
