@@ -11,7 +11,7 @@ internal static class OverlayGroupDefaults
     private const string Gold = "#FFD35C";
 
     private static Definition Group(string key, string title, string color, Func<GiftOverlayItem, bool> includes)
-        => new(key, title, "#FFFFFF", includes);
+        => new(key, title, color, includes);
 
     /// <summary>
     /// Splits items by polarity, so an item whose Polarity is anything other than "negative", null
