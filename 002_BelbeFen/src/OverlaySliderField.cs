@@ -19,7 +19,7 @@ namespace BelbeFen {
 			Layout+=(_,_)=>{ number.SetBounds(Math.Max(0,Width-76),31,72,27);Slider.SetBounds(0,28,Math.Max(0,Width-84),34);};
 			// The equality check stops the two ValueChanged handlers from bouncing the value back
 			// and forth.
-			Slider.ValueChanged+=(_,_)=>{ if(number.Value!=Slider.Value) number.Value=Slider.Value; };
+			Slider.ValueChanged+=(_,_)=>{ if((int)number.Value!=Slider.Value) number.Value=Slider.Value; };
 			number.ValueChanged+=(_,_)=>SyncFromNumber();
 			number.EnabledChanged+=(_,_)=>Slider.Enabled=number.Enabled;
 			// Polls every 250 ms while visible, so changes to the number box's range or enabled
