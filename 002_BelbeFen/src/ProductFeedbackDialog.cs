@@ -418,7 +418,7 @@ internal sealed class ProductFeedbackDialog : Form
                 cancel = new CancellationTokenSource();
             }
             BarColor("info"); close.Text = L.T("Stop upload");
-            busy = true; send.Enabled = inbox.Enabled = close.Enabled = message.Enabled = pick.Enabled = false;
+            busy = true; send.Enabled = inbox.Enabled = message.Enabled = pick.Enabled = false;
             foreach (var row in files) row.Remove.Enabled = false;
             AttachmentRow? active = null;
             try
