@@ -41,7 +41,7 @@ internal sealed class TutorialContentClient
         _language = language;
         _http = http ?? Http;
         var baseUri = new Uri(apiBase.TrimEnd('/') + "/");
-        _endpoint = new Uri(baseUri, "/api/launcher/tutorial?language=" + Uri.EscapeDataString(language));
+        _endpoint = new Uri(baseUri, "api/launcher/tutorial?language=" + Uri.EscapeDataString(language));
         // The cache folder is keyed by a hex SHA-256 of scheme, host and port only, so two servers
         // never share a cached file while paths under one server do.
         var origin = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(baseUri.GetLeftPart(UriPartial.Authority))));
