@@ -33,14 +33,14 @@ internal static class AvatarPrinterArtwork
         try
         {
             var root = JsonNode.Parse(catalog);
-            if (root?["effects"] is not JsonArray effects) return catalog;
+            if (root is not JsonObject rootObject || rootObject["effects"] is not JsonArray effects) return catalog;
             foreach (var node in effects)
             {
                 if (node is not JsonObject effect) continue;
                 // GetValue<string> throws InvalidOperationException, not JsonException, if the
                 // value is not a string.
                 if (!string.IsNullOrWhiteSpace(effect["overlay_image"]?.GetValue<string>())) continue;
-                var image = effect["id"]?.GetValue<string>() switch
+                var image = (effect["id"] is JsonValue idValue && idValue.TryGetValue(out string? id) ? id : null) switch
                 {
                     "print_small" or "print_comment" or "print_follow" => Small.Value,
                     "print_large_one" or "print_large_two" or "print_large_three" => Large.Value,

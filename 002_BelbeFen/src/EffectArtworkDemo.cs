@@ -26,7 +26,7 @@ internal static class EffectArtworkDemo
         try
         {
             var root = JsonNode.Parse(catalog);
-            if (root?["effects"] is not JsonArray effects) return catalog;
+            if (root is not JsonObject rootObject || rootObject["effects"] is not JsonArray effects) return catalog;
             foreach (var node in effects)
             {
                 if (node is JsonObject effect && string.IsNullOrWhiteSpace(effect["overlay_image"]?.GetValue<string>()))
