@@ -1,32 +1,57 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Diagnostics.CodeAnalysis;
-using System.Runtime.CompilerServices;
-using System.Runtime.Versioning;
-using NAudio.Wave;
-using NAudio.Wave.SampleProviders;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.PixelFormats;
+using System.Reflection;
+using System.Windows.Forms;
 
 namespace BelbeFen;
 
-/// <summary>
-/// Audio request posted by the game, serialised as JSON.
-/// </summary>
-public sealed class GameLauncherAudioRequest
+internal static class Program
 {
-    /// <summary>
-    /// Both "action" and "audio_action" are read; NormalizedAction prefers the latter.
-    /// </summary>
-    [JsonPropertyName("action")] public string Action { get; set; } = "";
-    [JsonPropertyName("audio_action")] public string AudioAction { get; set; } = "";
-    /// <summary>Name of the audio slot to act on.</summary>
-    [JsonPropertyName("slot")] public string Slot { get; set; } = "";
-    /// <summary>Loop this slot.</summary>
-    [JsonPropertyName("loop")] public bool Loop { get; set; } = false;
-    /// <summary>The trimmed audio action when present, otherwise the trimmed action.</summary>
-    [JsonIgnore]
-    public string NormalizedAction => string.IsNullOrWhiteSpace(AudioAction) ? Action.Trim() : AudioAction.Trim();
+    [STAThread]
+    private static void Main(string[] args)
+    {
+        // The verify switch exits before reset, update, environment and single-instance handling,
+        // so it never takes the instance lock or opens a window. The exit code is 0 only when the
+        // loaded assembly's full name matches the referenced one.
+        if (args.Length == 1 && args[0] == "--verify-middleware")
+        {
+            var referenced = typeof(Program).Assembly.GetReferencedAssemblies()
+                .Single(a => a.Name == "FenneRen.Middleware");
+            Environment.ExitCode = Assembly.Load(referenced).GetName().FullName == referenced.FullName ? 0 : 1;
+            return;
+        }
+        // Reset and updater modes return before the environment check and the single-instance
+        // lock.
+        if (LauncherReset.TryRun(args)) return;
+        if (LauncherUpdaterHost.TryRunFromArgs(args)) return;
+
+        try
+        {
+            if (NativeMethods.CheckEnvironment() != 0)
+            {
+                Thread.Sleep(1500);
+                return;
+            }
+        }
+        catch
+        {
+        }
+
+        // A pending reset is resumed instead of starting the launcher UI.
+        if (LauncherReset.IsPending) { LauncherReset.ResumePending(); return; }
+
+        LauncherUpdaterHost.CleanupOldHosts();
+        using var singleInstance = LauncherSingleInstance.TryAcquire(args);
+        // Only the first instance runs the UI; later starts signal it and exit.
+        if (!singleInstance.IsPrimary)
+        {
+            Logger.Info("[Lifecycle] Second launcher instance detected; activating existing instance.");
+            singleInstance.SignalExistingInstance();
+            return;
+        }
+
+        ApplicationConfiguration.Initialize();
+        UiTypography.ApplyDefaults();
+        var form = new LauncherForm();
+        singleInstance.RegisterMainWindow(form);
+        Application.Run(form);
+    }
 }
