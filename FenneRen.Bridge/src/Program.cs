@@ -171,8 +171,7 @@ internal sealed class BridgeService : IDisposable
         // Legacy format: bare secret string (64 chars)
         if (content.Length == 64)
         {
-            var legacyPipe = $"fenneren_{_gameId}";
-            return (legacyPipe, content, content);
+            return ($"fenneren_{_gameId}", content, content);
         }
 
         throw new InvalidOperationException("Unrecognised session file format.");
@@ -184,7 +183,7 @@ internal sealed class BridgeService : IDisposable
             ? val.GetString()
             : null;
     }
-    private static bool TryGetBool(JsonElement el) =>
+    private static bool IsTrue(JsonElement el) =>
         el.ValueKind == JsonValueKind.True ||
         (el.ValueKind is JsonValueKind.False) is false &&
         el.ValueKind == JsonValueKind.String && bool.TryParse(el.GetString(), out var parsed) && parsed;
@@ -207,8 +206,7 @@ internal sealed class BridgeService : IDisposable
                 Console.WriteLine("[Bridge] Pipe connected. Sending handshake…");
 
                 // ── Handshake ────────────────────────────────────────────────
-                var handshakeObj = new { type = "handshake", game_id = _gameId, secret, version = "1.1", connection_kind = "Bridge" };
-                var handshakeJson = JsonSerializer.Serialize(handshakeObj);
+                var handshakeJson = JsonSerializer.Serialize(new { type = "handshake", game_id = _gameId, secret, version = "1.1", connection_kind = "Bridge" });
                 await WriteFrameAsync(pipe, handshakeJson, ct).ConfigureAwait(false);
 
                 // Read one response frame for the handshake ack
@@ -222,7 +220,7 @@ internal sealed class BridgeService : IDisposable
 
                 using var ackDoc = JsonDocument.Parse(ackJson);
                 if (!ackDoc.RootElement.TryGetProperty("success", out var successEl)
-                    || !TryGetBool(successEl))
+                    || !IsTrue(successEl))
                 {
                     var ackMsg = ackDoc.RootElement.TryGetProperty("message", out var msgEl)
                         && msgEl.ValueKind == JsonValueKind.String
