@@ -37,11 +37,11 @@ internal sealed class FeedbackHelpDialog : Form
         Controls.Add(close);
         void Line(string key, bool heading = false, bool gold = false)
         {
-            var l = new Label { Text = L.T(key), AutoSize = true, Dock = DockStyle.Top, Margin = new(0, 0, 0, heading ? 18 : 16), ForeColor = gold ? Color.FromArgb(255, 215, 107) : (heading ? Color.White : Color.LightSteelBlue) };
-            if (heading) l.Font = new(Font.FontFamily, 14F, FontStyle.Bold);
+            var label = new Label { Text = L.T(key), AutoSize = true, Dock = DockStyle.Top, Margin = new(0, 0, 0, heading ? 18 : 16), ForeColor = gold ? Color.FromArgb(255, 215, 107) : (heading ? Color.White : Color.LightSteelBlue) };
+            if (heading) label.Font = new(Font.FontFamily, 14F, FontStyle.Bold);
             body.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             // Each label takes the next row index, so lines appear in the order Line is called.
-            body.Controls.Add(l, 0, body.Controls.Count);
+            body.Controls.Add(label, 0, body.Controls.Count);
         }
         void SizeLines()
         {

@@ -436,14 +436,14 @@ namespace BelbeFen
             }
             catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 4551)
             {
-                var info = Path.GetFileName(exe);
+                var executableName = Path.GetFileName(exe);
                 Logger.Problem(
                     "native_launch_blocked_by_policy",
                     "[AutoLaunch] Windows application control blocked the game.",
                     ex,
-                    new { gameId = _gameId, executable = info, type = _cfg.Type },
+                    new { gameId = _gameId, executable = executableName, type = _cfg.Type },
                     notifyOperator: false);
-                StartupPolicyMessage = info + " (Windows 4551): " + new System.ComponentModel.Win32Exception(4551).Message;
+                StartupPolicyMessage = executableName + " (Windows 4551): " + new System.ComponentModel.Win32Exception(4551).Message;
                 _log($"[ERROR] {StartupPolicyMessage}");
                 return false;
             }

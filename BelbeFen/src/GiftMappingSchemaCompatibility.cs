@@ -86,7 +86,7 @@ public static class GiftMappingSchemaCompatibility
             return node.GetValueKind() switch
             {
                 JsonValueKind.Number when node.AsValue().TryGetValue(out int number) => number,
-                JsonValueKind.String when int.TryParse(node.GetValue<string>(), out int text) => text,
+                JsonValueKind.String when int.TryParse(node.GetValue<string>(), out int parsed) => parsed,
                 _ => fallback
             };
         }

@@ -72,8 +72,8 @@ sealed class GiftSelectionListView : ListView
                 && EffectGifPreview.IsOfficialGif(effectGift.EffectImageUrl) && !_art.ContainsKey(effectGift.EffectImageUrl)
                 && !_failed.Contains(effectGift.EffectImageUrl) && _pending.Count < 4 && _pending.Add(effectGift.EffectImageUrl))
                 _ = LoadAsync(effectGift.EffectImageUrl);
-            if (e.ColumnIndex == 1 && e.Item.Tag is string id2 && _catalog.TryGetValue(id2, out GiftOverlayItem? gift2)
-                && _art.TryGetValue(gift2.EffectImageUrl, out var art))
+            if (e.ColumnIndex == 1 && e.Item.Tag is string previewId && _catalog.TryGetValue(previewId, out GiftOverlayItem? previewGift)
+                && _art.TryGetValue(previewGift.EffectImageUrl, out var art))
             {
                 // Previews fit a square of at most 56 pixels and keep their aspect ratio, e.g.
                 // 112x56 becomes 56x28.

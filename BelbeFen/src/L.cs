@@ -86,9 +86,9 @@ internal static class L {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         // Writing to a side file and then moving it over the target means a crash mid-write leaves
         // the previous preference intact.
-        var tmp = path + ".tmp";
-        File.WriteAllText(tmp,JsonSerializer.Serialize(choice));
-        File.Move(tmp,path,true);
+        var tempPath = path + ".tmp";
+        File.WriteAllText(tempPath,JsonSerializer.Serialize(choice));
+        File.Move(tempPath,path,true);
         // Only Preference changes here; Language stays as resolved at startup, which is why the
         // picker says the change applies next time.
         Preference = choice;
@@ -123,7 +123,7 @@ internal static class L {
 }
 internal static class LanguagePicker {
     internal static Button CreateButton(Action<string>? onSelected = null) {
-        var b = new Button {
+        var button = new Button {
             Text = "🌐 " + L.T("Language"),
             Size = new Size(180, 32),
             FlatStyle = FlatStyle.Flat,
@@ -134,10 +134,10 @@ internal static class LanguagePicker {
             AccessibleName = L.T("Language")
         };
         var menu = new ContextMenuStrip { ShowImageMargin = false, MaximumSize = new Size(340, 640) };
-        b.ContextMenuStrip = menu;
+        button.ContextMenuStrip = menu;
         // The menu is not owned by the button's control tree, so it is disposed together with the
         // button to avoid leaking it.
-        b.Disposed += (_,_) => menu.Dispose();
+        button.Disposed += (_,_) => menu.Dispose();
         foreach(var (code, name) in L.Languages) {
             var item = new ToolStripMenuItem(name) { Tag = code };
             item.Click += (_, _) =>
@@ -147,10 +147,10 @@ internal static class LanguagePicker {
                 if(onSelected != null) { onSelected(code); return; }
                 try {
                     L.SavePreference(code);
-                    MessageBox.Show(b.FindForm(), L.T("Language saved. Applies next time you open Launcher."),
+                    MessageBox.Show(button.FindForm(), L.T("Language saved. Applies next time you open Launcher."),
                         L.T("Language"), MessageBoxButtons.OK, MessageBoxIcon.Information);
                 } catch(Exception ex) when(ex is IOException or UnauthorizedAccessException) {
-                    MessageBox.Show(b.FindForm(), L.T("Could not save language. Please try again."),
+                    MessageBox.Show(button.FindForm(), L.T("Could not save language. Please try again."),
                         L.T("Language"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
             };
@@ -162,7 +162,7 @@ internal static class LanguagePicker {
             foreach(ToolStripMenuItem item in menu.Items)
                 item.Checked = (string?)item.Tag == L.Preference;
         };
-        b.Click += (_, _) => menu.Show(b, new Point(0, b.Height));
-        return b;
+        button.Click += (_, _) => menu.Show(button, new Point(0, button.Height));
+        return button;
     }
 }

@@ -68,10 +68,10 @@ internal static class Logger
     internal static string ExportFeedbackDiagnostics()
     {
         var account = CurrentAccountKey();
-        var b = new System.Text.StringBuilder("DrameVik diagnostic log (UTC)\n");
-        b.AppendLine("Hardware and Windows (collected for this feedback):");
-        b.AppendLine(FeedbackHardwareInfo.Collect());
-        b.AppendLine();
+        var report = new System.Text.StringBuilder("DrameVik diagnostic log (UTC)\n");
+        report.AppendLine("Hardware and Windows (collected for this feedback):");
+        report.AppendLine(FeedbackHardwareInfo.Collect());
+        report.AppendLine();
         foreach (var item in FeedbackRecent.ToArray().Where(x => x.AccountKey == account))
         {
             var line = item.Entry;
@@ -80,11 +80,11 @@ internal static class Logger
             // excluded from the exported report.
             if (PrivateLivePrefixes.Any(p => message.StartsWith(p, StringComparison.Ordinal))
                 || System.Text.RegularExpressions.Regex.IsMatch(message, @"(?i)password|secret|token|authorization|cookie|launchdata|connection.code|connect.code")) continue;
-            b.Append(line.Ts).Append(' ').Append(line.Level).Append(" game=").Append(line.GameId).Append(' ')
+            report.Append(line.Ts).Append(' ').Append(line.Level).Append(" game=").Append(line.GameId).Append(' ')
                 .AppendLine(DiagnosticContext.Sanitize(message));
         }
         var path = Path.Combine(LauncherDataPaths.TemporaryRoot, "dramevik-diagnostics-" + Guid.NewGuid().ToString("N") + ".txt");
-        File.WriteAllText(path, b.ToString(), System.Text.Encoding.UTF8);
+        File.WriteAllText(path, report.ToString(), System.Text.Encoding.UTF8);
         return path;
     }
 
@@ -219,16 +219,16 @@ internal static class Logger
                     // flushed. Keys with no repeats are removed without sending anything, because
                     // their first entry was already queued.
                     if (!force && DateTime.UtcNow - kv.Value.At < TimeSpan.FromMinutes(1)) continue;
-                    var s = kv.Value;
-                    if (s.Pending > 0)
+                    var state = kv.Value;
+                    if (state.Pending > 0)
                     {
                         // The data is round-tripped through JSON to get a mutable dictionary, so
                         // the summary fields can be added without changing the original entry.
-                        var data = JsonSerializer.Deserialize<Dictionary<string, object?>>(JsonSerializer.Serialize(s.First.Data));
+                        var data = JsonSerializer.Deserialize<Dictionary<string, object?>>(JsonSerializer.Serialize(state.First.Data));
                         data!["event_id"] = Guid.NewGuid().ToString("N");
-                        data["repeat_count"] = s.Pending;
-                        data["first_seen_at"] = s.First.Ts;
-                        flushed.Add(new RemoteLogItem(s.First with { Ts = DateTime.UtcNow.ToString("o"), Data = data }, 0, s.AccountKey));
+                        data["repeat_count"] = state.Pending;
+                        data["first_seen_at"] = state.First.Ts;
+                        flushed.Add(new RemoteLogItem(state.First with { Ts = DateTime.UtcNow.ToString("o"), Data = data }, 0, state.AccountKey));
                     }
                     Repeats.Remove(kv.Key);
                 }
@@ -250,20 +250,20 @@ internal static class Logger
                 && details.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.True)
                 return;
             if (level >= LogLevel.Warn) {
-                var d = root.TryGetProperty("details", out var detail) ? detail.GetRawText() : "";
+                var repeatDetails = root.TryGetProperty("details", out var detail) ? detail.GetRawText() : "";
                 if (entry.Msg == "[Launcher] Network request diagnostic" && detail.ValueKind == JsonValueKind.Object)
-                    d = JsonSerializer.Serialize(new[] { "host", "port", "method", "path", "error_category", "http_status", "episode_id" }.Select(name => detail.TryGetProperty(name, out var value) ? value.ToString() : "").ToArray());
+                    repeatDetails = JsonSerializer.Serialize(new[] { "host", "port", "method", "path", "error_category", "http_status", "episode_id" }.Select(name => detail.TryGetProperty(name, out var value) ? value.ToString() : "").ToArray());
                 // The repeat key includes the account, game, level, message and details. For
                 // network diagnostics only the selected fields are kept, so that varying fields do
                 // not split what would otherwise count as one repeated warning.
-                var key = $"{accountKey}|{entry.GameId}|{entry.Level}|{entry.Msg}|{d}";
+                var key = $"{accountKey}|{entry.GameId}|{entry.Level}|{entry.Msg}|{repeatDetails}";
                 lock (RepeatGate) {
                     // After the first occurrence, later identical warnings only increase Pending
                     // and are not uploaded; FlushRepeats later sends one summary entry carrying
                     // repeat_count. Once 500 keys are tracked, new keys are not tracked and always
                     // upload.
-                    if (Repeats.TryGetValue(key, out var s)) {
-                        Repeats[key] = s with { Pending = s.Pending + 1 };
+                    if (Repeats.TryGetValue(key, out var state)) {
+                        Repeats[key] = state with { Pending = state.Pending + 1 };
                         return;
                     }
                     if (Repeats.Count < 500) Repeats[key] = new RepeatState(entry, DateTime.UtcNow, 0, accountKey);
@@ -411,13 +411,13 @@ internal static class Logger
         // WARN and ERROR items are always requeued, however many attempts they have had. Other
         // items are dropped once their next attempt count would reach MaxRemoteLogAttempts, so an
         // item with 3 prior attempts is discarded. The attempt count is clamped at 100.
-        var temporary = batch.Where(item => item.Entry.Level is "WARN" or "ERROR" || item.Attempts + 1 < MaxRemoteLogAttempts)
+        var retried = batch.Where(item => item.Entry.Level is "WARN" or "ERROR" || item.Attempts + 1 < MaxRemoteLogAttempts)
             .Select(item => item with { Attempts = Math.Min(item.Attempts + 1, 100) }).ToArray();
         // Room for the retried items is made first, so the trim keeps already queued entries
         // before the retries are appended in their original order; the second trim covers items
         // enqueued concurrently.
-        TrimRemoteQueue(Math.Max(0, 500 - temporary.Length));
-        foreach (var item in temporary)
+        TrimRemoteQueue(Math.Max(0, 500 - retried.Length));
+        foreach (var item in retried)
         {
             RemoteQueue.Enqueue(item);
         }
@@ -427,12 +427,12 @@ internal static class Logger
     private static void TrimRemoteQueue(int maxCount)
     {
         if (RemoteQueue.Count <= maxCount) return;
-        var temp = new List<RemoteLogItem>();
-        while (RemoteQueue.TryDequeue(out var x)) temp.Add(x);
+        var drained = new List<RemoteLogItem>();
+        while (RemoteQueue.TryDequeue(out var x)) drained.Add(x);
         // The sort is stable, so WARN and ERROR items are kept ahead of others when the queue is
         // cut, and within each group queue order decides. Survivors are then re-sorted by
         // timestamp string; ISO "o" strings in UTC sort chronologically.
-        foreach (var item in temp.OrderByDescending(x => x.Entry.Level is "ERROR" or "WARN").Take(maxCount).OrderBy(x => x.Entry.Ts).ToArray())
+        foreach (var item in drained.OrderByDescending(x => x.Entry.Level is "ERROR" or "WARN").Take(maxCount).OrderBy(x => x.Entry.Ts).ToArray())
             RemoteQueue.Enqueue(item);
     }
 

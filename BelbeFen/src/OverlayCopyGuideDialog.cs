@@ -26,22 +26,22 @@ internal sealed class OverlayCopyGuideDialog : Form
 
         var header = new Label { Text = L.T("Add source") + " · TikTok LIVE Studio", Dock = DockStyle.Top, Height = 56, TextAlign = ContentAlignment.MiddleCenter, Font = new Font(Font.FontFamily, 14, FontStyle.Bold) };
         var caption = new Label { Text = L.T("Animated illustration"), Dock = DockStyle.Top, Height = 34, TextAlign = ContentAlignment.MiddleCenter };
-        var path = new TableLayoutPanel { Dock = DockStyle.Top, Height = 65, ColumnCount = 4, Padding = new Padding(12) };
+        var stepBar = new TableLayoutPanel { Dock = DockStyle.Top, Height = 65, ColumnCount = 4, Padding = new Padding(12) };
         string[] labels = new[] { L.T("Add source"), L.T("Choose Link"), L.T("Paste copied URL"), L.T("Add and position") };
         // Step labels are numbered from 1 for display, while _step counts from 0.
         _steps = labels.Select((text,i)=>new Label{Text=$"{i+1}. {text}", Dock=DockStyle.Fill, TextAlign=ContentAlignment.MiddleCenter, Margin=new Padding(4)}).ToArray();
         // Four 25% columns share the width evenly. This matches the four labels and the % 4 cycle,
         // so all three must change together.
-        foreach(var step in _steps) { path.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,25)); path.Controls.Add(step); }
+        foreach(var step in _steps) { stepBar.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,25)); stepBar.Controls.Add(step); }
         _screen = new Label { Dock=DockStyle.Fill, Margin=new Padding(24), TextAlign=ContentAlignment.MiddleCenter, Font=new Font(Font.FontFamily, 18, FontStyle.Bold), BackColor=Color.FromArgb(25, 27, 38) };
         var footer = new FlowLayoutPanel { Name = "GuideFooter", Dock = DockStyle.Bottom, Height = 52, FlowDirection = FlowDirection.RightToLeft, Padding=new Padding(8) };
         var close = new Button { Text=L.T("Close"), Width=110, Height=32, DialogResult=DialogResult.OK }; var replay = new Button { Text=L.T("Replay Guide"), Width=110, Height=32 };
         // Stopping and then restarting the timer gives step 0 a full interval before it advances.
         replay.Click += (_,_) => { _step=0; RenderStep(); _timer.Stop(); _timer.Start(); };
-        // Dock order: controls added later are docked first. So header, caption and path stack
+        // Dock order: controls added later are docked first. So header, caption and stepBar stack
         // top-down in that order, the footer takes the bottom, and the Fill screen gets what
         // remains. Reordering these calls rearranges the layout.
-        footer.Controls.AddRange(new Control[] {close, replay}); Controls.Add(_screen); Controls.Add(footer); Controls.Add(path); Controls.Add(caption); Controls.Add(header); AcceptButton=close; CancelButton=close;
+        footer.Controls.AddRange(new Control[] {close, replay}); Controls.Add(_screen); Controls.Add(footer); Controls.Add(stepBar); Controls.Add(caption); Controls.Add(header); AcceptButton=close; CancelButton=close;
         // Wraps from step 3 back to 0, so the guide loops until the dialog is hidden.
         _timer.Tick += (_,_) => { _step=(_step+1)%4; RenderStep(); };
         // The animation runs only while the dialog is visible. Each show restarts the current

@@ -22,15 +22,15 @@ namespace BelbeFen
                 .GroupBy(g => g.Name.Trim(), StringComparer.OrdinalIgnoreCase)
                 .Select(g =>
                 {
-                    var first = g
+                    var cheapest = g
                         .OrderBy(x => x.Coins <= 0 ? int.MaxValue : x.Coins)
                         .First();
 
-                    first.Name = first.Name.Trim();
-                    if (string.IsNullOrWhiteSpace(first.Image))
-                        first.Image = first.SrcUrl;
+                    cheapest.Name = cheapest.Name.Trim();
+                    if (string.IsNullOrWhiteSpace(cheapest.Image))
+                        cheapest.Image = cheapest.SrcUrl;
 
-                    return first;
+                    return cheapest;
                 })
                 .OrderBy(g => g.Coins <= 0 ? int.MaxValue : g.Coins)
                 .ThenBy(g => g.Name)

@@ -139,9 +139,9 @@ internal sealed class ProductFeedbackDialog : Form
             Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, Margin = Padding.Empty
         };
         for (var i = 0; i < 3; i++) actions.ColumnStyles.Add(new(SizeType.Percent, 33.333F));
-        Button Action(string t, int w)
+        Button Action(string text, int w)
         {
-            var button = new Button { Text = t, Dock = DockStyle.Fill, FlatStyle = FlatStyle.Flat };
+            var button = new Button { Text = text, Dock = DockStyle.Fill, FlatStyle = FlatStyle.Flat };
             actions.Controls.Add(button); return button;
         }
         var send = Action(L.T("Submit feedback"), 130);
@@ -204,12 +204,12 @@ internal sealed class ProductFeedbackDialog : Form
                 foreach (var row in helpRows)
                 {
                     var button = (Button)row.GetControlFromPosition(1, 0)!;
-                    var minWidth = available / 2;
+                    var maxWidth = available / 2;
                     var preferred = 138;
                     var textWidth = TextRenderer.MeasureText(button.Text, button.Font).Width + 28;
                     // The help button grows to fit its text but never past half of the row, so the
                     // explanation label always keeps the other half.
-                    var width = Math.Min(minWidth, Math.Max(preferred, textWidth));
+                    var width = Math.Min(maxWidth, Math.Max(preferred, textWidth));
                     row.ColumnStyles[1].Width = width;
                     button.Size = new(width - 6, 44);
                     var rowIndex = root.GetRow(row);
@@ -243,10 +243,10 @@ internal sealed class ProductFeedbackDialog : Form
                 // This sums every absolute row, including those just zeroed, to find the height
                 // left for the percent rows. It has to run after all fixed heights above have been
                 // set.
-                var compactHeight = root.RowStyles.Cast<RowStyle>().Where(r => r.SizeType == SizeType.Absolute).Sum(r => r.Height);
-                var overallHeight = scroll.ClientSize.Height - (int)compactHeight - root.Padding.Vertical;
+                var fixedRowsHeight = root.RowStyles.Cast<RowStyle>().Where(r => r.SizeType == SizeType.Absolute).Sum(r => r.Height);
+                var flexibleHeight = scroll.ClientSize.Height - (int)fixedRowsHeight - root.Padding.Vertical;
                 // Hide repeated explanation labels before shrinking controls to unreadable sizes.
-                var compact = overallHeight < Unit(180);
+                var compact = flexibleHeight < Unit(180);
                 foreach (var help in helpRows) ((Label)help.GetControlFromPosition(0, 0)!).Visible = true;
                 root.GetControlFromPosition(0, 0)!.Visible = !compact;
                 if (compact) root.RowStyles[0].Height = 0;

@@ -26,24 +26,24 @@ internal sealed class SpeechEventPolicy
  {
   lock(_gate)
   {
-   var s=_settings; identity=(identity??"").Trim().TrimStart('@'); var allow=Entries(s.AllowedUsers);
+   var settings=_settings; identity=(identity??"").Trim().TrimStart('@'); var allow=Entries(settings.AllowedUsers);
    // Block wins over allow. An empty allow list admits everyone, but once it has any entry, a
    // missing or empty identity is always rejected.
-   if(Entries(s.BlockedUsers).Contains(identity) || (allow.Count>0 && !allow.Contains(identity))) return null;
+   if(Entries(settings.BlockedUsers).Contains(identity) || (allow.Count>0 && !allow.Contains(identity))) return null;
    body=(body??"").Trim(); if(body.Length==0) return null;
-   if(kind==SpeechEvents.Gift && coins<s.MinimumGiftCoins) return null;
+   if(kind==SpeechEvents.Gift && coins<settings.MinimumGiftCoins) return null;
    if(kind==SpeechEvents.Chat)
    {
-    if(body.Length>s.MaxCommentLength) return null;
+    if(body.Length>settings.MaxCommentLength) return null;
     // Bare domains count as links only for the listed endings, so "example.com" is blocked while
     // "example.xyz" is not.
-    if(s.BlockLinks && Regex.IsMatch(body,@"(?i)(https?://|www\.|\b[\p{L}\p{N}-]+\.(com|net|org|io|gg|tv|co)\b)")) return null;
+    if(settings.BlockLinks && Regex.IsMatch(body,@"(?i)(https?://|www\.|\b[\p{L}\p{N}-]+\.(com|net|org|io|gg|tv|co)\b)")) return null;
     // Matches one character followed by seven or more copies of itself, so eight identical
     // characters in a row ("aaaaaaaa") are rejected and seven are not.
-    if(s.BlockLetterSpam && Regex.IsMatch(body,@"(.)\1{7,}",RegexOptions.IgnoreCase)) return null;
+    if(settings.BlockLetterSpam && Regex.IsMatch(body,@"(.)\1{7,}",RegexOptions.IgnoreCase)) return null;
     // Blocked words match as substrings ignoring case, so a short entry also blocks longer words
     // that contain it.
-    if(Entries(s.BlockedWords).Any(w=>body.Contains(w,StringComparison.OrdinalIgnoreCase))) return null;
+    if(Entries(settings.BlockedWords).Any(w=>body.Contains(w,StringComparison.OrdinalIgnoreCase))) return null;
    }
    // The identity (username) is preferred as the throttle key; the display name is used only when
    // no identity is given, and both empty collapse every such viewer onto one shared key.
@@ -52,8 +52,8 @@ internal sealed class SpeechEventPolicy
    // Cooldown is keyed per event kind, so a viewer's gift is not suppressed by their own chat a
    // moment earlier. With CooldownSeconds=3 and last=10000 ms, an event at now=12500 is dropped
    // and one at 13000 passes.
-   if(s.CooldownSeconds>0 && _recent.TryGetValue(eventKey,out var last) && now-last<s.CooldownSeconds*1000L) return null;
-   if(kind==SpeechEvents.Chat && s.BlockRepeats && _recent.TryGetValue(repeatKey,out var lastRepeat) && now-lastRepeat<15000) return null;
+   if(settings.CooldownSeconds>0 && _recent.TryGetValue(eventKey,out var last) && now-last<settings.CooldownSeconds*1000L) return null;
+   if(kind==SpeechEvents.Chat && settings.BlockRepeats && _recent.TryGetValue(repeatKey,out var lastRepeat) && now-lastRepeat<15000) return null;
    // Entries untouched for more than 120 seconds are pruned on every accepted event, so cooldown
    // and repeat checks only ever see recent history; the 5000 cap is a backstop that wipes
    // everything, which can briefly let a cooling-down viewer through.
@@ -62,7 +62,7 @@ internal sealed class SpeechEventPolicy
    // Timestamps are recorded only after every filter passes, so rejected messages never start or
    // extend a cooldown.
    _recent[eventKey]=now; if(kind==SpeechEvents.Chat) _recent[repeatKey]=now;
-   return s.ReadNames && !string.IsNullOrWhiteSpace(user)?user.Trim()+": "+body:body;
+   return settings.ReadNames && !string.IsNullOrWhiteSpace(user)?user.Trim()+": "+body:body;
   }
  }
  /// <summary>

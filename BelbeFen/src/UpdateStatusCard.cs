@@ -33,18 +33,18 @@ internal sealed class UpdateStatusCard : Control
         base.OnPaint(e);
         var g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        var s = DeviceDpi / 96f;
-        var margin = 40 * s;
+        var scale = DeviceDpi / 96f;
+        var margin = 40 * scale;
         var width = Math.Max(1, Width - 2 * margin);
         using (var title = new Font(UiTypography.FamilyName, 16f, FontStyle.Bold))
         using (var brush = new SolidBrush(Failed ? Color.FromArgb(255, 120, 120) : Color.White))
-            g.DrawString(Text(Status), title, brush, new RectangleF(margin, Height * 0.3f, width, 40 * s));
+            g.DrawString(Text(Status), title, brush, new RectangleF(margin, Height * 0.3f, width, 40 * scale));
         using (var body = new Font(UiTypography.FamilyName, 10f))
         using (var brush = new SolidBrush(Color.FromArgb(170, 178, 200)))
-            g.DrawString(Text(Detail), body, brush, new RectangleF(margin, Height * 0.3f + 44 * s, width, 40 * s));
+            g.DrawString(Text(Detail), body, brush, new RectangleF(margin, Height * 0.3f + 44 * scale, width, 40 * scale));
         if (Failed)
             return;
-        var bar = new RectangleF(margin, Height * 0.3f + 96 * s, width, 8 * s);
+        var bar = new RectangleF(margin, Height * 0.3f + 96 * scale, width, 8 * scale);
         using (var track = Rounded(bar, bar.Height / 2))
         using (var brush = new SolidBrush(Color.FromArgb(43, 51, 68)))
             g.FillPath(brush, track);
