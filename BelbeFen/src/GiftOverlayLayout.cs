@@ -26,7 +26,7 @@ public sealed record GiftOverlayLayout(
     {
         // Zero for icon size, card width, card height and text size is kept as is rather than
         // clamped up; unrecognised strings fall back to the defaults.
-        var normalized = this with
+        return this with
         {
             GiftX = Math.Clamp(GiftX, -120, 120),
             GiftY = Math.Clamp(GiftY, -120, 120),
@@ -44,6 +44,5 @@ public sealed record GiftOverlayLayout(
             CardHeight = CardHeight == 0 ? 0 : Math.Clamp(CardHeight, 60, 600),
             TextSize = TextSize == 0 ? 0 : Math.Clamp(TextSize, 12, 64)
         };
-        return normalized;
     }
 }

@@ -175,42 +175,25 @@ internal sealed class LocalTriggerAudioService : IDisposable {
         } catch {
             // Diagnostics are best-effort and must not mask the original audio warning.
         }
-        string diagnosticStage = stage;
-        string diagnosticErrorType = $"local_audio_{errorType}";
-        string diagnosticFileId = DiagnosticContext.FileId(path);
-        string diagnosticOutputBackend = "naudio-waveout";
-        string diagnosticContainer = LocalAudioFileSupport.DetectContainer(path);
-        int? diagnosticSampleRate = format?.SampleRate;
-        int? diagnosticChannels = format?.Channels;
-        int? diagnosticBits = format?.BitsPerSample;
-        string? diagnosticFormatEncoding = format?.Encoding.ToString();
-        int? diagnosticDeviceCount = SafeDeviceCount();
         var mmError = exception as MmException;
-        string? diagnosticResult = mmError == null ? null : mmError.Result.ToString();
-        object diagnosticExceptionDetails = DiagnosticContext.ExceptionDetails(exception);
-        string diagnosticFileExtension = extension;
-        bool diagnosticFileExists = fileExists;
-        long? diagnosticFileSize = fileSize;
-        string diagnosticExceptionType = errorType;
-        string? diagnosticExceptionName = exception?.GetType().Name;
         return new {
-            stage = diagnosticStage,
-            error_type = diagnosticErrorType,
-            file_id = diagnosticFileId,
-            output_backend = diagnosticOutputBackend,
-            container = diagnosticContainer,
-            sample_rate = diagnosticSampleRate,
-            channels = diagnosticChannels,
-            bits = diagnosticBits,
-            format_encoding = diagnosticFormatEncoding,
-            device_count = diagnosticDeviceCount,
-            result = diagnosticResult,
-            exception = diagnosticExceptionDetails,
-            file_extension = diagnosticFileExtension,
-            file_exists = diagnosticFileExists,
-            file_size = diagnosticFileSize,
-            @error = diagnosticExceptionType,
-            exception_type = diagnosticExceptionName
+            stage = stage,
+            error_type = $"local_audio_{errorType}",
+            file_id = DiagnosticContext.FileId(path),
+            output_backend = "naudio-waveout",
+            container = LocalAudioFileSupport.DetectContainer(path),
+            sample_rate = format?.SampleRate,
+            channels = format?.Channels,
+            bits = format?.BitsPerSample,
+            format_encoding = format?.Encoding.ToString(),
+            device_count = SafeDeviceCount(),
+            result = mmError == null ? null : mmError.Result.ToString(),
+            exception = DiagnosticContext.ExceptionDetails(exception),
+            file_extension = extension,
+            file_exists = fileExists,
+            file_size = fileSize,
+            @error = errorType,
+            exception_type = exception?.GetType().Name
         };
     }
 

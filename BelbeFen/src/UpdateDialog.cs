@@ -362,9 +362,7 @@ internal sealed class UpdateFailureDialog : Form
         };
         dismissButton.FlatAppearance.BorderSize = 0;
 
-        var subtitle = L.T("Update Failed");
-
-        var titleLabel = UpdateDialogStyle.CreateUpdateTitleLabel(subtitle);
+        var titleLabel = UpdateDialogStyle.CreateUpdateTitleLabel(L.T("Update Failed"));
         titleLabel.Bounds = new Rectangle(32, 28, 260, 34);
 
         var pill = UpdateDialogStyle.CreateUpdatePillLabel(L.T("Retry"), true);

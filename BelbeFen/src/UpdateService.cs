@@ -77,8 +77,6 @@ internal static class UpdateService
 
             bool forceUpdate = updateState == 2;
             bool updateAvailable = updateState == 1 || updateState == 2;
-            var currentVersionText = CurrentVersion;
-            var latestVersionText = info.Latest;
 
             if (!updateAvailable)
             {
@@ -86,7 +84,7 @@ internal static class UpdateService
                 return;
             }
 
-            Logger.Info($"[Update] Update available: {currentVersionText} → {latestVersionText} (forced={forceUpdate})");
+            Logger.Info($"[Update] Update available: {CurrentVersion} → {info.Latest} (forced={forceUpdate})");
 
             // A declined forced update ends the process; an optional one is just skipped.
             if (!ShowUpdateDialog(owner, info, forceUpdate))
@@ -208,8 +206,7 @@ internal static class UpdateService
     private static bool ShowUpdateDialog(Form owner, VersionInfo info, bool forced)
     {
         using var dlg = new UpdateDialog(info, forced);
-        var result = dlg.ShowDialog(owner);
-        return result == DialogResult.OK;
+        return dlg.ShowDialog(owner) == DialogResult.OK;
     }
 
     private static VersionInfo? ParseVersionInfo(string raw, out int updateState)
