@@ -41,7 +41,7 @@ internal sealed class GiftComboIndicator : Control
         using var progress = new Pen(ForeColor, 2.5f) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round };
         e.Graphics.DrawEllipse(track, ring);
         if (_remaining > 0)
-            e.Graphics.DrawArc(progress, ring, -90, 360f * _remaining / 3000f);
+            e.Graphics.DrawArc(progress, ring, -90, 360f * _remaining / TikTokGiftSimulator.IdleMilliseconds);
         TextRenderer.DrawText(
             e.Graphics, _count > 0 ? L.F("Combo ×{0}  {1:0.0}s", _count, _remaining / 1000.0) : L.T("Combo ready"),
             Font, new Rectangle(0, 0, Math.Max(0, Width - 28), Height), _count > 0 ? ForeColor : Color.FromArgb(145, 160, 180),

@@ -80,7 +80,7 @@ internal sealed class OverlayLayoutDialog : Form
         inherited = new CheckBox { Text = L.T("Use group layout"), Checked = !groupMode && initial.Layout is null, AutoSize = true };
         visible = new CheckBox { Text = L.T("Show in overlay"), Checked = initial.Visible, AutoSize = true };
         text = new TextBox { Multiline = true, Height = 64, MaxLength = 160, Text = initial.Label };
-        title = new TextBox { Text = initial.Title, MaxLength = 40 };
+        title = new TextBox { Text = initial.Title, MaxLength = OverlayGroupLimits.MaxNameLength };
         color = new TextBox { Text = initial.Color, MaxLength = 7 };
         group = null;
         if (groupMode)
