@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace BelbeFen;
 
 // ============================================================
-// 礼物动态数据
+// Gift feed data
 // ============================================================
 record GiftFeedEvent(
     [property: JsonPropertyName("id")] long Id,

@@ -400,7 +400,7 @@ namespace BelbeFen
 
             try
             {
-                // Workingdir: wenn nicht gesetzt, der Ordner der Exe selbst
+                // Working dir: if not set, the folder of the exe itself
                 var workingDir = !string.IsNullOrEmpty(_cfg.NativeWorkingDir)
                     ? ResolvePath(_cfg.NativeWorkingDir)
                     : Path.GetDirectoryName(exe) ?? AppContext.BaseDirectory;

@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace BelbeFen;
 
-/// <summary>启动器会员查询返回的条目信息。</summary>
+/// <summary>The entry returned by the launcher membership query.</summary>
 internal record LauncherMembershipData(
     [property: JsonPropertyName("plan_code")] string PlanCode,
     [property: JsonPropertyName("name")] string Name,
@@ -16,7 +16,7 @@ internal record LauncherMembershipData(
     [property: JsonPropertyName("is_trial")] bool IsTrial = false
 );
 
-/// <summary>启动器会员下单返回的数据。</summary>
+/// <summary>The data returned when a launcher membership order is placed.</summary>
 internal record LauncherMembershipCheckoutData(
     [property: JsonPropertyName("already_active")] bool AlreadyActive,
     [property: JsonPropertyName("subscription_id")] int SubscriptionId,

@@ -1,8 +1,10 @@
 using System.Globalization;
 using TikTokLive;
 namespace BelbeFen;
-/// <summary>大小連送分段累積之純結算器：保留每個退出段落的最終值，再以目前最大
-/// repeat_count 只補差額；跨客戶端訊息只入帳一次。不含任何執行緒或 I/O。</summary>
+/// <summary>Pure settlement for high/low gift combos that add up in segments: keeps the final
+/// value of each segment that has ended, then credits only the difference up to the current highest
+/// repeat_count; a message seen by several clients is credited only once. No threads and no
+/// I/O.</summary>
 internal sealed class TikTokGiftSettlement {
 	const int GroupCapacity = 8192, MessageCapacity = 32768;
 	readonly object _gate = new();
@@ -19,8 +21,9 @@ internal sealed class TikTokGiftSettlement {
 	/// </summary>
 	static string Identity(string? id, string? unique) => !string.IsNullOrWhiteSpace(id) && id != "0" ? "id:" + id : string.IsNullOrWhiteSpace(unique) ? "" : "unique:" + unique;
 	static string GiftIdentity(long id, string? name) => id > 0 ? "id:" + id.ToString(CultureInfo.InvariantCulture) : string.IsNullOrWhiteSpace(name) ? "" : "name:" + name;
-	/// <summary>創作者登入只會在 RoomInfo 返回真實 roomId 時發生；此時才把
-	/// 同一個連線內已用保留前綴入帳的段落與訊息併入真實房間命名空間。</summary>
+	/// <summary>Creator login happens only when RoomInfo returns the real roomId; only then are
+	/// the segments and messages already credited under the reserved prefix on the same connection
+	/// merged into the real room's namespace.</summary>
 	internal void PromoteRoom(string provisional, string room) {
 		lock (_gate) {
 			// Only rooms that Settle saw with the "creator:" prefix are promoted, and a second
@@ -58,9 +61,10 @@ internal sealed class TikTokGiftSettlement {
 			if (input.GroupId != 0 && (input.User.Length == 0 || input.Gift.Length == 0)) {
 				return new Result(previous, 0, "missing_chain_identity");
 			}
-			// TikTok 會以整個 gift/user/developer 事件送同一 msgId 給每個連線。
-			// 連同之後 high/low 的新群組值一起亂序送達時，後到的事件即使群組較大，
-			// 也不能重複入帳。
+			// TikTok sends the same msgId for a whole gift/user/developer event to every
+			// connection. When they arrive out of order together with later new high/low group
+			// values, the event that arrives later must not be credited twice, even if its group
+			// value is larger.
 			if (input.MessageId != 0) {
 				var composite = (input.Room, input.MessageId);
 				// Dedupe by room and msgId runs before the group check. A copy from another

@@ -49,7 +49,7 @@ internal static class UpdateService
         Logger.Debug("[Update] Checking version at " + config.ApiBaseUrl);
         try
         {
-            // Mendapatkan response JSON dan State dari native C++ (C# tidak perlu logic comparison string)
+            // Gets the JSON response and the update state from native C++ (C# needs no string comparison logic)
             var raw   = await VersionRequest.ReadAsync(
                 () => _http.GetStringAsync(config.ApiBaseUrl + "/api/launcher/version"));
             // Deferral is checked again after the await because it can change while the request is
