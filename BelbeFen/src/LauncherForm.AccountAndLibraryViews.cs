@@ -137,7 +137,7 @@ public partial class LauncherForm : Form {
             FormBorderStyle = FormBorderStyle.FixedDialog,
             MinimizeBox = false,
             MaximizeBox = false,
-            ClientSize = new Size(CompactMonitorMinHeight, 238),
+            ClientSize = new Size(520, 238),
             BackColor = Color.FromArgb(18, 20, 28)
         };
         var info = new Label {

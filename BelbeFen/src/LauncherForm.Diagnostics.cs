@@ -425,7 +425,7 @@ public partial class LauncherForm
             ShowInTaskbar = false,
             MinimizeBox = false,
             MaximizeBox = false,
-            ClientSize = new Size(CompactMonitorMinHeight, 252),
+            ClientSize = new Size(520, 252),
             BackColor = Color.FromArgb(25, 27, 36)
         };
 

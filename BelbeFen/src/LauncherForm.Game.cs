@@ -604,7 +604,7 @@ namespace BelbeFen
             // Separates a real timeout from abandonment; only a real timeout is reported.
             if (cancellationToken.IsCancellationRequested || runVersion != _runVersion || IsDisposed || Disposing) return false;
             Logger.Problem("game_port_timeout", "[AutoLaunch] Game server did not become ready.", null,
-                new { port, timeoutSeconds = RelaySilenceTimeoutSeconds, _activeGameId, _activeGameSlug, runVersion, launchType = cfg.Type, process = _gameLauncher?.GetProcessDiagnostics() });
+                new { port, timeoutSeconds = 180, _activeGameId, _activeGameSlug, runVersion, launchType = cfg.Type, process = _gameLauncher?.GetProcessDiagnostics() });
             return false;
         }
     }

@@ -29,7 +29,7 @@ public partial class LauncherForm : Form
             label.Location = new Point(14, 16);
             var kind = MakeToolbarLabel(slot.Kind == "music" ? global::BelbeFen.L.T("Music") : "SFX", 62, Color.FromArgb(150, 160, 184));
             kind.Location = new Point(168, 16);
-            var fileWidth = SubscriptionFeatureLabelWidth;
+            var fileWidth = 286;
             var file = MakeToolbarLabel(item?.Name ?? global::BelbeFen.L.T("Default audio"), fileWidth, item == null ? Color.FromArgb(160, 170, 190) : Color.White);
             file.Location = new Point(238, 16);
             var choose = MakeToolbarButton(item == null ? global::BelbeFen.L.T("Choose") : global::BelbeFen.L.T("Change"), 82, Color.FromArgb(60, 150, 205));

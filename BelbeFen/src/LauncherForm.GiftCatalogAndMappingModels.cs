@@ -207,8 +207,8 @@ namespace BelbeFen
                 using var name = new SolidBrush(selected ? Color.White : Color.FromArgb(235, 235, 242));
                 using var coins = new SolidBrush(selected ? Color.FromArgb(255, 230, 130) : Color.FromArgb(190, 190, 205));
                 using var coinMark = new SolidBrush(Color.FromArgb(70, 70, 88));
-                // With ItemHeight 28 the icon is 22 px square, unless LibraryCardGap is larger.
-                var iconSize = Math.Max(LauncherForm.LibraryCardGap, e.Bounds.Height - 6);
+                // With ItemHeight 28 the icon is 22 px square, unless 18 is larger.
+                var iconSize = Math.Max(18, e.Bounds.Height - 6);
                 var iconRect = new Rectangle(e.Bounds.Right - iconSize - 8, e.Bounds.Top + 3, iconSize, iconSize);
                 // The name gets the row width minus the icon and 72 px, and never less than 20 px.
                 // For a 300 px row with a 22 px icon that is 206 px.
@@ -245,7 +245,7 @@ namespace BelbeFen
                     g.SmoothingMode = SmoothingMode.AntiAlias;
                     using var fill = new SolidBrush(Color.FromArgb(58, 50, 78));
                     using var outline = new Pen(Color.FromArgb(140, 120, 190), 2);
-                    using var box = new SolidBrush(Color.FromArgb(205, LauncherForm.RelaySilenceTimeoutSeconds, 255));
+                    using var box = new SolidBrush(Color.FromArgb(205, 180, 255));
                     using var bow = new Pen(Color.FromArgb(255, 210, 95), 3);
                     g.Clear(Color.Transparent);
                     g.FillRectangle(fill, new Rectangle(6, 10, 36, 32));
@@ -475,7 +475,7 @@ namespace BelbeFen
             public GiftCatalogGrid()
             {
                 AutoScroll = true;
-                BackColor = Color.FromArgb(24, 26, LauncherForm.ConnectedRoomCheckSeconds);
+                BackColor = Color.FromArgb(24, 26, 30);
                 // With double buffering and ResizeRedraw, owner painting does not flicker and the
                 // whole control repaints on resize.
                 SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true);

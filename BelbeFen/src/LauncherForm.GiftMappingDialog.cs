@@ -136,7 +136,7 @@ namespace BelbeFen
             var dlg = new Form
             {
                 Text = launchAfterSetup ? L.T("Game Setup") : L.T("Gift Setup"),
-                Size = new Size(FullMinWidth, 820), MinimumSize = new Size(820, 580),
+                Size = new Size(1180, 820), MinimumSize = new Size(820, 580),
                 FormBorderStyle = FormBorderStyle.Sizable, MinimizeBox = true, MaximizeBox = true, ShowIcon = false, ShowInTaskbar = true,
                 BackColor = Color.FromArgb(34, 24, 48), StartPosition = FormStartPosition.CenterParent
             };

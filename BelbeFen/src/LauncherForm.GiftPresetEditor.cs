@@ -360,7 +360,7 @@ namespace BelbeFen
                 {
                     Text = L.T("Edit Display Text"),
                     Size = new Size(460, 270),
-                    MinimumSize = new Size(420, LibraryCardMinWidth),
+                    MinimumSize = new Size(420, 250),
                     FormBorderStyle = FormBorderStyle.FixedDialog,
                     StartPosition = FormStartPosition.CenterParent,
                     ShowIcon = false,
@@ -521,7 +521,7 @@ namespace BelbeFen
                 pickerModel.picker = new Form
                 {
                     Text = L.T("Select Trigger"),
-                    Size = new Size(690, CompactMonitorWidth),
+                    Size = new Size(690, 780),
                     MinimumSize = new Size(650, 700),
                     FormBorderStyle = FormBorderStyle.Sizable,
                     StartPosition = FormStartPosition.CenterParent,

@@ -91,7 +91,7 @@ public partial class LauncherForm : Form
         var dlg = new Form
         {
             Text = L.T("Gift Simulator"),
-            Size = new Size(CompactMonitorMinHeight, 360),
+            Size = new Size(520, 360),
             MinimumSize = new Size(460, 300),
             FormBorderStyle = FormBorderStyle.SizableToolWindow,
             SizeGripStyle = SizeGripStyle.Show,

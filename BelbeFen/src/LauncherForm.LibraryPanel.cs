@@ -27,7 +27,7 @@ public partial class LauncherForm : Form
             Dock = DockStyle.Left,
             Width = 220,
             BackColor = Color.FromArgb(11, 13, 18),
-            Padding = new Padding(LibraryCardGap, 20, LibraryCardGap, LibraryCardGap)
+            Padding = new Padding(18, 20, 18, 18)
         };
 
         var brand = new Panel { Dock = DockStyle.Top, Height = 42, BackColor = Color.FromArgb(11, 13, 18) };
@@ -52,7 +52,7 @@ public partial class LauncherForm : Form
         var btnLogout = CreateLibraryNavButton(L.T("Sign Out"), false);
         // Undocked so it can be placed at a fixed position inside the footer.
         btnLogout.Dock = DockStyle.None;
-        btnLogout.Location = new Point(0, LibraryCardGap);
+        btnLogout.Location = new Point(0, 18);
         btnLogout.Size = new Size(184, 38);
         btnLogout.Click += (_, __) => SwitchAccountToLogin();
         _lblSidebarPlanBadge = new Label
@@ -85,7 +85,7 @@ public partial class LauncherForm : Form
         feedbackNav.AccessibleName = L.T("Report an issue · Earn Pro");
         feedbackNav.Paint += (_, e) =>
         {
-            var textBounds = new Rectangle(LibraryCardGap, 0, feedbackNav.Width - LibraryCardGap - 6, feedbackNav.Height);
+            var textBounds = new Rectangle(18, 0, feedbackNav.Width - 18 - 6, feedbackNav.Height);
             var fullText = L.T("Report issue");
             var highlightedText = L.F("({0})", L.T("Earn Pro"));
             var wholeText = fullText + " " + highlightedText;

@@ -17,7 +17,7 @@ namespace BelbeFen
                 Text = L.T(label),
                 Checked = getter(),
                 AutoSize = true,
-                Margin = new Padding(0, 4, LibraryCardGap, 0),
+                Margin = new Padding(0, 4, 18, 0),
                 ForeColor = Color.White,
                 BackColor = Color.Transparent,
                 Font = Theme.BodyFont,

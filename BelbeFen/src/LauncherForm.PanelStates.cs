@@ -68,7 +68,7 @@ public partial class LauncherForm : Form
                         : L.T("Code sent. Check your email."));
                 }
 
-                codeCountdown = SocketStaleSeconds;
+                codeCountdown = 60;
                 sendCodeTimer.Start();
             }
             catch (Exception ex)
@@ -113,7 +113,7 @@ public partial class LauncherForm : Form
             {
                 Text = text,
                 Bounds = new Rectangle(34, y, 332, 42),
-                BackColor = Color.FromArgb(42, 46, SocketStaleSeconds),
+                BackColor = Color.FromArgb(42, 46, 60),
                 ForeColor = danger ? Color.FromArgb(240, 140, 148) : Color.White,
                 FlatStyle = FlatStyle.Flat,
                 Font = new Font(UiTypography.FamilyName, 9.5f, FontStyle.Bold),
@@ -236,7 +236,7 @@ public partial class LauncherForm : Form
             foreach (Control child in form._libraryGrid.Controls)
             {
                 bool selected = child.Tag is int id && id == form._selectedGameId;
-                child.BackColor = selected ? Color.FromArgb(ConnectedRoomCheckSeconds, 35, 56) : Color.FromArgb(25, 27, 36);
+                child.BackColor = selected ? Color.FromArgb(30, 35, 56) : Color.FromArgb(25, 27, 36);
                 child.Invalidate();
             }
         }
@@ -432,7 +432,7 @@ public partial class LauncherForm : Form
                 // The status label is sized to its text plus 12, capped at the bar width minus 24,
                 // and centered.
                 int statusWidth = Math.Min(topBar.Width - 24, TextRenderer.MeasureText(form._lblLiveConnectionStatus.Text, form._lblLiveConnectionStatus.Font).Width + 12);
-                form._lblLiveConnectionStatus.SetBounds(Math.Max(12, (topBar.Width - statusWidth) / 2), SocketStaleSeconds, statusWidth, 26);
+                form._lblLiveConnectionStatus.SetBounds(Math.Max(12, (topBar.Width - statusWidth) / 2), 60, statusWidth, 26);
                 btnRightOnly.SetBounds(Math.Max(0, topBar.Width - 128), 57, 112, 32);
                 return;
             }
@@ -574,8 +574,8 @@ public partial class LauncherForm : Form
         {
             // Rows stack from the top. Everything below readEvents is offset from its bottom,
             // because its height follows its wrapped content (at least 32).
-            int contentWidth = Math.Max(RelaySilenceTimeoutSeconds, ttsPanel.Width - 32);
-            ttsTitle.SetBounds(16, 12, contentWidth, ConnectedRoomCheckSeconds);
+            int contentWidth = Math.Max(180, ttsPanel.Width - 32);
+            ttsTitle.SetBounds(16, 12, contentWidth, 30);
             ttsTitle.ForeColor = Color.White;
             form._chkTtsChat.SetBounds(16, 54, contentWidth, 32);
             form._lblTtsStatus.SetBounds(16, 90, contentWidth, 42);
@@ -589,7 +589,7 @@ public partial class LauncherForm : Form
             int voiceTop = readEvents.Bottom + 8;
             voiceLabel.SetBounds(16, voiceTop, contentWidth, 24);
             voicePicker.SetBounds(16, voiceTop + 28, contentWidth, 32);
-            ttsVolumeLabel.SetBounds(16, voiceTop + 78, contentWidth - SocketStaleSeconds, 24);
+            ttsVolumeLabel.SetBounds(16, voiceTop + 78, contentWidth - 60, 24);
             // Ends 16 px from the right edge. The track bar starts at 12 and is 8 wider, so it
             // extends 4 px past the margin on both sides.
             form._lblTtsVolumeValue.SetBounds(ttsPanel.Width - 66, voiceTop + 78, 50, 24);

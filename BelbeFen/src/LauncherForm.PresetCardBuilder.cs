@@ -58,7 +58,7 @@ public partial class LauncherForm : Form
             const int folderGap = 10;
             const int orderWidth = 46;
             const int arrowWidth = 52;
-            const int deleteWidth = RelaySilenceTimeoutSeconds;
+            const int deleteWidth = 180;
             // The trigger column is one fifth of the card width, kept within 218–268. Example: a
             // 1200 px card gives 240, and a 1500 px card is capped at 268.
             int triggerWidth = Math.Min(268, Math.Max(218, card.Width / 5));
@@ -201,7 +201,7 @@ public partial class LauncherForm : Form
                 : EffectGifPreview.AttachLocal(effectZone, effectBadge, draftArt, changeGameAction);
             // The badge stays in the zone but is hidden once the preview has been attached to it.
             effectBadge.Visible = false;
-            var artworkButton = view.artworkButton = MakeWorkspaceButton(L.T("Custom effect image..."), Color.FromArgb(66, 103, 132), RelaySilenceTimeoutSeconds);
+            var artworkButton = view.artworkButton = MakeWorkspaceButton(L.T("Custom effect image..."), Color.FromArgb(66, 103, 132), 180);
             effectZone.Controls.Add(artworkButton);
             var artworkMenu = view.artworkMenu = new ContextMenuStrip(); var choosePng = artworkMenu.Items.Add(L.T("Choose PNG / JPG / GIF")); var restoreArt = view.restoreArt = artworkMenu.Items.Add(L.T("Restore default image"));
             artworkButton.Click += view.OnArtworkClick;

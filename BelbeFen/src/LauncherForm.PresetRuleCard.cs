@@ -233,7 +233,7 @@ public partial class LauncherForm : Form
             // The selected rule gets a 2px border. Width-1 and Height-1 keep the outline inside
             // the client area.
             bool selected = string.Equals(rule.Id, editor.selectedPresetId, StringComparison.OrdinalIgnoreCase);
-            using var pen = new Pen(selected ? Color.FromArgb(66, 103, 132) : Color.FromArgb(48, 52, SocketStaleSeconds), selected ? 2 : 1);
+            using var pen = new Pen(selected ? Color.FromArgb(66, 103, 132) : Color.FromArgb(48, 52, 60), selected ? 2 : 1);
             e.Graphics.DrawRectangle(pen, 0, 0, card.Width - 1, card.Height - 1);
         }
 

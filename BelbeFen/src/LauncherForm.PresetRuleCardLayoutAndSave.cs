@@ -21,7 +21,7 @@ public partial class LauncherForm : System.Windows.Forms.Form
 			int gap = 8;
 			int orderWidth = 46;
 			int arrowWidth = 28;
-			int actionWidth = BelbeFen.LauncherForm.RelaySilenceTimeoutSeconds;
+			int actionWidth = 180;
 			int triggerWidth = 218;
 			int orderLeft = margin;
 			int triggerLeft = orderLeft + orderWidth + gap;
@@ -100,7 +100,7 @@ public partial class LauncherForm : System.Windows.Forms.Form
 			// Below 400 px the volume slider and its text move to a second row.
 			if (audioZone.Width < 400)
 			{
-				audioVolume.SetBounds(12, 103, System.Math.Max(80, audioZone.Width - volumeTextWidth - BelbeFen.LauncherForm.ConnectedRoomCheckSeconds), 26);
+				audioVolume.SetBounds(12, 103, System.Math.Max(80, audioZone.Width - volumeTextWidth - 30), 26);
 				audioVolumeText.SetBounds(volumeTextLeft, 105, volumeTextWidth, 20);
 			}
 			actionZone.SetBounds(stacked ? triggerLeft : actionLeft, stacked ? 196 : 10, stacked ? (card.Width - triggerLeft - margin) : actionWidth, actionLayout.Height);

@@ -37,7 +37,7 @@ namespace BelbeFen
                     // Right-to-left flow places the first-added Save button rightmost, with Cancel
                     // to its left.
                     var actions = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 54, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, BackColor = Color.Transparent, Padding = new Padding(0, 10, 0, 0) };
-                    state.polarityPanel = new Panel { Dock = DockStyle.Top, Height = state.allowPresetPolarityEdit ? 48 : 0, Visible = state.allowPresetPolarityEdit, BackColor = Color.FromArgb(27, ConnectedRoomCheckSeconds, 38), Padding = new Padding(10, 8, 10, 8) };
+                    state.polarityPanel = new Panel { Dock = DockStyle.Top, Height = state.allowPresetPolarityEdit ? 48 : 0, Visible = state.allowPresetPolarityEdit, BackColor = Color.FromArgb(27, 30, 38), Padding = new Padding(10, 8, 10, 8) };
                     state.polarityLabel = new Label { Text = L.T("Staging Polarity"), Location = new Point(10, 10), Size = new Size(170, 28), ForeColor = Color.FromArgb(184, 198, 226), Font = new Font(UiTypography.FamilyName, 8.4f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft };
                     state.btnPolarityPositive = MakeWorkspaceButton(L.T("Positive"), Color.FromArgb(28, 112, 70), 100);
                     state.btnPolarityNegative = MakeWorkspaceButton(L.T("Negative"), Color.FromArgb(112, 42, 62), 100);
@@ -145,16 +145,16 @@ namespace BelbeFen
             {
                 int scrollbar = presetRuleList.VerticalScroll.Visible ? SystemInformation.VerticalScrollBarWidth : SystemInformation.VerticalScrollBarWidth;
                 // The width is the client width less padding, scrollbar and 10px, then kept
-                // between 720 and FullMinWidth. For example, a client width of 900 with padding 16
+                // between 720 and 1180. For example, a client width of 900 with padding 16
                 // and scrollbar 17 gives 900-16-17-10=857, while a narrow list still gets 720.
-                return Math.Min(FullMinWidth, Math.Max(720, presetRuleList.ClientSize.Width - presetRuleList.Padding.Horizontal - scrollbar - 10));
+                return Math.Min(1180, Math.Max(720, presetRuleList.ClientSize.Width - presetRuleList.Padding.Horizontal - scrollbar - 10));
             }
 
             internal void UpdatePresetSimulatorRect()
             {
                 if (simulatorUserPicker == null || simulationHeader == null || testEventsButton == null) return;
                 int labelWidth = simulatorUserLabel == null ? 35 : Math.Max(35, TextRenderer.MeasureText(simulatorUserLabel.Text, simulatorUserLabel.Font).Width + 4);
-                int width = Math.Max(RelaySilenceTimeoutSeconds, labelWidth + 110 + 28);
+                int width = Math.Max(180, labelWidth + 110 + 28);
                 foreach (Control child in simulationHeader.Controls)
                 {
                     // Buttons need their text width plus 48, and other labels their preferred
@@ -342,7 +342,7 @@ namespace BelbeFen
                 state.picker.FlatAppearance.BorderColor = Color.FromArgb(78, 156, 222);
                 state.picker.FlatAppearance.BorderSize = 1;
                 state.picker.FlatAppearance.MouseOverBackColor = Color.FromArgb(24, 54, 82);
-                state.picker.FlatAppearance.MouseDownBackColor = Color.FromArgb(LibraryCardGap, 44, 70);
+                state.picker.FlatAppearance.MouseDownBackColor = Color.FromArgb(18, 44, 70);
                 state.picker.Paint += PaintDropDownButtonChrome;
                 state.picker.Click += state.OnPickerClick;
                 state.RefreshPicker();

@@ -298,7 +298,7 @@ namespace BelbeFen
 				Math.Clamp(overlay.Rows <= 0 ? GiftOverlayOptions.Default.Rows : overlay.Rows, 1, 12),
 				Math.Clamp(overlay.Columns <= 0 ? GiftOverlayOptions.Default.Columns : overlay.Columns, 1, 12),
 				Math.Clamp(overlay.FontSize <= 0 ? GiftOverlayOptions.Default.FontSize : overlay.FontSize, 12, 42),
-				Math.Clamp(overlay.IconSize <= 0 ? GiftOverlayOptions.Default.IconSize : overlay.IconSize, LibraryCardGap, 80),
+				Math.Clamp(overlay.IconSize <= 0 ? GiftOverlayOptions.Default.IconSize : overlay.IconSize, 18, 80),
 				Math.Clamp(overlay.Gap < 0 ? GiftOverlayOptions.Default.Gap : overlay.Gap, 0, 28),
 				Math.Clamp(overlay.BackgroundOpacity < 0 ? GiftOverlayOptions.Default.BackgroundOpacity : overlay.BackgroundOpacity, 0, 95),
 				overlay.ShowBoxes,

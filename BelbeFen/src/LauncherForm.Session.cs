@@ -108,7 +108,7 @@ public partial class LauncherForm : Form
             Height = 42,
             FlatStyle = FlatStyle.Flat,
             TextAlign = ContentAlignment.MiddleLeft,
-            Padding = new Padding(LibraryCardGap, 0, 0, 0),
+            Padding = new Padding(18, 0, 0, 0),
             Font = new Font(UiTypography.FamilyName, 10f, FontStyle.Bold),
             ForeColor = accent ? Color.FromArgb(248, 201, 84) : Color.FromArgb(200, 205, 220),
             Cursor = Cursors.Hand,

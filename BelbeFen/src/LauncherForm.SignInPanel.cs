@@ -374,7 +374,7 @@ namespace BelbeFen
             {
                 Text = "",
                 AccessibleName = L.T("Show password"),
-                Size = new Size(ConnectedRoomCheckSeconds, 24),
+                Size = new Size(30, 24),
                 BackColor = Color.FromArgb(18, 20, 28),
                 ForeColor = Color.FromArgb(0, 210, 255),
                 FlatStyle = FlatStyle.Flat,

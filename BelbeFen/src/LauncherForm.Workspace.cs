@@ -211,7 +211,7 @@ namespace BelbeFen
                 // Dragging up grows the feed: start height 200, press at Y 500, move to Y 450
                 // gives 250. Math.Max keeps the upper bound at least the lower one, because
                 // Math.Clamp throws when min exceeds max.
-                _embeddedFeedHeight = Math.Clamp(startHeight + startY - Cursor.Position.Y, RelaySilenceTimeoutSeconds, Math.Max(RelaySilenceTimeoutSeconds, _pnlMonitorBody!.Height));
+                _embeddedFeedHeight = Math.Clamp(startHeight + startY - Cursor.Position.Y, 180, Math.Max(180, _pnlMonitorBody!.Height));
                 ApplyMonitorBodyLayout();
             };
             header.MouseUp += (_, _) => { dragging = false; header.Capture = false; };

@@ -18,14 +18,14 @@ public partial class LauncherForm : Form
         // game workspace and 50px otherwise.
         var topBar = new Panel { Dock = DockStyle.None, Height = 50, BackColor = Theme.TopBar };
         _lblTargetAddress = new Label { Text = L.T("TikTok Live URL"), ForeColor = Color.White, Font = Theme.SidebarFont, Location = new Point(20, 15), Size = new Size(92, 22), TextAlign = ContentAlignment.MiddleLeft };
-        _txtMonitorTarget = new TextBox { Name = "txtMonitorTarget", PlaceholderText = L.T("@username or full TikTok Live URL"), Location = new Point(116, 11), Size = new Size(CompactMonitorMinHeight, 28), BackColor = Color.FromArgb(35, 38, 50), ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle, Font = new Font(UiTypography.FamilyName, 9f), Anchor = AnchorStyles.Top | AnchorStyles.Left };
+        _txtMonitorTarget = new TextBox { Name = "txtMonitorTarget", PlaceholderText = L.T("@username or full TikTok Live URL"), Location = new Point(116, 11), Size = new Size(520, 28), BackColor = Color.FromArgb(35, 38, 50), ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle, Font = new Font(UiTypography.FamilyName, 9f), Anchor = AnchorStyles.Top | AnchorStyles.Left };
         // SuppressKeyPress stops the Enter from also reaching the text box as a keypress once the
         // target has been applied.
         _txtMonitorTarget.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { PromptForTikTokLiveTargetBeforeStart("", out string _); e.SuppressKeyPress = true; } };
         var btnApplyTarget = CreateLibraryActionButton(L.T("Save"), Color.FromArgb(46, 65, 100), Color.White, false, false);
-        btnApplyTarget.Size = new Size(78, ConnectedRoomCheckSeconds);
+        btnApplyTarget.Size = new Size(78, 30);
         btnApplyTarget.Click += (_, _) => PromptForTikTokLiveTargetBeforeStart("", out _);
-        var btnEditTriggers = CreateLibraryActionButton(L.T("Gift Setup"), Color.FromArgb(ConnectedRoomCheckSeconds, 150, 205), Color.White, false, false);
+        var btnEditTriggers = CreateLibraryActionButton(L.T("Gift Setup"), Color.FromArgb(30, 150, 205), Color.White, false, false);
         btnEditTriggers.Size = new Size(132, 32);
         var btnRightOnly = CreateLibraryActionButton(L.T("Right Only"), Color.FromArgb(50, 45, 75), Color.FromArgb(185, 160, 255), false, false);
         btnRightOnly.Size = new Size(112, 32);
@@ -104,7 +104,7 @@ public partial class LauncherForm : Form
         {
             Text = L.T("Turn on to read live chat aloud."),
             Location = new Point(172, 40),
-            Size = new Size(SubscriptionFeatureLabelWidth, 42),
+            Size = new Size(286, 42),
             ForeColor = Color.FromArgb(155, 160, 176),
             Font = new Font(UiTypography.FamilyName, 8.4f),
             TextAlign = ContentAlignment.MiddleLeft
@@ -267,7 +267,7 @@ public partial class LauncherForm : Form
         _rtbMonitorLog = new RichTextBox
         {
             Dock = DockStyle.Fill,
-            BackColor = Color.FromArgb(10, 12, LibraryCardGap),
+            BackColor = Color.FromArgb(10, 12, 18),
             ForeColor = Color.FromArgb(220, 224, 235),
             Font = new Font(UiTypography.FamilyName, 11f),
             BorderStyle = BorderStyle.None,
@@ -334,9 +334,9 @@ public partial class LauncherForm : Form
         var renderOnly = ServerModeEffective;
         _btnMonitorRightOnly.Visible = !renderOnly;
         _btnMonitorRightOnly.Text = _monitorRightOnly ? L.T("Show TikTok") : L.T("Right Only");
-        _btnMonitorRightOnly.BackColor = _monitorRightOnly ? Color.FromArgb(ConnectedRoomCheckSeconds, 150, 205) : Color.FromArgb(50, 45, 75);
+        _btnMonitorRightOnly.BackColor = _monitorRightOnly ? Color.FromArgb(30, 150, 205) : Color.FromArgb(50, 45, 75);
         _btnMonitorRightOnly.ForeColor = _monitorRightOnly ? Color.White : Color.FromArgb(185, 160, 255);
-        _btnMonitorRightOnly.FlatAppearance.BorderColor = _monitorRightOnly ? Color.FromArgb(105, 205, 255) : Color.FromArgb(110, 85, RelaySilenceTimeoutSeconds);
+        _btnMonitorRightOnly.FlatAppearance.BorderColor = _monitorRightOnly ? Color.FromArgb(105, 205, 255) : Color.FromArgb(110, 85, 180);
 
         // Docking and anchoring are switched off because all positions come from explicit
         // SetBounds calls in the layout methods.
