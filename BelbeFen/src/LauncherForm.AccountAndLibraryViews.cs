@@ -406,7 +406,7 @@ public partial class LauncherForm : Form {
         // Columns are clamped to between 1 and 5. With 959 available and a minimum width of 200,
         // that gives 4 columns. With a 16px gap each card is (959 - 64) / 4 = 223, then clamped to
         // the min/max range.
-        var columns = Math.Max(1, Math.Min(5, available / LibraryCardMinWidth));
+        var columns = Math.Max(1, Math.Min(LibraryCardColumns, available / LibraryCardMinWidth));
         var rawWidth = (available - LibraryCardGap * columns) / columns;
         return Math.Max(LibraryCardMinWidth, Math.Min(LibraryCardMaxWidth, rawWidth));
     }

@@ -610,7 +610,7 @@ namespace BelbeFen
                 if (!IsPresetSimulatorUserProfileConfigured(value) || !seen.Add(value.RawUserId))
                     continue;
                 result.Add(value);
-                if (result.Count >= 5)
+                if (result.Count >= PresetSimulatorMaxUsers)
                     break;
             }
             return result;
@@ -702,7 +702,7 @@ namespace BelbeFen
         {
             // A negative volume means the default of 100, and values above 100 are capped. So -1
             // gives 100, 150 gives 100 and 40 stays 40.
-            return Math.Clamp(volume < 0 ? 100 : volume, 0, 100);
+            return Math.Clamp(volume < 0 ? DefaultAudioVolumePercent : volume, 0, 100);
         }
 
         private static bool PresetRuleHasAction(GiftPresetRule rule, ISet<string> validEffectIds = null)

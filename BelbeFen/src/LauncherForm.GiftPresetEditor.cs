@@ -89,7 +89,7 @@ namespace BelbeFen
                 // Volume defaults to 100 only on the first pick. Choosing a new file keeps a
                 // volume that was already set.
                 if (!presetAudioVolumes.ContainsKey(presetId))
-                    presetAudioVolumes[presetId] = 100;
+                    presetAudioVolumes[presetId] = DefaultAudioVolumePercent;
 
                 UpdatePresetEventCard(presetId);
                 UpdatePresetEventCard(presetId);

@@ -171,7 +171,7 @@ namespace BelbeFen
                 if (currentIndex >= 0)
                     simulatorUserProfiles[currentIndex] = profile;
                 else {
-                    if (simulatorUserProfiles.Count >= 5) {
+                    if (simulatorUserProfiles.Count >= PresetSimulatorMaxUsers) {
                         LauncherDialog.Show(owner, L.T("Simulator users are limited to 5. Edit an existing user instead."), L.T("Simulator User"));
                         return false;
                     }
@@ -639,7 +639,7 @@ namespace BelbeFen
                 int volume;
             // Presets without a volume entry play at 100. Stored values pass through
             // ClampPresetAudioVolume.
-            return presetAudioVolumes.TryGetValue(presetId, out volume) ? ClampPresetAudioVolume(volume) : 100;
+            return presetAudioVolumes.TryGetValue(presetId, out volume) ? ClampPresetAudioVolume(volume) : DefaultAudioVolumePercent;
             }
         }
     }

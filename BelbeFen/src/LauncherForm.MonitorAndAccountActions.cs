@@ -56,7 +56,7 @@ namespace BelbeFen
                 string? attachedRoom = null;
                 var socket = _socketMonitor;
                 if (socket != null && socket.IsConnected &&
-                    now - _lastWsFrameAt < TimeSpan.FromSeconds(60))
+                    now - _lastWsFrameAt < TimeSpan.FromSeconds(SocketStaleSeconds))
                 {
                     attachedRoom = socket.RoomId;
                 }
@@ -64,7 +64,7 @@ namespace BelbeFen
                 {
                     var r = _relayMonitor;
                     if (r != null && r.IsConnected && !r.SessionDead &&
-                        now - r.LastTransportActivity < TimeSpan.FromSeconds(180))
+                        now - r.LastTransportActivity < TimeSpan.FromSeconds(RelaySilenceTimeoutSeconds))
                     {
                         attachedRoom = r.AttachedRoomId;
                     }
@@ -132,7 +132,7 @@ namespace BelbeFen
                     // its last room's messages: two strikes reconnect now.
                     deadReason = _wrongRoomTicks >= 2 ? "new-stream"
                         : !ws.IsConnected ? "closed"
-                        : nowUtc - _lastWsFrameAt >= TimeSpan.FromSeconds(60) ? "silent"
+                        : nowUtc - _lastWsFrameAt >= TimeSpan.FromSeconds(SocketStaleSeconds) ? "silent"
                         : null;
                     connectionAlive = deadReason == null;
                 }
@@ -148,7 +148,7 @@ namespace BelbeFen
                     // A dead relay session is handled like a stream change.
                     deadReason = relay.SessionDead || _wrongRoomTicks >= 2 ? "new-stream"
                         : !relay.IsConnected ? "closed"
-                        : (nowUtc - relay.LastTransportActivity >= TimeSpan.FromSeconds(180))
+                        : (nowUtc - relay.LastTransportActivity >= TimeSpan.FromSeconds(RelaySilenceTimeoutSeconds))
                             ? "silent" : null;
                     connectionAlive = deadReason == null;
                     // Strikes reset only once the relay is alive and has reported its room.
@@ -263,7 +263,7 @@ namespace BelbeFen
                 {
                     _liveCheckBusy = false;
                     _nextRoomCheck = retryAfter == DateTime.MinValue
-                        ? DateTime.UtcNow.AddSeconds(3)
+                        ? DateTime.UtcNow.AddSeconds(LiveRoomCheckSeconds)
                         : retryAfter;
                     // Runs after early returns too, so every state change above is redrawn.
                     RefreshRoomCard(showDot: true);

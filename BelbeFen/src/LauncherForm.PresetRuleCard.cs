@@ -69,7 +69,7 @@ public partial class LauncherForm : Form
             };
             scope.menu.Closed += scope.OnMenuClosed;
             var selected = editor.GetSelectedSimulatorUser();
-            foreach (var profile in editor.simulatorUserProfiles.Take(5))
+            foreach (var profile in editor.simulatorUserProfiles.Take(PresetSimulatorMaxUsers))
             {
                 var item = new SimulatorUserMenuItem { menu = scope, profileForClick = profile };
                 // Profiles are matched by RawUserId, ignoring case, so a change in letter case
@@ -81,7 +81,7 @@ public partial class LauncherForm : Form
             // starts with a divider.
             if (scope.menu.Items.Count > 0)
                 scope.menu.Items.Add(new ToolStripSeparator());
-            if (editor.simulatorUserProfiles.Count < 5)
+            if (editor.simulatorUserProfiles.Count < PresetSimulatorMaxUsers)
                 scope.menu.Items.Add(MakeMenuItem(L.T("+ Add User"), OnAddUser, true, false));
             // "Edit User" needs a current selection to edit.
             if (selected != null)

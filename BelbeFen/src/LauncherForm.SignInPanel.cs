@@ -178,7 +178,7 @@ namespace BelbeFen
                 if (WindowState != FormWindowState.Normal) WindowState = FormWindowState.Normal;
                 // MinimumSize is lowered before Size is set, so the compact size is not clamped by
                 // the full-size minimum.
-                MinimumSize = new Size(720, CompactMonitorMinHeight);
+                MinimumSize = new Size(CompactMonitorMinWidth, CompactMonitorMinHeight);
                 Size = new Size(CompactMonitorWidth, CompactMonitorHeight);
             }
             else if (_sizeBeforeCompactMonitor.HasValue)
@@ -187,7 +187,7 @@ namespace BelbeFen
                 // The full minimum comes back before the saved size is applied. The window state
                 // is restored after the size, so a maximized window returns to maximized with the
                 // saved normal bounds.
-                MinimumSize = new Size(FullMinWidth, 720);
+                MinimumSize = new Size(FullMinWidth, FullMinHeight);
                 Size = restoreSize;
                 if (_stateBeforeCompactMonitor.HasValue && _stateBeforeCompactMonitor.Value != FormWindowState.Minimized)
                     WindowState = _stateBeforeCompactMonitor.Value;

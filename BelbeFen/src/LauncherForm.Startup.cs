@@ -139,7 +139,7 @@ namespace BelbeFen
                 () => _runtimeService.GetHwid());
             Text = L.F("DrameVik Launcher {0}", LauncherVersionText);
             TryApplyApplicationIcon();
-            MinimumSize = new Size(FullMinWidth, 720);
+            MinimumSize = new Size(FullMinWidth, FullMinHeight);
             Size = new Size(1280, 820);
             StartPosition = FormStartPosition.CenterScreen;
             WindowState = FormWindowState.Maximized;
