@@ -68,8 +68,8 @@ namespace BelbeFen
             // A failed TryParse sets the out value to 0. The clamps below then turn a missing or
             // bad repeat_count into 1 and a negative diamond_count into 0, so "abc" becomes 1 and
             // "-5" becomes 0.
-            if (data.TryGetValue("repeat_count", out var rv)) int.TryParse(rv, out repeat);
-            if (data.TryGetValue("diamond_count", out var dv)) int.TryParse(dv, out coins);
+            if (data.TryGetValue("repeat_count", out var repeatText)) int.TryParse(repeatText, out repeat);
+            if (data.TryGetValue("diamond_count", out var diamondText)) int.TryParse(diamondText, out coins);
             if (repeat < 1) repeat = 1;
             if (coins < 0) coins = 0;
             // The hwid is read before Task.Run, so the background task does not call the runtime

@@ -141,7 +141,7 @@ public partial class LauncherForm : Form
             Margin = new Padding(2, 4, 2, 2)
         });
 
-        foreach (var cap in posGifts)
+        foreach (var gift in posGifts)
         {
             var btn = new Button
             {
@@ -152,7 +152,7 @@ public partial class LauncherForm : Form
                 BackColor = Color.FromArgb(45, 45, 55),
                 ForeColor = posColor,
                 Font = new Font(UiTypography.FamilyName, 8f),
-                Text = $"{cap.Name}\n{cap.Def.Label}",
+                Text = $"{gift.Name}\n{gift.Def.Label}",
                 TextAlign = ContentAlignment.MiddleCenter
             };
             btn.FlatAppearance.BorderColor = posColor;
@@ -162,19 +162,19 @@ public partial class LauncherForm : Form
                 // The button stays disabled until the send finishes, so repeated clicks do not
                 // stack sends for the same gift.
                 btn.Enabled = false;
-                int coins = simCoinsByName.TryGetValue(cap.Name, out int c) ? c : 0;
+                int coins = simCoinsByName.TryGetValue(gift.Name, out int c) ? c : 0;
                 try
                 {
                     // The game type is read at click time, not when the dialog opened.
                     if (_activeGameIsRoblox)
-                        await SendRobloxPresetEffectIfActiveAsync(new Dictionary<string, string> { ["event_id"] = Guid.NewGuid().ToString("N"), ["effect_id"] = cap.Def.Id, ["effect_label"] = cap.Def.Label, ["polarity"] = cap.Def.Polarity, ["gift_name"] = cap.Name, ["diamond_count"] = coins.ToString(System.Globalization.CultureInfo.InvariantCulture), ["repeat_count"] = "1" });
+                        await SendRobloxPresetEffectIfActiveAsync(new Dictionary<string, string> { ["event_id"] = Guid.NewGuid().ToString("N"), ["effect_id"] = gift.Def.Id, ["effect_label"] = gift.Def.Label, ["polarity"] = gift.Def.Polarity, ["gift_name"] = gift.Name, ["diamond_count"] = coins.ToString(System.Globalization.CultureInfo.InvariantCulture), ["repeat_count"] = "1" });
                     else
                     {
-                        var effectDataObj = ConvertEffectDefToObject(cap.Def);
+                        var effectDataObj = ConvertEffectDefToObject(gift.Def);
                         var json = JsonSerializer.Serialize(new
                         {
                             type = "giftPreset",
-                            giftName = cap.Name,
+                            giftName = gift.Name,
                             giftCoin = coins,
                             giftCount = 1,
                             timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
@@ -208,7 +208,7 @@ public partial class LauncherForm : Form
             Margin = new Padding(2, 10, 2, 2)
         });
 
-        foreach (var cap in negGifts)
+        foreach (var gift in negGifts)
         {
             var btn = new Button
             {
@@ -219,7 +219,7 @@ public partial class LauncherForm : Form
                 BackColor = Color.FromArgb(45, 45, 55),
                 ForeColor = negColor,
                 Font = new Font(UiTypography.FamilyName, 8f),
-                Text = $"{cap.Name}\n{cap.Def.Label}",
+                Text = $"{gift.Name}\n{gift.Def.Label}",
                 TextAlign = ContentAlignment.MiddleCenter
             };
             btn.FlatAppearance.BorderColor = negColor;
@@ -228,18 +228,18 @@ public partial class LauncherForm : Form
             {
                 // This follows the same send rules as the positive gift buttons above.
                 btn.Enabled = false;
-                int coins = simCoinsByName.TryGetValue(cap.Name, out int c) ? c : 0;
+                int coins = simCoinsByName.TryGetValue(gift.Name, out int c) ? c : 0;
                 try
                 {
                     if (_activeGameIsRoblox)
-                        await SendRobloxPresetEffectIfActiveAsync(new Dictionary<string, string> { ["event_id"] = Guid.NewGuid().ToString("N"), ["effect_id"] = cap.Def.Id, ["effect_label"] = cap.Def.Label, ["polarity"] = cap.Def.Polarity, ["gift_name"] = cap.Name, ["diamond_count"] = coins.ToString(System.Globalization.CultureInfo.InvariantCulture), ["repeat_count"] = "1" });
+                        await SendRobloxPresetEffectIfActiveAsync(new Dictionary<string, string> { ["event_id"] = Guid.NewGuid().ToString("N"), ["effect_id"] = gift.Def.Id, ["effect_label"] = gift.Def.Label, ["polarity"] = gift.Def.Polarity, ["gift_name"] = gift.Name, ["diamond_count"] = coins.ToString(System.Globalization.CultureInfo.InvariantCulture), ["repeat_count"] = "1" });
                     else
                     {
-                        var effectDataObj = ConvertEffectDefToObject(cap.Def);
+                        var effectDataObj = ConvertEffectDefToObject(gift.Def);
                         var json = JsonSerializer.Serialize(new
                         {
                             type = "giftPreset",
-                            giftName = cap.Name,
+                            giftName = gift.Name,
                             giftCoin = coins,
                             giftCount = 1,
                             timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),

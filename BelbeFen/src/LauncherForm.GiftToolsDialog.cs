@@ -115,13 +115,13 @@ namespace BelbeFen
             public Func<Button, bool> isVisibleTabButton;
             public Func<GiftPresetRule, EffectTestPanel.Item> toEffectTestItem;
 
-            internal void PaintDialogBorder(object a, PaintEventArgs e) {
+            internal void PaintDialogBorder(object sender, PaintEventArgs e) {
                 using var pen = new Pen(Theme.DialogBorder, 2f);
             // The 2 px pen is offset by 1 px so the whole stroke stays inside the dialog bounds.
             e.Graphics.DrawRectangle(pen, 1, 1, dlg.Width - 2, dlg.Height - 2);
             }
 
-            internal void DisposePresetTips(object a, EventArgs b) {
+            internal void DisposePresetTips(object sender, EventArgs e) {
                 presetTips.Dispose();
             }
 
@@ -202,7 +202,7 @@ namespace BelbeFen
                 return EditSimulatorUser(owner, null, false);
             }
 
-            internal void PulseHelpHint(object a, EventArgs b) {
+            internal void PulseHelpHint(object sender, EventArgs e) {
                 if (lblHelp.IsDisposed) return;
                 // The step cycles 0..71, one full sine period over 72 ticks. Step 0 gives
                 // lightness 0.5, step 18 gives 1.0, step 54 gives 0.0.
@@ -211,7 +211,7 @@ namespace BelbeFen
                 lblHelp.ForeColor = BlendGoldAccent(lightness);
             }
 
-            internal void PaintOverlayPanel(object a, PaintEventArgs e) {
+            internal void PaintOverlayPanel(object sender, PaintEventArgs e) {
                 using var accent = new Pen(Color.FromArgb(42, 112, 150));
                 using var divider = new Pen(Color.FromArgb(56, 85, 112));
                 e.Graphics.DrawLine(accent, 0, 0, overlayPanel.Width, 0);
@@ -230,15 +230,15 @@ namespace BelbeFen
                     String.IsNullOrWhiteSpace(r.LocalAudioPath) ? launcher.LoadLegacyPresetLocalAudioPath(r.Id) : r.LocalAudioPath);
             }
 
-            internal void ClearArtworkDrafts(object a, EventArgs b) {
+            internal void ClearArtworkDrafts(object sender, EventArgs e) {
                 artworkDrafts.Clear();
             }
 
-            internal void DisposeAutoSaveTimer(object a, EventArgs b) {
+            internal void DisposeAutoSaveTimer(object sender, EventArgs e) {
                 presetAutoSaveTimer.Dispose();
             }
 
-            internal async void OnAutoSaveTick(object a, EventArgs b) {
+            internal async void OnAutoSaveTick(object sender, EventArgs e) {
                 // Stopping first gives one save per burst of edits. pendingAutoSaveReason is read
                 // at tick time, so the latest reason set before the tick is the one saved.
                 presetAutoSaveTimer.Stop();
@@ -250,7 +250,7 @@ namespace BelbeFen
                 return Task.CompletedTask;
             }
 
-            internal void PaintPreviewShell(object a, PaintEventArgs e) {
+            internal void PaintPreviewShell(object sender, PaintEventArgs e) {
                 DrawCheckerboard(e.Graphics, overlayPreviewShell.ClientRectangle);
             using var pen = new Pen(Color.FromArgb(58, 93, 122));
             e.Graphics.DrawRectangle(pen, 0, 0, overlayPreviewShell.Width - 1, overlayPreviewShell.Height - 1);
@@ -337,7 +337,7 @@ namespace BelbeFen
             }
             }
 
-            internal void OnOverlayPreviewMessage(object a, CoreWebView2WebMessageReceivedEventArgs message) {
+            internal void OnOverlayPreviewMessage(object sender, CoreWebView2WebMessageReceivedEventArgs message) {
                 try
                 {
                     string editSource = launcher.BuildGiftOverlayUrl(GiftOverlayOptions.Default, GetActiveOverlayGroup(), false)
@@ -368,7 +368,7 @@ namespace BelbeFen
                 catch(Exception ex){ Logger.Warn("[Overlay] Ignored invalid preview edit: "+ex.Message); }
             }
 
-            internal void OnOverlayPreviewProcessFailed(object a, CoreWebView2ProcessFailedEventArgs e) {
+            internal void OnOverlayPreviewProcessFailed(object sender, CoreWebView2ProcessFailedEventArgs e) {
                 if(!overlayPreviewStatus.IsDisposed)
                     overlayPreviewStatus.Text=L.F("Preview process failed: {0}", e.ProcessFailedKind);
             }
@@ -414,7 +414,7 @@ namespace BelbeFen
             overlayPreviewTimer.Start();
             }
 
-            internal async void OnOverlayPreviewTimerTick(object a, EventArgs b) {
+            internal async void OnOverlayPreviewTimerTick(object sender, EventArgs e) {
                 // Stopping first makes each scheduled refresh run once. A new schedule needs
                 // another Stop/Start.
                 overlayPreviewTimer.Stop();
@@ -442,7 +442,7 @@ namespace BelbeFen
                 groupEditor.PreviewHost.Controls.Add(overlayPreviewShell);
             }
 
-            internal void LayoutOverlaySourcePanel(object a, EventArgs b) {
+            internal void LayoutOverlaySourcePanel(object sender, EventArgs e) {
                 // The panel is inset 10 px left and right, 44 px at the top and 6 px at the
                 // bottom. For example, a 400×300 client area gives 380×250. Sizes are clamped at 0
                 // for very small panels.
@@ -471,24 +471,24 @@ namespace BelbeFen
                     preview.Image = img;
             }
 
-            internal void PaintPresetListShell(object a, PaintEventArgs e) {
+            internal void PaintPresetListShell(object sender, PaintEventArgs e) {
                 using var p = new Pen(Color.FromArgb(62, 68, 92));
                 e.Graphics.DrawRectangle(p, 0, 0, presetListShell.Width - 1, presetListShell.Height - 1);
             }
 
-            internal void OnPresetEditorEvent(object a, EventArgs b) {
+            internal void OnPresetEditorEvent(object sender, EventArgs e) {
                 UpdatePresetActionButtonState();
             }
 
-            internal void OnPresetListResized(object a, EventArgs b) {
+            internal void OnPresetListResized(object sender, EventArgs e) {
                 UpdatePresetRowWidths();
             }
 
-            internal void OnPresetEditorResized(object a, EventArgs b) {
+            internal void OnPresetEditorResized(object sender, EventArgs e) {
                 UpdatePresetRowWidths();
             }
 
-            internal void PaintPresetEditor(object a, PaintEventArgs e) {
+            internal void PaintPresetEditor(object sender, PaintEventArgs e) {
                 using var p = new Pen(Color.FromArgb(62, 68, 92));
                 e.Graphics.DrawRectangle(p, 0, 0, presetEditor.Width - 1, presetEditor.Height - 1);
             }
@@ -533,21 +533,21 @@ namespace BelbeFen
             testEventsButton.Top = (presetToolbar.ClientSize.Height - testEventsButton.Height) / 2;
             }
 
-            internal void OnPresetToolbarResize(object a, EventArgs b) {
+            internal void OnPresetToolbarResize(object sender, EventArgs e) {
                 LayoutPresetToolbar();
             }
 
-            internal void OnPresetToolbarLayout(object a, EventArgs b) {
+            internal void OnPresetToolbarLayout(object sender, EventArgs e) {
                 LayoutPresetToolbar();
             }
 
-            internal void ToggleSimulationHeader(object a, EventArgs b) {
+            internal void ToggleSimulationHeader(object sender, EventArgs e) {
                 simulationHeader.Visible = !simulationHeader.Visible;
             testEventsButton.Text = simulationHeader.Visible ? L.T("Hide Tests") : L.T("Test Settings");
             UpdatePresetRowWidths();
             }
 
-            internal void ShowSimulationSettings(object a, EventArgs b) {
+            internal void ShowSimulationSettings(object sender, EventArgs e) {
                 using var dialog = new GiftSimulationSettingsDialog(giftDelivery.Mode, giftDelivery.DelayMilliseconds, simulationQuantities, simulationDuplicate, simulationEnd);
             if (dialog.ShowDialog(dlg) != DialogResult.OK) return;
             giftDelivery.Mode = dialog.Mode; giftDelivery.DelayMilliseconds = dialog.DelayMilliseconds;

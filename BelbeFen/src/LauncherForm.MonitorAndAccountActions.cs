@@ -569,9 +569,9 @@ namespace BelbeFen
 
             Add(L.T("Change Password"), () => _ = ChangePasswordFromLauncherAsync(), false, true);
             Add(L.T("Feedback / Report a Problem"), () => ShowProductFeedback(null, ""), false, true);
-            var mineButton = Add(L.T("My Feedback"), ShowMyFeedback, false, true);
+            var myFeedbackButton = Add(L.T("My Feedback"), ShowMyFeedback, false, true);
             // Started when the dialog is shown and not awaited.
-            dialog.Shown += new AccountMenuState { form = this, myFeedback = mineButton }.LoadFeedbackBadge;
+            dialog.Shown += new AccountMenuState { form = this, myFeedback = myFeedbackButton }.LoadFeedbackBadge;
             y += 10;
             Add(L.T("Reset Launcher"), ClearAllLocalData, true, true);
 

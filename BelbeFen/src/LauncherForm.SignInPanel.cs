@@ -653,11 +653,11 @@ namespace BelbeFen
             btnSubmit.Click += async (_, _) =>
             {
                 var email = txtEmail.Text.Trim();
-                var cfg2 = LoadConfig();
+                var config = LoadConfig();
                 // The email is saved to config before validation, so even an invalid entry is
                 // remembered for the next start.
-                cfg2["account_email"] = email;
-                WriteConfig(cfg2);
+                config["account_email"] = email;
+                WriteConfig(config);
 
                 if (string.IsNullOrWhiteSpace(email) || !email.Contains('@') || email.Length < 5)
                 {

@@ -339,11 +339,11 @@ public partial class LauncherForm : Form
             // The overlay is notified only for gifts with a non-blank name. Simulated gifts are
             // kept out of the feed.
             if (string.Equals(eventName, "gift", StringComparison.OrdinalIgnoreCase) &&
-                data.TryGetValue("gift_name", out var gn) && !string.IsNullOrWhiteSpace(gn))
+                data.TryGetValue("gift_name", out var giftName) && !string.IsNullOrWhiteSpace(giftName))
             {
-                data.TryGetValue("user", out var gv);
-                _giftOverlayService.NotifyGift(gn, gv);
-                if (!data.ContainsKey("simulation")) { ReportGiftToFeed(gn, data); }
+                data.TryGetValue("user", out var user);
+                _giftOverlayService.NotifyGift(giftName, user);
+                if (!data.ContainsKey("simulation")) { ReportGiftToFeed(giftName, data); }
             }
             int count;
             if (gameEventProtocol)
@@ -558,8 +558,8 @@ public partial class LauncherForm : Form
                     }
                     else
                     {
-                        var qLabel = QuantityEffectLabel(mapping.EffectLabelOverrides, effect, rule);
-                        await BroadcastPresetEffectAsync(rule, effect, eventName, effectData, qLabel);
+                        var effectLabel = QuantityEffectLabel(mapping.EffectLabelOverrides, effect, rule);
+                        await BroadcastPresetEffectAsync(rule, effect, eventName, effectData, effectLabel);
                     }
                 }
                 else
