@@ -118,8 +118,7 @@ namespace BelbeFen
                     return;
 
                 configFields.Controls.Add(MakeInfoRowLabel(choice.Help, 34));
-                string et = choice.Type;
-                switch (et)
+                switch (choice.Type)
                 {
                     case "gift":
                         configFields.Controls.Add(MakeInfoRowLabel(L.T("Gift Name or Price"), 20));

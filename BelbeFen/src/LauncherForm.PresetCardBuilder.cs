@@ -237,7 +237,7 @@ public partial class LauncherForm : Form
             simulate.Click += view.OnSimulate;
             var delete = view.delete = new Button { Name = "PresetDeleteButton", Text = L.T("Delete"), Size = new Size(GetCompactColumnWidth(), 32), Location = new Point(actionLeft, deleteTop), Anchor = AnchorStyles.Top, BackColor = Color.FromArgb(92, 42, 52), ForeColor = Color.FromArgb(255, 210, 218), FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand, Font = new Font(UiTypography.FamilyName, 8f, FontStyle.Bold) };
             delete.FlatAppearance.BorderColor = Color.FromArgb(170, 76, 92);
-            ((Control)delete).Enabled = !presetActionsLocked; ((Control)delete).BackColor = presetActionsLocked ? Color.FromArgb(58, 62, 76) : Color.FromArgb(92, 42, 52); ((Control)delete).ForeColor = presetActionsLocked ? Color.FromArgb(142, 150, 170) : Color.FromArgb(255, 210, 218);
+            delete.Enabled = !presetActionsLocked; delete.BackColor = presetActionsLocked ? Color.FromArgb(58, 62, 76) : Color.FromArgb(92, 42, 52); delete.ForeColor = presetActionsLocked ? Color.FromArgb(142, 150, 170) : Color.FromArgb(255, 210, 218);
             delete.Click += view.OnDelete;
             actionZone.Controls.Add(simulateRepeatFrame);
             actionZone.Controls.Add(simulate); actionZone.Controls.Add(delete);
