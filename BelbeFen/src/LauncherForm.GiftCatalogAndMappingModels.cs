@@ -207,7 +207,7 @@ namespace BelbeFen
                 using var name = new SolidBrush(selected ? Color.White : Color.FromArgb(235, 235, 242));
                 using var coins = new SolidBrush(selected ? Color.FromArgb(255, 230, 130) : Color.FromArgb(190, 190, 205));
                 using var coinMark = new SolidBrush(Color.FromArgb(70, 70, 88));
-                // With ItemHeight 28 the icon is 22 px square, unless 18 is larger.
+                // With ItemHeight 28 the icon is 22 px square; it is never smaller than 18 px.
                 var iconSize = Math.Max(18, e.Bounds.Height - 6);
                 var iconRect = new Rectangle(e.Bounds.Right - iconSize - 8, e.Bounds.Top + 3, iconSize, iconSize);
                 // The name gets the row width minus the icon and 72 px, and never less than 20 px.
