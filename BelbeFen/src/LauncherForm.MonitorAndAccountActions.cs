@@ -498,6 +498,8 @@ namespace BelbeFen
         private async void StopRunAndReturnToLibrary()
         {
             StopCurrentRun(suppressAccountWorkspaceNavigation: true);
+            // Back to the library: the workspace goes too, unless its own start/stop keeps it.
+            if (!_preserveWorkspaceOnStop && !IsDisposed) DetachGameWorkspace();
             ShowPanel("Library");
             ShowLibrarySection("Games");
             if (!_preserveWorkspaceOnStop)

@@ -59,8 +59,6 @@ public partial class LauncherForm : Form
         }
         if (reconcileRoom) ReconcileSidebarRoom();
         if (!suppressAccountWorkspaceNavigation && HasGameWorkspace && !IsDisposed) ShowLibrarySection("Games");
-        // Back to the library (StopRunAndReturnToLibrary): the workspace goes too, unless its own start/stop keeps it.
-        if (suppressAccountWorkspaceNavigation && !_preserveWorkspaceOnStop && !IsDisposed) DetachGameWorkspace();
     }
 
     // ------------------------------------------------------------------ LIBRARY SECTIONS
