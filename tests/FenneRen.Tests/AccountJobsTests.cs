@@ -27,19 +27,6 @@ public sealed class AccountJobsTests(BackendFixture backend) : IClassFixture<Bac
         return dir;
     }
 
-    /// <summary>A copy of the backend stand-in's data folder, for a stand-in whose version.json a test writes.</summary>
-    internal static string ServedDataCopy()
-    {
-        var data = Temp();
-        foreach (var file in Directory.GetFiles(StandIn.DataFolder, "*", SearchOption.AllDirectories))
-        {
-            var copy = Path.Combine(data, file.Substring(StandIn.DataFolder.Length + 1));
-            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
-            File.Copy(file, copy);
-        }
-        return data;
-    }
-
     const string Password = "correct-horse-1";
 
     /// <summary>Registers a new account on the stand-in with its dev code and signs the launcher in.</summary>
@@ -219,7 +206,7 @@ public sealed class AccountJobsTests(BackendFixture backend) : IClassFixture<Bac
     [Fact]
     public async Task A_forced_update_is_classified_and_its_download_refused_on_a_wrong_hash()
     {
-        var data = ServedDataCopy();
+        var data = StandIn.DataCopy();
         Directory.CreateDirectory(Path.Combine(data, "downloads"));
         File.WriteAllBytes(Path.Combine(data, "downloads", "GalriVan-9.0.0.zip"), new byte[] { 1, 2, 3 });
         File.WriteAllText(Path.Combine(data, "version.json"), "{\"latest\":\"9.0.0\",\"min_version\":\"9.0.0\",\"download_url\":\"/downloads/GalriVan-9.0.0.zip\","
@@ -241,7 +228,7 @@ public sealed class AccountJobsTests(BackendFixture backend) : IClassFixture<Bac
     [Fact]
     public async Task The_update_check_goes_on_with_no_update_and_offers_an_optional_one_that_may_be_skipped()
     {
-        var data = ServedDataCopy();
+        var data = StandIn.DataCopy();
         using var served = new BackendFixture(data);
         // The dismissal the dialog the check shows offers, if it shows one; it is taken.
         async Task<string?> CheckAsync(string latest)

@@ -243,7 +243,7 @@ public sealed class GiftToolsFormTests(BackendFixture backend) : IClassFixture<B
     [Fact]
     public async Task The_gift_catalogue_is_loaded_from_the_backends_gifts_and_from_the_bundled_file_when_the_backend_has_none()
     {
-        var data = AccountJobsTests.ServedDataCopy();
+        var data = StandIn.DataCopy();
         File.WriteAllText(Path.Combine(data, "gifts.json"), "[{\"name\":\"Stand-in Star\",\"coins\":7}]");
         using var served = new BackendFixture(data);
         using var window = Open(served.Url, dialog: false);

@@ -20,6 +20,19 @@ internal sealed class StandIn : IDisposable
     /// <summary>The backend stand-in's own data folder (catalogue, version.json ...), beside its program.</summary>
     internal static string DataFolder => Path.Combine(Path.GetDirectoryName(Dll("BackendDll"))!, "data");
 
+    /// <summary>A copy of the backend stand-in's data folder, for a stand-in whose data a test writes.</summary>
+    internal static string DataCopy()
+    {
+        var data = Path.Combine(Path.GetTempPath(), "backend-data-" + Guid.NewGuid().ToString("N"));
+        foreach (var file in Directory.GetFiles(DataFolder, "*", SearchOption.AllDirectories))
+        {
+            var copy = Path.Combine(data, file.Substring(DataFolder.Length + 1));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy);
+        }
+        return data;
+    }
+
     static string Dll(string key) => typeof(StandIn).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == key).Value!;
 
     /// <summary>The backend stand-in; with data, it reads that folder in place of its own.</summary>
