@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using BelbeFen;
 using Xunit;
@@ -22,7 +23,13 @@ public class StartModesTests
         // Mono here, not user-interactive, ends every window at an exception on the UI thread. The WebView2 control
         // (no runtime here) throws each time it is painted: that one passes, and Mono shows a red cross in its place.
         Application.ThreadException += (_, e) => { if (!e.Exception.Message.StartsWith("BeginPaint")) { Console.WriteLine(e.Exception); Application.Exit(); } };
-        var thread = new Thread(() => { foreach (var job in jobs.GetConsumingEnumerable()) job(); }) { IsBackground = true };
+        var thread = new Thread(() =>
+        {
+            Stays = new Control();
+            Stays.CreateControl();
+            // A quit CloseWindows posted to a loop that had its own after all is taken before the next job runs.
+            foreach (var job in jobs.GetConsumingEnumerable()) { Application.DoEvents(); job(); }
+        }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         return jobs;
@@ -35,14 +42,32 @@ public class StartModesTests
     /// </summary>
     internal static bool CloseWindows(ManualResetEventSlim ended)
     {
+        var windowless = 0;
         for (var i = 0; i < 200; i++)
         {
             if (Application.OpenForms.Cast<Form>().FirstOrDefault() is { } any)
                 try { any.BeginInvoke(new Action(() => Application.OpenForms.Cast<Form>().Last().Close())); }
                 catch (InvalidOperationException) { }
+            // Under Mono the quit message a closing main window posts to itself is lost when its X11 driver reads the
+            // window's destruction first (it reads X events before posted messages): the loop then runs on with no
+            // window. A second after the last window, a quit posted to a window that stays ends it, if that loop is
+            // still the one running.
+            else if (++windowless == 10)
+                Stays!.BeginInvoke(new Action(() => { if (!ended.IsSet) PostQuit(Stays.Handle); }));
             if (ended.Wait(100)) return true;
         }
         return false;
+    }
+
+    /// <summary>A window on the UI thread that stays open for the whole run.</summary>
+    private static Control? Stays;
+
+    /// <summary>Posts WM_QUIT to a window through Mono's own (non-public) message poster.</summary>
+    private static void PostQuit(IntPtr window)
+    {
+        var post = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI")!.GetMethods(BindingFlags.NonPublic | BindingFlags.Static)
+            .Single(m => m.Name == "PostMessage" && m.GetParameters().Length == 4);
+        post.Invoke(null, [window, Enum.ToObject(post.GetParameters()[1].ParameterType, 0x12), IntPtr.Zero, IntPtr.Zero]);
     }
 
     /// <summary>Runs Program.Main on the UI thread, waits for a form of type T and reads it on its thread, then closes it.</summary>
@@ -62,12 +87,7 @@ public class StartModesTests
             }
             throw new TimeoutException(typeof(T).Name + " did not show " + failed);
         }
-        finally
-        {
-            foreach (var form in Application.OpenForms.OfType<T>().ToList())
-                form.BeginInvoke(new Action(form.Close));
-            Assert.True(done.Wait(20000), "the window did not close");
-        }
+        finally { Assert.True(CloseWindows(done), "the window did not close"); }
     }
 
     private static bool PanelVisible(LauncherForm form, string field) =>
