@@ -408,9 +408,12 @@ internal sealed class BridgeService : IDisposable
                     (!Uri.TryCreate(origin, UriKind.Absolute, out var o) || !o.IsLoopback))
                 { ctx.Response.StatusCode = 403; ctx.Response.Close(); break; }
                 var eventId = ctx.Request.QueryString["event_id"] ?? "";
+                // The receipt token comes in the query, so a page's POST needs no CORS preflight.
+                var token = ctx.Request.QueryString["execution_receipt_token"] ?? "";
                 lock (_subscriberLock)
                 {
-                    if (_pendingGame.ContainsKey(eventId))
+                    if (_pendingGame.TryGetValue(eventId, out var pending)
+                        && JsonNode.Parse(pending)?["execution_receipt_token"]?.GetValue<string>() is { Length: > 0 } expected && token == expected)
                     {
                         File.Move(DeliveryPath(eventId) + ".json", DeliveryPath(eventId) + ".ack", overwrite: true);
                         _pendingGame.Remove(eventId);
